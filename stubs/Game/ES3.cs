@@ -1,0 +1,38 @@
+// Stand-in for the game's save store (ES3): keys per save file, kept on disk as JSON.
+using System.Collections.Generic;
+using System.IO;
+using System.Text.Json;
+
+public static class ES3
+{
+    /// <summary>Folder of the save files; a run may point it elsewhere.</summary>
+    public static string Folder = Path.Combine(Path.GetTempPath(), "es3-saves");
+
+    private static string PathOf(string filePath) => Path.Combine(Folder, filePath);
+
+    private static Dictionary<string, string> Read(string filePath)
+    {
+        string path = PathOf(filePath);
+        return File.Exists(path) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) : new Dictionary<string, string>();
+    }
+
+    public static void Save<T>(string key, T value, string filePath)
+    {
+        Dictionary<string, string> keys = Read(filePath);
+        keys[key] = JsonSerializer.Serialize(value);
+        Directory.CreateDirectory(Folder);
+        File.WriteAllText(PathOf(filePath), JsonSerializer.Serialize(keys));
+    }
+
+    public static T Load<T>(string key, string filePath, T defaultValue)
+    {
+        return Read(filePath).TryGetValue(key, out string json) ? JsonSerializer.Deserialize<T>(json) : defaultValue;
+    }
+
+    public static bool KeyExists(string key, string filePath) => Read(filePath).ContainsKey(key);
+
+    public static void DeleteFile(string filePath)
+    {
+        if (File.Exists(PathOf(filePath))) File.Delete(PathOf(filePath));
+    }
+}
