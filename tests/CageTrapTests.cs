@@ -112,7 +112,7 @@ public class CageTrapTests
         EnemyAI strong = Enemy<HoarderBugAI>(cage.transform.position, 3);
         Play.Seconds(0.3f);
         Assert.Equal(3, cage.Phase);
-        Play.Seconds(5.1f);
+        Play.Seconds(8.2f);
         Assert.Equal(4, cage.Phase);
         Assert.True(cage.transform.Find("GJ_Cage_Animated_Root/Escape_Shard_0").gameObject.activeSelf);
         Assert.True(strong.enabled);
@@ -207,7 +207,7 @@ public class CageTrapTests
 
         cage = Install();
         EnemyAI strong = Enemy<BaboonBirdAI>(cage.transform.position, 4);
-        Play.Seconds(5.5f);
+        Play.Seconds(8.5f);
         Assert.Contains(AudioRecord.Plays, p => p.clip.name == "CageCaptureBreak_059");
         Play.Seconds(1.3f);
         Object.Destroy(strong.gameObject);

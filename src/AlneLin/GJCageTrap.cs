@@ -120,7 +120,9 @@ internal static class GJCageTrap {
         TrapItem=NewItem("GJ_CageTrap_Item_v1","Cage Trap",false,90,icon); GameObject trapPrefab=NewPhysicsPrefab("GJ_CageTrap_Net_v1",TrapItem,false); MeshRenderer part=MeshChild(trapPrefab.transform,"Cage_Main_Base",BaseMesh,Steel).GetComponent<MeshRenderer>(); Optional(trapPrefab.GetComponent<PhysicsProp>(),"mainObjectRenderer",part); trapPrefab.AddComponent<GJCageTrapController>(); Items.RegisterShopItem(TrapItem,90);
         // Scrap is registered with rarity 0 and no level types, so level generation does not pick
         // it. These come from FinishCapture.
-        for(int i=0;i<Captured.Length;i++){ Item c=NewItem("GJ_CageCaptured_"+Codes[i]+"_v1","케이지에 갇힌 "+NamesKo[i],true,Values[i],icon); GameObject p=NewPhysicsPrefab("GJ_CageCaptured_Net_"+Codes[i]+"_v1",c,true); MeshRenderer renderer=MeshChild(p.transform,"Captured_Base",BaseMesh,Steel).GetComponent<MeshRenderer>(); Optional(p.GetComponent<PhysicsProp>(),"mainObjectRenderer",renderer); CapturedCageController controller=p.AddComponent<CapturedCageController>(); controller.species=i; AddScanNode(p,c.itemName,Values[i]); Captured[i]=c; Items.RegisterScrap(c,0,LethalLib.Modules.Levels.LevelTypes.None); }
+        for(int i=0;i<Captured.Length;i++) RegisterCaptured(i,icon);
+    }
+    internal static void RegisterCaptured(int i,Sprite icon){ Item c=NewItem("GJ_CageCaptured_"+Codes[i]+"_v1","케이지에 갇힌 "+NamesKo[i],true,Values[i],icon); GameObject p=NewPhysicsPrefab("GJ_CageCaptured_Net_"+Codes[i]+"_v1",c,true); MeshRenderer renderer=MeshChild(p.transform,"Captured_Base",BaseMesh,Steel).GetComponent<MeshRenderer>(); Optional(p.GetComponent<PhysicsProp>(),"mainObjectRenderer",renderer); CapturedCageController controller=p.AddComponent<CapturedCageController>(); controller.species=i; AddScanNode(p,c.itemName,Values[i]); Captured[i]=c; Items.RegisterScrap(c,0,LethalLib.Modules.Levels.LevelTypes.None);
     }
     /// <summary>
     /// Layer 22 is used when no layer named ScanNode exists.

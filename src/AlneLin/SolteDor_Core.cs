@@ -328,9 +328,9 @@ namespace AlneLin
         internal static void FindLoadedPrefab(int species)
         {
             if (looks.ContainsKey(species)) return;
-            string[] names = { "Nutcracker", "Hoarding Bug", "Bunker Spider", "Centipede", "Baboon Hawk", "Crawler" };
+            string[] names = { "Nutcracker", "Hoarding Bug", "Bunker Spider", "Centipede", "Baboon Hawk", "Crawler", "Flowerman", "Butler", "Masked", "Cave Dweller", "Stingray", "Cadaver Bloom", "Bush Wolf", "Puma", "Doublewing", "Flower Snake" };
             // Entry i is the enemy name looked up for species i, so this order must follow the
-            // species indices. A species past the sixth entry throws here.
+            // species indices. A species past the sixteenth entry throws here.
             string wanted = names[species];
             foreach (EnemyType type in Resources.FindObjectsOfTypeAll<EnemyType>())
             {

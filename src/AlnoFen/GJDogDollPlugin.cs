@@ -14,8 +14,10 @@ using BepInEx.Logging;
 
 namespace AlnoFen
 {
+	[BepInPlugin(PluginInfo.PLUGIN_GUID, "ELNEVEX Items", "0.5.53")]
 	public class GJDogDollPlugin : BaseUnityPlugin
 	{
+		void Awake(){InitializeGJItems();} void Update(){UpdateItems();} void LateUpdate(){LateUpdateItems();}
 		internal ManualLogSource DogLogger { get { return Logger; } }
 		public static GJDogDollPlugin Instance;
 		public static ConfigEntry<int> Price;
@@ -117,8 +119,8 @@ namespace AlnoFen
 			catch(Exception e){Logger.LogError("[DOG SFX] Effects failed to load: "+e);}
 			harmony=new Harmony("gj.items.v052");
 			// A patch failure is logged and startup continues, so the item can still be
-			// registered.
-			try{harmony.PatchAll(typeof(GJDogDollPlugin).Assembly);}
+			// registered. Only this folder's patch classes: the assembly holds the other plugins' too.
+			try{foreach(Type t in AccessTools.GetTypesFromAssembly(typeof(GJDogDollPlugin).Assembly))if(t.Namespace==typeof(GJDogDollPlugin).Namespace)harmony.CreateClassProcessor(t).Patch();}
 			catch(Exception e){Logger.LogError("[ELNEVEX ITEMS] Harmony patch failed; continuing shop registration: "+e);}
 			RegisterItem();
 			WoodPlankSystem.Initialize(this);

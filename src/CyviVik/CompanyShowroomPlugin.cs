@@ -10,9 +10,10 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using LethalLib.Modules;
 using TMPro;
+using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.InputSystem.UI;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace CyviVik
@@ -312,6 +313,239 @@ namespace CyviVik
             // Clearing harmony and the log flags lets a later Install patch again and log its
             // first tick again.
             harmony=null;owner=null;log=null;nextErrorLog=0f;firstTickLogged=false;ownerDestroyedLogged=false;
+        }
+    }
+    /// <summary>
+    /// Builds the merchant's showroom inside the company building's blue container while the
+    /// company is loaded and takes it down on leaving. The game's own frame loop drives it through
+    /// SolteDorItemsDriver, so the desk keeps working even if this component is destroyed.
+    /// </summary>
+    [BepInPlugin("ELNEVEX.CompanyShowroom", "ELNEVEX Company Showroom", "0.1.59")]
+    public sealed class CompanyShowroomPlugin : BaseUnityPlugin
+    {
+        internal static CompanyShowroomPlugin _instance;
+        internal GameObject _showroom;
+        internal VanillaCompanyContainer.Anchor _nativeAnchor;
+        internal Vector3 _shopPosition;
+        internal bool _inCompany;
+        internal Collider _shovelPlacementSurface;
+        internal Transform _shovelPlacementDesk;
+        private float _nextBuild;
+        // The item held at the end of the last tick: a shovel picked up off the desk by this same
+        // E press is not put straight back.
+        private GrabbableObject _heldLastTick;
+        private const float DoorWidth = 1.44f, DoorHeight = 2.43f;
+        private const string ShovelName = "Shovel";
+        // Colour ids 0-15: red, orange, yellow, green, blue, indigo, white, black, lime, sky,
+        // brown, light pink, peach, purple, rainbow (a hue per renderer), hot pink.
+        private static readonly Color[] ShovelTints =
+        {
+            new Color(.9f,.12f,.1f), new Color(1f,.5f,.05f), new Color(1f,.88f,.1f), new Color(.15f,.7f,.2f),
+            new Color(.1f,.35f,.95f), new Color(.15f,.12f,.5f), Color.white, new Color(.06f,.06f,.06f),
+            new Color(.6f,.95f,.25f), new Color(.45f,.8f,1f), new Color(.45f,.28f,.12f), new Color(1f,.75f,.85f),
+            new Color(1f,.7f,.55f), new Color(.55f,.2f,.8f), Color.white, new Color(1f,.2f,.6f)
+        };
+
+        private void Awake()
+        {
+            _instance = this;
+            SolteDorItemsDriver.Install(this, Logger);
+            Logger.LogInfo("[ELNEVEX Store] Company showroom ready: built inside the blue container on landing at the company.");
+        }
+
+        private void OnDestroy() { SolteDorItemsDriver.OnOwnerDestroyed(this); }
+
+        private void OnApplicationQuit() { SolteDorItemsDriver.ShutdownForQuit(this); }
+
+        private static PlayerControllerB LocalPlayer() => GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+
+        private static Collider AimedCollider(PlayerControllerB player)
+        {
+            if (player == null || player.gameplayCamera == null) return null;
+            Transform eye = player.gameplayCamera.transform;
+            return Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, player.grabDistance, ~0, QueryTriggerInteraction.Ignore) ? hit.collider : null;
+        }
+
+        private GJContainerDoorRuntime AimedDoor(PlayerControllerB player)
+        {
+            GJContainerDoorRuntime door = _showroom != null ? _showroom.GetComponentInChildren<GJContainerDoorRuntime>() : null;
+            return door != null && player != null && door.IsLeafAimed(player.gameplayCamera, player.grabDistance) ? door : null;
+        }
+
+        private static bool IsShovel(GrabbableObject item) => item != null && item.itemProperties != null && item.itemProperties.itemName == ShovelName;
+
+        /// <summary>The shovel lying loose in the desk slot, if any.</summary>
+        private GrabbableObject ShovelOnDesk()
+        {
+            if (_shovelPlacementSurface == null) return null;
+            foreach (GrabbableObject item in FindObjectsOfType<GrabbableObject>())
+                if (!item.isHeld && IsShovel(item) && Vector3.Distance(item.transform.position, DeskSlotWorld23()) < .5f) return item;
+            return null;
+        }
+
+        internal bool IsMerchantAimed()
+        {
+            Collider aimed = AimedCollider(LocalPlayer());
+            return aimed != null && aimed.GetComponentInParent<VeltaTecCustomerFacing>() != null;
+        }
+
+        internal Item FindShovel()
+        {
+            foreach (Item item in Resources.FindObjectsOfTypeAll<Item>())
+                if (item != null && item.itemName == ShovelName) return item;
+            return null;
+        }
+
+        /// <summary>The middle of the desk top, where a placed shovel lies.</summary>
+        internal Vector3 DeskSlotWorld23()
+        {
+            if (_shovelPlacementSurface == null) return Vector3.zero;
+            Bounds top = _shovelPlacementSurface.bounds;
+            return new Vector3(top.center.x, top.max.y, top.center.z);
+        }
+
+        /// <summary>E on the merchant: he reaches out to the customer.</summary>
+        internal bool TryMerchantReach()
+        {
+            if (!IsMerchantAimed()) return false;
+            Cloak20PosePlayer pose = _showroom.GetComponentInChildren<Cloak20PosePlayer>();
+            if (pose != null) pose.PlayReach();
+            return true;
+        }
+
+        internal bool TryPlaceHeldShovelOnDesk()
+        {
+            PlayerControllerB player = LocalPlayer();
+            GrabbableObject held = player != null ? player.currentlyHeldObjectServer : null;
+            if (!IsShovel(held) || held != _heldLastTick || AimedCollider(player) != _shovelPlacementSurface || ShovelOnDesk() != null) return false;
+            player.DiscardHeldObject(true, null, DeskSlotWorld23(), false);
+            held.transform.rotation = _shovelPlacementDesk.rotation * Quaternion.Euler(0f, 90f, 90f);
+            return true;
+        }
+
+        internal static void ApplyVanillaShovelTint(NetworkObject shovel, int colorId)
+        {
+            Renderer[] renderers = shovel.GetComponentsInChildren<Renderer>(true);
+            for (int i = 0; i < renderers.Length; i++)
+            {
+                Color tint = colorId == 14 ? Color.HSVToRGB((float)i / renderers.Length, .8f, 1f) : ShovelTints[colorId];
+                foreach (Material material in renderers[i].materials)
+                {
+                    if (material.HasProperty("_BaseColor")) material.SetColor("_BaseColor", tint);
+                    if (material.HasProperty("_Color")) material.SetColor("_Color", tint);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Finds the blue container, opens its front (a cut into the native wall, else the shell
+        /// replacement, else an assisted passage through the closed wall) and builds the room with
+        /// its door and lights, the merchant behind his desk, the library shelves and the mat.
+        /// </summary>
+        internal void BuildShowroom()
+        {
+            if (!GJNativeShellReplacement.TryFindStandaloneHouseAnchor(_nativeAnchor.Door, DoorWidth, DoorHeight, out VanillaCompanyContainer.Anchor anchor, out string reason))
+            {
+                Logger.LogWarning("[ELNEVEX Store] " + reason);
+                return;
+            }
+            _nativeAnchor = anchor;
+            bool opened = GJNativeWallCut.TryCarve(anchor, DoorWidth, DoorHeight, out string detail) || GJNativeShellReplacement.TryReplace(anchor, DoorWidth, DoorHeight, out detail);
+            Logger.LogInfo("[ELNEVEX Store] " + reason + " " + detail);
+            _showroom = new GameObject("GJ_ELNEVEX_Company_Showroom");
+            Transform room = _showroom.transform;
+            room.SetPositionAndRotation(anchor.Center, anchor.Rotation);
+            _shopPosition = room.position;
+            GJContainerRoom.CreateAttached(room, anchor, false, !opened, 2, DoorWidth, DoorHeight, 0f, true);
+
+            float back = anchor.Depth * .5f;
+            GameObject desk = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            desk.name = "GJ_Merchant_SalesDesk";
+            desk.transform.SetParent(room, false);
+            desk.transform.localPosition = new Vector3(3.1f, .5f, back - 2.3f);
+            desk.transform.localScale = new Vector3(2.4f, .9f, .8f);
+            _shovelPlacementSurface = desk.GetComponent<BoxCollider>();
+            _shovelPlacementDesk = desk.transform;
+
+            string assets = RuntimeMeshes.DirectoryPath;
+            Vector3 stand = new Vector3(3.1f, .05f, back - 1.5f);
+            GameObject merchant;
+            try { merchant = Cloak20Merchant.Create(room, stand, Quaternion.identity, 1f, assets, 8f, 2f, 10f, 24f, true); }
+            catch (Exception e)
+            {
+                Logger.LogWarning("[ELNEVEX Store] CLOAK_20 merchant unavailable, using the breathing CLOAK_08 figure: " + e.Message);
+                merchant = CloakedMerchant.Create(room, stand, Quaternion.identity, 1f, assets);
+            }
+            merchant.AddComponent<VeltaTecCustomerFacing>().Configure(room, anchor.Width, anchor.Depth);
+            BoxCollider body = merchant.AddComponent<BoxCollider>();
+            body.center = new Vector3(0f, Cloak20Merchant.ModelHeight * .5f, 0f);
+            body.size = new Vector3(.9f, Cloak20Merchant.ModelHeight, .7f);
+
+            SolteDorAlchemyLibrary18.Create(room, anchor.Width, anchor.Depth, true, out _, out _);
+            SolteDorDecor.CreateEntranceMat(room, room.InverseTransformPoint(anchor.Door), anchor.Width, anchor.Depth, 0f);
+            Logger.LogInfo("[ELNEVEX Store] Showroom built inside the blue container: room, door, merchant, desk, library and mat.");
+        }
+
+        private void OnGUI()
+        {
+            if (_showroom == null) return;
+            PlayerControllerB player = LocalPlayer();
+            string prompt = IsMerchantAimed() ? "[E] 상인과 거래하기" : AimedDoor(player) != null ? "[E] 컨테이너 문 열기 / 닫기" : ShovelDeskSlotPrompt23();
+            if (prompt != null) GUI.Label(new Rect(Screen.width * .5f - 220f, Screen.height * .62f, 440f, 32f), prompt);
+        }
+
+        /// <summary>The prompt for the desk slot the player aims at, or null.</summary>
+        internal string ShovelDeskSlotPrompt23()
+        {
+            PlayerControllerB player = LocalPlayer();
+            Collider aimed = AimedCollider(player);
+            GrabbableObject onDesk = ShovelOnDesk();
+            if (aimed == null || _shovelPlacementSurface == null || (aimed != _shovelPlacementSurface && (onDesk == null || aimed.GetComponentInParent<GrabbableObject>() != onDesk))) return null;
+            if (IsShovel(player.currentlyHeldObjectServer)) return onDesk != null ? "삽 배치대에 이미 삽이 있습니다" : "[E] 책상 전용 슬롯에 삽 놓기";
+            return onDesk != null && player.currentlyHeldObjectServer == null ? "[E] 책상 위 삽 집기" : null;
+        }
+
+        /// <summary>
+        /// Each game frame: builds the showroom in the company (retried every 2 s until the
+        /// container is found), removes it and restores the container on leaving, and answers E on
+        /// the container door and the merchant.
+        /// </summary>
+        internal void TickFromStartOfRound()
+        {
+            _inCompany = SceneManager.GetSceneByName("CompanyBuilding").isLoaded;
+            if (!_inCompany)
+            {
+                if (!ReferenceEquals(_showroom, null))
+                {
+                    if (_showroom != null) Destroy(_showroom);
+                    VanillaCompanyContainer.Restore();
+                    Logger.LogInfo("[ELNEVEX Store] Left the company: showroom removed, blue container restored.");
+                }
+                _showroom = null; _shovelPlacementSurface = null; _shovelPlacementDesk = null; _nextBuild = 0f;
+                return;
+            }
+            if (_showroom == null && Time.unscaledTime >= _nextBuild)
+            {
+                _nextBuild = Time.unscaledTime + 2f;
+                BuildShowroom();
+            }
+            PlayerControllerB player = LocalPlayer();
+            if (_showroom != null && Keyboard.current != null && Keyboard.current.eKey.wasPressedThisFrame)
+            {
+                GJContainerDoorRuntime door = AimedDoor(player);
+                if (door != null) door.SetOpen(!door.IsOpen);
+                else TryMerchantReach();
+            }
+            TickDetachedItems();
+        }
+
+        /// <summary>The desk slot: E puts the held shovel down in it. Runs on without this component.</summary>
+        internal void TickDetachedItems()
+        {
+            PlayerControllerB player = LocalPlayer();
+            if (player == null) return;
+            if (_inCompany && Keyboard.current != null && Keyboard.current.eKey.wasPressedThisFrame) TryPlaceHeldShovelOnDesk();
+            _heldLastTick = player.currentlyHeldObjectServer;
         }
     }
 }

@@ -35,7 +35,7 @@ internal static class GJNativeShellReplacement {
 
     static float AxisSize(Transform t, Vector3 localDirection){return t.TransformVector(localDirection).magnitude;}
 
-    static bool IsBlueMaterial(MeshRenderer renderer){
+    internal static bool IsBlueMaterial(MeshRenderer renderer){
         if(renderer==null) return false;
         Material[] mats=renderer.sharedMaterials;
         if(mats==null) return false;

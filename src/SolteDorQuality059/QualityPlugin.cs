@@ -220,8 +220,37 @@ namespace SolteDorQuality059
 
         static object ReadField(object obj, string name)
         { if (obj == null) return null; var f = AccessTools.Field(obj.GetType(), name); return f == null ? null : f.GetValue(obj); }
+        /// <summary>
+        /// Every 2 s: when the company showroom stands without its merchant, a CLOAK_20 merchant is
+        /// put back behind the desk, facing customers; once the showroom is gone it is cleaned up.
+        /// </summary>
         void TickMerchant()
         {
+            if (MerchantType == null || RuntimeType == null || FaceType == null) return;
+            try
+            {
+                BepInEx.PluginInfo info;
+                object showroomPlugin = BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("ELNEVEX.CompanyShowroom", out info) ? info.Instance : null;
+                GameObject showroom = ReadField(showroomPlugin, "_showroom") as GameObject;
+                if (showroom == null) { CleanupMerchant(); return; }
+                if (showroom.GetComponentInChildren(FaceType, true) != null) return;
+                object anchor = ReadField(showroomPlugin, "_nativeAnchor");
+                float width = (float)ReadField(anchor, "Width"), depth = (float)ReadField(anchor, "Depth");
+                string assets = (string)AccessTools.Property(RuntimeType, "DirectoryPath").GetValue(null);
+                merchantRoot = (GameObject)AccessTools.Method(MerchantType, "Create").Invoke(null, new object[] {
+                    showroom.transform, new Vector3(3.1f, .05f, depth * .5f - 1.5f), Quaternion.identity, 1f, assets, 8f, 2f, 10f, 24f, true });
+                AccessTools.Method(FaceType, "Configure").Invoke(merchantRoot.AddComponent(FaceType), new object[] { showroom.transform, width, depth });
+                BoxCollider body = merchantRoot.AddComponent<BoxCollider>();
+                body.center = new Vector3(0f, 1.0165f, 0f);
+                body.size = new Vector3(.9f, 2.033f, .7f);
+                Logger.LogInfo("[ELNEVEX MERCHANT 059] Showroom merchant was missing; restored behind the desk.");
+            }
+            catch (Exception e)
+            {
+                if (Time.unscaledTime < nextFailureMessage) return;
+                nextFailureMessage = Time.unscaledTime + 30f;
+                Logger.LogWarning("[ELNEVEX MERCHANT 059] Merchant restore failed: " + e.GetBaseException().Message);
+            }
         }
 
         GameObject merchantRoot;

@@ -657,7 +657,7 @@ namespace VelriTra
         {
             // A null player counts as busy. Fields are read by name, so a field that is not found
             // counts as not busy.
-            return p == null || !p.isPlayerControlled || p.isPlayerDead || BoolField(p, "isTypingChat") || BoolField(p, "inTerminalMenu") || BoolField(p, "isInSpecialInteractAnimation");
+            return p == null || !p.isPlayerControlled || p.isPlayerDead || BoolField(p, "isTypingChat") || BoolField(p, "inTerminalMenu") || BoolField(p, "inSpecialInteractAnimation");
         }
 
         /// <summary>

@@ -229,7 +229,9 @@ namespace VelriTra
 
         private static bool Pressed(Key key, KeyCode legacy)
         {
-            return false;
+            try { var keyboard = Keyboard.current; if (keyboard != null) return keyboard[key].wasPressedThisFrame; }
+            catch { }
+            try { return Input.GetKeyDown(legacy); } catch { return false; }
         }
 
         /// <summary>

@@ -99,6 +99,7 @@ namespace UnityEngine
         public Font(string name) { m_Name = name ?? ""; }
         public int fontSize { get; set; } = 14;
         public static string[] GetOSInstalledFontNames() => new string[0];
+        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames != null && fontnames.Length > 0 ? fontnames[0] : "") { fontSize = size };
     }
 
     public class GUIStyle

@@ -312,6 +312,7 @@ namespace UnityEngine
         public float sqrMagnitude => x * x + y * y + z * z + w * w;
         public static float Dot(Vector4 a, Vector4 b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
         public static Vector4 Lerp(Vector4 a, Vector4 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
+        public static Vector4 LerpUnclamped(Vector4 a, Vector4 b, float t) => a + (b - a) * t;
         public static Vector4 operator +(Vector4 a, Vector4 b) => new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
         public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
         public static Vector4 operator *(Vector4 a, float d) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
@@ -637,6 +638,20 @@ namespace UnityEngine
         }
 
         public Matrix4x4 inverse => Inverse(this);
+        public float determinant
+        {
+            get
+            {
+                float d = 0f;
+                for (int c = 0; c < 4; c++)
+                {
+                    float[] m = new float[9]; int k = 0;
+                    for (int r = 1; r < 4; r++) for (int cc = 0; cc < 4; cc++) if (cc != c) m[k++] = this[r, cc];
+                    d += (c % 2 == 0 ? 1f : -1f) * this[0, c] * (m[0] * (m[4] * m[8] - m[5] * m[7]) - m[1] * (m[3] * m[8] - m[5] * m[6]) + m[2] * (m[3] * m[7] - m[4] * m[6]));
+                }
+                return d;
+            }
+        }
         public static Matrix4x4 Inverse(Matrix4x4 m)
         {
             float[] inv = new float[16];

@@ -288,3 +288,9 @@ namespace UnityEngine
         public int GetPositions(Vector3[] positions) { Array.Copy(m_Positions, positions, Math.Min(positions.Length, m_Positions.Length)); return m_Positions.Length; }
     }
 }
+
+namespace UnityEngine.Networking
+{
+    /// <summary>Web requests; named by a `using` only.</summary>
+    public class UnityWebRequest { }
+}

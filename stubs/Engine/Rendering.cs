@@ -220,6 +220,12 @@ namespace UnityEngine
 
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
 
+    public struct BoneWeight
+    {
+        public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
+        public float weight0, weight1, weight2, weight3;
+    }
+
     public sealed class Mesh : Object
     {
         private Vector3[] m_Vertices = new Vector3[0];
@@ -300,6 +306,13 @@ namespace UnityEngine
         {
             switch (channel) { case 0: uv = uvs; break; case 1: uv2 = uvs; break; case 2: uv3 = uvs; break; default: uv4 = uvs; break; }
         }
+        public void SetUVs(int channel, List<Vector4> uvs) => SetUVs(channel, uvs?.ConvertAll(v => (Vector2)v).ToArray());
+        public void GetUVs(int channel, List<Vector4> uvs)
+        {
+            uvs.Clear();
+            foreach (Vector2 v in channel == 0 ? m_UV : channel == 1 ? m_UV2 : channel == 2 ? m_UV3 : m_UV4) uvs.Add(v);
+        }
+        public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
         public void GetUVs(int channel, List<Vector2> uvs)
         {
             uvs.Clear();
@@ -454,6 +467,8 @@ namespace UnityEngine
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";
         public bool isVisible => m_Enabled && !forceRenderingOff && gameObject != null && gameObject.activeInHierarchy;
+        /// <summary>Nothing is statically batched here.</summary>
+        public bool isPartOfStaticBatch => false;
         public int lightmapIndex { get; set; } = -1;
         public Transform probeAnchor { get; set; }
 
@@ -701,6 +716,14 @@ namespace UnityEngine.Rendering
     public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
 
     public struct ScriptableRenderContext { }
+
+    public class RenderPipelineAsset : ScriptableObject { }
+
+    public static class GraphicsSettings
+    {
+        /// <summary>Null: the built-in pipeline.</summary>
+        public static RenderPipelineAsset currentRenderPipeline { get; set; }
+    }
 
     public static class RenderPipelineManager
     {

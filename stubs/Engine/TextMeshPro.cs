@@ -71,6 +71,8 @@ namespace UnityEngine
         public static void ForceUpdateCanvases() { }
     }
 
+    public sealed class CanvasRenderer : Component { }
+
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;

@@ -18,11 +18,48 @@ public class EnemyAI : NetworkBehaviour
     public NavMeshAgent agent;
     public PlayerControllerB targetPlayer;
     public int currentBehaviourStateIndex;
+    public Transform eye;
+    public Animator creatureAnimator;
+    public bool isOutside;
+    public bool ventAnimationFinished = true;
+    public float stunNormalizedTimer;
+    public bool movingTowardsTargetPlayer;
+
+    /// <summary>Living players within range whose direction is within the width (degrees) of the eye's forward, or
+    /// within the proximity, with no room or default collider in between.</summary>
+    public PlayerControllerB[] GetAllPlayersInLineOfSight(float width = 45f, int range = 60, Transform eyeObject = null, float proximityCheck = -1f, int layerMask = -1)
+    {
+        Transform from = eyeObject != null ? eyeObject : eye != null ? eye : transform;
+        System.Collections.Generic.List<PlayerControllerB> seen = new System.Collections.Generic.List<PlayerControllerB>();
+        foreach (PlayerControllerB player in StartOfRound.Instance.allPlayerScripts)
+        {
+            if (player == null || player.isPlayerDead || !player.isPlayerControlled) continue;
+            Vector3 at = player.gameplayCamera != null ? player.gameplayCamera.transform.position : player.transform.position;
+            float distance = Vector3.Distance(from.position, at);
+            if (distance > range) continue;
+            if (Physics.Linecast(from.position, at, layerMask == -1 ? LayerMask.GetMask("Room", "Default") : layerMask, QueryTriggerInteraction.Ignore)) continue;
+            if (Vector3.Angle(from.forward, at - from.position) <= width || distance < proximityCheck) seen.Add(player);
+        }
+        return seen.Count > 0 ? seen.ToArray() : null;
+    }
+
+    /// <summary>The player the collider belongs to, if alive and the enemy is not busy killing.</summary>
+    public PlayerControllerB MeetsStandardPlayerCollisionConditions(Collider other, bool inKillAnimation = false, bool overrideIsInsideFactoryCheck = false)
+    {
+        if (isEnemyDead || inKillAnimation) return null;
+        PlayerControllerB player = other.gameObject.GetComponent<PlayerControllerB>();
+        return player != null && !player.isPlayerDead && player.isPlayerControlled ? player : null;
+    }
 
     public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
     {
         enemyHP -= force;
         if (enemyHP <= 0) KillEnemy();
+    }
+
+    /// <summary>Called while the enemy touches a player; a plain enemy does nothing.</summary>
+    public virtual void OnCollideWithPlayer(Collider other)
+    {
     }
 
     public virtual void KillEnemy(bool destroy = false)
@@ -32,9 +69,47 @@ public class EnemyAI : NetworkBehaviour
     }
 }
 
-public class NutcrackerEnemyAI : EnemyAI { }
+public class NutcrackerEnemyAI : EnemyAI
+{
+    public ShotgunItem gun;
+    public Transform gunPoint;
+    public GameObject shotgunShellPrefab;
+
+    /// <summary>Lets go of the held shotgun at the position, as a loose item.</summary>
+    public void DropGunClientRpc(Vector3 gunPosition)
+    {
+        if (gun == null) return;
+        gun.transform.SetParent(null, true);
+        gun.transform.position = gunPosition;
+        gun.heldByEnemy = null;
+        gun = null;
+    }
+}
 public class HoarderBugAI : EnemyAI { }
 public class SandSpiderAI : EnemyAI { }
-public class CentipedeAI : EnemyAI { }
-public class BaboonBirdAI : EnemyAI { }
-public class CrawlerAI : EnemyAI { }
+public class CentipedeAI : EnemyAI { private void Update() { } }
+public class BaboonBirdAI : EnemyAI { public override void OnCollideWithPlayer(Collider other) { } }
+public class CrawlerAI : EnemyAI
+{
+    /// <summary>A charge that touches a player hurts them.</summary>
+    public override void OnCollideWithPlayer(Collider other)
+    {
+        PlayerControllerB player = other.GetComponentInParent<PlayerControllerB>();
+        if (player != null) player.health -= 40;
+    }
+}
+public class FlowermanAI : EnemyAI { }
+public class ButlerEnemyAI : EnemyAI { public static AudioSource murderMusicAudio; }
+public class MaskedPlayerEnemy : EnemyAI { }
+public class CaveDwellerAI : EnemyAI { public GameObject babyContainer; public GameObject adultContainer; }
+public class StingrayAI : EnemyAI { }
+public class CadaverBloomAI : EnemyAI { }
+public class BushWolfEnemy : EnemyAI { }
+public class PumaAI : EnemyAI { }
+public class DoublewingAI : EnemyAI { }
+public class FlowerSnakeEnemy : EnemyAI { }
+public class GiantKiwiAI : EnemyAI { public override void OnCollideWithPlayer(Collider other) { } }
+public class RadMechAI : EnemyAI { }
+
+/// <summary>Something an enemy can see as a threat.</summary>
+public interface IVisibleThreat { }

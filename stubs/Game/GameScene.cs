@@ -1,6 +1,6 @@
 // Stand-in for the game: one scene helper that builds a minimal level for the start and the tests
 // (host network manager, StartOfRound with the local player, ship room, terminal with its buy verb,
-// HUD, round manager, a floor).
+// HUD, round manager, a floor), and the company level on landing there.
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -17,11 +17,20 @@ public static class GameScene
         floor.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
 
         GameObject ship = new GameObject("HangarShip");
-        new GameObject("ShipInside").transform.SetParent(ship.transform, false);
+        ship.transform.position = new Vector3(0f, 0f, -20f);
+        GameObject inside = new GameObject("ShipInside");
+        inside.transform.SetParent(ship.transform, false);
+        BoxCollider room = inside.AddComponent<BoxCollider>();
+        room.isTrigger = true;
+        room.center = new Vector3(0f, 2f, 0f);
+        room.size = new Vector3(10f, 4f, 6f);
 
-        GameObject body = new GameObject("Player");
+        GameObject body = new GameObject("Player") { layer = LayerMask.NameToLayer("Player") };
         body.AddComponent<NetworkObject>();
         PlayerControllerB player = body.AddComponent<PlayerControllerB>();
+        player.thisController = body.AddComponent<CharacterController>();
+        player.thisController.center = Vector3.up;
+        player.movementAudio = body.AddComponent<AudioSource>();
         GameObject eye = new GameObject("MainCamera");
         eye.transform.SetParent(body.transform, false);
         eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
@@ -33,13 +42,40 @@ public static class GameScene
         StartOfRound round = managers.AddComponent<StartOfRound>();
         round.allPlayerScripts = new[] { player };
         round.localPlayerController = player;
-        managers.AddComponent<RoundManager>();
+        round.elevatorTransform = ship.transform;
+        round.shipInnerRoomBounds = room;
+        round.playerJumpSFX = AudioClip.Create("PlayerJump", 2400, 1, 24000, false);
+        managers.AddComponent<RoundManager>().spawnedScrapContainer = new GameObject("SpawnedScrap").transform;
         managers.AddComponent<HUDManager>();
         managers.AddComponent<GameNetworkManager>().localPlayerController = player;
         managers.GetComponent<NetworkObject>().Spawn();
 
         BuildTerminal();
         return player;
+    }
+
+    /// <summary>
+    /// Lands at the company: the active scene becomes CompanyBuilding, holding the blue shipping
+    /// container (Environment/ShippingContainers/ShippingContainer, 12 x 3.4 x 6.4 m) and the deposit
+    /// desk in front of its long side. Returns the Environment root.
+    /// </summary>
+    public static GameObject BuildCompany()
+    {
+        FrameDriver.SetActiveSceneName("CompanyBuilding");
+        GameObject environment = new GameObject("Environment");
+        GameObject containers = new GameObject("ShippingContainers");
+        containers.transform.SetParent(environment.transform, false);
+        GameObject container = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        container.name = "ShippingContainer";
+        container.transform.SetParent(containers.transform, false);
+        container.transform.position = new Vector3(20f, 1.7f, 30f);
+        container.transform.localScale = new Vector3(12f, 3.4f, 6.4f);
+        container.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "ShippingContainerBlue" };
+        GameObject desk = new GameObject("DepositItemsDesk");
+        desk.transform.SetParent(environment.transform, false);
+        desk.transform.position = new Vector3(20f, 0f, 24f);
+        desk.AddComponent<DepositItemsDesk>();
+        return environment;
     }
 
     private static void BuildTerminal()

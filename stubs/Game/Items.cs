@@ -20,6 +20,10 @@ public class Item : ScriptableObject
     public string grabAnim;
     public float grabAnimationTime;
     public bool requiresBattery;
+    public float batteryUsage;
+    public bool disallowUtilitySlot;
+    public bool isConductiveMetal;
+    public bool allowDroppingAheadOfPlayer = true;
     public List<ItemGroup> spawnPositionTypes = new List<ItemGroup>();
     public Sprite itemIcon;
     public bool canBeGrabbedBeforeGameStart;
@@ -44,8 +48,31 @@ public class GrabbableObject : NetworkBehaviour
     public bool isInShipRoom;
     public bool isInElevator;
     public PlayerControllerB playerHeldBy;
+    public bool heldByPlayerOnServer;
+    public Transform parentObject;
     public int scrapValue;
     public MeshRenderer mainObjectRenderer;
+    public bool isPocketed;
+    public bool deactivated;
+    public Battery insertedBattery;
+    public bool reachedFloorTarget;
+    public bool hasHitGround;
+    public Vector3 targetFloorPosition;
+    public Vector3 startFallingPosition;
+
+    /// <summary>Shows or hides the item's meshes (hidden while pocketed).</summary>
+    public void EnableItemMeshes(bool enable)
+    {
+        foreach (Renderer renderer in GetComponentsInChildren<Renderer>(true))
+            if (renderer is MeshRenderer || renderer is SkinnedMeshRenderer) renderer.enabled = enable;
+    }
+    public float fallTime;
+
+    /// <summary>Turns the item's colliders on or off (off while held).</summary>
+    public void EnablePhysics(bool enable)
+    {
+        foreach (Collider collider in GetComponentsInChildren<Collider>(true)) collider.enabled = enable;
+    }
 
     /// <summary>Writes the value and the scan node's text, as the game does.</summary>
     public void SetScrapValue(int setValueTo)
@@ -60,6 +87,10 @@ public class GrabbableObject : NetworkBehaviour
     public void UseItemOnClient(bool buttonDown = true)
     {
         ItemActivate(true, buttonDown);
+    }
+
+    public void ItemInteractLeftRightOnClient(bool right)
+    {
     }
 
     public virtual void ItemActivate(bool used, bool buttonDown = true)
@@ -88,6 +119,25 @@ public class PhysicsProp : GrabbableObject
 {
 }
 
+public class Battery
+{
+    public bool empty;
+    public float charge;
+
+    public Battery(bool isEmpty, float newCharge) { empty = isEmpty; charge = newCharge; }
+}
+
+/// <summary>The ship's charger: charges the battery of the item the local player holds.</summary>
+public class ItemCharger : NetworkBehaviour
+{
+    public void ChargeItem()
+    {
+        GrabbableObject item = GameNetworkManager.Instance.localPlayerController.currentlyHeldObjectServer;
+        if (item == null || !item.itemProperties.requiresBattery) return;
+        item.insertedBattery = new Battery(false, 1f);
+    }
+}
+
 public class ScanNodeProperties : MonoBehaviour
 {
     public string headerText;
@@ -98,4 +148,19 @@ public class ScanNodeProperties : MonoBehaviour
     public int nodeType;
     public bool requiresLineOfSight = true;
     public int creatureScanID = -1;
+}
+
+public class Shovel : GrabbableObject
+{
+    /// <summary>A swing lands at once.</summary>
+    public override void ItemActivate(bool used, bool buttonDown = true) { HitShovel(); }
+
+    public void HitShovel(bool cancel = false) { }
+}
+
+public class ShotgunItem : GrabbableObject
+{
+    public EnemyAI heldByEnemy;
+
+    public void ShootGun(Vector3 shotgunPosition, Vector3 shotgunForward) { }
 }

@@ -23,6 +23,35 @@ namespace GameNetcodeStuff
         public GrabbableObject[] ItemSlots = new GrabbableObject[4];
         public int currentItemSlot;
         public bool isHoldingObject;
+        public bool isInHangarShipRoom;
+        public bool isInElevator;
+        public bool isInsideFactory;
+        public bool isCrouching;
+        public bool isSprinting;
+        public bool twoHandedAnimation;
+        public bool disableLookInput;
+        public bool localArmsMatchCamera;
+        public float sinkingValue;
+        public EnemyAI inAnimationWithEnemy;
+        public QuickMenuManager quickMenuManager;
+        public Animator playerBodyAnimator;
+        public SkinnedMeshRenderer thisPlayerModel;
+        public SkinnedMeshRenderer thisPlayerModelArms;
+        public Transform playerModelArmsMetarig;
+        public Transform rightArmProceduralTarget;
+        public Transform leftHandItemTarget;
+        public float movementSpeed = 4.6f;
+        public float sprintMeter = 1f;
+        public CharacterController thisController;
+        public bool disableMoveInput;
+        public Vector2 moveInputVector;
+        public bool isClimbingLadder;
+        public Transform localVisor;
+        public GrabbableObject currentlyHeldObject;
+        public GrabbableObject ItemOnlySlot;
+        public AudioSource movementAudio;
+        private Vector3 lastStepPosition;
+        private static AudioClip footstep;
 
         private void Update()
         {
@@ -32,14 +61,47 @@ namespace GameNetcodeStuff
             if (keyboard != null && keyboard.eKey.wasPressedThisFrame) Interact_performed();
             if (mouse != null && mouse.leftButton.wasPressedThisFrame) ActivateItem_performed();
             if (keyboard != null && keyboard.gKey.wasPressedThisFrame) Discard_performed();
+            if (keyboard == null) return;
+            if (keyboard.leftShiftKey.wasPressedThisFrame) Sprint_performed();
+            if (keyboard.leftShiftKey.wasReleasedThisFrame) Sprint_canceled();
+            if (keyboard.leftCtrlKey.wasPressedThisFrame) Crouch_performed();
+            if (keyboard.spaceKey.wasPressedThisFrame) Jump_performed();
+            moveInputVector = disableMoveInput ? Vector2.zero : new Vector2((keyboard.dKey.isPressed ? 1f : 0f) - (keyboard.aKey.isPressed ? 1f : 0f), (keyboard.wKey.isPressed ? 1f : 0f) - (keyboard.sKey.isPressed ? 1f : 0f));
+            if (thisController != null && thisController.enabled)
+                thisController.Move(transform.rotation * new Vector3(moveInputVector.x, 0f, moveInputVector.y) * (movementSpeed * (isSprinting ? 2.25f : 1f) * Time.deltaTime));
+            // The body animation steps once per 1.5 m covered on the ground, however the body moved.
+            Vector3 travel = transform.position - lastStepPosition;
+            travel.y = 0f;
+            if (travel.magnitude < 1.5f) return;
+            lastStepPosition = transform.position;
+            if (travel.magnitude < 5f) PlayFootstepLocal();
+        }
+
+        private void Sprint_performed() { isSprinting = true; }
+
+        private void Sprint_canceled() { isSprinting = false; }
+
+        private void Crouch_performed() { Crouch(!isCrouching); }
+
+        private void Jump_performed()
+        {
+            if (movementAudio != null && StartOfRound.Instance != null) movementAudio.PlayOneShot(StartOfRound.Instance.playerJumpSFX);
+        }
+
+        public void PlayFootstepLocal()
+        {
+            if (footstep == null) footstep = AudioClip.Create("Footstep", 2400, 1, 24000, false);
+            if (movementAudio != null) movementAudio.PlayOneShot(footstep);
         }
 
         private void Interact_performed()
         {
             if (inSpecialInteractAnimation || isTypingChat || inTerminalMenu) return;
             Transform eye = gameplayCamera != null ? gameplayCamera.transform : transform;
-            foreach (RaycastHit hit in Physics.RaycastAll(eye.position, eye.forward, grabDistance))
+            foreach (RaycastHit hit in System.Linq.Enumerable.OrderBy(Physics.RaycastAll(eye.position, eye.forward, grabDistance), h => h.distance))
             {
+                InteractTrigger trigger = hit.collider.GetComponent<InteractTrigger>();
+                if (trigger != null) { trigger.Interact(transform); return; }
                 GrabbableObject item = hit.collider.GetComponentInParent<GrabbableObject>();
                 if (item == null || !item.grabbable || item.isHeld) continue;
                 BeginGrabObject(item);
@@ -57,18 +119,53 @@ namespace GameNetcodeStuff
             isHoldingObject = true;
             item.isHeld = true;
             item.playerHeldBy = this;
+            item.EnablePhysics(false);
             item.GrabItem();
         }
 
         private void ActivateItem_performed()
         {
-            if (currentlyHeldObjectServer == null || inSpecialInteractAnimation || isTypingChat) return;
+            if (!CanUseItem()) return;
             currentlyHeldObjectServer.UseItemOnClient(true);
+        }
+
+        private bool CanUseItem()
+        {
+            return currentlyHeldObjectServer != null && !inSpecialInteractAnimation && !isTypingChat;
         }
 
         private void Discard_performed()
         {
             if (currentlyHeldObjectServer != null) DiscardHeldObject();
+        }
+
+        public void Crouch(bool crouch)
+        {
+            isCrouching = crouch;
+        }
+
+        /// <summary>Takes the damage; at no health left the player dies.</summary>
+        public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true)
+        {
+            health -= damageNumber;
+            if (health <= 0) { health = 0; isPlayerDead = true; }
+        }
+
+        /// <summary>Makes the slot current: its item is held, the one before goes to the pocket.</summary>
+        public void SwitchToItemSlot(int slot, GrabbableObject fillSlotWithItem = null)
+        {
+            if (fillSlotWithItem != null) ItemSlots[slot] = fillSlotWithItem;
+            if (currentlyHeldObjectServer != null && currentlyHeldObjectServer != ItemSlots[slot])
+            {
+                currentlyHeldObjectServer.isPocketed = true;
+                currentlyHeldObjectServer.EnableItemMeshes(false);
+            }
+            currentItemSlot = slot;
+            currentlyHeldObjectServer = ItemSlots[slot];
+            isHoldingObject = currentlyHeldObjectServer != null;
+            if (currentlyHeldObjectServer == null) return;
+            currentlyHeldObjectServer.isPocketed = false;
+            currentlyHeldObjectServer.EnableItemMeshes(true);
         }
 
         /// <summary>Lets go of the held item: placed at placePosition, or dropped to the floor below.</summary>
@@ -80,6 +177,7 @@ namespace GameNetcodeStuff
             currentlyHeldObjectServer = null;
             isHoldingObject = false;
             item.DiscardItem();
+            item.EnablePhysics(true);
             if (placeObject) item.transform.position = placePosition;
             else
             {
@@ -90,4 +188,9 @@ namespace GameNetcodeStuff
             }
         }
     }
+}
+
+public class QuickMenuManager : MonoBehaviour
+{
+    public bool isMenuOpen;
 }

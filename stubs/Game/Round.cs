@@ -9,16 +9,51 @@ public class StartOfRound : NetworkBehaviour
     public static StartOfRound Instance;
     public PlayerControllerB[] allPlayerScripts = new PlayerControllerB[0];
     public PlayerControllerB localPlayerController;
+    public AllItemsList allItemsList;
+    public Transform propsContainer;
+    public Transform elevatorTransform;
+    public Collider shipInnerRoomBounds;
+    public AudioClip playerJumpSFX;
+    public int collidersAndRoomMaskAndDefault = -1;
+    public bool inShipPhase;
+    public bool shipHasLanded;
+    public bool shipIsLeaving;
+    public bool beganLoadingNewLevel;
+    public bool hangarDoorsClosed;
 
     private void Awake() { Instance = this; }
+
+    private void LateUpdate() { }
+}
+
+/// <summary>The company's counter where scrap is sold.</summary>
+public class DepositItemsDesk : NetworkBehaviour { }
+
+public class AllItemsList : ScriptableObject
+{
+    public List<Item> itemsList = new List<Item>();
+}
+
+/// <summary>Something that hears noises the round manager plays.</summary>
+public interface INoiseListener
+{
+    void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0);
 }
 
 public class RoundManager : NetworkBehaviour
 {
     public static RoundManager Instance;
     public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
+    public Transform spawnedScrapContainer;
 
     private void Awake() { Instance = this; }
+
+    /// <summary>Every listener with a collider within the range hears the noise.</summary>
+    public void PlayAudibleNoise(Vector3 noisePosition, float noiseRange = 10f, float noiseLoudness = 0.5f, int timesPlayedInSameSpot = 0, bool noiseIsInsideClosedShip = false, int noiseID = 0)
+    {
+        foreach (Collider collider in Physics.OverlapSphere(noisePosition, noiseRange, -1, QueryTriggerInteraction.Collide))
+            collider.GetComponentInParent<INoiseListener>()?.DetectNoise(noisePosition, noiseLoudness, timesPlayedInSameSpot, noiseID);
+    }
 }
 
 public class GameNetworkManager : MonoBehaviour
@@ -41,8 +76,23 @@ public class HUDManager : NetworkBehaviour
     public static HUDManager Instance;
     private List<ScanNodeProperties> nodesOnScreen = new List<ScanNodeProperties>();
     private const int MaxNodes = 13;
+    public UnityEngine.UI.Image[] itemSlotIconFrames = new UnityEngine.UI.Image[0];
+    public TMPro.TextMeshProUGUI tipsPanelHeader;
+    public TMPro.TextMeshProUGUI tipsPanelBody;
 
-    private void Awake() { Instance = this; }
+    private void Awake()
+    {
+        Instance = this;
+        tipsPanelHeader = new GameObject("TipsPanelHeader").AddComponent<TMPro.TextMeshProUGUI>();
+        tipsPanelBody = new GameObject("TipsPanelBody").AddComponent<TMPro.TextMeshProUGUI>();
+    }
+
+    /// <summary>Shows a tip: its header and body are on the tips panel.</summary>
+    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1")
+    {
+        tipsPanelHeader.text = headerText;
+        tipsPanelBody.text = bodyText;
+    }
 
     /// <summary>The scanner: every node in range and on screen, in line of sight where the node asks for it.</summary>
     public void AssignNewNodes(PlayerControllerB playerScript)

@@ -47,7 +47,8 @@ public class Terminal : MonoBehaviour
     public string currentText = "";
     public int textAdded;
     public TerminalNode currentNode;
-    private int playerDefinedAmount = 1;
+    public int playerDefinedAmount = 1;
+    public int totalCostOfItems;
 
     /// <summary>Stand-in for the typed sentence: "verb noun [amount]", or an option word of the node on screen.</summary>
     public TerminalNode Submit(string sentence)
@@ -76,17 +77,23 @@ public class Terminal : MonoBehaviour
         if (node.buyItemIndex >= 0 && !node.isConfirmationNode)
         {
             int total = node.itemCost * playerDefinedAmount;
-            if (total > groupCredits) { ShowText("You could not afford these items!\nYour balance is [playerCredits].\n\n"); currentNode = null; return; }
+            if (total > groupCredits) { ShowText(TextPostProcess("You could not afford these items!\nYour balance is [playerCredits].\n\n", null)); currentNode = null; return; }
             groupCredits -= total;
             for (int i = 0; i < playerDefinedAmount; i++) orderedItemsFromTerminal.Add(node.buyItemIndex);
         }
         currentNode = node;
-        ShowText(node.displayText, node.itemCost * playerDefinedAmount);
+        totalCostOfItems = node.itemCost * playerDefinedAmount;
+        ShowText(TextPostProcess(node.displayText, node));
     }
 
-    private void ShowText(string text, int totalCost = 0)
+    /// <summary>Fills the node text's [tokens] in.</summary>
+    private string TextPostProcess(string modifiedDisplayText, TerminalNode node)
     {
-        text = (text ?? "").Replace("[variableAmount]", playerDefinedAmount.ToString()).Replace("[totalCost]", "$" + totalCost).Replace("[playerCredits]", "$" + groupCredits);
+        return (modifiedDisplayText ?? "").Replace("[variableAmount]", playerDefinedAmount.ToString()).Replace("[totalCost]", "$" + totalCostOfItems).Replace("[playerCredits]", "$" + groupCredits);
+    }
+
+    private void ShowText(string text)
+    {
         if (screenText != null) screenText.text = text;
         currentText = text;
     }

@@ -22,6 +22,8 @@ namespace LethalLib.Modules
             public TerminalNode buyNode2;
             public TerminalNode itemInfo;
             public int price;
+            /// <summary>The item's name when it was registered: the terminal's words are made from it.</summary>
+            internal string registeredName;
         }
 
         public class ScrapItem
@@ -42,7 +44,7 @@ namespace LethalLib.Modules
         public static void RegisterShopItem(Item shopItem, TerminalNode buyNode1 = null, TerminalNode buyNode2 = null, TerminalNode itemInfo = null, int price = -1)
         {
             if (price >= 0) shopItem.creditsWorth = price;
-            shopItems.Add(new ShopItem { item = shopItem, buyNode1 = buyNode1, buyNode2 = buyNode2, itemInfo = itemInfo, price = shopItem.creditsWorth });
+            shopItems.Add(new ShopItem { item = shopItem, buyNode1 = buyNode1, buyNode2 = buyNode2, itemInfo = itemInfo, price = shopItem.creditsWorth, registeredName = shopItem.itemName });
         }
 
         public static void UpdateShopItemPrice(Item shopItem, int price)
@@ -72,7 +74,7 @@ namespace LethalLib.Modules
                 TerminalKeyword[] keywords = terminal.terminalNodes.allKeywords;
                 TerminalKeyword buy = keywords.First(k => k.word == "buy"), info = keywords.First(k => k.word == "info");
                 TerminalKeyword confirm = keywords.First(k => k.word == "confirm"), deny = keywords.First(k => k.word == "deny");
-                string name = entry.item.itemName;
+                string name = entry.registeredName;
                 if (entry.buyNode2 == null)
                 {
                     entry.buyNode2 = ScriptableObject.CreateInstance<TerminalNode>();

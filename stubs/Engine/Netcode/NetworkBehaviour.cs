@@ -14,7 +14,7 @@ namespace Unity.Netcode
                 if (this == null) return null;
                 NetworkObject own = GetComponent<NetworkObject>();
                 if (own != null) return own;
-                NetworkObject parent = GetComponentInParent<NetworkObject>();
+                NetworkObject parent = GetComponentInParent<NetworkObject>(true);
                 return parent != null ? parent : null;
             }
         }

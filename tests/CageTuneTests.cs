@@ -1,0 +1,244 @@
+using System;
+using System.Linq;
+using AlneLin;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+/// <summary>The cage tuning (050), the sixteen species (053) and the vanilla look corrections (057).</summary>
+[Collection("game")]
+public class CageTuneTests
+{
+    private readonly PlayerControllerB player;
+
+    public CageTuneTests(GameFixture game) { player = game.Player; }
+
+    /// <summary>Stands at the spot, picks up a new trap and, past the input pause, holds the left button until it stands 1.6 m ahead.</summary>
+    private GJCageTrapController Install(Vector3 at)
+    {
+        Play.StandAt(player, at);
+        GrabbableObject trap = Play.PickUp(player, Play.Spawn(GJCageTrap.TrapItem.spawnPrefab, at));
+        player.gameplayCamera.transform.localRotation = Quaternion.Euler(45f, 0f, 0f);
+        Play.Seconds(0.5f);
+        FrameDriver.SetMouseButton(0, true);
+        Play.Seconds(3.2f);
+        FrameDriver.SetMouseButton(0, false);
+        FrameDriver.Step();
+        return trap.GetComponent<GJCageTrapController>();
+    }
+
+    private static EnemyAI Enemy(Type type, Vector3 at, int hp)
+    {
+        GameObject body = new GameObject(type.Name);
+        body.AddComponent<NetworkObject>();
+        EnemyAI enemy = (EnemyAI)body.AddComponent(type);
+        enemy.enemyHP = hp;
+        body.transform.position = at;
+        body.GetComponent<NetworkObject>().Spawn();
+        return enemy;
+    }
+
+    /// <summary>A loaded enemy type whose prefab carries one small mesh per named part (path "a/b" nests).</summary>
+    private static EnemyType Look(string enemyName, string asset, Type ai, params string[] parts)
+    {
+        GameObject prefab = new GameObject(asset);
+        prefab.AddComponent(ai);
+        foreach (string path in parts)
+        {
+            Transform parent = prefab.transform;
+            foreach (string name in path.Split('/'))
+                parent = parent.Find(name) ?? new GameObject(name) { transform = { parent = parent } }.transform;
+            Mesh mesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.up * 0.2f, Vector3.right * 0.2f }, triangles = new[] { 0, 1, 2 } };
+            parent.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
+            parent.gameObject.AddComponent<MeshRenderer>();
+        }
+        FrameDriver.MakePrefabAsset(prefab);
+        EnemyType type = ScriptableObject.CreateInstance<EnemyType>();
+        type.name = asset; type.enemyName = enemyName; type.enemyPrefab = prefab;
+        return type;
+    }
+
+    /// <summary>A save slot change is a new session for the cage; switching back restores the slot.</summary>
+    private static void SessionReset()
+    {
+        string slot = GameNetworkManager.Instance.currentSaveFileName;
+        GameNetworkManager.Instance.currentSaveFileName = slot + "_other";
+        Play.Seconds(0.1f);
+        GameNetworkManager.Instance.currentSaveFileName = slot;
+        Play.Seconds(0.1f);
+    }
+
+    private static int Count(string text) => BepInEx.Logging.Logger.Lines.Count(l => l.Contains(text));
+
+    private static void StepUntilPhase(GJCageTrapController cage, byte phase)
+    {
+        for (int i = 0; i < 60 && cage.Phase != phase; i++) FrameDriver.Step();
+        Assert.Equal(phase, cage.Phase);
+    }
+
+    [Fact]
+    public void AFailedRollHoldsEightSecondsWithPlankThudsAndShakesAndTheEnemyIsRolledAgainOnlyAfterASessionReset()
+    {
+        GJCageTrapController cage = Install(new Vector3(20f, 0f, 0f));
+        EnemyAI bug = Enemy(typeof(HoarderBugAI), cage.transform.position, 3);
+        int rolls = Count("outcome=BREAK OUT ONE_ROLL"), thuds = Count("ESCAPE 1/3 real plank thud");
+        StepUntilPhase(cage, 3);
+        Transform visuals = cage.transform.Find("GJ_Cage_Animated_Root");
+        Play.Seconds(1.9f);
+        Assert.True(Mathf.Abs(visuals.localRotation.x) + Mathf.Abs(visuals.localRotation.y) < 1e-4f);
+        Play.Seconds(0.15f);
+        Assert.Equal(thuds + 1, Count("ESCAPE 1/3 real plank thud"));
+        Assert.Equal("woodbreak", AudioRecord.Plays.Last(p => p.source != null && p.source.gameObject == cage.gameObject).clipName);
+        Assert.True(Mathf.Abs(visuals.localRotation.x) + Mathf.Abs(visuals.localRotation.y) > 1e-3f);
+        Play.Seconds(5.7f);
+        Assert.Equal(3, cage.Phase);
+        Assert.Contains("ESCAPE 3/3 real plank thud", Play.Log());
+        Assert.DoesNotContain("[ELNEVEX CAGE IMPACT] ", Play.Log());
+        Play.Seconds(0.4f);
+        Assert.Equal(4, cage.Phase);
+        Assert.True(bug.enabled);
+        Assert.Equal(rolls + 1, Count("outcome=BREAK OUT ONE_ROLL"));
+
+        Play.Seconds(1.3f);
+        GJCageTrapController second = Install(new Vector3(20f, 0f, 0f));
+        Play.Seconds(0.5f);
+        Assert.Equal(1, second.Phase);
+        Assert.Equal(rolls + 1, Count("outcome=BREAK OUT ONE_ROLL"));
+        SessionReset();
+        StepUntilPhase(second, 3);
+        Assert.Equal(rolls + 2, Count("outcome=BREAK OUT ONE_ROLL"));
+        Object.Destroy(second.gameObject);
+        Object.Destroy(bug.gameObject);
+        FrameDriver.Step();
+    }
+
+    [Fact]
+    public void ACagedEnemyCannotAttackAndStaysFrozenWhenItsCageGoes()
+    {
+        GameObject touch = new GameObject("Touch");
+        touch.transform.SetParent(player.transform, false);
+        BoxCollider hitbox = touch.AddComponent<BoxCollider>();
+        hitbox.isTrigger = true;
+        int health = player.health;
+        GJCageTrapController cage = Install(new Vector3(-20f, 0f, 0f));
+        EnemyAI crawler = Enemy(typeof(CrawlerAI), cage.transform.position + Vector3.forward * 3f, 1);
+        crawler.OnCollideWithPlayer(hitbox);
+        Assert.Equal(health - 40, player.health);
+
+        crawler.transform.position = cage.transform.position;
+        StepUntilPhase(cage, 2);
+        Play.Seconds(0.3f);
+        crawler.OnCollideWithPlayer(hitbox);
+        Assert.Equal(health - 40, player.health);
+
+        Object.Destroy(cage.gameObject);
+        Play.Seconds(0.3f);
+        Assert.False(crawler.enabled);
+        player.health = health;
+        Object.Destroy(touch);
+        Object.Destroy(crawler.gameObject);
+        FrameDriver.Step();
+    }
+
+    [Fact]
+    public void HoarderWingsAreLeftOutSmallLooksGrowAndANutcrackerDropsItsGunAndTwoShells()
+    {
+        EnemyType bugLook = Look("Hoarding Bug", "HoarderBug", typeof(HoarderBugAI), "Body", "Body/LeftWing");
+        GameObject shell = new GameObject("Shell");
+        shell.AddComponent<NetworkObject>();
+        shell.AddComponent<GrabbableObject>();
+        FrameDriver.MakePrefabAsset(shell);
+        GJCageTrapController bugCage = Install(new Vector3(30f, 0f, 0f)), nutCage = Install(new Vector3(33f, 0f, 0f));
+        Enemy(typeof(HoarderBugAI), bugCage.transform.position, 1);
+        NutcrackerEnemyAI nut = (NutcrackerEnemyAI)Enemy(typeof(NutcrackerEnemyAI), nutCage.transform.position, 1);
+        nut.shotgunShellPrefab = shell;
+        GameObject gun = new GameObject("Shotgun");
+        gun.AddComponent<NetworkObject>();
+        nut.gun = gun.AddComponent<ShotgunItem>();
+        gun.transform.SetParent(nut.transform, false);
+        Vector3 dropAt = nutCage.transform.position + Vector3.up * 0.45f;
+        Play.Seconds(8.5f);
+
+        Assert.Contains("Hoarder bug wing excluded: LeftWing", Play.Log());
+        Assert.Contains("HoarderBugAI part=Body ", Play.Log());
+        Assert.DoesNotContain("HoarderBugAI part=LeftWing", Play.Log());
+        Play.Seconds(0.2f);
+        CapturedCageController bug = Object.FindObjectsOfType<CapturedCageController>().Single(c => c.species == 1);
+        Assert.Equal(1.65f, bug.transform.Find("Full_Size_Captured_Cage/ROUND_Cyan_Orb/OriginalVanilla_hoarderbug").localScale.x, 3);
+        Assert.Null(gun.transform.parent);
+        Assert.True(Vector3.Distance(dropAt, gun.transform.position) < 1e-4f);
+        Transform scrap = RoundManager.Instance.spawnedScrapContainer;
+        Assert.Equal(2, scrap.childCount);
+        Assert.All(Enumerable.Range(0, 2), i => Assert.True(scrap.GetChild(i).GetComponent<NetworkObject>().IsSpawned));
+
+        foreach (CapturedCageController c in Object.FindObjectsOfType<CapturedCageController>()) Object.Destroy(c.gameObject);
+        for (int i = scrap.childCount - 1; i >= 0; i--) Object.Destroy(scrap.GetChild(i).gameObject);
+        Object.Destroy(gun);
+        Object.Destroy(bugLook.enemyPrefab);
+        Object.Destroy(bugLook);
+        Object.Destroy(shell);
+        SessionReset();
+    }
+
+    [Fact]
+    public void EachAddedSpeciesAndTheBaseOnesAreCagedIntoTheirOwnScrap()
+    {
+        // The bush wolf (12) is left out: the store tune (058) makes it immune.
+        Type[] kinds = { typeof(FlowermanAI), typeof(ButlerEnemyAI), typeof(MaskedPlayerEnemy), typeof(CaveDwellerAI), typeof(StingrayAI),
+            typeof(CadaverBloomAI), typeof(PumaAI), typeof(DoublewingAI), typeof(FlowerSnakeEnemy), typeof(SandSpiderAI) };
+        int[] species = { 6, 7, 8, 9, 10, 11, 13, 14, 15, 2 };
+        Assert.Equal(16, GJCageTrap.Captured.Length);
+        GJCageTrapController[] cages = kinds.Select((_, i) => Install(new Vector3(-15f + 3f * i, 0f, 20f))).ToArray();
+        EnemyAI[] enemies = kinds.Select((k, i) => Enemy(k, cages[i].transform.position, 1)).ToArray();
+        Play.Seconds(8.5f);
+
+        CapturedCageController[] captured = Object.FindObjectsOfType<CapturedCageController>();
+        Assert.Equal(species.OrderBy(s => s), captured.Select(c => c.species).OrderBy(s => s));
+        foreach (CapturedCageController c in captured)
+        {
+            GrabbableObject item = c.GetComponent<GrabbableObject>();
+            Assert.Same(GJCageTrap.Captured[c.species], item.itemProperties);
+            Assert.Equal(GJCageTrap.Values[c.species], item.scrapValue);
+            Object.Destroy(c.gameObject);
+        }
+        Assert.All(enemies, e => Assert.True(e == null));
+        FrameDriver.Step();
+    }
+
+    [Fact]
+    public void LooksOfBrackenMaskedAdultCaveDwellerAndStingrayComeFromTheBuiltInPrefabUntilASessionReset()
+    {
+        (int species, string name, Type ai)[] cases = { (6, "Flowerman", typeof(FlowermanAI)), (8, "Masked", typeof(MaskedPlayerEnemy)), (9, "Cave Dweller", typeof(CaveDwellerAI)), (10, "Stingray", typeof(StingrayAI)) };
+        EnemyType[] types = cases.SelectMany(c => new[]
+        {
+            Look(c.name, "Modded" + c.ai.Name, c.ai, "VariantBody"),
+            Look(c.name, c.name.Replace(" ", ""), c.ai, "Body", "Baby/Crawl", "Adult/Grown"),
+        }).ToArray();
+        foreach (EnemyType t in types.Where((_, i) => i % 2 == 1)) UnityEngine.ResourceTable.Add("ScriptableObjects/" + t.name, t);
+        CaveDwellerAI dweller = types[5].enemyPrefab.GetComponent<CaveDwellerAI>();
+        dweller.babyContainer = dweller.transform.Find("Baby").gameObject;
+        dweller.adultContainer = dweller.transform.Find("Adult").gameObject;
+        dweller.adultContainer.SetActive(false);
+        int bodies = Count("FlowermanAI part=Body "), picks = Count("Species=6, candidates=1, selected EnemyType=Flowerman, asset=Flowerman,");
+
+        GameObject[] scrap = cases.Select(c => Play.Spawn(GJCageTrap.Captured[c.species].spawnPrefab, new Vector3(0f, 0f, -30f))).ToArray();
+        Play.Seconds(0.1f);
+        foreach (var c in cases) Assert.Contains("Species=" + c.species + ", candidates=1, selected EnemyType=" + c.name + ", asset=" + c.name.Replace(" ", "") + ",", Play.Log());
+        Assert.Equal(bodies + 1, Count("FlowermanAI part=Body "));
+        Assert.DoesNotContain("part=VariantBody", Play.Log());
+        Assert.Contains("CaveDwellerAI part=Grown", Play.Log());
+        Assert.DoesNotContain("CaveDwellerAI part=Crawl", Play.Log());
+        Assert.True(dweller.babyContainer.activeSelf && !dweller.adultContainer.activeSelf);
+
+        SessionReset();
+        GameObject again = Play.Spawn(GJCageTrap.Captured[6].spawnPrefab, new Vector3(0f, 0f, -30f));
+        Play.Seconds(0.1f);
+        Assert.Equal(picks + 2, Count("Species=6, candidates=1, selected EnemyType=Flowerman, asset=Flowerman,"));
+
+        foreach (GameObject s in scrap.Append(again)) Object.Destroy(s);
+        foreach (EnemyType t in types) { Object.Destroy(t.enemyPrefab); Object.Destroy(t); }
+        SessionReset();
+    }
+}

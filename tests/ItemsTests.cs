@@ -1,0 +1,418 @@
+using System.IO;
+using System.Linq;
+using AlnoFen;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+/// <summary>Hears the noises the round manager plays.</summary>
+public sealed class Ears : MonoBehaviour, INoiseListener
+{
+    public int heard;
+    public void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0) => heard++;
+}
+
+[Collection("game")]
+public class ItemsTests
+{
+    private readonly PlayerControllerB player;
+    private readonly Terminal terminal = Object.FindObjectOfType<Terminal>();
+
+    public ItemsTests(GameFixture game)
+    {
+        player = game.Player;
+        Play.StandAt(player, Vector3.zero);
+    }
+
+    private static void Click()
+    {
+        FrameDriver.SetMouseButton(0, true);
+        FrameDriver.Step();
+        FrameDriver.SetMouseButton(0, false);
+        FrameDriver.Step();
+    }
+
+    private static GameObject Dog(float charge)
+    {
+        GameObject dog = Object.Instantiate(GJDogDollPlugin.DogItem.spawnPrefab, new Vector3(2f, 0f, 2f), Quaternion.identity);
+        dog.GetComponent<GrabbableObject>().insertedBattery = new Battery(false, charge);
+        dog.GetComponent<NetworkObject>().Spawn();
+        FrameDriver.Step();
+        return dog;
+    }
+
+    /// <summary>Lays the item at the player's feet, looks at it and picks it up with E.</summary>
+    private GrabbableObject Hold(GameObject item)
+    {
+        item.transform.position = player.transform.position + player.transform.forward;
+        player.gameplayCamera.transform.LookAt(item.transform.position + Vector3.up * 0.02f);
+        Play.Press(Key.E);
+        Assert.Same(item.GetComponent<GrabbableObject>(), player.currentlyHeldObjectServer);
+        return player.currentlyHeldObjectServer;
+    }
+
+    private static void Despawn(Component item) { if (item != null) item.GetComponent<NetworkObject>().Despawn(true); }
+
+    private int Buy(string noun)
+    {
+        terminal.groupCredits = 100;
+        terminal.Submit("buy " + noun);
+        terminal.Submit("confirm");
+        return 100 - terminal.groupCredits;
+    }
+
+    /// <summary>A closed door 1.5 m ahead: the lock on the frame, the leaf with its collider and E trigger.</summary>
+    private static DoorLock Door(float z = 1.5f)
+    {
+        GameObject frame = new GameObject("Door");
+        frame.transform.position = new Vector3(0f, 0f, z);
+        frame.AddComponent<NetworkObject>();
+        DoorLock door = frame.AddComponent<DoorLock>();
+        frame.AddComponent<AnimatedObjectTrigger>();
+        GameObject leaf = new GameObject("Leaf");
+        leaf.transform.SetParent(frame.transform, false);
+        leaf.transform.localPosition = Vector3.up;
+        leaf.AddComponent<BoxCollider>().size = new Vector3(1f, 2f, 0.1f);
+        door.doorTrigger = leaf.AddComponent<InteractTrigger>();
+        door.doorTrigger.onInteract.AddListener(door.OpenOrCloseDoor);
+        frame.GetComponent<NetworkObject>().Spawn();
+        return door;
+    }
+
+    /// <summary>Picks up a new plank and clicks it onto the door ahead.</summary>
+    private GrabbableObject Board()
+    {
+        GrabbableObject plank = Hold(Play.Spawn(WoodPlankSystem.PlankItem.spawnPrefab, Vector3.zero));
+        player.gameplayCamera.transform.localRotation = Quaternion.identity;
+        Play.Seconds(0.4f);
+        Click();
+        return plank;
+    }
+
+    private static bool Opened(DoorLock door) => (bool)HarmonyLib.AccessTools.Field(typeof(DoorLock), "isDoorOpened").GetValue(door);
+
+    private static GameObject Barricade(DoorLock door) => door.transform.Find("GJItems_Barricade_" + door.NetworkObjectId)?.gameObject;
+
+    [Fact]
+    public void PoppyIsAThirtyCreditShopItemWithItsBatteryAndMigratedConfig()
+    {
+        Assert.Contains(LethalLib.Modules.Items.shopItems, i => i.item == GJDogDollPlugin.DogItem && i.price == 30);
+        Assert.Equal(30, Buy("poppy"));
+        Assert.Equal(GJDogDollPlugin.DogItem, terminal.buyableItemsList[terminal.orderedItemsFromTerminal.Last()]);
+        Assert.Equal(30, Buy("뽀삐"));
+        Assert.True(GJDogDollPlugin.DogItem.requiresBattery);
+        Assert.Equal(300f, GJDogDollPlugin.DogItem.batteryUsage);
+        string config = File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, "gj.noisydog.cfg"));
+        Assert.Contains("CapacityUpgraded_v039 = true", config);
+        Assert.Contains("DurationSeconds = 300", config);
+        Assert.Equal(25f, GJDogDollPlugin.ThrowSpeed.Value);
+        GameObject dog = Play.Spawn(GJDogDollPlugin.DogItem.spawnPrefab, new Vector3(3f, 0f, 0f));
+        Assert.Equal(300f, dog.GetComponent<DogDollController>().SecondsLeft);
+        Despawn(dog.transform);
+    }
+
+    [Fact]
+    public void RTogglesTheSongThatMakesNoiseAndDrainsTheBatteryUntilItStops()
+    {
+        Ears ears = new GameObject("Ears").AddComponent<Ears>();
+        ears.gameObject.AddComponent<BoxCollider>();
+        ears.transform.position = new Vector3(-6f, 0.5f, 0f);
+        GameObject dog = Dog(0.02f);
+        DogDollController doll = dog.GetComponent<DogDollController>();
+        AudioSource song = dog.transform.Find("DogVisual").GetComponent<AudioSource>();
+        Hold(dog);
+        Play.Press(Key.R);
+        Assert.True(doll.Playing);
+        Play.Seconds(0.3f);
+        Play.Press(Key.R);
+        Assert.False(doll.Playing);
+        Play.Seconds(0.3f);
+        ears.heard = 0;
+        Play.Press(Key.R);
+        Play.Seconds(2f);
+        Assert.True(song.isPlaying && song.clip == GJDogDollPlugin.DogSong);
+        Assert.Equal(2, ears.heard);
+        Assert.InRange(dog.GetComponent<GrabbableObject>().insertedBattery.charge, 0.005f, 0.015f);
+        Play.Seconds(4f);
+        Assert.False(doll.Playing || song.isPlaying);
+        Assert.Equal(5, ears.heard);
+        Assert.True(dog.GetComponent<GrabbableObject>().insertedBattery.empty);
+        Play.Press(Key.R);
+        Assert.False(doll.Playing);
+        player.DiscardHeldObject();
+        Despawn(dog.transform);
+        Object.Destroy(ears.gameObject);
+    }
+
+    [Fact]
+    public void LeftClickThrowsPoppyAlongAnArcItLandsForEveryoneAndAChargerRefillsIt()
+    {
+        NetworkManager network = NetworkManager.Singleton;
+        network.AddRemoteClient(7);
+        GameObject dog = Dog(0.02f);
+        GameObject charger = new GameObject("Charger");
+        try
+        {
+            Hold(dog);
+            player.gameplayCamera.transform.localRotation = Quaternion.identity;
+            network.CustomMessagingManager.Outbox.Clear();
+            Click();
+            Play.Seconds(0.3f);
+            Assert.True(dog.GetComponent<DogDollController>().IsCustomFlightActive && dog.transform.position.y > 1f);
+            Play.Seconds(1.5f);
+            Assert.False(dog.GetComponent<DogDollController>().IsCustomFlightActive);
+            Assert.InRange(dog.transform.position.z, 15f, 25f);
+            Assert.Equal(0.035f, dog.transform.position.y, 3);
+            Assert.Contains(network.CustomMessagingManager.Outbox, m => m.MessageName == "gj.dogdoll.v034.flightstart" && m.ClientId == 7);
+            Assert.Contains(network.CustomMessagingManager.Outbox, m => m.MessageName == "gj.dogdoll.v034.flightend" && m.ClientId == 7);
+
+            Hold(dog);
+            charger.transform.position = new Vector3(1f, 1f, 1f);
+            charger.AddComponent<BoxCollider>();
+            ItemCharger charging = charger.AddComponent<ItemCharger>();
+            charger.AddComponent<InteractTrigger>().onInteract.AddListener(_ => charging.ChargeItem());
+            player.gameplayCamera.transform.LookAt(charger.transform.position);
+            Play.Press(Key.E);
+            Assert.Equal(300f, dog.GetComponent<DogDollController>().SecondsLeft);
+            Assert.Contains(network.CustomMessagingManager.Outbox, m => m.MessageName == "gj.dogdoll.v030.state" && m.ClientId == 7);
+        }
+        finally
+        {
+            player.DiscardHeldObject();
+            Despawn(dog.transform);
+            Object.Destroy(charger);
+            network.RemoveRemoteClient(7);
+        }
+    }
+
+    [Fact]
+    public void APlankClickedAtAClosedDoorBoardsItUpAndAnOpenDoorShowsATip()
+    {
+        Assert.Contains(LethalLib.Modules.Items.shopItems, i => i.item == WoodPlankSystem.PlankItem && i.price == 20);
+        Assert.Equal(20, Buy("woodplank"));
+        StartOfRound.Instance.shipHasLanded = true;
+        DoorLock door = null;
+        try
+        {
+            GrabbableObject plank = Hold(Play.Spawn(WoodPlankSystem.PlankItem.spawnPrefab, Vector3.zero));
+            door = Door();
+            player.gameplayCamera.transform.localRotation = Quaternion.identity;
+            Play.Press(Key.E);
+            Assert.True(Opened(door));
+            Play.Seconds(0.4f);
+            Click();
+            Assert.Equal("닫힌 문에만 판자를 설치할 수 있습니다.", HUDManager.Instance.tipsPanelBody.text);
+            Assert.Same(plank, player.currentlyHeldObjectServer);
+            Play.Press(Key.E);
+            Play.Seconds(0.4f);
+            AudioRecord.Clear();
+            Click();
+            Assert.True(door.isLocked && WoodPlankSystem.IsBoarded(door) && Barricade(door) != null);
+            Assert.NotNull(GameObject.Find("WoodPlank_ActualHeadStrikes"));
+            Play.Seconds(2f);
+            Assert.True(plank == null);
+            Assert.Null(GameObject.Find("WoodPlank_ActualHeadStrikes"));
+            Assert.Equal(4, AudioRecord.Plays.Count(p => p.clipName == "woodhammer"));
+        }
+        finally
+        {
+            WoodPlankSystem.ClearBoards();
+            if (door != null) Object.Destroy(door.gameObject);
+            StartOfRound.Instance.shipHasLanded = false;
+        }
+    }
+
+    [Fact]
+    public void ABoardedDoorBlocksPlayersAndEnemiesUntilThreeShovelHitsBreakIt()
+    {
+        StartOfRound.Instance.shipHasLanded = true;
+        DoorLock door = Door();
+        GameObject shovel = new GameObject("Shovel");
+        try
+        {
+            Board();
+            door.UnlockDoor();
+            Play.Press(Key.E);
+            Assert.Equal("무언가로 인해 막혀 있습니다", HUDManager.Instance.tipsPanelBody.text);
+            door.OpenDoorAsEnemy();
+            Assert.False(Opened(door));
+
+            shovel.AddComponent<NetworkObject>();
+            shovel.AddComponent<BoxCollider>().size = Vector3.one * 0.3f;
+            shovel.AddComponent<Shovel>().itemProperties = ScriptableObject.CreateInstance<Item>();
+            shovel.GetComponent<NetworkObject>().Spawn();
+            Hold(shovel);
+            player.gameplayCamera.transform.localRotation = Quaternion.identity;
+            Click();
+            Play.Seconds(0.5f);
+            Click();
+            Assert.True(WoodPlankSystem.IsBoarded(door));
+            Play.Seconds(0.5f);
+            Click();
+            Assert.False(WoodPlankSystem.IsBoarded(door) || door.isLocked);
+            Assert.True(Opened(door) && door.GetComponent<AnimatedObjectTrigger>().boolValue);
+            Assert.Equal(2, Object.FindObjectsOfType<Transform>().Count(t => t.name == "WoodPlank_BrokenHalf"));
+            Play.Seconds(0.1f);
+            Assert.Null(Barricade(door));
+
+            string poses = File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, "gj.items.woodplank.cfg"));
+            Assert.Contains("PoseMappingVersion = 2", poses);
+            Assert.Contains("Rotation = 0.000,0.000,-35.000", poses);
+        }
+        finally
+        {
+            player.DiscardHeldObject();
+            WoodPlankSystem.ClearBoards();
+            Object.Destroy(door.gameObject);
+            Object.Destroy(shovel);
+            StartOfRound.Instance.shipHasLanded = false;
+        }
+    }
+
+    [Fact]
+    public void MonsterHitsAndANutcrackerShotBreakTheBoardAndBoardsClearBetweenRounds()
+    {
+        StartOfRound.Instance.shipHasLanded = true;
+        DoorLock door = Door();
+        GameObject crawler = new GameObject("Crawler"), nutcracker = new GameObject("Nutcracker");
+        try
+        {
+            Board();
+            Assert.True(WoodPlankSystem.IsBoarded(door));
+            StartOfRound.Instance.inShipPhase = true;
+            FrameDriver.Step();
+            StartOfRound.Instance.inShipPhase = false;
+            Assert.False(WoodPlankSystem.IsBoarded(door));
+            Play.Seconds(0.1f);
+            Assert.Null(Barricade(door));
+
+            door.UnlockDoor();
+            Board();
+            ShotgunItem gun = nutcracker.AddComponent<ShotgunItem>();
+            nutcracker.transform.position = new Vector3(0f, 0f, 30f);
+            gun.heldByEnemy = nutcracker.AddComponent<NutcrackerEnemyAI>();
+            gun.ShootGun(new Vector3(0f, 1f, 3f), Vector3.back);
+            Assert.Contains("NutcrackerEnemyAI attacked barricade=" + door.NetworkObjectId + " 1/7", Play.Log());
+            crawler.transform.position = new Vector3(0f, 0f, 2.5f);
+            crawler.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+            crawler.AddComponent<CrawlerAI>();
+            Play.Seconds(6f);
+            Assert.True(WoodPlankSystem.IsBoarded(door));
+            Play.Seconds(3f);
+            Assert.False(WoodPlankSystem.IsBoarded(door) || door.isLocked);
+            Assert.True(Opened(door));
+        }
+        finally
+        {
+            WoodPlankSystem.ClearBoards();
+            Object.Destroy(door.gameObject);
+            Object.Destroy(crawler);
+            Object.Destroy(nutcracker);
+            StartOfRound.Instance.shipHasLanded = false;
+        }
+    }
+
+    [Fact]
+    public void TooltipsAliasesOrderTextsAndStoreRowsFollowTheLanguage()
+    {
+        BepInEx.Configuration.ConfigEntry<string> language = GJDogDollPlugin.Instance.Config.Bind("General", "Language", "Korean");
+        Play.Seconds(1.2f);
+        Assert.Equal("좌클릭: 던지기", GJDogDollPlugin.DogItem.toolTips[0]);
+        TerminalNode poppy = terminal.Submit("buy poppy");
+        Assert.StartsWith("뽀삐 주문을 요청했습니다. 수량: 1.\n아이템 총 가격: $30.", terminal.currentText);
+        Assert.Same(poppy, terminal.Submit("뽀삐"));
+        TerminalNode plank = terminal.Submit("buy woodplank");
+        Assert.Same(plank, terminal.Submit("buy 나무판자"));
+        Assert.Same(plank, terminal.Submit("나무"));
+        TerminalNode box = terminal.Submit("buy cardboard");
+        Assert.True(new[] { "종이박스", "종이", "박스" }.All(alias => terminal.Submit(alias) == box));
+        terminal.Submit("info 뽀삐");
+        Assert.StartsWith("뽀삐: 음악을 재생하고", terminal.currentText);
+        terminal.terminalInUse = true;
+        terminal.screenText.text = "* Poppy // Price: $30\n* Wood Plank // Price: $20\n* Cardboard // Price: $25";
+        Play.Seconds(0.3f);
+        Assert.Equal("* 뽀삐 // 가격: $30\n* 나무판자 // 가격: $20\n* 종이박스 // 가격: $25", terminal.screenText.text);
+
+        language.Value = "English";
+        try
+        {
+            Play.Seconds(1.2f);
+            Assert.Equal("LMB: Barricade a key-lockable door", WoodPlankSystem.PlankItem.toolTips[0]);
+            Assert.Equal("* Poppy // Price: $30\n* Wood Plank // Price: $20\n* Cardboard // Price: $25", terminal.screenText.text);
+            terminal.Submit("buy 나무판자");
+            Assert.StartsWith("\n\n\nYou have requested to order Wood Plank. Amount: 1.\nTotal cost of items: $20.", terminal.currentText);
+            terminal.Submit("info woodplank");
+            Assert.Equal("Wood Plank: A plank used to barricade lockable indoor doors.\n\n", terminal.currentText);
+        }
+        finally
+        {
+            terminal.terminalInUse = false;
+            language.Value = "Korean";
+            Play.Seconds(1.2f);
+        }
+    }
+
+    [Fact]
+    public void OnlyTheHolderTogglesPoppyAndAnEmptyOneStaysSilent()
+    {
+        GameObject dog = Dog(0f);
+        NetworkManager.Singleton.AddRemoteClient(7);
+        try
+        {
+            DogDollController doll = dog.GetComponent<DogDollController>();
+            Hold(dog);
+            Play.Press(Key.R);
+            Assert.False(doll.Playing);
+            doll.Recharge();
+            byte[] id = System.BitConverter.GetBytes(dog.GetComponent<NetworkObject>().NetworkObjectId);
+            Assert.True(NetworkManager.Singleton.CustomMessagingManager.DeliverFromClient(7, "gj.dogdoll.v030.toggle", id));
+            Assert.False(doll.Playing);
+            player.DiscardHeldObject();
+            Play.Press(Key.R);
+            Assert.False(doll.Playing);
+            Hold(dog);
+            Play.Seconds(0.3f);
+            Play.Press(Key.R);
+            Assert.True(doll.Playing);
+        }
+        finally
+        {
+            player.DiscardHeldObject();
+            Despawn(dog.transform);
+            NetworkManager.Singleton.RemoveRemoteClient(7);
+        }
+    }
+
+    [Fact]
+    public void APlankIsNotPlacedOnADoorOutOfReachOrAPairedDoor()
+    {
+        StartOfRound.Instance.shipHasLanded = true;
+        DoorLock far = Door(2.8f), near = null;
+        GameObject twin = new GameObject("Twin");
+        GrabbableObject plank = null;
+        try
+        {
+            plank = Board();
+            Assert.False(WoodPlankSystem.IsBoarded(far));
+            Object.Destroy(far.gameObject);
+            near = Door();
+            near.twinDoor = twin.AddComponent<DoorLock>();
+            Play.Seconds(0.4f);
+            Click();
+            Assert.False(WoodPlankSystem.IsBoarded(near) || near.isLocked);
+            Assert.Same(plank, player.currentlyHeldObjectServer);
+        }
+        finally
+        {
+            player.DiscardHeldObject();
+            Despawn(plank);
+            WoodPlankSystem.ClearBoards();
+            Object.Destroy(far.gameObject);
+            if (near != null) Object.Destroy(near.gameObject);
+            Object.Destroy(twin);
+            StartOfRound.Instance.shipHasLanded = false;
+        }
+    }
+}
