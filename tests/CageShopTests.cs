@@ -22,6 +22,7 @@ public class CageShopTests
         Assert.Equal("좌클릭: 3초 설치 / E 길게: 3초 회수", AlneLin.GJCageTrap.TrapItem.toolTips[0]);
 
         AlneLin.GJCagePlugin.Language.Value = "English";
+        Play.English(true);
         try
         {
             Play.Seconds(1.2f);
@@ -37,6 +38,7 @@ public class CageShopTests
         {
             terminal.terminalInUse = false;
             AlneLin.GJCagePlugin.Language.Value = "Korean";
+            Play.English(false);
             Play.Seconds(1.2f);
         }
     }

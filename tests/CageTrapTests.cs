@@ -194,8 +194,9 @@ public class CageTrapTests
     [Fact]
     public void CageAudioPlaysProgressLockedAndBreakAlongTheCaptureTimeline()
     {
-        AudioRecord.Clear();
         GJCageTrapController cage = Install();
+        // The merchant plugin clicks the Locked clip as placing starts; the capture's own timeline follows.
+        AudioRecord.Clear();
         EnemyAI weak = Enemy<CentipedeAI>(cage.transform.position, 1);
         Play.Seconds(6.5f);
         Assert.Contains(AudioRecord.Plays, p => p.clip.name == "CageCaptureProgress_059");
@@ -208,7 +209,7 @@ public class CageTrapTests
         cage = Install();
         EnemyAI strong = Enemy<BaboonBirdAI>(cage.transform.position, 4);
         Play.Seconds(8.5f);
-        Assert.Contains(AudioRecord.Plays, p => p.clip.name == "CageCaptureBreak_059");
+        Assert.Contains(AudioRecord.Plays, p => p.clip.name == "GJ_CageBreak_Loud"); // the merchant plugin's louder break
         Play.Seconds(1.3f);
         Object.Destroy(strong.gameObject);
     }

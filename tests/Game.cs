@@ -14,6 +14,9 @@ public sealed class GameFixture
     public GameFixture()
     {
         string work = Path.Combine(Path.GetTempPath(), "soltedor-tests-" + System.Guid.NewGuid().ToString("N"));
+        // The player picks Korean in the merchant's settings, which every plugin follows (see Play.English).
+        Directory.CreateDirectory(Path.Combine(work, "BepInEx", "config"));
+        File.WriteAllText(Path.Combine(work, "BepInEx", "config", "BelbeZa.SolteDor.cfg"), "[General]\nLanguage = Korean\n");
         Player = Start.Run(work);
         FrameDriver.Steps(5);
     }
@@ -59,6 +62,16 @@ public static class Play
         Press(Key.E);
         Assert.Same(item.GetComponent<GrabbableObject>(), player.currentlyHeldObjectServer);
         return player.currentlyHeldObjectServer;
+    }
+
+    /// <summary>
+    /// Switches the merchant's language, which every plugin follows, as changing its setting and
+    /// restarting would (the flag, then the merchant's own scooter texts).
+    /// </summary>
+    public static void English(bool english)
+    {
+        typeof(VeltaTec.Lang).GetProperty("En").SetValue(null, english);
+        VeltaTec.Lang.FixScooter();
     }
 
     public static string Log() => string.Join("\n", BepInEx.Logging.Logger.Lines);

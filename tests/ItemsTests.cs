@@ -159,14 +159,12 @@ public class ItemsTests
             player.gameplayCamera.transform.localRotation = Quaternion.identity;
             network.CustomMessagingManager.Outbox.Clear();
             Click();
-            Play.Seconds(0.3f);
-            Assert.True(dog.GetComponent<DogDollController>().IsCustomFlightActive && dog.transform.position.y > 1f);
-            Play.Seconds(1.5f);
+            Play.Seconds(1.8f);
+            // The merchant plugin throws Poppy the vanilla way: dropped at the aimed spot, 10 m
+            // ahead here, with no flight of the doll's own.
             Assert.False(dog.GetComponent<DogDollController>().IsCustomFlightActive);
-            Assert.InRange(dog.transform.position.z, 15f, 25f);
-            Assert.Equal(0.035f, dog.transform.position.y, 3);
-            Assert.Contains(network.CustomMessagingManager.Outbox, m => m.MessageName == "gj.dogdoll.v034.flightstart" && m.ClientId == 7);
-            Assert.Contains(network.CustomMessagingManager.Outbox, m => m.MessageName == "gj.dogdoll.v034.flightend" && m.ClientId == 7);
+            Assert.Equal(new Vector2(0f, 10f), new Vector2(dog.transform.position.x, dog.transform.position.z));
+            Assert.DoesNotContain(network.CustomMessagingManager.Outbox, m => m.MessageName == "gj.dogdoll.v034.flightstart");
 
             Hold(dog);
             charger.transform.position = new Vector3(1f, 1f, 1f);
@@ -336,6 +334,7 @@ public class ItemsTests
         Assert.Equal("* 뽀삐 // 가격: $30\n* 나무판자 // 가격: $20\n* 종이박스 // 가격: $25", terminal.screenText.text);
 
         language.Value = "English";
+        Play.English(true);
         try
         {
             Play.Seconds(1.2f);
@@ -350,6 +349,7 @@ public class ItemsTests
         {
             terminal.terminalInUse = false;
             language.Value = "Korean";
+            Play.English(false);
             Play.Seconds(1.2f);
         }
     }

@@ -136,8 +136,11 @@ public class ShowroomTests
             Assert.True(GuiRecord.Contains("[E] 상인과 거래하기"));
             Assert.False(Private<bool>(merchant.GetComponent<Cloak20PosePlayer>(), "_reaching"));
             Play.Press(Key.E);
-            Assert.True(Private<bool>(merchant.GetComponent<Cloak20PosePlayer>(), "_reaching"));
+            // The merchant plugin answers this E with its trade window instead of the reach.
+            Assert.True(VeltaTec.TradeUI.IsOpen);
             Assert.Null(player.currentlyHeldObjectServer);
+            Play.Press(Key.Escape);
+            Play.Seconds(0.3f);
         });
     }
 
@@ -165,7 +168,8 @@ public class ShowroomTests
                 Play.PickUp(player, shovel);
                 StandInRoom(Room.InverseTransformPoint(Plugin.DeskSlotWorld23()) + new Vector3(0f, -1f, -1.6f));
                 player.gameplayCamera.transform.LookAt(Plugin.DeskSlotWorld23());
-                Play.Seconds(0.1f);
+                // The merchant plugin holds the desk back for 0.6 s after the held item changes.
+                Play.Seconds(0.6f);
                 Assert.True(GuiRecord.Contains("[E] 책상 전용 슬롯에 삽 놓기"));
                 Play.Press(Key.E);
                 Assert.Null(player.currentlyHeldObjectServer);

@@ -1122,9 +1122,11 @@ namespace AlnoFen
         {
             PlayerControllerB player = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
             if (player == null || !IsLocalConcealing(player)) return;
-            SendRequest(4, 0UL);
             BoxState state = Get(player.actualClientId);
-            if (state.RegularHidden) state.RegularHidden = false;
+            // Read before the request: on the host it changes this same state at once.
+            bool regular = state.RegularHidden;
+            SendRequest(4, 0UL);
+            if (regular) state.RegularHidden = false;
             else { state.Hidden = false; state.Owns = false; state.Selected = false; }
             ReleaseManagedCrouch(player);
             wearProgress.Remove(player.actualClientId);

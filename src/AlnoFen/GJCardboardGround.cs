@@ -122,17 +122,110 @@ namespace AlnoFen
 			visual.localScale = scale;
 		}
 
+		/// <summary>
+		/// A cardboard box lying loose within the 3.5 m reach of a direct stow.
+		/// </summary>
 		internal static bool HasNearbyBox(GameNetcodeStuff.PlayerControllerB player)
 		{
+			foreach (GrabbableObject item in UnityEngine.Object.FindObjectsOfType<GrabbableObject>())
+			{
+				if (GJCardboard.IsCardboard(item) && !item.isHeld && !item.isPocketed && item.playerHeldBy == null &&
+					(item.transform.position - player.transform.position).sqrMagnitude <= 12.25f)
+				{
+					return true;
+				}
+			}
 			return false;
 		}
 
+		/// <summary>
+		/// 0 edits the position, 1 the rotation, 2 the scale.
+		/// </summary>
+		private static int editMode;
+
+		private static Vector3 Edited()
+		{
+			return editMode == 0 ? offset : (editMode == 1 ? rotation : scale);
+		}
+
+		/// <summary>
+		/// Keeps the limits Load applies, so edited and loaded values share one range.
+		/// </summary>
+		private static void SetEdited(Vector3 v)
+		{
+			if (editMode == 0) offset = new Vector3(Mathf.Clamp(v.x, -10f, 10f), Mathf.Clamp(v.y, -10f, 10f), Mathf.Clamp(v.z, -10f, 10f));
+			else if (editMode == 1) rotation = new Vector3(Mathf.DeltaAngle(0f, v.x), Mathf.DeltaAngle(0f, v.y), Mathf.DeltaAngle(0f, v.z));
+			else scale = new Vector3(Mathf.Clamp(v.x, 0.1f, 3f), Mathf.Clamp(v.y, 0.1f, 3f), Mathf.Clamp(v.z, 0.1f, 3f));
+		}
+
+		/// <summary>
+		/// Writes the three keys Load reads, in invariant culture.
+		/// </summary>
+		private static void Save()
+		{
+			try
+			{
+				Directory.CreateDirectory(Paths.ConfigPath);
+				File.WriteAllLines(ConfigPath, new[] { "Position=" + Encode(offset), "Rotation=" + Encode(rotation), "Scale=" + Encode(scale) });
+				GJDogDollPlugin.Instance?.DogLogger.LogInfo("[ELNEVEX Cardboard Ground] Saved: " + ConfigPath);
+			}
+			catch (Exception e)
+			{
+				Debug.LogWarning("[ELNEVEX Cardboard Ground] Save: " + e.Message);
+			}
+		}
+
+		private static string Encode(Vector3 v)
+		{
+			return v.x.ToString("F4", CI) + "," + v.y.ToString("F4", CI) + "," + v.z.ToString("F4", CI);
+		}
+
+		/// <summary>
+		/// The keys of the hand editors: arrows and PageUp/PageDown move the value (a fixed step on
+		/// the press, then per second; Shift is fine), Backspace resets it, F7/Shift+F7 picks the
+		/// next/previous value, F8 saves and F5 goes back to the hand editor.
+		/// </summary>
 		internal static void EditTick(Keyboard keyboard)
 		{
+			Load();
+			bool fine = keyboard.leftShiftKey.isPressed || keyboard.rightShiftKey.isPressed;
+			if (keyboard.f5Key.wasPressedThisFrame)
+			{
+				GJCardboardNativeArms.SwitchGroundEditor(false);
+				return;
+			}
+			if (keyboard.f7Key.wasPressedThisFrame) editMode = (editMode + (fine ? 2 : 1)) % 3;
+			if (keyboard.f8Key.wasPressedThisFrame && GJCardboardNumberFields.CommitBeforeSave(false)) Save();
+			if (keyboard.backspaceKey.wasPressedThisFrame) SetEdited(editMode == 0 ? DefaultOffset : (editMode == 1 ? DefaultRotation : DefaultScale));
+			Vector3 input = new Vector3((keyboard.rightArrowKey.isPressed ? 1f : 0f) - (keyboard.leftArrowKey.isPressed ? 1f : 0f),
+				(keyboard.upArrowKey.isPressed ? 1f : 0f) - (keyboard.downArrowKey.isPressed ? 1f : 0f),
+				(keyboard.pageUpKey.isPressed ? 1f : 0f) - (keyboard.pageDownKey.isPressed ? 1f : 0f));
+			if (input.sqrMagnitude <= 0f)
+			{
+				return;
+			}
+			bool press = keyboard.rightArrowKey.wasPressedThisFrame || keyboard.leftArrowKey.wasPressedThisFrame || keyboard.upArrowKey.wasPressedThisFrame || keyboard.downArrowKey.wasPressedThisFrame || keyboard.pageUpKey.wasPressedThisFrame || keyboard.pageDownKey.wasPressedThisFrame;
+			// As in the hand editors: rotations turn up/down about X, left/right about Y; positions
+			// and scale take PageUp/PageDown as height.
+			if (editMode == 1) SetEdited(rotation + new Vector3(input.y, input.x, input.z).normalized * (press ? (fine ? 1f : 5f) : (fine ? 15f : 90f) * Time.unscaledDeltaTime));
+			else SetEdited(Edited() + new Vector3(input.x, input.z, input.y).normalized * (press ? (fine ? 0.005f : 0.025f) : 0.6f * Time.unscaledDeltaTime * (fine ? 0.2f : 1f)));
 		}
 
 		internal static void DrawEditor()
 		{
+			Load();
+			Font oldFont = GJCardboardKoreanGUI.Use();
+			try
+			{
+				GUI.Box(new Rect(18, 88, 452, 300), "종이박스 정밀 조절 · 바닥");
+				string[] modes = { "위치", "각도", "크기" };
+				for (int mode = 0; mode < 3; mode++) if (GUI.Button(new Rect(32 + mode * 140, 114, 134, 29), (editMode == mode ? "● " : "") + modes[mode])) editMode = mode;
+				GJCardboardNumberFields.Draw(false, "GROUND_" + editMode, 35, 151, Edited(), new[] { "X", "Y", "Z" }, editMode == 1, false, SetEdited);
+				if (GUI.Button(new Rect(32, 345, 127, 27), "저장 (F8)")) { if (GJCardboardNumberFields.CommitBeforeSave(false)) Save(); }
+				if (GUI.Button(new Rect(166, 345, 131, 27), "손 편집 (F5)")) GJCardboardNativeArms.SwitchGroundEditor(false);
+				if (GUI.Button(new Rect(305, 345, 139, 27), "닫기 (F6)")) GJCardboardNativeArms.CloseCalibration();
+			}
+			finally { GJCardboardKoreanGUI.Restore(oldFont); }
 		}
 	}
 }

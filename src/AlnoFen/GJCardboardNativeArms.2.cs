@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace AlnoFen
 {
@@ -43,6 +44,18 @@ namespace AlnoFen
                 Log("Loaded calibration: " + ConfigPath);
             }
             catch (Exception e) { Log("Could not load calibration: " + e.Message); }
+        }
+
+        /// <summary>
+        /// Per frame: F6 opens or closes the editor, CalibrationTick reads the other keys and moves
+        /// the values, and the cursor, look lock and click lock follow the editor state.
+        /// </summary>
+        internal static void EditorTick()
+        {
+            Keyboard kb = Keyboard.current;
+            if (kb != null && kb.f6Key.wasPressedThisFrame) { if (calibrationOpen) CloseCalibration(); else calibrationOpen = true; }
+            CalibrationTick();
+            CalibrationCursorTick();
         }
     }
 }

@@ -154,8 +154,8 @@ namespace AlnoFen
             EnsureLoaded();
             return Quaternion.Euler(AppliedBoxRotation(hidden ? hiddenBoxRotationEuler : readyBoxRotationEuler));
         }
-        internal static bool IsCalibrationOpen { get { return false; } }
-        internal static bool BlockBoxClick { get { return false; } }
+        internal static bool IsCalibrationOpen { get { return calibrationOpen; } }
+        internal static bool BlockBoxClick { get { return calibrationOpen || suppressBoxClickUntilRelease; } }
 
         internal static bool ShouldBlockPlayerInput(PlayerControllerB player)
         {
@@ -327,6 +327,11 @@ namespace AlnoFen
             if (!eligible) { SwitchGroundEditor(true); return; }
             if (thirdPersonEditor) { GJCardboardThirdPerson.CalibrationTick(kb); return; }
             bool fine = kb.leftShiftKey.isPressed || kb.rightShiftKey.isPressed;
+            // F5 third person, F7/Shift+F7 next/previous part, F9 box rotation/position or finger joint, F8 save.
+            if (kb.f5Key.wasPressedThisFrame) { SwitchThirdPersonEditor(true); return; }
+            if (kb.f7Key.wasPressedThisFrame) selectedHandle = (selectedHandle + (fine ? ControlCount - 1 : 1)) % ControlCount;
+            if (kb.f9Key.wasPressedThisFrame) { if (SelectedFinger) selectedFingerJoint = 1 - selectedFingerJoint; else if (selectedHandle == 2) boxRotationMode = !boxRotationMode; }
+            if (kb.f8Key.wasPressedThisFrame && GJCardboardNumberFields.CommitBeforeSave(false)) SaveCalibration();
             // Backspace resets the selected value. Fingers go back to their default curl, and
             // everything else goes to zero.
             if (kb.backspaceKey.wasPressedThisFrame)

@@ -283,6 +283,11 @@ internal static class GJCardboardThirdPerson {
         if (!editorActive || kb == null) return;
         Load();
         bool fine = kb.leftShiftKey.isPressed || kb.rightShiftKey.isPressed;
+        // F5 first person, F7/Shift+F7 next/previous part, F9 box rotation/position or finger joint, F8 save.
+        if (kb.f5Key.wasPressedThisFrame) { GJCardboardNativeArms.SwitchThirdPersonEditor(false); return; }
+        if (kb.f7Key.wasPressedThisFrame) selected = (selected + (fine ? Controls - 1 : 1)) % Controls;
+        if (kb.f9Key.wasPressedThisFrame) { if (selected >= 5 && selected <= 14) selectedJoint = 1 - selectedJoint; else if (selected == 2) rotationMode = !rotationMode; }
+        if (kb.f8Key.wasPressedThisFrame && GJCardboardNumberFields.CommitBeforeSave(true)) Save();
         if (kb.backspaceKey.wasPressedThisFrame) {
             // An empty branch on purpose: the shared standing/crouching carry angle cannot be
             // changed here, so reset does nothing for it.
@@ -797,6 +802,7 @@ internal static class GJCardboardThirdPerson {
         Vector3 wrist=WrapAngle(Vector3.Lerp(p.Wrist[h],p.HiddenWrist[h],vis));
         hand.localRotation=hand.localRotation*Quaternion.Euler(wrist);
       }
+      PoseFingers(a,p);
       // Carry locking applies only while the box is essentially off (wear at or below 0.025).
       bool visible=a.WearProgress<=.025f,crouch=a.Player.isCrouching;
       Transform[] carryBones={a.Left.Upper,a.Left.Lower,a.Left.Hand,a.Right.Upper,a.Right.Lower,a.Right.Hand};

@@ -17,7 +17,7 @@ namespace AlnoFen
 	[BepInPlugin(PluginInfo.PLUGIN_GUID, "ELNEVEX Items", "0.5.53")]
 	public class GJDogDollPlugin : BaseUnityPlugin
 	{
-		void Awake(){InitializeGJItems();} void Update(){UpdateItems();} void LateUpdate(){LateUpdateItems();}
+		void Awake(){InitializeGJItems();} void Update(){UpdateItems();} void LateUpdate(){LateUpdateItems();} void OnGUI(){GJCardboardNativeArms.DrawCalibrationHUD();}
 		internal ManualLogSource DogLogger { get { return Logger; } }
 		public static GJDogDollPlugin Instance;
 		public static ConfigEntry<int> Price;
@@ -245,6 +245,7 @@ namespace AlnoFen
 			GJVanillaShipVisibility44.Tick();
 			WoodPlankSystem.Tick();
 			GJCardboard.Tick();
+			GJCardboardNativeArms.EditorTick();
 			GJItemsLocalization.Tick();
 			NetworkManager nm=NetworkManager.Singleton;
 			// Losing the manager or its messaging clears the binding. Handlers are registered

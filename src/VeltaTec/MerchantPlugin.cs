@@ -9,6 +9,8 @@ using UnityEngine;
 namespace VeltaTec
 {
     [BepInPlugin(Guid, "ELNEVEX Store Merchant", "1.0.0")]
+    [BepInDependency("ELNEVEX.CompanyShowroom")]
+    [BepInDependency("gj.store.tune058", BepInDependency.DependencyFlags.SoftDependency)]
     public class MerchantPlugin : BaseUnityPlugin
     {
         public const string Guid = "belbeza.soltedor.merchant";

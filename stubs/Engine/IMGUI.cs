@@ -268,11 +268,19 @@ namespace UnityEngine
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => DoButton(position, T(content), content?.image);
         public static bool Button(Rect position, Texture image) => DoButton(position, "", image);
         public static bool RepeatButton(Rect position, string text) => DoButton(position, text ?? "", null);
+        /// <summary>A left click this frame at the mouse (GUI space, y down, through GUI.matrix) inside the rect.</summary>
+        private static bool ClickedAt(Rect r)
+        {
+            if (!Input.GetMouseButtonDown(0)) return false;
+            Vector3 mouse = matrix.inverse.MultiplyPoint3x4(new Vector3(Input.mousePosition.x, Screen.height - Input.mousePosition.y, 0f));
+            return r.Contains(new Vector2(mouse.x, mouse.y));
+        }
+
         internal static bool DoButton(Rect position, string text, Texture image)
         {
             GuiRecord.Add("Button", Abs(position), text, image);
             if (!enabled) return false;
-            bool clicked = GuiRecord.TakeClick(text);
+            bool clicked = GuiRecord.TakeClick(text) || ClickedAt(Abs(position));
             if (clicked) changed = true;
             return clicked;
         }
@@ -325,6 +333,7 @@ namespace UnityEngine
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawTexture(position, image);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => DrawTexture(position, image);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) => DrawTexture(position, image);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) => DrawTexture(position, image);
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) => DrawTexture(position, image);
 
         public static void BeginGroup(Rect position) { s_Groups.Push(s_Offset); s_Offset += position.position; }

@@ -68,6 +68,7 @@ namespace UnityEngine
         public float planeDistance { get; set; } = 100f;
         public Camera worldCamera { get; set; }
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
+        public Canvas rootCanvas => isRootCanvas ? this : transform.parent.GetComponentInParent<Canvas>().rootCanvas;
         public static void ForceUpdateCanvases() { }
     }
 

@@ -25,6 +25,8 @@ namespace UnityEngine
         public Vector2 texelSize => new Vector2(1f / Mathf.Max(1, m_Width), 1f / Mathf.Max(1, m_Height));
     }
 
+    public sealed class RenderTexture : Texture { }
+
     public sealed class Texture2D : Texture
     {
         private Color[] m_Pixels;

@@ -200,7 +200,26 @@ namespace UnityEngine
         public Vector2 offsetMax { get; set; }
         public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
         public void SetSizeWithCurrentAnchors(Axis axis, float size) { Vector2 s = sizeDelta; s[(int)axis] = size; sizeDelta = s; }
+        /// <summary>The rect's corners in world space: bottom left, top left, top right, bottom right.</summary>
+        public void GetWorldCorners(Vector3[] fourCornersArray)
+        {
+            Rect r = rect;
+            fourCornersArray[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0f));
+            fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0f));
+            fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0f));
+            fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
+        }
         public enum Axis { Horizontal = 0, Vertical = 1 }
+    }
+
+    public static class RectTransformUtility
+    {
+        /// <summary>A world point on screen: through the camera, or as it is for an overlay (no camera).</summary>
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint)
+        {
+            Vector3 p = cam != null ? cam.WorldToScreenPoint(worldPoint) : worldPoint;
+            return new Vector2(p.x, p.y);
+        }
     }
 
     public class UnityException : Exception

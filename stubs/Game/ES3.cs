@@ -29,7 +29,15 @@ public static class ES3
         return Read(filePath).TryGetValue(key, out string json) ? JsonSerializer.Deserialize<T>(json) : defaultValue;
     }
 
+    public static T Load<T>(string key, string filePath) => Load(key, filePath, default(T));
+
     public static bool KeyExists(string key, string filePath) => Read(filePath).ContainsKey(key);
+
+    public static void DeleteKey(string key, string filePath)
+    {
+        Dictionary<string, string> keys = Read(filePath);
+        if (keys.Remove(key)) File.WriteAllText(PathOf(filePath), JsonSerializer.Serialize(keys));
+    }
 
     public static void DeleteFile(string filePath)
     {

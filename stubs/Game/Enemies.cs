@@ -22,7 +22,8 @@ public class EnemyAI : NetworkBehaviour
     public Animator creatureAnimator;
     public bool isOutside;
     public bool ventAnimationFinished = true;
-    public float stunNormalizedTimer;
+    /// <summary>Counts down while stunned; below zero when not stunned.</summary>
+    public float stunNormalizedTimer = -1f;
     public bool movingTowardsTargetPlayer;
 
     /// <summary>Living players within range whose direction is within the width (degrees) of the eye's forward, or
@@ -43,12 +44,49 @@ public class EnemyAI : NetworkBehaviour
         return seen.Count > 0 ? seen.ToArray() : null;
     }
 
-    /// <summary>The player the collider belongs to, if alive and the enemy is not busy killing.</summary>
+    /// <summary>The first player in line of sight.</summary>
+    public PlayerControllerB CheckLineOfSightForPlayer(float width = 45f, int range = 60, int proximityAwareness = -1)
+    {
+        PlayerControllerB[] seen = GetAllPlayersInLineOfSight(width, range, null, proximityAwareness);
+        return seen != null ? seen[0] : null;
+    }
+
+    /// <summary>The nearest player in line of sight.</summary>
+    public PlayerControllerB CheckLineOfSightForClosestPlayer(float width = 45f, int range = 60, int proximityAwareness = -1, float bufferDistance = 0f)
+    {
+        PlayerControllerB[] seen = GetAllPlayersInLineOfSight(width, range, null, proximityAwareness);
+        return seen != null ? System.Linq.Enumerable.First(System.Linq.Enumerable.OrderBy(seen, p => Vector3.Distance(transform.position, p.transform.position))) : null;
+    }
+
+    /// <summary>The nearest targetable player.</summary>
+    public PlayerControllerB GetClosestPlayer(bool requireLineOfSight = false, bool cannotBeInShip = false, bool cannotBeNearShip = false)
+    {
+        PlayerControllerB closest = null;
+        foreach (PlayerControllerB player in StartOfRound.Instance.allPlayerScripts)
+            if (PlayerIsTargetable(player, cannotBeInShip) && (closest == null || Vector3.Distance(transform.position, player.transform.position) < Vector3.Distance(transform.position, closest.transform.position)))
+                closest = player;
+        return closest;
+    }
+
+    /// <summary>A living, controlled player on the enemy's side of the factory door (and out of the ship if asked).</summary>
+    public bool PlayerIsTargetable(PlayerControllerB playerScript, bool cannotBeInShip = false, bool overrideInsideFactoryCheck = false)
+    {
+        if (playerScript == null || playerScript.isPlayerDead || !playerScript.isPlayerControlled) return false;
+        if (cannotBeInShip && playerScript.isInHangarShipRoom) return false;
+        return overrideInsideFactoryCheck || playerScript.isInsideFactory != isOutside;
+    }
+
+    /// <summary>The player the collider belongs to, if targetable and the enemy is not busy killing.</summary>
     public PlayerControllerB MeetsStandardPlayerCollisionConditions(Collider other, bool inKillAnimation = false, bool overrideIsInsideFactoryCheck = false)
     {
         if (isEnemyDead || inKillAnimation) return null;
         PlayerControllerB player = other.gameObject.GetComponent<PlayerControllerB>();
-        return player != null && !player.isPlayerDead && player.isPlayerControlled ? player : null;
+        return PlayerIsTargetable(player, false, overrideIsInsideFactoryCheck) ? player : null;
+    }
+
+    public void HitEnemyOnLocalClient(int force = 1, Vector3 hitDirection = default, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
+    {
+        HitEnemy(force, playerWhoHit, playHitSFX, hitID);
     }
 
     public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
@@ -88,7 +126,7 @@ public class NutcrackerEnemyAI : EnemyAI
 public class HoarderBugAI : EnemyAI { }
 public class SandSpiderAI : EnemyAI { }
 public class CentipedeAI : EnemyAI { private void Update() { } }
-public class BaboonBirdAI : EnemyAI { public override void OnCollideWithPlayer(Collider other) { } }
+public class BaboonBirdAI : EnemyAI { private void Update() { } public override void OnCollideWithPlayer(Collider other) { } }
 public class CrawlerAI : EnemyAI
 {
     /// <summary>A charge that touches a player hurts them.</summary>
@@ -98,18 +136,21 @@ public class CrawlerAI : EnemyAI
         if (player != null) player.health -= 40;
     }
 }
-public class FlowermanAI : EnemyAI { }
+public class FlowermanAI : EnemyAI { private void Update() { } }
 public class ButlerEnemyAI : EnemyAI { public static AudioSource murderMusicAudio; }
 public class MaskedPlayerEnemy : EnemyAI { }
 public class CaveDwellerAI : EnemyAI { public GameObject babyContainer; public GameObject adultContainer; }
 public class StingrayAI : EnemyAI { }
 public class CadaverBloomAI : EnemyAI { }
 public class BushWolfEnemy : EnemyAI { }
-public class PumaAI : EnemyAI { }
+public class PumaAI : EnemyAI { private void Update() { } }
 public class DoublewingAI : EnemyAI { }
 public class FlowerSnakeEnemy : EnemyAI { }
 public class GiantKiwiAI : EnemyAI { public override void OnCollideWithPlayer(Collider other) { } }
-public class RadMechAI : EnemyAI { }
+public class RadMechAI : EnemyAI { private void Update() { } }
 
 /// <summary>Something an enemy can see as a threat.</summary>
-public interface IVisibleThreat { }
+public interface IVisibleThreat
+{
+    float GetVisibility();
+}

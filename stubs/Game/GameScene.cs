@@ -45,8 +45,20 @@ public static class GameScene
         round.elevatorTransform = ship.transform;
         round.shipInnerRoomBounds = room;
         round.playerJumpSFX = AudioClip.Create("PlayerJump", 2400, 1, 24000, false);
+        round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
         managers.AddComponent<RoundManager>().spawnedScrapContainer = new GameObject("SpawnedScrap").transform;
-        managers.AddComponent<HUDManager>();
+        HUDManager hud = managers.AddComponent<HUDManager>();
+        // The four item slots, 40 wide and 50 apart, along the bottom of the screen.
+        GameObject inventory = new GameObject("Inventory", typeof(RectTransform), typeof(Canvas));
+        hud.itemSlotIconFrames = new UnityEngine.UI.Image[4];
+        for (int i = 0; i < 4; i++)
+        {
+            GameObject slot = new GameObject("Slot" + i, typeof(RectTransform), typeof(UnityEngine.UI.Image));
+            slot.transform.SetParent(inventory.transform, false);
+            slot.GetComponent<RectTransform>().sizeDelta = new Vector2(40f, 40f);
+            slot.GetComponent<RectTransform>().anchoredPosition = new Vector2(-75f + 50f * i, 40f);
+            hud.itemSlotIconFrames[i] = slot.GetComponent<UnityEngine.UI.Image>();
+        }
         managers.AddComponent<GameNetworkManager>().localPlayerController = player;
         managers.GetComponent<NetworkObject>().Spawn();
 

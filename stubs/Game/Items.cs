@@ -36,6 +36,8 @@ public class Item : ScriptableObject
     public int maxValue;
     public string[] toolTips;
     public GameObject spawnPrefab;
+    public AudioClip grabSFX;
+    public AudioClip dropSFX;
 }
 
 public class GrabbableObject : NetworkBehaviour
@@ -107,6 +109,20 @@ public class GrabbableObject : NetworkBehaviour
         playerHeldBy = null;
     }
 
+    /// <summary>Plays the item's drop sound on its own audio source.</summary>
+    public void PlayDropSFX()
+    {
+        AudioSource source = GetComponent<AudioSource>();
+        if (itemProperties != null && itemProperties.dropSFX != null && source != null) source.PlayOneShot(itemProperties.dropSFX);
+    }
+
+    /// <summary>One step of the fall to the floor target: the stand-in moves straight there.</summary>
+    public void FallWithCurve()
+    {
+        transform.localPosition = Vector3.Lerp(startFallingPosition, targetFloorPosition, fallTime);
+        fallTime = Mathf.Min(1f, fallTime + Time.deltaTime * 4f);
+    }
+
     public virtual void LateUpdate()
     {
         // A held item rides in front of its holder at hand height.
@@ -152,10 +168,45 @@ public class ScanNodeProperties : MonoBehaviour
 
 public class Shovel : GrabbableObject
 {
-    /// <summary>A swing lands at once.</summary>
-    public override void ItemActivate(bool used, bool buttonDown = true) { HitShovel(); }
+    public bool reelingUp;
+    public AudioSource shovelAudio;
 
-    public void HitShovel(bool cancel = false) { }
+    /// <summary>A press swings: the hit lands at once, then the shovel recovers before the next swing.</summary>
+    public override void ItemActivate(bool used, bool buttonDown = true)
+    {
+        if (buttonDown && !reelingUp) StartCoroutine(reelUpShovel());
+    }
+
+    private System.Collections.IEnumerator reelUpShovel()
+    {
+        reelingUp = true;
+        ReelUpSFXClientRpc();
+        HitShovel();
+        yield return new WaitForSeconds(0.3f);
+        reelingUp = false;
+    }
+
+    public void ReelUpSFXClientRpc() { }
+
+    /// <summary>Hits each enemy in a short sphere cast along the holder's view.</summary>
+    public void HitShovel(bool cancel = false)
+    {
+        if (cancel || playerHeldBy == null || playerHeldBy.gameplayCamera == null) return;
+        Transform eye = playerHeldBy.gameplayCamera.transform;
+        HashSet<EnemyAI> hit = new HashSet<EnemyAI>();
+        foreach (RaycastHit h in Physics.SphereCastAll(eye.position, 0.8f, eye.forward, 1.5f))
+        {
+            EnemyAI enemy = h.collider.GetComponentInParent<EnemyAI>();
+            if (enemy != null && hit.Add(enemy)) enemy.HitEnemyOnLocalClient(1, eye.forward, playerHeldBy, true, 1);
+        }
+    }
+}
+
+public class StunGrenadeItem : GrabbableObject
+{
+    public AnimationCurve grenadeFallCurve;
+    public AnimationCurve grenadeVerticalFallCurve;
+    public AnimationCurve grenadeVerticalFallCurveNoBounce;
 }
 
 public class ShotgunItem : GrabbableObject

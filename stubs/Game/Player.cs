@@ -3,11 +3,15 @@
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 
 namespace GameNetcodeStuff
 {
-    public class PlayerControllerB : NetworkBehaviour
+    public class PlayerControllerB : NetworkBehaviour, IVisibleThreat
     {
+        /// <summary>How visible the player is to an enemy looking for threats.</summary>
+        float IVisibleThreat.GetVisibility() => isPlayerDead ? 0f : 1f;
+
         public ulong playerClientId;
         public ulong actualClientId;
         public string playerUsername = "Player";
@@ -20,6 +24,9 @@ namespace GameNetcodeStuff
         public Camera gameplayCamera;
         public float grabDistance = 3f;
         public GrabbableObject currentlyHeldObjectServer;
+        public float carryWeight = 1f;
+        public Transform serverItemHolder;
+        public Transform localItemHolder;
         public GrabbableObject[] ItemSlots = new GrabbableObject[4];
         public int currentItemSlot;
         public bool isHoldingObject;
@@ -66,6 +73,9 @@ namespace GameNetcodeStuff
             if (keyboard.leftShiftKey.wasReleasedThisFrame) Sprint_canceled();
             if (keyboard.leftCtrlKey.wasPressedThisFrame) Crouch_performed();
             if (keyboard.spaceKey.wasPressedThisFrame) Jump_performed();
+            KeyControl[] digits = { keyboard.digit1Key, keyboard.digit2Key, keyboard.digit3Key, keyboard.digit4Key };
+            for (int i = 0; i < digits.Length; i++) if (digits[i].wasPressedThisFrame) SwitchToItemSlot(i);
+            if (mouse != null && mouse.scroll.ReadValue().y != 0f) ScrollMouse_performed();
             moveInputVector = disableMoveInput ? Vector2.zero : new Vector2((keyboard.dKey.isPressed ? 1f : 0f) - (keyboard.aKey.isPressed ? 1f : 0f), (keyboard.wKey.isPressed ? 1f : 0f) - (keyboard.sKey.isPressed ? 1f : 0f));
             if (thisController != null && thisController.enabled)
                 thisController.Move(transform.rotation * new Vector3(moveInputVector.x, 0f, moveInputVector.y) * (movementSpeed * (isSprinting ? 2.25f : 1f) * Time.deltaTime));
@@ -78,6 +88,24 @@ namespace GameNetcodeStuff
         }
 
         private void Sprint_performed() { isSprinting = true; }
+
+        // The game's other input actions; no key of the stand-in reaches them.
+        private void OpenMenu_performed() { }
+        /// <summary>The wheel steps to the next slot (down) or the previous one (up).</summary>
+        private void ScrollMouse_performed()
+        {
+            if (inTerminalMenu || isTypingChat) return;
+            SwitchToItemSlot((currentItemSlot + (Mouse.current.scroll.ReadValue().y > 0f ? ItemSlots.Length - 1 : 1)) % ItemSlots.Length);
+        }
+        private void Emote1_performed() { }
+        private void Emote2_performed() { }
+        private void ItemSecondaryUse_performed() { }
+        private void ItemTertiaryUse_performed() { }
+        private void QEItemInteract_performed() { }
+        private void InspectItem_performed() { }
+        private void UseUtilitySlot_performed() { }
+        private void SpeedCheat_performed() { }
+        private void SetFreeCamera_performed() { }
 
         private void Sprint_canceled() { isSprinting = false; }
 
@@ -119,6 +147,7 @@ namespace GameNetcodeStuff
             isHoldingObject = true;
             item.isHeld = true;
             item.playerHeldBy = this;
+            carryWeight += Weight(item);
             item.EnablePhysics(false);
             item.GrabItem();
         }
@@ -148,7 +177,39 @@ namespace GameNetcodeStuff
         public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true)
         {
             health -= damageNumber;
-            if (health <= 0) { health = 0; isPlayerDead = true; }
+            if (health <= 0) { health = 0; KillPlayer(Vector3.zero); }
+        }
+
+        public void KillPlayer(Vector3 bodyVelocity)
+        {
+            isPlayerDead = true;
+        }
+
+        /// <summary>Lets go of every item in the slots: each falls to the floor below the player.</summary>
+        public void DropAllHeldItems(bool itemsFall = true, bool disconnecting = false, bool isInShip = false, bool isInElevator = false, Vector3 slot1Position = default, Vector3 slot2Position = default, Vector3 slot3Position = default, Vector3 slot4Position = default, Vector3 utilitySlotPosition = default)
+        {
+            for (int i = 0; i < ItemSlots.Length; i++)
+            {
+                GrabbableObject item = ItemSlots[i];
+                if (item == null) continue;
+                ItemSlots[i] = null;
+                carryWeight -= Weight(item);
+                item.isPocketed = false;
+                item.EnableItemMeshes(true);
+                item.DiscardItem();
+                item.EnablePhysics(true);
+                DropToFloor(item);
+            }
+            currentlyHeldObjectServer = null;
+            isHoldingObject = false;
+        }
+
+        private void DropToFloor(GrabbableObject item)
+        {
+            Vector3 from = transform.position + transform.forward * 0.5f + Vector3.up;
+            item.transform.position = transform.position;
+            foreach (RaycastHit hit in System.Linq.Enumerable.OrderBy(Physics.RaycastAll(from, Vector3.down, 30f, ~0, QueryTriggerInteraction.Ignore), h => h.distance))
+                if (!hit.transform.IsChildOf(item.transform)) { item.transform.position = hit.point; break; }
         }
 
         /// <summary>Makes the slot current: its item is held, the one before goes to the pocket.</summary>
@@ -168,6 +229,20 @@ namespace GameNetcodeStuff
             currentlyHeldObjectServer.EnableItemMeshes(true);
         }
 
+        /// <summary>What an item adds to the carried weight (its weight above 1).</summary>
+        private static float Weight(GrabbableObject item) => item.itemProperties != null ? Mathf.Clamp(item.itemProperties.weight - 1f, 0f, 10f) : 0f;
+
+        /// <summary>Destroys the item in the slot, as when it is sold or used up.</summary>
+        public void DestroyItemInSlotAndSync(int itemSlot)
+        {
+            GrabbableObject item = ItemSlots[itemSlot];
+            if (item == null) return;
+            ItemSlots[itemSlot] = null;
+            carryWeight -= Weight(item);
+            if (item == currentlyHeldObjectServer) { currentlyHeldObjectServer = null; isHoldingObject = false; }
+            Destroy(item.gameObject);
+        }
+
         /// <summary>Lets go of the held item: placed at placePosition, or dropped to the floor below.</summary>
         public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default, bool matchRotationOfParent = true)
         {
@@ -176,16 +251,11 @@ namespace GameNetcodeStuff
             ItemSlots[currentItemSlot] = null;
             currentlyHeldObjectServer = null;
             isHoldingObject = false;
+            carryWeight -= Weight(item);
             item.DiscardItem();
             item.EnablePhysics(true);
             if (placeObject) item.transform.position = placePosition;
-            else
-            {
-                Vector3 from = transform.position + transform.forward * 0.5f + Vector3.up;
-                item.transform.position = transform.position;
-                foreach (RaycastHit hit in System.Linq.Enumerable.OrderBy(Physics.RaycastAll(from, Vector3.down, 30f, ~0, QueryTriggerInteraction.Ignore), h => h.distance))
-                    if (!hit.transform.IsChildOf(item.transform)) { item.transform.position = hit.point; break; }
-            }
+            else DropToFloor(item);
         }
     }
 }

@@ -20,10 +20,14 @@ public class StartOfRound : NetworkBehaviour
     public bool shipIsLeaving;
     public bool beganLoadingNewLevel;
     public bool hangarDoorsClosed;
+    public Camera activeCamera;
 
     private void Awake() { Instance = this; }
 
     private void LateUpdate() { }
+
+    /// <summary>Spawns the saved ship items; in the stand-in they stay where they are.</summary>
+    public void LoadShipGrabbableItems() { }
 }
 
 /// <summary>The company's counter where scrap is sold.</summary>
@@ -64,6 +68,22 @@ public class GameNetworkManager : MonoBehaviour
 
     private void Awake() { Instance = this; }
 
+    /// <summary>Saves the game; the ship's items are part of it.</summary>
+    public void SaveGame() { SaveItemsInShip(); }
+
+    /// <summary>Saves the loose items in the ship: each one's index in the round's item list.</summary>
+    public void SaveItemsInShip()
+    {
+        List<int> ids = new List<int>();
+        List<Item> all = StartOfRound.Instance != null && StartOfRound.Instance.allItemsList != null ? StartOfRound.Instance.allItemsList.itemsList : new List<Item>();
+        foreach (GrabbableObject item in Object.FindObjectsOfType<GrabbableObject>())
+            if (item.isInShipRoom && !item.isHeld && !item.deactivated && all.Contains(item.itemProperties)) ids.Add(all.IndexOf(item.itemProperties));
+        ES3.Save("shipGrabbableItemIDs", ids.ToArray(), currentSaveFileName);
+    }
+
+    /// <summary>Leaves the game; the stand-in has no menu to go back to, so the session stays up.</summary>
+    public void Disconnect() { }
+
     /// <summary>Deletes the save file's keys, as starting a new save does.</summary>
     public void ResetSavedGameValues()
     {
@@ -77,6 +97,7 @@ public class HUDManager : NetworkBehaviour
     private List<ScanNodeProperties> nodesOnScreen = new List<ScanNodeProperties>();
     private const int MaxNodes = 13;
     public UnityEngine.UI.Image[] itemSlotIconFrames = new UnityEngine.UI.Image[0];
+    public UnityEngine.UI.Image[] itemSlotIcons = new UnityEngine.UI.Image[0];
     public TMPro.TextMeshProUGUI tipsPanelHeader;
     public TMPro.TextMeshProUGUI tipsPanelBody;
 

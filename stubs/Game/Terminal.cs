@@ -50,13 +50,24 @@ public class Terminal : MonoBehaviour
     public int playerDefinedAmount = 1;
     public int totalCostOfItems;
 
+    private string typedSentence = "";
+
     /// <summary>Stand-in for the typed sentence: "verb noun [amount]", or an option word of the node on screen.</summary>
     public TerminalNode Submit(string sentence)
     {
-        string[] words = sentence.Trim().ToLowerInvariant().Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
+        typedSentence = sentence;
+        TerminalNode node = ParsePlayerSentence();
+        LoadNewNode(node);
+        return node;
+    }
+
+    /// <summary>The node the typed sentence leads to, or null.</summary>
+    private TerminalNode ParsePlayerSentence()
+    {
+        string[] words = typedSentence.Trim().ToLowerInvariant().Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) return null;
         CompatibleNoun option = currentNode?.terminalOptions?.FirstOrDefault(o => o?.noun != null && o.noun.word == words[0]);
-        if (option != null) { LoadNewNode(option.result); return option.result; }
+        if (option != null) return option.result;
         TerminalKeyword first = Keyword(words[0]);
         if (first == null) return null;
         TerminalKeyword verb = first.isVerb ? first : first.defaultVerb;
@@ -64,9 +75,7 @@ public class Terminal : MonoBehaviour
         int amountAt = first.isVerb ? 2 : 1;
         playerDefinedAmount = words.Length > amountAt && int.TryParse(words[amountAt], out int amount) ? Mathf.Clamp(amount, 1, 10) : 1;
         CompatibleNoun match = verb?.compatibleNouns?.FirstOrDefault(n => n?.noun == noun);
-        if (match == null) return null;
-        LoadNewNode(match.result);
-        return match.result;
+        return match?.result;
     }
 
     private TerminalKeyword Keyword(string word) => terminalNodes.allKeywords.FirstOrDefault(k => k != null && k.word == word);

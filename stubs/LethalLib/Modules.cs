@@ -45,6 +45,8 @@ namespace LethalLib.Modules
         {
             if (price >= 0) shopItem.creditsWorth = price;
             shopItems.Add(new ShopItem { item = shopItem, buyNode1 = buyNode1, buyNode2 = buyNode2, itemInfo = itemInfo, price = shopItem.creditsWorth, registeredName = shopItem.itemName });
+            // Registered items join the game's item list, by which saves name them.
+            if (StartOfRound.Instance != null && StartOfRound.Instance.allItemsList != null && !StartOfRound.Instance.allItemsList.itemsList.Contains(shopItem)) StartOfRound.Instance.allItemsList.itemsList.Add(shopItem);
         }
 
         public static void UpdateShopItemPrice(Item shopItem, int price)

@@ -1,0 +1,426 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using AlnoFen;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+[Collection("game")]
+public class CardboardTests : System.IDisposable
+{
+    private readonly PlayerControllerB player;
+
+    public CardboardTests(GameFixture game)
+    {
+        player = game.Player;
+        Play.StandAt(player, Vector3.zero);
+    }
+
+    /// <summary>Leaves no box owned, worn or lying about, and the player whole.</summary>
+    public void Dispose()
+    {
+        GJCardboard.ResetVirtualBoxesForNewRun();
+        player.DropAllHeldItems();
+        foreach (GrabbableObject box in Object.FindObjectsOfType<GrabbableObject>().Where(GJCardboard.IsCardboard))
+            if (box.NetworkObject.IsSpawned) box.NetworkObject.Despawn(true);
+        player.isPlayerDead = false;
+        player.health = 100;
+        player.Crouch(false);
+        Play.Seconds(0.3f);
+    }
+
+    private static GameObject Box(Vector3 at) => Play.Spawn(GJCardboard.CardboardItem.spawnPrefab, at);
+
+    /// <summary>Lays a box ahead, looks at it and stows it with E; waits out the action cooldown.</summary>
+    private void Stow()
+    {
+        GameObject box = Box(player.transform.position + player.transform.forward * 1.2f);
+        player.gameplayCamera.transform.LookAt(box.transform.position + Vector3.up * 0.6f);
+        Play.Press(Key.E);
+        Play.Seconds(0.25f);
+        player.gameplayCamera.transform.localRotation = Quaternion.identity;
+    }
+
+    private static void Click()
+    {
+        FrameDriver.SetMouseButton(0, true);
+        FrameDriver.Step();
+        FrameDriver.SetMouseButton(0, false);
+        FrameDriver.Step();
+    }
+
+    private bool Selected => GJCardboard.IsBoxSelected(player);
+
+    [Fact]
+    public void TheBoxCostsTwentyFiveAndLiesInTheGroundPose()
+    {
+        Assert.Contains(LethalLib.Modules.Items.shopItems, s => s.item == GJCardboard.CardboardItem && s.price == 25);
+        Terminal terminal = Object.FindObjectOfType<Terminal>();
+        terminal.groupCredits = 100;
+        terminal.Submit("buy cardboard");
+        terminal.Submit("confirm");
+        Assert.Equal(75, terminal.groupCredits);
+
+        Transform visual = Box(new Vector3(3f, 0f, 3f)).transform.Find("Cardboard_Visual");
+        visual.localPosition = Vector3.zero;
+        Play.Seconds(0.1f);
+        Assert.Equal(new Vector3(0f, 0.34f, 0f), visual.localPosition);
+        Assert.Equal(-18f, Mathf.DeltaAngle(0f, visual.localEulerAngles.z), 3);
+        Assert.Equal(0.91f, visual.localScale.x, 3);
+    }
+
+    [Fact]
+    public void EStowsTheBoxInItsOwnSlotThatBackquoteTogglesDigitsAndWheelDeselectAndGDrops()
+    {
+        Stow();
+        Assert.True(GJCardboard.OwnsDedicatedBox(player.actualClientId));
+        Assert.Empty(Object.FindObjectsOfType<GrabbableObject>().Where(GJCardboard.IsCardboard));
+        Assert.True(Selected);
+        RectTransform slot = GameObject.Find("GJ_Cardboard_Separate_BOX_Slot").GetComponent<RectTransform>();
+        Assert.Equal(HUDManager.Instance.itemSlotIconFrames[3].rectTransform.anchoredPosition + new Vector2(52f, 0f), slot.anchoredPosition);
+
+        Play.Press(Key.Backquote);
+        Play.Seconds(0.25f);
+        Assert.False(Selected);
+        Play.Press(Key.Backquote);
+        Play.Seconds(0.25f);
+        Assert.True(Selected);
+        Play.Press(Key.Digit2);
+        Assert.False(Selected);
+        Assert.Equal(1, player.currentItemSlot);
+        Play.Press(Key.Backquote);
+        Play.Seconds(0.25f);
+        FrameDriver.SetScroll(new Vector2(0f, -120f));
+        FrameDriver.Step();
+        Assert.False(Selected);
+        Play.Press(Key.Backquote);
+        Play.Seconds(0.25f);
+
+        Play.Press(Key.G);
+        GrabbableObject dropped = Object.FindObjectsOfType<GrabbableObject>().Single(GJCardboard.IsCardboard);
+        Assert.False(GJCardboard.OwnsDedicatedBox(player.actualClientId));
+        Assert.Equal(0.65f, dropped.transform.position.z, 2);
+        Assert.Equal(0.04f, dropped.transform.position.y, 2);
+        Assert.True(dropped.NetworkObject.IsSpawned);
+    }
+
+    [Fact]
+    public void AClickOnTheGroundPutsTheSelectedBoxOnCrouchedWithoutSprintDroppingWhatIsHeld()
+    {
+        GameObject dog = Play.Spawn(GJDogDollPlugin.DogItem.spawnPrefab, Vector3.forward);
+        try
+        {
+            player.gameplayCamera.transform.LookAt(dog.transform.position + Vector3.up * 0.02f);
+            Play.Press(Key.E);
+            Assert.NotNull(player.ItemSlots[0]);
+            Stow();
+            AudioRecord.Clear();
+            Click();
+            Assert.Null(player.ItemSlots[0]);
+            Assert.False(dog.GetComponent<GrabbableObject>().isHeld);
+            Play.Seconds(0.5f);
+            Assert.True(GJCardboard.IsLocalHidden(player));
+            Assert.True(player.isCrouching);
+            Assert.Contains(AudioRecord.Plays, p => p.clipName == "GJ_Cardboard_cardboard_hide");
+            Play.Press(Key.LeftShift);
+            Assert.False(player.isSprinting);
+            Play.Seconds(0.5f);
+            Assert.Equal(1f, GJCardboard.GetThirdPersonWearProgress(player.actualClientId));
+        }
+        finally { Object.Destroy(dog); }
+    }
+
+    private T Enemy<T>(float z) where T : EnemyAI
+    {
+        GameObject body = new GameObject(typeof(T).Name);
+        body.transform.SetPositionAndRotation(new Vector3(0f, 1f, z), Quaternion.Euler(0f, 180f, 0f));
+        body.AddComponent<NetworkObject>();
+        T enemy = body.AddComponent<T>();
+        enemy.isOutside = true;
+        body.GetComponent<NetworkObject>().Spawn();
+        return enemy;
+    }
+
+    [Fact]
+    public void AWornBoxHidesThePlayerFromEnemiesThatWereNotHostileYetMeleeInReachStillLands()
+    {
+        CrawlerAI calm = Enemy<CrawlerAI>(6f), hostile = Enemy<CrawlerAI>(6f);
+        GiantKiwiAI kiwi = Enemy<GiantKiwiAI>(6f);
+        FlowermanAI bracken = Enemy<FlowermanAI>(6f);
+        RadMechAI oldBird = Enemy<RadMechAI>(6f);
+        PumaAI feiopar = Enemy<PumaAI>(6f);
+        BaboonBirdAI hawk = Enemy<BaboonBirdAI>(6f);
+        EnemyAI[] all = { calm, hostile, kiwi, bracken, oldBird, feiopar, hawk };
+        try
+        {
+            hostile.targetPlayer = bracken.targetPlayer = oldBird.targetPlayer = feiopar.targetPlayer = player;
+            Assert.Same(player, calm.CheckLineOfSightForPlayer());
+            Stow();
+            Click();
+            Play.Seconds(1f);
+
+            Assert.False(calm.PlayerIsTargetable(player));
+            Assert.Null(calm.CheckLineOfSightForPlayer());
+            Assert.Null(calm.CheckLineOfSightForClosestPlayer());
+            Assert.Null(calm.GetClosestPlayer());
+            Assert.Null(calm.GetAllPlayersInLineOfSight());
+            Assert.Same(player, hostile.GetClosestPlayer());
+            Assert.Same(player, kiwi.CheckLineOfSightForPlayer());
+            Assert.Null(bracken.targetPlayer);
+            Assert.Null(oldBird.targetPlayer);
+            Assert.Null(feiopar.targetPlayer);
+            hawk.targetPlayer = player;
+            Play.Seconds(0.1f);
+            Assert.Null(hawk.targetPlayer);
+            Assert.Equal(0f, ((IVisibleThreat)player).GetVisibility());
+
+            Collider body = player.GetComponent<CharacterController>();
+            Assert.Null(calm.MeetsStandardPlayerCollisionConditions(body));
+            calm.transform.position = new Vector3(0f, 0f, 2f);
+            Assert.Same(player, calm.MeetsStandardPlayerCollisionConditions(body));
+        }
+        finally { foreach (EnemyAI enemy in all) Object.Destroy(enemy.gameObject); }
+    }
+
+    private int Pieces => Object.FindObjectsOfType<Transform>().Count(t => t.name == "CardboardBreakPiece");
+
+    [Fact]
+    public void DamageOrDeathBreaksTheWornBoxIntoPieces()
+    {
+        Stow();
+        Click();
+        Play.Seconds(1f);
+        player.DamagePlayer(10);
+        Assert.False(GJCardboard.OwnsDedicatedBox(player.actualClientId));
+        Assert.Equal(6, Pieces);
+        Play.Seconds(3.1f);
+        Assert.Equal(0, Pieces);
+
+        Stow();
+        Click();
+        Play.Seconds(1f);
+        player.DamagePlayer(200);
+        Assert.True(player.isPlayerDead);
+        Assert.False(GJCardboard.OwnsDedicatedBox(player.actualClientId));
+        Assert.Equal(6, Pieces);
+    }
+
+    [Fact]
+    public void OwnedBoxesAreSavedAsShipItemsDroppedOnLeavingAndClearedForANewRun()
+    {
+        GameNetworkManager game = GameNetworkManager.Instance;
+        player.isInHangarShipRoom = true;
+        try
+        {
+            Stow();
+            game.SaveGame();
+            int box = StartOfRound.Instance.allItemsList.itemsList.IndexOf(GJCardboard.CardboardItem);
+            Assert.Single(ES3.Load<int[]>("shipGrabbableItemIDs", game.currentSaveFileName), box);
+            Assert.Contains("box=1", Play.Log());
+            Assert.Empty(Object.FindObjectsOfType<GrabbableObject>().Where(GJCardboard.IsCardboard));
+            Assert.True(GJCardboard.OwnsDedicatedBox(player.actualClientId));
+
+            game.Disconnect();
+            Assert.False(GJCardboard.OwnsDedicatedBox(player.actualClientId));
+            GrabbableObject left = Object.FindObjectsOfType<GrabbableObject>().Single(GJCardboard.IsCardboard);
+            Assert.True(left.isInShipRoom);
+            game.Disconnect();
+            Assert.Single(Object.FindObjectsOfType<GrabbableObject>().Where(GJCardboard.IsCardboard));
+            left.NetworkObject.Despawn(true);
+            Play.Seconds(0.1f);
+
+            Stow();
+            Assert.True(GJCardboard.OwnsDedicatedBox(player.actualClientId));
+            game.ResetSavedGameValues();
+            Assert.False(GJCardboard.OwnsDedicatedBox(player.actualClientId));
+        }
+        finally { player.isInHangarShipRoom = false; }
+    }
+
+    private static string Config(string name) => Path.Combine(BepInEx.Paths.ConfigPath, "gj.items.cardboard." + name + ".cfg");
+
+    /// <summary>What a restart does: the file is read again on the next use.</summary>
+    private static void Reload(System.Type type, string flag) =>
+        type.GetField(flag, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+
+    [Fact]
+    public void F6OpensTheEditorsWhoseKeysAndTypedNumbersMoveValuesThatF8SavesForAReload()
+    {
+        Stow();
+        Vector3 ready = GJCardboardNativeArms.ReadBoxPosition(0);
+        try
+        {
+            Play.Press(Key.F6);
+            Assert.True(GJCardboardNativeArms.IsCalibrationOpen);
+            Assert.True(GuiRecord.Contains("종이박스 정밀 조절 · 1인칭"));
+            Play.Press(Key.F7);
+            Play.Press(Key.F7);
+            Assert.True(GuiRecord.Contains("선택: 상자 위치"));
+            Play.Press(Key.RightArrow);
+            Assert.Equal(ready.x + 0.025f, GJCardboardNativeArms.ReadBoxPosition(0).x, 4);
+            GuiRecord.QueueTextInput((ready.x + 0.025f).ToString("F4", System.Globalization.CultureInfo.InvariantCulture), "0.3");
+            Play.Seconds(0.1f);
+            Assert.Equal(0.3f, GJCardboardNativeArms.ReadBoxPosition(0).x, 4);
+            Play.Press(Key.F8);
+            GJCardboardNativeArms.WriteBoxPosition(0, ready);
+            Reload(typeof(GJCardboardNativeArms), "calibrationLoaded");
+            Assert.Equal(0.3f, GJCardboardNativeArms.ReadBoxPosition(0).x, 4);
+
+            Play.Press(Key.F5);
+            Assert.True(GuiRecord.Contains("종이박스 정밀 조절 · 3인칭 거울"));
+            Play.Press(Key.F8);
+            Assert.True(File.Exists(Config("thirdperson")));
+            Play.Press(Key.F6);
+            Assert.False(GJCardboardNativeArms.IsCalibrationOpen);
+
+            Play.Press(Key.G);
+            Transform visual = Object.FindObjectsOfType<GrabbableObject>().Single(GJCardboard.IsCardboard).transform.Find("Cardboard_Visual");
+            Play.Press(Key.F6);
+            Assert.True(GuiRecord.Contains("종이박스 정밀 조절 · 바닥"));
+            Play.Press(Key.PageUp);
+            Play.Seconds(0.1f);
+            Assert.Equal(0.365f, visual.localPosition.y, 4);
+            Play.Press(Key.F8);
+            Play.Press(Key.Backspace);
+            Reload(typeof(GJCardboardGround), "loaded");
+            Play.Seconds(0.1f);
+            Assert.Equal(0.365f, visual.localPosition.y, 4);
+            Play.Press(Key.Backspace);
+            Play.Press(Key.F6);
+        }
+        finally
+        {
+            GJCardboardNativeArms.CloseCalibration();
+            GJCardboardNativeArms.WriteBoxPosition(0, ready);
+            foreach (string name in new[] { "nativehands", "thirdperson", "ground" }) File.Delete(Config(name));
+        }
+    }
+
+    /// <summary>A suit whose visor glass carries the five landmarks the visor fit looks for.</summary>
+    private static Mesh Suit()
+    {
+        System.Reflection.BindingFlags hidden = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+        Mesh suit = new Mesh { name = "Suit", vertices = (Vector3[])typeof(GJCardboardVisor).GetField("LensReference", hidden).GetValue(null) };
+        suit.uv = (Vector2[])typeof(GJCardboardVisor).GetField("LensUv", hidden).GetValue(null);
+        suit.triangles = new[] { 0, 1, 2, 1, 3, 2, 0, 4, 1, 0, 2, 3 };
+        return suit;
+    }
+
+    /// <summary>
+    /// A player model as the game's is rigged, with the game's bone names: spine, spine.004 (the head), arm.L_upper,
+    /// arm.L_lower, hand.L with finger1.L..finger5.L and their .001 tips, the same for R.
+    /// </summary>
+    private static SkinnedMeshRenderer Rig(Transform parent, string name, Vector3 at)
+    {
+        GameObject model = new GameObject(name) { layer = parent.gameObject.layer };
+        model.transform.SetParent(parent, false);
+        model.transform.localPosition = at;
+        Transform spine = Bone("spine", model.transform, new Vector3(0f, 1.1f, 0f));
+        List<Transform> bones = new List<Transform> { spine, Bone("spine.004", spine, new Vector3(0f, 0.45f, 0f)) };
+        foreach (string side in new[] { "L", "R" })
+        {
+            Transform upper = Bone("arm." + side + "_upper", spine, new Vector3(side == "L" ? -0.2f : 0.2f, 0.3f, 0f));
+            Transform lower = Bone("arm." + side + "_lower", upper, new Vector3(0f, -0.28f, 0f));
+            Transform hand = Bone("hand." + side, lower, new Vector3(0f, -0.25f, 0f));
+            bones.AddRange(new[] { upper, lower, hand });
+            for (int f = 1; f <= 5; f++)
+            {
+                Transform finger = Bone("finger" + f + "." + side, hand, new Vector3(0.02f * (f - 3), -0.06f, 0f));
+                bones.Add(finger);
+                bones.Add(Bone(finger.name + ".001", finger, new Vector3(0f, -0.03f, 0f)));
+            }
+        }
+        SkinnedMeshRenderer skin = model.AddComponent<SkinnedMeshRenderer>();
+        skin.sharedMesh = new Mesh { name = name, vertices = new[] { Vector3.zero, Vector3.up, Vector3.right }, triangles = new[] { 0, 1, 2 } };
+        skin.bones = bones.ToArray();
+        skin.rootBone = spine;
+        return skin;
+    }
+
+    private static Transform Bone(string name, Transform parent, Vector3 at)
+    {
+        Transform bone = new GameObject(name).transform;
+        bone.SetParent(parent, false);
+        bone.localPosition = at;
+        return bone;
+    }
+
+    [Fact]
+    public void TheArmsHoldTheBoxOthersSeeItOnTheWearerAndTheVisorShowsInside()
+    {
+        player.thisPlayerModel = Rig(player.transform, "ScavengerModel", Vector3.zero);
+        player.thisPlayerModelArms = Rig(player.gameplayCamera.transform, "ScavengerModelArms", new Vector3(0f, -1.6f, 0.2f));
+        Camera other = new GameObject("OtherPlayerCamera").AddComponent<Camera>();
+        other.transform.position = new Vector3(0f, 1.6f, 4f);
+        bool? boxSeen = null, visorSeen = null;
+        Camera.CameraCallback look = cam =>
+        {
+            if (cam != other) return;
+            boxSeen = !GameObject.Find("Real3PBox_Mesh").GetComponent<MeshRenderer>().forceRenderingOff;
+            GameObject visor = GameObject.Find("GJ_Original_LethalCompany_Visor_InsideHandle");
+            visorSeen = visor != null && visor.GetComponent<MeshRenderer>().enabled && !visor.GetComponent<MeshRenderer>().forceRenderingOff;
+        };
+        Camera.onPreRender += look;
+        try
+        {
+            player.thisPlayerModel.sharedMesh = Suit();
+            Stow();
+            Assert.NotNull(GameObject.Find("GJ_ORIGINAL_LethalCompany_ArmsSkinRig_BOX"));
+            Assert.Contains("both rim contacts active", Play.Log());
+            Assert.True(boxSeen);
+            Assert.False(visorSeen);
+            Assert.True(GameObject.Find("Real3PBox_Mesh").GetComponent<MeshRenderer>().forceRenderingOff);
+
+            Click();
+            Play.Seconds(1f);
+            Assert.True(player.thisPlayerModel.forceRenderingOff);
+            Assert.True(boxSeen);
+            Assert.True(visorSeen);
+        }
+        finally
+        {
+            Camera.onPreRender -= look;
+            Object.Destroy(other.gameObject);
+            GJCardboard.ResetVirtualBoxesForNewRun();
+            Play.Seconds(0.1f);
+            Object.Destroy(player.thisPlayerModel.gameObject);
+            Object.Destroy(player.thisPlayerModelArms.gameObject);
+            player.thisPlayerModel = player.thisPlayerModelArms = null;
+        }
+    }
+
+    [Fact]
+    public void ASecondBoxIsHeldAsAnItemThatAClickWearsAndAHitOnlyTakesOff()
+    {
+        Stow();
+        GameObject second = Box(player.transform.position + player.transform.forward * 1.2f);
+        player.gameplayCamera.transform.LookAt(second.transform.position + Vector3.up * 0.6f);
+        Play.Press(Key.E);
+        Assert.Same(second.GetComponent<GrabbableObject>(), player.currentlyHeldObjectServer);
+        Play.Press(Key.Backquote);
+        Play.Seconds(0.25f);
+        Click();
+        Play.Seconds(0.5f);
+        Assert.True(GJCardboard.IsRegularBoxHidden(player));
+        Assert.True(player.isCrouching);
+        player.DamagePlayer(10);
+        Assert.False(GJCardboard.IsRegularBoxHidden(player));
+        Assert.Same(second.GetComponent<GrabbableObject>(), player.currentlyHeldObjectServer);
+        Assert.True(GJCardboard.OwnsDedicatedBox(player.actualClientId));
+    }
+
+    [Fact]
+    public void TheBoxIsNotPutOnInTheAir()
+    {
+        Stow();
+        FrameDriver.SetKey(Key.Space, true);
+        Click();
+        FrameDriver.SetKey(Key.Space, false);
+        Play.Seconds(0.5f);
+        Assert.False(GJCardboard.IsLocalConcealing(player));
+        Assert.False(player.isCrouching);
+    }
+}

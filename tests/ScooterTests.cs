@@ -1,0 +1,477 @@
+using System.Linq;
+using GameNetcodeStuff;
+using Unity.Collections;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using VelriTra;
+using Xunit;
+
+[Collection("game")]
+public class ScooterTests : System.IDisposable
+{
+    private readonly PlayerControllerB player;
+
+    public ScooterTests(GameFixture game)
+    {
+        player = game.Player;
+        Play.StandAt(player, Vector3.zero);
+        Play.English(true);
+    }
+
+    public void Dispose() => Play.English(false);
+
+    private static ScooterItem Spawn(Vector3 at) => Play.Spawn(ScooterPlugin.Prefab, at).GetComponent<ScooterItem>();
+
+    private static void Remove(ScooterItem scooter)
+    {
+        scooter.NetworkObject.Despawn();
+        Play.Seconds(0.3f);
+    }
+
+    /// <summary>Stands 2.2 m behind the scooter, looks at one of its parts and presses E.</summary>
+    private void Ride(ScooterItem scooter, string part = "Deck")
+    {
+        Play.StandAt(player, scooter.transform.position - scooter.transform.forward * 2.2f, scooter.transform.eulerAngles.y);
+        player.gameplayCamera.transform.LookAt(scooter.transform.Find("ScooterRideInteraction_" + part).position);
+        Play.Seconds(0.3f);
+        Play.Press(Key.E);
+    }
+
+    private static void Click()
+    {
+        FrameDriver.SetMouseButton(0, true);
+        FrameDriver.Step();
+        FrameDriver.SetMouseButton(0, false);
+        FrameDriver.Step();
+    }
+
+    private static void Hold(Key key, float seconds)
+    {
+        FrameDriver.SetKey(key, true);
+        Play.Seconds(seconds);
+        FrameDriver.SetKey(key, false);
+    }
+
+    [Fact]
+    public void ScooterIsSoldAtItsPriceWithScanNodeInfoAndTheKoreanShortWord()
+    {
+        Terminal terminal = Object.FindObjectOfType<Terminal>();
+        Play.Seconds(2.1f);
+        TerminalNode order = terminal.Submit("buy " + ScooterPlugin.Definition.itemName);
+        Assert.Equal(ScooterPlugin.Price.Value, order.itemCost);
+        Assert.Same(order, terminal.Submit("buy 전동"));
+        Assert.StartsWith(ScooterPlugin.Localized("전동킥보드\n파란색 / 핑크색", "Electric Scooter\nRandom Blue / Pink"), terminal.Submit("info 전동").displayText);
+        ScanNodeProperties scan = ScooterPlugin.Prefab.GetComponentInChildren<ScanNodeProperties>(true);
+        Assert.Equal(ScooterPlugin.Localized("전동킥보드", "Electric Scooter"), scan.headerText);
+        Assert.Equal(13, scan.maxRange);
+    }
+
+    [Fact]
+    public void EMountsFromEveryPartAndEDeathOrTheFacilityDismountsAndParks()
+    {
+        ScooterItem scooter = Spawn(new Vector3(0f, 0f, 2.5f));
+        foreach (string part in new[] { "Deck", "SteeringPole", "Handlebar" })
+        {
+            Ride(scooter, part);
+            Assert.Same(player, ScooterPlugin.LocalRider);
+            Assert.Equal(0UL, scooter.RiderId);
+            Play.Seconds(0.3f);
+            Play.Press(Key.E);
+            Assert.Null(ScooterPlugin.LocalRider);
+            Assert.Equal(ulong.MaxValue, scooter.RiderId);
+        }
+
+        Ride(scooter);
+        player.DamagePlayer(100);
+        Play.Seconds(0.2f);
+        Assert.Null(ScooterPlugin.LocalRider);
+        Assert.Equal(ulong.MaxValue, scooter.RiderId);
+        player.health = 100;
+        player.isPlayerDead = false;
+
+        Ride(scooter);
+        Vector3 outside = player.transform.position;
+        player.isInsideFactory = true;
+        player.transform.position += Vector3.forward * 30f;
+        Play.Seconds(0.2f);
+        player.isInsideFactory = false;
+        Assert.Null(ScooterPlugin.LocalRider);
+        Assert.True(Vector2.Distance(new Vector2(outside.x, outside.z), new Vector2(scooter.transform.position.x, scooter.transform.position.z)) < 0.3f);
+        Remove(scooter);
+
+        Transform ship = StartOfRound.Instance.elevatorTransform;
+        scooter = Spawn(ship.position + new Vector3(0f, 0f, 1f));
+        Ride(scooter);
+        Play.Seconds(0.3f);
+        Play.Press(Key.E);
+        Assert.True(ScooterPlugin.ParkedInShip[scooter.NetworkObjectId]);
+        Vector3 before = scooter.transform.position;
+        ship.position += new Vector3(3f, 0f, 0f);
+        Play.Seconds(0.1f);
+        ship.position -= new Vector3(3f, 0f, 0f);
+        Assert.Equal(before.x + 3f, scooter.transform.position.x, 2);
+        Remove(scooter);
+    }
+
+    [Fact]
+    public void WAndSDriveReverseSlowerAndSteeringNeedsSpeedWithoutSprintCrouchJumpStepsGrabOrLadder()
+    {
+        ScooterItem scooter = Spawn(new Vector3(0f, 0f, 2.5f));
+        Ride(scooter);
+        Play.Seconds(1f);
+        float yaw = player.transform.eulerAngles.y;
+        Hold(Key.A, 0.5f);
+        Assert.Equal(yaw, player.transform.eulerAngles.y, 1);
+
+        AudioRecord.Clear();
+        Vector3 start = player.transform.position;
+        Hold(Key.W, 2.5f);
+        Vector3 forward = player.transform.position;
+        Hold(Key.W, 1f);
+        float forwardSpeed = (player.transform.position - forward).magnitude;
+        Play.Seconds(1.5f);
+        Hold(Key.S, 2.5f);
+        Vector3 back = player.transform.position;
+        Hold(Key.S, 1f);
+        float reverseSpeed = (player.transform.position - back).magnitude;
+        Assert.Equal(ScooterPlugin.Speed.Value, forwardSpeed, 0);
+        Assert.Equal(ScooterPlugin.Speed.Value * 0.48f, reverseSpeed, 0);
+        Assert.True(Vector3.Dot(player.transform.position - back, player.transform.forward) < 0f);
+
+        Play.Seconds(1f);
+        FrameDriver.SetKey(Key.W, true);
+        FrameDriver.SetKey(Key.D, true);
+        Play.Seconds(1.5f);
+        FrameDriver.SetKey(Key.W, false);
+        FrameDriver.SetKey(Key.D, false);
+        Assert.True(Mathf.DeltaAngle(yaw, player.transform.eulerAngles.y) > 45f);
+
+        float speed = ScooterPlugin.Speed.Value;
+        ScooterPlugin.Speed.Value = 60f;
+        Play.Seconds(0.1f);
+        Assert.Equal(40f, player.movementSpeed);
+        ScooterPlugin.Speed.Value = speed;
+
+        Play.Press(Key.LeftShift);
+        Play.Press(Key.LeftCtrl);
+        Play.Press(Key.Space);
+        Assert.False(player.isSprinting);
+        Assert.False(player.isCrouching);
+        Assert.DoesNotContain(AudioRecord.Plays, p => p.clipName == "PlayerJump" || p.clipName == "Footstep");
+
+        InteractTrigger ladder = new GameObject("Ladder").AddComponent<InteractTrigger>();
+        ladder.isLadder = true;
+        ladder.gameObject.AddComponent<BoxCollider>().isTrigger = true;
+        int climbs = 0;
+        ladder.onInteract.AddListener(_ => climbs++);
+        ladder.transform.position = player.gameplayCamera.transform.position + player.gameplayCamera.transform.forward * 1.5f;
+        Play.Press(Key.E);
+        Assert.Equal(0, climbs);
+        Assert.Null(ScooterPlugin.LocalRider);
+        Object.Destroy(ladder.gameObject);
+
+        Play.Press(Key.Space);
+        Assert.Contains(AudioRecord.Plays, p => p.clipName == "PlayerJump");
+        Remove(scooter);
+    }
+
+    private static byte[] Payload(ulong item, byte value)
+    {
+        using FastBufferWriter w = new FastBufferWriter(16, Allocator.Temp);
+        w.WriteValueSafe(item); w.WriteValueSafe(value);
+        return w.ToArray();
+    }
+
+    [Fact]
+    public void HostPicksAColourAndAnswersSnapshotsTheModelComesFromTheMeshFilePinkIsAPropertyBlockAndPitchFollowsSpeed()
+    {
+        NetworkManager net = NetworkManager.Singleton;
+        net.AddRemoteClient(8);
+        ScooterItem scooter = Spawn(new Vector3(0f, 0f, 2.5f));
+        try
+        {
+            Assert.InRange(scooter.Variant, (byte)0, (byte)1);
+            Assert.Contains(net.CustomMessagingManager.Outbox, m => m.MessageName == ScooterPlugin.VariantName && m.ClientId == 8);
+            net.CustomMessagingManager.Outbox.Clear();
+            net.CustomMessagingManager.DeliverFromClient(8, ScooterPlugin.SnapshotName, new byte[] { 1 });
+            Assert.Equal(new[] { ScooterPlugin.StateName, ScooterPlugin.VariantName }, net.CustomMessagingManager.Outbox.Select(m => m.MessageName).Distinct());
+
+            Transform mesh = scooter.transform.Find("ScooterMesh");
+            MeshRenderer deck = mesh.Find("Deck").GetComponent<MeshRenderer>();
+            Assert.NotNull(mesh.Find("Steering/FrontWheel/FrontWheel").GetComponent<MeshFilter>().sharedMesh);
+            net.CustomMessagingManager.DeliverFromClient(0, ScooterPlugin.VariantName, Payload(scooter.NetworkObjectId, 1));
+            MaterialPropertyBlock block = new MaterialPropertyBlock();
+            deck.GetPropertyBlock(block);
+            Assert.Equal((Color)new Color32(236, 87, 161, 255), block.GetColor(deck.sharedMaterial.HasProperty("_BaseColor") ? "_BaseColor" : "_Color"));
+            Assert.Equal("GJ_Scooter_20_91_207_255", deck.sharedMaterial.name);
+            net.CustomMessagingManager.DeliverFromClient(0, ScooterPlugin.VariantName, Payload(scooter.NetworkObjectId, 0));
+            Assert.False(deck.HasPropertyBlock());
+
+            Ride(scooter);
+            Play.Seconds(1f);
+            AudioSource motor = GameObject.Find("GJ_Scooter_Riding_Visual_Only").GetComponent<AudioSource>();
+            Hold(Key.W, 0.4f);
+            float slow = motor.pitch;
+            Hold(Key.W, 2f);
+            Assert.True(motor.isPlaying);
+            Assert.True(slow < motor.pitch && motor.pitch > 1.05f);
+            Play.Press(Key.E);
+        }
+        finally
+        {
+            net.RemoveRemoteClient(8);
+            net.CustomMessagingManager.Outbox.Clear();
+            Remove(scooter);
+        }
+    }
+
+    private static Transform Bone(Transform parent, string name, Vector3 local)
+    {
+        Transform bone = new GameObject(name).transform;
+        bone.SetParent(parent, false);
+        bone.localPosition = local;
+        return bone;
+    }
+
+    [Fact]
+    public void RiderTakesTheConfiguredStanceWithBlendsFeetOnDeckHandsOnGripsAndThePoseEditorSaves()
+    {
+        Transform rig = Bone(player.transform, "metarig", Vector3.zero);
+        Transform spine = Bone(rig, "spine", new Vector3(0f, 1f, 0f));
+        Transform shoulder = Bone(rig, "shoulder.R", new Vector3(0.15f, 1.45f, 0f));
+        Transform foot = Bone(Bone(Bone(rig, "thigh.L", new Vector3(-0.1f, 0.9f, 0f)), "shin.L", new Vector3(0f, -0.45f, 0f)), "foot.L", new Vector3(0f, -0.4f, 0f));
+        Transform arms = Bone(player.gameplayCamera.transform, "ArmsOnly", Vector3.zero);
+        Transform hand = Bone(Bone(Bone(arms, "arm.L_upper", new Vector3(-0.2f, -0.2f, 0.1f)), "arm.L_lower", new Vector3(0f, -0.25f, 0.05f)), "hand.L", new Vector3(0f, -0.25f, 0.05f));
+        BepInEx.Configuration.ConfigEntry<string> saved = ScooterPlugin.Instance.Config.Bind("Pose.ThirdPerson", "spine", "");
+        ScooterItem scooter = Spawn(new Vector3(0f, 0f, 2.5f));
+        Play.Seconds(0.6f);
+        shoulder.localRotation = Quaternion.Euler(0f, 0f, 50f);
+        Ride(scooter);
+        Play.Press(Key.F6);
+        Assert.True(GuiRecord.Contains(ScooterPlugin.Localized("F7 다음 뼈", "F7 next bone")));
+        saved.Value = "30,0,0";
+        FrameDriver.ClickButton(ScooterPlugin.Localized("저장된 값 복원", "Revert unsaved"));
+        FrameDriver.Step();
+        Play.Press(Key.F6);
+        Play.Seconds(0.3f);
+        float halfway = Quaternion.Angle(Quaternion.identity, spine.localRotation);
+        Play.Seconds(0.7f);
+        Assert.InRange(halfway, 1f, 29f);
+        Assert.Equal(30f, Quaternion.Angle(Quaternion.identity, spine.localRotation), 0);
+        Assert.Equal(0f, Quaternion.Angle(Quaternion.Euler(-4f, -4f, 8f), shoulder.localRotation), 0);
+        Vector3 deck = scooter.RideView.transform.TransformPoint(new Vector3(-0.12f, 0.385f, -0.16f));
+        Assert.True(Vector3.Distance(foot.position, deck) < 0.3f);
+        // The hand on the grip is the merchant plugin's own arm IK now (MerchantTests).
+
+        Play.Press(Key.F6);
+        Play.Press(Key.F9);
+        Assert.Equal(new Vector3(2f, 0f, 0f), ScooterPoseEditor.GetAngle("spine", false));
+        Play.Press(Key.F7);
+        Play.Press(Key.F8);
+        Assert.Equal("2,0,0", saved.Value);
+        Assert.Contains("spine = 2,0,0", System.IO.File.ReadAllText(ScooterPlugin.Instance.Config.ConfigFilePath));
+        Play.Press(Key.F6);
+        Assert.False(ScooterPoseEditor.IsEditing);
+
+        Play.Seconds(0.3f);
+        Play.Press(Key.E);
+        Play.Seconds(0.2f);
+        Assert.NotNull(player.GetComponent<ScooterPose>());
+        Play.Seconds(0.6f);
+        Assert.Null(player.GetComponent<ScooterPose>());
+        Assert.True(Quaternion.Angle(Quaternion.identity, spine.localRotation) < 0.01f);
+        Object.Destroy(rig.gameObject);
+        Object.Destroy(arms.gameObject);
+        Remove(scooter);
+    }
+
+    private sealed class Tool : GrabbableObject
+    {
+        public int uses;
+        public override void ItemActivate(bool used, bool buttonDown = true) { uses++; }
+    }
+
+    private Tool HoldTool()
+    {
+        GameObject template = new GameObject("Tool");
+        template.transform.position = Vector3.down * 50f;
+        template.AddComponent<NetworkObject>();
+        template.AddComponent<Tool>().itemProperties = ScriptableObject.CreateInstance<Item>();
+        template.AddComponent<BoxCollider>();
+        template.AddComponent<MeshRenderer>();
+        Tool tool = (Tool)Play.PickUp(player, Play.Spawn(template, new Vector3(0f, 0f, 1.2f)));
+        Object.Destroy(template);
+        return tool;
+    }
+
+    [Fact]
+    public void Tune058PricesCagesLocalisesNamesSparesTheFoxAndBlocksAndHidesTheHeldItemWhileRiding()
+    {
+        Assert.Equal(SolteDorTune058.ItemTune058Plugin.NewValues, AlneLin.GJCageTrap.Values);
+        Assert.Equal(300, AlneLin.GJCageTrap.Captured[9].maxValue);
+        BepInEx.Configuration.ConfigEntry<string> language = AlnoFen.GJDogDollPlugin.Instance.Config.Bind("General", "Language", "Korean");
+        language.Value = "English";
+        Play.Seconds(0.8f);
+        Assert.Equal(new[] { "Poppy", "Wood Plank", "Cardboard" }, new[] { AlnoFen.GJDogDollPlugin.DogItem.itemName, AlnoFen.WoodPlankSystem.PlankItem.itemName, AlnoFen.GJCardboard.CardboardItem.itemName });
+        language.Value = "Korean";
+        Play.English(false);
+        Play.Seconds(0.8f);
+        Assert.Equal("뽀삐", AlnoFen.GJDogDollPlugin.DogItem.itemName);
+        GameObject wolf = new GameObject("Wolf");
+        Assert.False(AlneLin.GJCageTrap.TrySpecies(wolf.AddComponent<BushWolfEnemy>(), out int kind));
+        Assert.Equal(-1, kind);
+        Object.Destroy(wolf);
+
+        Tool tool = HoldTool();
+        MeshRenderer look = tool.GetComponent<MeshRenderer>();
+        ScooterItem scooter = Spawn(new Vector3(0f, 0f, 2.5f));
+        Ride(scooter);
+        Click();
+        Assert.Equal(0, tool.uses);
+        Assert.False(look.enabled);
+        Assert.True(look.forceRenderingOff);
+        Play.Seconds(0.3f);
+        Play.Press(Key.E);
+        Click();
+        Assert.Equal(1, tool.uses);
+        Assert.True(look.enabled);
+        Assert.False(look.forceRenderingOff);
+        Play.Press(Key.G);
+        tool.NetworkObject.Despawn();
+        Remove(scooter);
+    }
+
+    private Tool HoldToolAndStowBox()
+    {
+        Tool tool = HoldTool();
+        GameObject box = Play.Spawn(AlnoFen.GJCardboard.CardboardItem.spawnPrefab, new Vector3(0f, 0f, 1.2f));
+        player.gameplayCamera.transform.LookAt(box.transform.position + Vector3.up * 0.2f);
+        Play.Press(Key.E);
+        Play.Seconds(0.5f);
+        Assert.True(AlnoFen.GJCardboard.IsBoxSelected(player));
+        return tool;
+    }
+
+    private void ClearItems()
+    {
+        player.Crouch(false);
+        foreach (GrabbableObject item in Object.FindObjectsOfType<GrabbableObject>())
+            if (item is Tool || AlnoFen.GJCardboard.IsCardboard(item)) item.NetworkObject.Despawn();
+        Play.Seconds(0.2f);
+    }
+
+    [Fact]
+    public void Quality059GDropsOnlyTheSelectedBoxAndHidesTheWornBoxWhileRiding()
+    {
+        Tool tool = HoldToolAndStowBox();
+        Renderer[] worn = GameObject.Find("GJ_3P_RealCompanySupplyBox_0").GetComponentsInChildren<Renderer>(true);
+        bool[] before = worn.Select(r => r.forceRenderingOff).ToArray();
+        ScooterItem scooter = Spawn(new Vector3(0f, 0f, 2.5f));
+        Ride(scooter);
+        Play.Seconds(0.2f);
+        Assert.NotEmpty(worn);
+        Assert.All(worn, r => Assert.True(r.forceRenderingOff));
+        Play.Seconds(0.3f);
+        Play.Press(Key.E);
+        Remove(scooter);
+        Assert.Equal(before, worn.Select(r => r.forceRenderingOff));
+
+        Play.Press(Key.G);
+        Play.Seconds(0.3f);
+        Assert.False(AlnoFen.GJCardboard.OwnsDedicatedBox(0));
+        Assert.Same(tool, player.ItemSlots[0]);
+        Assert.True(tool.isHeld);
+        Play.Press(Key.G);
+        ClearItems();
+    }
+
+    [Fact]
+    public void ItemsHeldWhenTheBoxGoesOnDropToTheFloorForEveryoneAndLooseItemsAboardAreSentWithTheShip()
+    {
+        NetworkManager net = NetworkManager.Singleton;
+        net.AddRemoteClient(9);
+        try
+        {
+            Tool tool = HoldToolAndStowBox();
+            Click();
+            Play.Seconds(1f);
+            Assert.False(tool.isHeld);
+            Assert.Null(tool.playerHeldBy);
+            Assert.DoesNotContain(tool, player.ItemSlots);
+            Assert.InRange(tool.GetComponent<Collider>().bounds.min.y, 0.03f, 0.04f);
+            Assert.Contains(net.CustomMessagingManager.Outbox, m => m.MessageName == "soltedor.cardboard.drop.v036.state" && m.ClientId == 9);
+            Click();
+            Play.Seconds(1f);
+            Play.Press(Key.G);
+
+            Transform ship = StartOfRound.Instance.elevatorTransform;
+            tool.transform.position = ship.position + Vector3.up * 0.2f;
+            net.CustomMessagingManager.Outbox.Clear();
+            for (int i = 0; i < 5; i++) { ship.position += Vector3.up * 0.05f; FrameDriver.Step(); }
+            ship.position -= Vector3.up * 0.25f;
+            Assert.Contains(net.CustomMessagingManager.Outbox, m => m.MessageName == "soltedor.ship.floor.v036" && m.ClientId == 9);
+        }
+        finally
+        {
+            net.RemoveRemoteClient(9);
+            net.CustomMessagingManager.Outbox.Clear();
+            ClearItems();
+        }
+    }
+
+    private static byte[] MountRequest(ulong item, bool mount)
+    {
+        using FastBufferWriter w = new FastBufferWriter(24, Allocator.Temp);
+        w.WriteValueSafe(item); w.WriteValueSafe(mount); w.WriteValueSafe(0f);
+        return w.ToArray();
+    }
+
+    [Fact]
+    public void HostRefusesMountsOutOfAreaOutOfReachOnATakenScooterOrASecondScooter()
+    {
+        NetworkManager net = NetworkManager.Singleton;
+        net.AddRemoteClient(7);
+        PlayerControllerB guest = new GameObject("Guest").AddComponent<PlayerControllerB>();
+        guest.actualClientId = 7;
+        PlayerControllerB[] players = StartOfRound.Instance.allPlayerScripts;
+        StartOfRound.Instance.allPlayerScripts = new[] { player, guest };
+        ScooterItem a = Spawn(new Vector3(0f, 0f, 2.5f)), b = Spawn(new Vector3(3f, 0f, 2.5f));
+        try
+        {
+            void Ask(ScooterItem s, bool mount) => net.CustomMessagingManager.DeliverFromClient(7, ScooterPlugin.RequestName, MountRequest(s.NetworkObjectId, mount));
+            guest.transform.position = new Vector3(1.5f, 0f, 0f);
+            guest.isInsideFactory = true;
+            Ask(a, true);
+            Assert.Equal(ulong.MaxValue, a.RiderId);
+            guest.isInsideFactory = false;
+            guest.transform.position = new Vector3(1.5f, 0f, -10f);
+            Ask(a, true);
+            Assert.Equal(ulong.MaxValue, a.RiderId);
+
+            guest.transform.position = new Vector3(1.5f, 0f, 0f);
+            Ride(a);
+            Ask(a, true);
+            Assert.Equal(0UL, a.RiderId);
+            Ask(b, true);
+            Assert.Equal(7UL, b.RiderId);
+            Ask(a, false);
+            Assert.Equal(0UL, a.RiderId);
+            Play.Seconds(0.3f);
+            Play.Press(Key.E);
+            Ask(a, true);
+            Assert.Equal(ulong.MaxValue, a.RiderId);
+            Ask(b, false);
+            Assert.Equal(ulong.MaxValue, b.RiderId);
+        }
+        finally
+        {
+            StartOfRound.Instance.allPlayerScripts = players;
+            Object.Destroy(guest.gameObject);
+            net.RemoveRemoteClient(7);
+            net.CustomMessagingManager.Outbox.Clear();
+            Remove(a);
+            Remove(b);
+        }
+    }
+}
