@@ -329,7 +329,8 @@ public class ItemsTests
         terminal.Submit("info 뽀삐");
         Assert.StartsWith("뽀삐: 음악을 재생하고", terminal.currentText);
         terminal.terminalInUse = true;
-        terminal.screenText.text = "* Poppy // Price: $30\n* Wood Plank // Price: $20\n* Cardboard // Price: $25";
+        // The store list prints each item under its current name.
+        terminal.screenText.text = "* " + GJDogDollPlugin.DogItem.itemName + " // Price: $30\n* " + WoodPlankSystem.PlankItem.itemName + " // Price: $20\n* " + GJCardboard.CardboardItem.itemName + " // Price: $25";
         Play.Seconds(0.3f);
         Assert.Equal("* 뽀삐 // 가격: $30\n* 나무판자 // 가격: $20\n* 종이박스 // 가격: $25", terminal.screenText.text);
 

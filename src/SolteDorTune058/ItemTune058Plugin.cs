@@ -144,7 +144,7 @@ namespace SolteDorTune058
                 Item box = BoxType == null ? null : AccessTools.Field(BoxType, "CardboardItem")?.GetValue(null) as Item;
                 SetName(dog, ko ? "뽀삐" : "Poppy");
                 SetName(plank, ko ? "나무판자" : "Wood Plank");
-                SetName(box, ko ? "종이상자" : "Cardboard");
+                SetName(box, ko ? "종이박스" : "Cardboard");
                 if (!_loggedLocal && dog != null && plank != null && box != null)
                 { _loggedLocal = true; Logger.LogInfo("[ELNEVEX STORE KOREAN 058] " + (ko ? "KO" : "EN") + " Poppy=" + dog.itemName + " Plank=" + plank.itemName + " Cardboard=" + box.itemName + "; terminal command words untouched."); }
             }

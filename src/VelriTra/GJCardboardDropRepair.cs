@@ -417,7 +417,7 @@ namespace VelriTra
             catch { }
             string name = item.itemProperties == null ? string.Empty : item.itemProperties.itemName;
             if (!string.IsNullOrEmpty(name))
-                return name.IndexOf("cardboard", StringComparison.OrdinalIgnoreCase) < 0 && name.IndexOf("종이상자", StringComparison.OrdinalIgnoreCase) < 0;
+                return name.IndexOf("cardboard", StringComparison.OrdinalIgnoreCase) < 0 && name.IndexOf("종이박스", StringComparison.OrdinalIgnoreCase) < 0;
             return true;
         }
 
