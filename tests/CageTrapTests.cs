@@ -17,28 +17,12 @@ public class CageTrapTests
         Play.StandAt(player, Vector3.zero);
     }
 
-    /// <summary>Spawns a trap, picks it up and holds the left button over the floor until it stands.</summary>
+    /// <summary>Installs a trap 1.6 m ahead of the spot and lets it settle.</summary>
     private GJCageTrapController Install()
     {
-        GrabbableObject trap = Play.PickUp(player, Play.Spawn(GJCageTrap.TrapItem.spawnPrefab, Vector3.zero));
-        player.gameplayCamera.transform.localRotation = Quaternion.Euler(45f, 0f, 0f);
+        GJCageTrapController cage = Play.InstallCage(player, Vector3.zero);
         Play.Seconds(0.5f);
-        FrameDriver.SetMouseButton(0, true);
-        Play.Seconds(3.2f);
-        FrameDriver.SetMouseButton(0, false);
-        Play.Seconds(0.5f);
-        return trap.GetComponent<GJCageTrapController>();
-    }
-
-    private static EnemyAI Enemy<T>(Vector3 at, int hp) where T : EnemyAI
-    {
-        GameObject body = new GameObject(typeof(T).Name);
-        body.AddComponent<NetworkObject>();
-        T enemy = body.AddComponent<T>();
-        enemy.enemyHP = hp;
-        body.transform.position = at;
-        body.GetComponent<NetworkObject>().Spawn();
-        return enemy;
+        return cage;
     }
 
     [Fact]
@@ -97,10 +81,11 @@ public class CageTrapTests
     public void AnEnemyWithOneHpIsCapturedIntoScrapAndAStrongerOneBreaksOut()
     {
         GJCageTrapController cage = Install();
-        EnemyAI weak = Enemy<CrawlerAI>(cage.transform.position, 1);
+        EnemyAI weak = Play.Enemy(typeof(CrawlerAI), cage.transform.position, 1);
         Play.Seconds(0.3f);
         Assert.Equal(2, cage.Phase);
         Assert.False(weak.enabled);
+        Assert.DoesNotContain(weak, GJCageTrap.ActiveEnemies()); // the merchant plugin drops caged enemies from the list
         Play.Seconds(8.2f);
         Assert.True(cage == null && weak == null);
         CapturedCageController captured = Object.FindObjectsOfType<CapturedCageController>().Single();
@@ -109,9 +94,10 @@ public class CageTrapTests
         Object.Destroy(captured.gameObject);
 
         cage = Install();
-        EnemyAI strong = Enemy<HoarderBugAI>(cage.transform.position, 3);
+        EnemyAI strong = Play.Enemy(typeof(HoarderBugAI), cage.transform.position, 3);
         Play.Seconds(0.3f);
         Assert.Equal(3, cage.Phase);
+        Assert.DoesNotContain(strong, GJCageTrap.ActiveEnemies());
         Play.Seconds(8.2f);
         Assert.Equal(4, cage.Phase);
         Assert.True(cage.transform.Find("GJ_Cage_Animated_Root/Escape_Shard_0").gameObject.activeSelf);
@@ -119,6 +105,7 @@ public class CageTrapTests
         Play.Seconds(1.3f);
         Assert.True(cage == null);
         Assert.Empty(Object.FindObjectsOfType<CapturedCageController>());
+        Assert.Contains(strong, GJCageTrap.ActiveEnemies());
         Object.Destroy(strong.gameObject);
     }
 
@@ -137,7 +124,7 @@ public class CageTrapTests
         type.enemyPrefab = prefab;
 
         GJCageTrapController cage = Install();
-        Enemy<CrawlerAI>(cage.transform.position, 1);
+        Play.Enemy(typeof(CrawlerAI), cage.transform.position, 1);
         Play.Seconds(8.6f);
         CapturedCageController captured = Object.FindObjectsOfType<CapturedCageController>().Single();
         Assert.NotNull(captured.transform.Find("Full_Size_Captured_Cage/ROUND_Cyan_Orb/OriginalVanilla_thumper/Baked_Enemy_Actual_Meshes/Vanilla_Render_Part"));
@@ -197,7 +184,7 @@ public class CageTrapTests
         GJCageTrapController cage = Install();
         // The merchant plugin clicks the Locked clip as placing starts; the capture's own timeline follows.
         AudioRecord.Clear();
-        EnemyAI weak = Enemy<CentipedeAI>(cage.transform.position, 1);
+        EnemyAI weak = Play.Enemy(typeof(CentipedeAI), cage.transform.position, 1);
         Play.Seconds(6.5f);
         Assert.Contains(AudioRecord.Plays, p => p.clip.name == "CageCaptureProgress_059");
         Assert.DoesNotContain(AudioRecord.Plays, p => p.clip.name == "CageCaptureLocked_059");
@@ -207,7 +194,7 @@ public class CageTrapTests
         foreach (CapturedCageController captured in Object.FindObjectsOfType<CapturedCageController>()) Object.Destroy(captured.gameObject);
 
         cage = Install();
-        EnemyAI strong = Enemy<BaboonBirdAI>(cage.transform.position, 4);
+        EnemyAI strong = Play.Enemy(typeof(BaboonBirdAI), cage.transform.position, 4);
         Play.Seconds(8.5f);
         Assert.Contains(AudioRecord.Plays, p => p.clip.name == "GJ_CageBreak_Loud"); // the merchant plugin's louder break
         Play.Seconds(1.3f);

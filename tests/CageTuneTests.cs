@@ -15,31 +15,6 @@ public class CageTuneTests
 
     public CageTuneTests(GameFixture game) { player = game.Player; }
 
-    /// <summary>Stands at the spot, picks up a new trap and, past the input pause, holds the left button until it stands 1.6 m ahead.</summary>
-    private GJCageTrapController Install(Vector3 at)
-    {
-        Play.StandAt(player, at);
-        GrabbableObject trap = Play.PickUp(player, Play.Spawn(GJCageTrap.TrapItem.spawnPrefab, at));
-        player.gameplayCamera.transform.localRotation = Quaternion.Euler(45f, 0f, 0f);
-        Play.Seconds(0.5f);
-        FrameDriver.SetMouseButton(0, true);
-        Play.Seconds(3.2f);
-        FrameDriver.SetMouseButton(0, false);
-        FrameDriver.Step();
-        return trap.GetComponent<GJCageTrapController>();
-    }
-
-    private static EnemyAI Enemy(Type type, Vector3 at, int hp)
-    {
-        GameObject body = new GameObject(type.Name);
-        body.AddComponent<NetworkObject>();
-        EnemyAI enemy = (EnemyAI)body.AddComponent(type);
-        enemy.enemyHP = hp;
-        body.transform.position = at;
-        body.GetComponent<NetworkObject>().Spawn();
-        return enemy;
-    }
-
     /// <summary>A loaded enemy type whose prefab carries one small mesh per named part (path "a/b" nests).</summary>
     private static EnemyType Look(string enemyName, string asset, Type ai, params string[] parts)
     {
@@ -81,8 +56,8 @@ public class CageTuneTests
     [Fact]
     public void AFailedRollHoldsEightSecondsWithPlankThudsAndShakesAndTheEnemyIsRolledAgainOnlyAfterASessionReset()
     {
-        GJCageTrapController cage = Install(new Vector3(20f, 0f, 0f));
-        EnemyAI bug = Enemy(typeof(HoarderBugAI), cage.transform.position, 3);
+        GJCageTrapController cage = Play.InstallCage(player, new Vector3(20f, 0f, 0f));
+        EnemyAI bug = Play.Enemy(typeof(HoarderBugAI), cage.transform.position, 3);
         int rolls = Count("outcome=BREAK OUT ONE_ROLL"), thuds = Count("ESCAPE 1/3 real plank thud");
         StepUntilPhase(cage, 3);
         Transform visuals = cage.transform.Find("GJ_Cage_Animated_Root");
@@ -102,7 +77,7 @@ public class CageTuneTests
         Assert.Equal(rolls + 1, Count("outcome=BREAK OUT ONE_ROLL"));
 
         Play.Seconds(1.3f);
-        GJCageTrapController second = Install(new Vector3(20f, 0f, 0f));
+        GJCageTrapController second = Play.InstallCage(player, new Vector3(20f, 0f, 0f));
         Play.Seconds(0.5f);
         Assert.Equal(1, second.Phase);
         Assert.Equal(rolls + 1, Count("outcome=BREAK OUT ONE_ROLL"));
@@ -122,8 +97,8 @@ public class CageTuneTests
         BoxCollider hitbox = touch.AddComponent<BoxCollider>();
         hitbox.isTrigger = true;
         int health = player.health;
-        GJCageTrapController cage = Install(new Vector3(-20f, 0f, 0f));
-        EnemyAI crawler = Enemy(typeof(CrawlerAI), cage.transform.position + Vector3.forward * 3f, 1);
+        GJCageTrapController cage = Play.InstallCage(player, new Vector3(-20f, 0f, 0f));
+        EnemyAI crawler = Play.Enemy(typeof(CrawlerAI), cage.transform.position + Vector3.forward * 3f, 1);
         crawler.OnCollideWithPlayer(hitbox);
         Assert.Equal(health - 40, player.health);
 
@@ -150,9 +125,9 @@ public class CageTuneTests
         shell.AddComponent<NetworkObject>();
         shell.AddComponent<GrabbableObject>();
         FrameDriver.MakePrefabAsset(shell);
-        GJCageTrapController bugCage = Install(new Vector3(30f, 0f, 0f)), nutCage = Install(new Vector3(33f, 0f, 0f));
-        Enemy(typeof(HoarderBugAI), bugCage.transform.position, 1);
-        NutcrackerEnemyAI nut = (NutcrackerEnemyAI)Enemy(typeof(NutcrackerEnemyAI), nutCage.transform.position, 1);
+        GJCageTrapController bugCage = Play.InstallCage(player, new Vector3(30f, 0f, 0f)), nutCage = Play.InstallCage(player, new Vector3(33f, 0f, 0f));
+        Play.Enemy(typeof(HoarderBugAI), bugCage.transform.position, 1);
+        NutcrackerEnemyAI nut = (NutcrackerEnemyAI)Play.Enemy(typeof(NutcrackerEnemyAI), nutCage.transform.position, 1);
         nut.shotgunShellPrefab = shell;
         GameObject gun = new GameObject("Shotgun");
         gun.AddComponent<NetworkObject>();
@@ -190,8 +165,8 @@ public class CageTuneTests
             typeof(CadaverBloomAI), typeof(PumaAI), typeof(DoublewingAI), typeof(FlowerSnakeEnemy), typeof(SandSpiderAI) };
         int[] species = { 6, 7, 8, 9, 10, 11, 13, 14, 15, 2 };
         Assert.Equal(16, GJCageTrap.Captured.Length);
-        GJCageTrapController[] cages = kinds.Select((_, i) => Install(new Vector3(-15f + 3f * i, 0f, 20f))).ToArray();
-        EnemyAI[] enemies = kinds.Select((k, i) => Enemy(k, cages[i].transform.position, 1)).ToArray();
+        GJCageTrapController[] cages = kinds.Select((_, i) => Play.InstallCage(player, new Vector3(-15f + 3f * i, 0f, 20f))).ToArray();
+        EnemyAI[] enemies = kinds.Select((k, i) => Play.Enemy(k, cages[i].transform.position, 1)).ToArray();
         Play.Seconds(8.5f);
 
         CapturedCageController[] captured = Object.FindObjectsOfType<CapturedCageController>();

@@ -44,14 +44,6 @@ public class CardboardTests : System.IDisposable
         player.gameplayCamera.transform.localRotation = Quaternion.identity;
     }
 
-    private static void Click()
-    {
-        FrameDriver.SetMouseButton(0, true);
-        FrameDriver.Step();
-        FrameDriver.SetMouseButton(0, false);
-        FrameDriver.Step();
-    }
-
     private bool Selected => GJCardboard.IsBoxSelected(player);
 
     [Fact]
@@ -118,7 +110,7 @@ public class CardboardTests : System.IDisposable
             Assert.NotNull(player.ItemSlots[0]);
             Stow();
             AudioRecord.Clear();
-            Click();
+            Play.Click();
             Assert.Null(player.ItemSlots[0]);
             Assert.False(dog.GetComponent<GrabbableObject>().isHeld);
             Play.Seconds(0.5f);
@@ -159,7 +151,7 @@ public class CardboardTests : System.IDisposable
             hostile.targetPlayer = bracken.targetPlayer = oldBird.targetPlayer = feiopar.targetPlayer = player;
             Assert.Same(player, calm.CheckLineOfSightForPlayer());
             Stow();
-            Click();
+            Play.Click();
             Play.Seconds(1f);
 
             Assert.False(calm.PlayerIsTargetable(player));
@@ -191,7 +183,7 @@ public class CardboardTests : System.IDisposable
     public void DamageOrDeathBreaksTheWornBoxIntoPieces()
     {
         Stow();
-        Click();
+        Play.Click();
         Play.Seconds(1f);
         player.DamagePlayer(10);
         Assert.False(GJCardboard.OwnsDedicatedBox(player.actualClientId));
@@ -200,7 +192,7 @@ public class CardboardTests : System.IDisposable
         Assert.Equal(0, Pieces);
 
         Stow();
-        Click();
+        Play.Click();
         Play.Seconds(1f);
         player.DamagePlayer(200);
         Assert.True(player.isPlayerDead);
@@ -309,50 +301,11 @@ public class CardboardTests : System.IDisposable
         return suit;
     }
 
-    /// <summary>
-    /// A player model as the game's is rigged, with the game's bone names: spine, spine.004 (the head), arm.L_upper,
-    /// arm.L_lower, hand.L with finger1.L..finger5.L and their .001 tips, the same for R.
-    /// </summary>
-    private static SkinnedMeshRenderer Rig(Transform parent, string name, Vector3 at)
-    {
-        GameObject model = new GameObject(name) { layer = parent.gameObject.layer };
-        model.transform.SetParent(parent, false);
-        model.transform.localPosition = at;
-        Transform spine = Bone("spine", model.transform, new Vector3(0f, 1.1f, 0f));
-        List<Transform> bones = new List<Transform> { spine, Bone("spine.004", spine, new Vector3(0f, 0.45f, 0f)) };
-        foreach (string side in new[] { "L", "R" })
-        {
-            Transform upper = Bone("arm." + side + "_upper", spine, new Vector3(side == "L" ? -0.2f : 0.2f, 0.3f, 0f));
-            Transform lower = Bone("arm." + side + "_lower", upper, new Vector3(0f, -0.28f, 0f));
-            Transform hand = Bone("hand." + side, lower, new Vector3(0f, -0.25f, 0f));
-            bones.AddRange(new[] { upper, lower, hand });
-            for (int f = 1; f <= 5; f++)
-            {
-                Transform finger = Bone("finger" + f + "." + side, hand, new Vector3(0.02f * (f - 3), -0.06f, 0f));
-                bones.Add(finger);
-                bones.Add(Bone(finger.name + ".001", finger, new Vector3(0f, -0.03f, 0f)));
-            }
-        }
-        SkinnedMeshRenderer skin = model.AddComponent<SkinnedMeshRenderer>();
-        skin.sharedMesh = new Mesh { name = name, vertices = new[] { Vector3.zero, Vector3.up, Vector3.right }, triangles = new[] { 0, 1, 2 } };
-        skin.bones = bones.ToArray();
-        skin.rootBone = spine;
-        return skin;
-    }
-
-    private static Transform Bone(string name, Transform parent, Vector3 at)
-    {
-        Transform bone = new GameObject(name).transform;
-        bone.SetParent(parent, false);
-        bone.localPosition = at;
-        return bone;
-    }
-
     [Fact]
     public void TheArmsHoldTheBoxOthersSeeItOnTheWearerAndTheVisorShowsInside()
     {
-        player.thisPlayerModel = Rig(player.transform, "ScavengerModel", Vector3.zero);
-        player.thisPlayerModelArms = Rig(player.gameplayCamera.transform, "ScavengerModelArms", new Vector3(0f, -1.6f, 0.2f));
+        player.thisPlayerModel = Play.Rig(player.transform, "ScavengerModel", Vector3.zero);
+        player.thisPlayerModelArms = Play.Rig(player.gameplayCamera.transform, "ScavengerModelArms", new Vector3(0f, -1.6f, 0.2f));
         Camera other = new GameObject("OtherPlayerCamera").AddComponent<Camera>();
         other.transform.position = new Vector3(0f, 1.6f, 4f);
         bool? boxSeen = null, visorSeen = null;
@@ -374,7 +327,7 @@ public class CardboardTests : System.IDisposable
             Assert.False(visorSeen);
             Assert.True(GameObject.Find("Real3PBox_Mesh").GetComponent<MeshRenderer>().forceRenderingOff);
 
-            Click();
+            Play.Click();
             Play.Seconds(1f);
             Assert.True(player.thisPlayerModel.forceRenderingOff);
             Assert.True(boxSeen);
@@ -402,7 +355,7 @@ public class CardboardTests : System.IDisposable
         Assert.Same(second.GetComponent<GrabbableObject>(), player.currentlyHeldObjectServer);
         Play.Press(Key.Backquote);
         Play.Seconds(0.25f);
-        Click();
+        Play.Click();
         Play.Seconds(0.5f);
         Assert.True(GJCardboard.IsRegularBoxHidden(player));
         Assert.True(player.isCrouching);
@@ -417,7 +370,7 @@ public class CardboardTests : System.IDisposable
     {
         Stow();
         FrameDriver.SetKey(Key.Space, true);
-        Click();
+        Play.Click();
         FrameDriver.SetKey(Key.Space, false);
         Play.Seconds(0.5f);
         Assert.False(GJCardboard.IsLocalConcealing(player));

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using GameNetcodeStuff;
@@ -26,7 +27,7 @@ public sealed class GameFixture
 public sealed class GameCollection : ICollectionFixture<GameFixture> { }
 
 /// <summary>What the tests do as a player would: stand, look, press and hold.</summary>
-public static class Play
+internal static class Play
 {
     public static void Seconds(float seconds) => FrameDriver.RunFor(seconds);
 
@@ -75,4 +76,101 @@ public static class Play
     }
 
     public static string Log() => string.Join("\n", BepInEx.Logging.Logger.Lines);
+
+    /// <summary>A left click: the button down for one frame, then up for one.</summary>
+    public static void Click()
+    {
+        FrameDriver.SetMouseButton(0, true);
+        FrameDriver.Step();
+        FrameDriver.SetMouseButton(0, false);
+        FrameDriver.Step();
+    }
+
+    /// <summary>Lands at the company, runs the body, then leaves, runs the clean-up, and puts the player back.</summary>
+    public static void AtCompany(PlayerControllerB player, System.Action body, System.Action cleanUp = null)
+    {
+        Vector3 home = player.transform.position;
+        Quaternion look = player.gameplayCamera.transform.localRotation;
+        GameObject company = GameScene.BuildCompany();
+        try
+        {
+            Seconds(0.2f);
+            body();
+        }
+        finally
+        {
+            FrameDriver.SetActiveSceneName("SampleScene");
+            FrameDriver.Step();
+            cleanUp?.Invoke();
+            Object.Destroy(company);
+            StandAt(player, home);
+            player.gameplayCamera.transform.localRotation = look;
+            Seconds(0.4f);
+        }
+    }
+
+    /// <summary>Stands at the spot, picks up a new cage trap and, past the input pause, holds the left button until it stands 1.6 m ahead.</summary>
+    public static AlneLin.GJCageTrapController InstallCage(PlayerControllerB player, Vector3 at)
+    {
+        StandAt(player, at);
+        GrabbableObject trap = PickUp(player, Spawn(AlneLin.GJCageTrap.TrapItem.spawnPrefab, at));
+        player.gameplayCamera.transform.localRotation = Quaternion.Euler(45f, 0f, 0f);
+        Seconds(0.5f);
+        FrameDriver.SetMouseButton(0, true);
+        Seconds(3.2f);
+        FrameDriver.SetMouseButton(0, false);
+        FrameDriver.Step();
+        return trap.GetComponent<AlneLin.GJCageTrapController>();
+    }
+
+    /// <summary>A spawned enemy of the kind with its hit points.</summary>
+    public static EnemyAI Enemy(System.Type kind, Vector3 at, int hp)
+    {
+        GameObject body = new GameObject(kind.Name);
+        body.AddComponent<NetworkObject>();
+        EnemyAI enemy = (EnemyAI)body.AddComponent(kind);
+        enemy.enemyHP = hp;
+        body.transform.position = at;
+        body.GetComponent<NetworkObject>().Spawn();
+        return enemy;
+    }
+
+    public static Transform Bone(Transform parent, string name, Vector3 local)
+    {
+        Transform bone = new GameObject(name).transform;
+        bone.SetParent(parent, false);
+        bone.localPosition = local;
+        return bone;
+    }
+
+    /// <summary>
+    /// A player model as the game's is rigged, with the game's bone names: spine, spine.004 (the head), arm.L_upper,
+    /// arm.L_lower, hand.L with finger1.L..finger5.L and their .001 tips, the same for R.
+    /// </summary>
+    public static SkinnedMeshRenderer Rig(Transform parent, string name, Vector3 at)
+    {
+        GameObject model = new GameObject(name) { layer = parent.gameObject.layer };
+        model.transform.SetParent(parent, false);
+        model.transform.localPosition = at;
+        Transform spine = Bone(model.transform, "spine", new Vector3(0f, 1.1f, 0f));
+        List<Transform> bones = new List<Transform> { spine, Bone(spine, "spine.004", new Vector3(0f, 0.45f, 0f)) };
+        foreach (string side in new[] { "L", "R" })
+        {
+            Transform upper = Bone(spine, "arm." + side + "_upper", new Vector3(side == "L" ? -0.2f : 0.2f, 0.3f, 0f));
+            Transform lower = Bone(upper, "arm." + side + "_lower", new Vector3(0f, -0.28f, 0f));
+            Transform hand = Bone(lower, "hand." + side, new Vector3(0f, -0.25f, 0f));
+            bones.AddRange(new[] { upper, lower, hand });
+            for (int f = 1; f <= 5; f++)
+            {
+                Transform finger = Bone(hand, "finger" + f + "." + side, new Vector3(0.02f * (f - 3), -0.06f, 0f));
+                bones.Add(finger);
+                bones.Add(Bone(finger, finger.name + ".001", new Vector3(0f, -0.03f, 0f)));
+            }
+        }
+        SkinnedMeshRenderer skin = model.AddComponent<SkinnedMeshRenderer>();
+        skin.sharedMesh = new Mesh { name = name, vertices = new[] { Vector3.zero, Vector3.up, Vector3.right }, triangles = new[] { 0, 1, 2 } };
+        skin.bones = bones.ToArray();
+        skin.rootBone = spine;
+        return skin;
+    }
 }

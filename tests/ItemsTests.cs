@@ -26,14 +26,6 @@ public class ItemsTests
         Play.StandAt(player, Vector3.zero);
     }
 
-    private static void Click()
-    {
-        FrameDriver.SetMouseButton(0, true);
-        FrameDriver.Step();
-        FrameDriver.SetMouseButton(0, false);
-        FrameDriver.Step();
-    }
-
     private static GameObject Dog(float charge)
     {
         GameObject dog = Object.Instantiate(GJDogDollPlugin.DogItem.spawnPrefab, new Vector3(2f, 0f, 2f), Quaternion.identity);
@@ -87,7 +79,7 @@ public class ItemsTests
         GrabbableObject plank = Hold(Play.Spawn(WoodPlankSystem.PlankItem.spawnPrefab, Vector3.zero));
         player.gameplayCamera.transform.localRotation = Quaternion.identity;
         Play.Seconds(0.4f);
-        Click();
+        Play.Click();
         return plank;
     }
 
@@ -158,7 +150,7 @@ public class ItemsTests
             Hold(dog);
             player.gameplayCamera.transform.localRotation = Quaternion.identity;
             network.CustomMessagingManager.Outbox.Clear();
-            Click();
+            Play.Click();
             Play.Seconds(1.8f);
             // The merchant plugin throws Poppy the vanilla way: dropped at the aimed spot, 10 m
             // ahead here, with no flight of the doll's own.
@@ -200,13 +192,13 @@ public class ItemsTests
             Play.Press(Key.E);
             Assert.True(Opened(door));
             Play.Seconds(0.4f);
-            Click();
+            Play.Click();
             Assert.Equal("닫힌 문에만 판자를 설치할 수 있습니다.", HUDManager.Instance.tipsPanelBody.text);
             Assert.Same(plank, player.currentlyHeldObjectServer);
             Play.Press(Key.E);
             Play.Seconds(0.4f);
             AudioRecord.Clear();
-            Click();
+            Play.Click();
             Assert.True(door.isLocked && WoodPlankSystem.IsBoarded(door) && Barricade(door) != null);
             Assert.NotNull(GameObject.Find("WoodPlank_ActualHeadStrikes"));
             Play.Seconds(2f);
@@ -243,12 +235,12 @@ public class ItemsTests
             shovel.GetComponent<NetworkObject>().Spawn();
             Hold(shovel);
             player.gameplayCamera.transform.localRotation = Quaternion.identity;
-            Click();
+            Play.Click();
             Play.Seconds(0.5f);
-            Click();
+            Play.Click();
             Assert.True(WoodPlankSystem.IsBoarded(door));
             Play.Seconds(0.5f);
-            Click();
+            Play.Click();
             Assert.False(WoodPlankSystem.IsBoarded(door) || door.isLocked);
             Assert.True(Opened(door) && door.GetComponent<AnimatedObjectTrigger>().boolValue);
             Assert.Equal(2, Object.FindObjectsOfType<Transform>().Count(t => t.name == "WoodPlank_BrokenHalf"));
@@ -308,6 +300,54 @@ public class ItemsTests
             Object.Destroy(door.gameObject);
             Object.Destroy(crawler);
             Object.Destroy(nutcracker);
+            StartOfRound.Instance.shipHasLanded = false;
+        }
+    }
+
+    [Fact]
+    public void TheMerchantsSettingsSetPoppysHearingRangeAndThePlankDurability()
+    {
+        VeltaTec.Settings.Data settings = VeltaTec.Settings.Active;
+        (float range, int durability) = (settings.HearRange, settings.PlankDurability);
+        Ears ears = new GameObject("Ears").AddComponent<Ears>();
+        ears.gameObject.AddComponent<BoxCollider>();
+        ears.transform.position = new Vector3(-6f, 0.5f, 0f);
+        GameObject dog = Dog(1f), nutcracker = new GameObject("Nutcracker");
+        DoorLock door = null;
+        try
+        {
+            settings.HearRange = 5f;
+            Hold(dog);
+            Play.Press(Key.R);
+            Play.Seconds(2f);
+            Assert.Equal(0, ears.heard);
+            settings.HearRange = 7f;
+            Play.Seconds(1.1f);
+            Assert.True(ears.heard > 0);
+            Play.Press(Key.R);
+            player.DiscardHeldObject();
+            Despawn(dog.transform);
+
+            settings.PlankDurability = 1;
+            StartOfRound.Instance.shipHasLanded = true;
+            door = Door();
+            Board();
+            Assert.True(WoodPlankSystem.IsBoarded(door));
+            ShotgunItem gun = nutcracker.AddComponent<ShotgunItem>();
+            nutcracker.transform.position = new Vector3(0f, 0f, 30f);
+            gun.heldByEnemy = nutcracker.AddComponent<NutcrackerEnemyAI>();
+            gun.ShootGun(new Vector3(0f, 1f, 3f), Vector3.back);
+            Assert.False(WoodPlankSystem.IsBoarded(door));
+        }
+        finally
+        {
+            (settings.HearRange, settings.PlankDurability) = (range, durability);
+            player.DiscardHeldObject();
+            Despawn(dog.transform);
+            WoodPlankSystem.ClearBoards();
+            if (door != null) Object.Destroy(door.gameObject);
+            Object.Destroy(nutcracker);
+            Object.Destroy(ears.gameObject);
             StartOfRound.Instance.shipHasLanded = false;
         }
     }
@@ -401,7 +441,7 @@ public class ItemsTests
             near = Door();
             near.twinDoor = twin.AddComponent<DoorLock>();
             Play.Seconds(0.4f);
-            Click();
+            Play.Click();
             Assert.False(WoodPlankSystem.IsBoarded(near) || near.isLocked);
             Assert.Same(plank, player.currentlyHeldObjectServer);
         }

@@ -23,22 +23,15 @@ public class MerchantTests
     /// <summary>Lands at the company, runs the body, then leaves, clears up and starts a new save.</summary>
     private void AtCompany(Action body)
     {
-        GameObject company = GameScene.BuildCompany();
         try
         {
-            Play.Seconds(0.2f);
-            body();
+            Play.AtCompany(player, body, () =>
+            {
+                while (player.currentlyHeldObjectServer != null) player.DestroyItemInSlotAndSync(player.currentItemSlot);
+                foreach (Shovel shovel in Object.FindObjectsOfType<Shovel>()) Object.Destroy(shovel.gameObject);
+            });
         }
-        finally
-        {
-            FrameDriver.SetActiveSceneName("SampleScene");
-            while (player.currentlyHeldObjectServer != null) player.DestroyItemInSlotAndSync(player.currentItemSlot);
-            foreach (Shovel shovel in Object.FindObjectsOfType<Shovel>()) Object.Destroy(shovel.gameObject);
-            Object.Destroy(company);
-            Play.StandAt(player, Vector3.zero);
-            Play.Seconds(0.4f);
-            GameNetworkManager.Instance.ResetSavedGameValues();
-        }
+        finally { GameNetworkManager.Instance.ResetSavedGameValues(); }
     }
 
     /// <summary>A click at a point of the trade window's 1600 x 900 canvas.</summary>
@@ -119,7 +112,7 @@ public class MerchantTests
     }
 
     [Fact]
-    public void EOnTheMerchantOpensTheTradeWindowWithItsPagesAndLocksInputUntilEscDistanceOrDeathCloseIt()
+    public void EOnTheMerchantOpensTheTradeWindowWithItsPagesAndLocksInputUntilEscDistanceDeathOrLeavingCloseIt()
     {
         AtCompany(() =>
         {
@@ -145,6 +138,11 @@ public class MerchantTests
             Assert.False(TradeUI.IsOpen);
             player.health = 100;
             player.isPlayerDead = false;
+            OpenTrade();
+            Assert.True(TradeUI.IsOpen);
+            FrameDriver.SetActiveSceneName("SampleScene");
+            Play.Seconds(0.1f);
+            Assert.False(TradeUI.IsOpen || player.disableMoveInput);
         });
     }
 
@@ -315,6 +313,22 @@ public class MerchantTests
             Settings.Active.On[Settings.Poppy] = true;
             net.RemoveRemoteClient(8);
         }
+    }
+
+    [Fact]
+    public void WithTheMerchantRoomSwitchedOffTheBlueContainerStaysShut()
+    {
+        Settings.Active.On[Settings.Merchant] = false;
+        try
+        {
+            AtCompany(() =>
+            {
+                Assert.True(CompanyShowroomPlugin._instance._showroom == null);
+                Assert.True(Object.FindObjectsOfType<MeshRenderer>().Single(r => r.name == "ShippingContainer").enabled);
+            });
+        }
+        finally { Settings.Active.On[Settings.Merchant] = true; }
+        AtCompany(() => Assert.NotNull(Room));
     }
 
     [Fact]

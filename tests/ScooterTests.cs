@@ -38,14 +38,6 @@ public class ScooterTests : System.IDisposable
         Play.Press(Key.E);
     }
 
-    private static void Click()
-    {
-        FrameDriver.SetMouseButton(0, true);
-        FrameDriver.Step();
-        FrameDriver.SetMouseButton(0, false);
-        FrameDriver.Step();
-    }
-
     private static void Hold(Key key, float seconds)
     {
         FrameDriver.SetKey(key, true);
@@ -226,23 +218,15 @@ public class ScooterTests : System.IDisposable
         }
     }
 
-    private static Transform Bone(Transform parent, string name, Vector3 local)
-    {
-        Transform bone = new GameObject(name).transform;
-        bone.SetParent(parent, false);
-        bone.localPosition = local;
-        return bone;
-    }
-
     [Fact]
     public void RiderTakesTheConfiguredStanceWithBlendsFeetOnDeckHandsOnGripsAndThePoseEditorSaves()
     {
-        Transform rig = Bone(player.transform, "metarig", Vector3.zero);
-        Transform spine = Bone(rig, "spine", new Vector3(0f, 1f, 0f));
-        Transform shoulder = Bone(rig, "shoulder.R", new Vector3(0.15f, 1.45f, 0f));
-        Transform foot = Bone(Bone(Bone(rig, "thigh.L", new Vector3(-0.1f, 0.9f, 0f)), "shin.L", new Vector3(0f, -0.45f, 0f)), "foot.L", new Vector3(0f, -0.4f, 0f));
-        Transform arms = Bone(player.gameplayCamera.transform, "ArmsOnly", Vector3.zero);
-        Transform hand = Bone(Bone(Bone(arms, "arm.L_upper", new Vector3(-0.2f, -0.2f, 0.1f)), "arm.L_lower", new Vector3(0f, -0.25f, 0.05f)), "hand.L", new Vector3(0f, -0.25f, 0.05f));
+        Transform rig = Play.Bone(player.transform, "metarig", Vector3.zero);
+        Transform spine = Play.Bone(rig, "spine", new Vector3(0f, 1f, 0f));
+        Transform shoulder = Play.Bone(rig, "shoulder.R", new Vector3(0.15f, 1.45f, 0f));
+        Transform foot = Play.Bone(Play.Bone(Play.Bone(rig, "thigh.L", new Vector3(-0.1f, 0.9f, 0f)), "shin.L", new Vector3(0f, -0.45f, 0f)), "foot.L", new Vector3(0f, -0.4f, 0f));
+        Transform arms = Play.Bone(player.gameplayCamera.transform, "ArmsOnly", Vector3.zero);
+        Transform hand = Play.Bone(Play.Bone(Play.Bone(arms, "arm.L_upper", new Vector3(-0.2f, -0.2f, 0.1f)), "arm.L_lower", new Vector3(0f, -0.25f, 0.05f)), "hand.L", new Vector3(0f, -0.25f, 0.05f));
         BepInEx.Configuration.ConfigEntry<string> saved = ScooterPlugin.Instance.Config.Bind("Pose.ThirdPerson", "spine", "");
         ScooterItem scooter = Spawn(new Vector3(0f, 0f, 2.5f));
         Play.Seconds(0.6f);
@@ -262,7 +246,7 @@ public class ScooterTests : System.IDisposable
         Assert.Equal(0f, Quaternion.Angle(Quaternion.Euler(-4f, -4f, 8f), shoulder.localRotation), 0);
         Vector3 deck = scooter.RideView.transform.TransformPoint(new Vector3(-0.12f, 0.385f, -0.16f));
         Assert.True(Vector3.Distance(foot.position, deck) < 0.3f);
-        // The hand on the grip is the merchant plugin's own arm IK now (MerchantTests).
+        // The hand on the grip is the merchant plugin's own arm IK now (TheMerchantPutsTheFirstPersonHandsOnTheGrips).
 
         Play.Press(Key.F6);
         Play.Press(Key.F9);
@@ -284,6 +268,33 @@ public class ScooterTests : System.IDisposable
         Object.Destroy(rig.gameObject);
         Object.Destroy(arms.gameObject);
         Remove(scooter);
+    }
+
+    [Fact]
+    public void TheMerchantPutsTheFirstPersonHandsOnTheGrips()
+    {
+        SkinnedMeshRenderer arms = Play.Rig(player.gameplayCamera.transform, "ScavengerModelArms", new Vector3(0f, -1.6f, 0.2f));
+        player.thisPlayerModelArms = arms;
+        Transform left = arms.bones.Single(b => b.name == "hand.L"), right = arms.bones.Single(b => b.name == "hand.R");
+        ScooterItem scooter = Spawn(new Vector3(0f, 0f, 2.5f));
+        try
+        {
+            Ride(scooter);
+            Play.Seconds(1f);
+            ScooterPose pose = player.GetComponent<ScooterPose>();
+            Assert.True(Vector3.Distance(left.position, pose.LeftGrip.position) < 0.04f);
+            Assert.True(Vector3.Distance(right.position, pose.RightGrip.position) < 0.04f);
+            Play.Seconds(0.3f);
+            Play.Press(Key.E);
+            Play.Seconds(1f);
+            Assert.Equal(Quaternion.identity, left.parent.parent.localRotation);
+        }
+        finally
+        {
+            player.thisPlayerModelArms = null;
+            Object.Destroy(arms.gameObject);
+            Remove(scooter);
+        }
     }
 
     private sealed class Tool : GrabbableObject
@@ -327,13 +338,13 @@ public class ScooterTests : System.IDisposable
         MeshRenderer look = tool.GetComponent<MeshRenderer>();
         ScooterItem scooter = Spawn(new Vector3(0f, 0f, 2.5f));
         Ride(scooter);
-        Click();
+        Play.Click();
         Assert.Equal(0, tool.uses);
         Assert.False(look.enabled);
         Assert.True(look.forceRenderingOff);
         Play.Seconds(0.3f);
         Play.Press(Key.E);
-        Click();
+        Play.Click();
         Assert.Equal(1, tool.uses);
         Assert.True(look.enabled);
         Assert.False(look.forceRenderingOff);
@@ -394,14 +405,14 @@ public class ScooterTests : System.IDisposable
         try
         {
             Tool tool = HoldToolAndStowBox();
-            Click();
+            Play.Click();
             Play.Seconds(1f);
             Assert.False(tool.isHeld);
             Assert.Null(tool.playerHeldBy);
             Assert.DoesNotContain(tool, player.ItemSlots);
             Assert.InRange(tool.GetComponent<Collider>().bounds.min.y, 0.03f, 0.04f);
             Assert.Contains(net.CustomMessagingManager.Outbox, m => m.MessageName == "soltedor.cardboard.drop.v036.state" && m.ClientId == 9);
-            Click();
+            Play.Click();
             Play.Seconds(1f);
             Play.Press(Key.G);
 

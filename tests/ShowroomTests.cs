@@ -15,27 +15,7 @@ public class ShowroomTests
     private static CompanyShowroomPlugin Plugin => CompanyShowroomPlugin._instance;
     private static Transform Room => Plugin._showroom.transform;
 
-    /// <summary>Lands at the company, runs the body in the built showroom, then leaves and clears up.</summary>
-    private void AtCompany(System.Action body)
-    {
-        Vector3 home = player.transform.position;
-        Quaternion look = player.gameplayCamera.transform.localRotation;
-        GameObject company = GameScene.BuildCompany();
-        try
-        {
-            Play.Seconds(0.2f);
-            body();
-        }
-        finally
-        {
-            FrameDriver.SetActiveSceneName("SampleScene");
-            FrameDriver.Step();
-            Object.Destroy(company);
-            Play.StandAt(player, home);
-            player.gameplayCamera.transform.localRotation = look;
-            FrameDriver.Step();
-        }
-    }
+    private void AtCompany(System.Action body) => Play.AtCompany(player, body);
 
     private void StandInRoom(Vector3 local, float yaw = 0f) => Play.StandAt(player, Room.TransformPoint(local), Room.eulerAngles.y + yaw);
 
