@@ -16,12 +16,6 @@ namespace BepInEx
 
         private static string _configPath, _bepInExRootPath, _pluginPath;
 
-        internal static string GameRootPath { get { EnsureRoot(); return _root; } }
-
-        internal static string BepInExRootPath { get { EnsureRoot(); return _bepInExRootPath; } }
-
-        internal static string PluginPath { get { EnsureRoot(); return _pluginPath; } }
-
         /// <summary>
         /// Stand-in only (the real loader sets its paths itself while starting the game): points
         /// every path at <paramref name="root"/> as the game folder and creates

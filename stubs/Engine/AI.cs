@@ -14,21 +14,8 @@ namespace UnityEngine.AI
         public bool hit { get; set; }
     }
 
-    public enum NavMeshPathStatus { PathComplete = 0, PathPartial = 1, PathInvalid = 2 }
-    public enum ObstacleAvoidanceType { NoObstacleAvoidance = 0, LowQualityObstacleAvoidance = 1, MedQualityObstacleAvoidance = 2, GoodQualityObstacleAvoidance = 3, HighQualityObstacleAvoidance = 4 }
-
-    public sealed class NavMeshPath
-    {
-        internal Vector3[] m_Corners = new Vector3[0];
-        public Vector3[] corners => (Vector3[])m_Corners.Clone();
-        public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-        public void ClearCorners() { m_Corners = new Vector3[0]; status = NavMeshPathStatus.PathInvalid; }
-    }
-
     public static class NavMesh
     {
-        public const int AllAreas = -1;
-
         /// <summary>Finds the nearest upward-facing collider surface within maxDistance of the point.</summary>
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
@@ -42,17 +29,6 @@ namespace UnityEngine.AI
             }
             return hit.hit;
         }
-        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
-        {
-            path.m_Corners = new[] { sourcePosition, targetPosition };
-            path.status = NavMeshPathStatus.PathComplete;
-            return true;
-        }
-        public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, int areaMask)
-        {
-            hit = new NavMeshHit { position = targetPosition, distance = Vector3.Distance(sourcePosition, targetPosition), hit = false };
-            return false;
-        }
     }
 
     public class NavMeshAgent : Behaviour
@@ -65,37 +41,12 @@ namespace UnityEngine.AI
 
         public float speed { get; set; } = 3.5f;
         public float angularSpeed { get; set; } = 120f;
-        public float acceleration { get; set; } = 8f;
         public float stoppingDistance { get; set; }
-        public bool autoBraking { get; set; } = true;
-        public bool autoRepath { get; set; } = true;
-        public bool autoTraverseOffMeshLink { get; set; } = true;
         public bool updatePosition { get; set; } = true;
         public bool updateRotation { get; set; } = true;
-        public bool updateUpAxis { get; set; } = true;
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public float baseOffset { get; set; }
         public int areaMask { get; set; } = -1;
-        public int agentTypeID { get; set; }
-        public int avoidancePriority { get; set; } = 50;
-        public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
         public Vector3 velocity { get; set; }
-        public Vector3 desiredVelocity => m_HasPath && !m_IsStopped ? (m_Destination - transform.position).normalized * speed : Vector3.zero;
-        public Vector3 nextPosition { get => transform.position; set { if (updatePosition) transform.position = value; } }
-        public Vector3 steeringTarget => m_Destination;
         public bool isOnNavMesh => m_EnabledState;
-        public bool isOnOffMeshLink => false;
-        public bool pathPending => false;
-        public bool hasPath => m_HasPath;
-        public bool isPathStale => false;
-        public NavMeshPathStatus pathStatus => m_HasPath ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathInvalid;
-        public NavMeshPath path
-        {
-            get { NavMeshPath p = new NavMeshPath(); if (m_HasPath) { p.m_Corners = new[] { transform.position, m_Destination }; p.status = NavMeshPathStatus.PathComplete; } return p; }
-            set { if (value != null && value.m_Corners.Length > 0) SetDestination(value.m_Corners[value.m_Corners.Length - 1]); }
-        }
-        public float remainingDistance => m_HasPath ? Vector3.Distance(transform.position, m_Destination) : 0f;
         public bool isStopped
         {
             get => m_IsStopped;
@@ -114,20 +65,12 @@ namespace UnityEngine.AI
             m_HasPath = true;
             return true;
         }
-        public bool SetPath(NavMeshPath path) { this.path = path; return m_HasPath; }
-        public bool CalculatePath(Vector3 targetPosition, NavMeshPath path) => NavMesh.CalculatePath(transform.position, targetPosition, areaMask, path);
-        public void ResetPath() { m_HasPath = false; velocity = Vector3.zero; }
-        public bool Warp(Vector3 newPosition) { transform.position = newPosition; m_HasPath = false; velocity = Vector3.zero; return true; }
-        public void Move(Vector3 offset) { transform.position += offset; }
-        public void CompleteOffMeshLink() { }
-        public bool SamplePathPosition(int areaMask, float maxDistance, out NavMeshHit hit) { hit = new NavMeshHit { position = transform.position }; return false; }
 
         internal static void TickAll(float deltaTime)
         {
             s_Agents.RemoveAll(a => a.m_Destroyed);
             foreach (NavMeshAgent a in s_Agents.ToArray()) a.Tick(deltaTime);
         }
-        internal static void ResetAll() => s_Agents.Clear();
 
         private void Tick(float dt)
         {
@@ -144,12 +87,5 @@ namespace UnityEngine.AI
             if (updateRotation && flat.sqrMagnitude > 1E-6f)
                 transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(flat), angularSpeed * dt);
         }
-    }
-
-    public class NavMeshObstacle : Behaviour
-    {
-        public bool carving { get; set; }
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
     }
 }

@@ -4,10 +4,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
-    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
-    public enum AudioClipLoadType { DecompressOnLoad = 0, CompressedInMemory = 1, Streaming = 2 }
-    public enum AudioVelocityUpdateMode { Auto = 0, Fixed = 1, Dynamic = 2 }
+    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1 }
+    public enum AudioVelocityUpdateMode { Auto = 0 }
 
     public sealed class AudioClip : Object
     {
@@ -16,7 +14,6 @@ namespace UnityEngine
         private bool m_Stream;
 
         public delegate void PCMReaderCallback(float[] data);
-        public delegate void PCMSetPositionCallback(int position);
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -43,13 +40,6 @@ namespace UnityEngine
         public int samples => m_Samples;
         public int channels => m_Channels;
         public int frequency => m_Frequency;
-        public bool ambisonic => false;
-        public bool preloadAudioData => true;
-        public bool loadInBackground => false;
-        public AudioClipLoadType loadType => m_Stream ? AudioClipLoadType.Streaming : AudioClipLoadType.DecompressOnLoad;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
 
         public bool SetData(float[] data, int offsetSamples)
         {
@@ -104,11 +94,9 @@ namespace UnityEngine
     {
         internal AudioClip m_Clip;
         internal float m_Volume = 1f, m_Pitch = 1f;
-        internal bool m_Loop, m_Mute, m_PlayOnAwake = true;
-        internal float m_SpatialBlend, m_Spread, m_PanStereo, m_ReverbZoneMix = 1f, m_DopplerLevel = 1f, m_MinDistance = 1f, m_MaxDistance = 500f;
-        internal int m_Priority = 128;
+        internal bool m_Loop, m_PlayOnAwake = true;
+        internal float m_SpatialBlend, m_Spread, m_DopplerLevel = 1f, m_MinDistance = 1f, m_MaxDistance = 500f;
         internal AudioRolloffMode m_Rolloff = AudioRolloffMode.Logarithmic;
-        internal bool m_BypassEffects, m_BypassListenerEffects, m_BypassReverbZones, m_IgnoreListenerPause, m_IgnoreListenerVolume;
         [NonSerialized] private bool m_Playing, m_Paused;
         [NonSerialized] private float m_StartTime, m_PausedAt;
 
@@ -116,24 +104,13 @@ namespace UnityEngine
         public float volume { get => m_Volume; set => m_Volume = Mathf.Clamp01(value); }
         public float pitch { get => m_Pitch; set => m_Pitch = Mathf.Clamp(value, -3f, 3f); }
         public bool loop { get => m_Loop; set => m_Loop = value; }
-        public bool mute { get => m_Mute; set => m_Mute = value; }
         public bool playOnAwake { get => m_PlayOnAwake; set => m_PlayOnAwake = value; }
         public float spatialBlend { get => m_SpatialBlend; set => m_SpatialBlend = Mathf.Clamp01(value); }
         public float spread { get => m_Spread; set => m_Spread = value; }
-        public float panStereo { get => m_PanStereo; set => m_PanStereo = value; }
-        public float reverbZoneMix { get => m_ReverbZoneMix; set => m_ReverbZoneMix = value; }
         public float dopplerLevel { get => m_DopplerLevel; set => m_DopplerLevel = value; }
         public float minDistance { get => m_MinDistance; set => m_MinDistance = value; }
         public float maxDistance { get => m_MaxDistance; set => m_MaxDistance = value; }
-        public int priority { get => m_Priority; set => m_Priority = value; }
         public AudioRolloffMode rolloffMode { get => m_Rolloff; set => m_Rolloff = value; }
-        public bool bypassEffects { get => m_BypassEffects; set => m_BypassEffects = value; }
-        public bool bypassListenerEffects { get => m_BypassListenerEffects; set => m_BypassListenerEffects = value; }
-        public bool bypassReverbZones { get => m_BypassReverbZones; set => m_BypassReverbZones = value; }
-        public bool ignoreListenerPause { get => m_IgnoreListenerPause; set => m_IgnoreListenerPause = value; }
-        public bool ignoreListenerVolume { get => m_IgnoreListenerVolume; set => m_IgnoreListenerVolume = value; }
-        public AudioVelocityUpdateMode velocityUpdateMode { get; set; }
-        public UnityEngine.Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         private float Elapsed => (m_Paused ? m_PausedAt : Time.unscaledTime) - m_StartTime;
         public bool isPlaying
@@ -145,32 +122,12 @@ namespace UnityEngine
                 return Elapsed * Mathf.Abs(m_Pitch == 0f ? 1f : m_Pitch) < m_Clip.length;
             }
         }
-        public float time
-        {
-            get
-            {
-                if (!m_Playing || m_Clip == null || m_Clip.length <= 0f) return 0f;
-                float t = Elapsed * Mathf.Abs(m_Pitch == 0f ? 1f : m_Pitch);
-                return m_Loop ? t % m_Clip.length : Mathf.Min(t, m_Clip.length);
-            }
-            set { m_StartTime = Time.unscaledTime - value / Mathf.Abs(m_Pitch == 0f ? 1f : m_Pitch); }
-        }
-        public int timeSamples
-        {
-            get => m_Clip != null ? (int)(time * m_Clip.frequency) : 0;
-            set { if (m_Clip != null) time = (float)value / m_Clip.frequency; }
-        }
 
         public void Play()
         {
             if (!m_EnabledState) { Debug.LogWarning("Can not play a disabled audio source"); return; }
             m_Playing = true; m_Paused = false; m_StartTime = Time.unscaledTime;
             AudioRecord.Add(this, m_Clip, 1f, false);
-        }
-        public void PlayDelayed(float delay)
-        {
-            Play();
-            m_StartTime += delay;
         }
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale)
@@ -180,11 +137,6 @@ namespace UnityEngine
             AudioRecord.Add(this, clip, volumeScale, true);
         }
         public void Stop() { m_Playing = false; m_Paused = false; }
-        public void Stop(bool stopOneShots) => Stop();
-        public void Pause() { if (m_Playing && !m_Paused) { m_Paused = true; m_PausedAt = Time.unscaledTime; } }
-        public void UnPause() { if (m_Paused) { m_StartTime += Time.unscaledTime - m_PausedAt; m_Paused = false; } }
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
         {
             if (clip == null) return;
@@ -203,44 +155,11 @@ namespace UnityEngine
         internal override void EngineOnDisable() => Stop();
     }
 
-    public class AudioListener : Behaviour
-    {
-        public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
-        public AudioVelocityUpdateMode velocityUpdateMode { get; set; }
-    }
-
     public class AudioEchoFilter : Behaviour
     {
-        public float delay { get; set; } = 500f;
-        public float decayRatio { get; set; } = 0.5f;
-        public float dryMix { get; set; } = 1f;
-        public float wetMix { get; set; } = 1f;
-    }
-
-    public class AudioLowPassFilter : Behaviour
-    {
-        public float cutoffFrequency { get; set; } = 5000f;
-        public float lowpassResonanceQ { get; set; } = 1f;
-    }
-
-    public class AudioReverbZone : Behaviour
-    {
-        public float minDistance { get; set; } = 10f;
-        public float maxDistance { get; set; } = 15f;
     }
 }
 
 namespace UnityEngine.Audio
 {
-    public class AudioMixer : Object
-    {
-        public bool SetFloat(string name, float value) { m_Values[name] = value; return true; }
-        public bool GetFloat(string name, out float value) => m_Values.TryGetValue(name, out value);
-        private readonly System.Collections.Generic.Dictionary<string, float> m_Values = new System.Collections.Generic.Dictionary<string, float>();
-    }
-    public class AudioMixerGroup : Object
-    {
-        public AudioMixer audioMixer { get; set; }
-    }
 }

@@ -10,37 +10,19 @@ namespace UnityEngine
 {
     public static class Time
     {
-        internal static float s_Time, s_DeltaTime, s_UnscaledTime, s_UnscaledDeltaTime, s_FixedTime, s_FixedUnscaledTime, s_Realtime, s_LevelLoadTime;
+        internal static float s_Time, s_DeltaTime, s_UnscaledTime, s_UnscaledDeltaTime, s_FixedTime, s_FixedUnscaledTime, s_Realtime;
         internal static int s_FrameCount;
         internal static bool s_InFixed;
-        private static float s_TimeScale = 1f, s_FixedDeltaTime = 0.02f, s_MaximumDeltaTime = 0.3333333f;
+        private static float s_TimeScale = 1f, s_FixedDeltaTime = 0.02f;
 
         public static float time => s_InFixed ? s_FixedTime : s_Time;
-        public static double timeAsDouble => time;
         public static float deltaTime => s_InFixed ? s_FixedDeltaTime * (s_TimeScale > 0f ? 1f : 0f) : s_DeltaTime;
         public static float unscaledTime => s_UnscaledTime;
-        public static double unscaledTimeAsDouble => s_UnscaledTime;
         public static float unscaledDeltaTime => s_UnscaledDeltaTime;
-        public static float smoothDeltaTime => s_DeltaTime;
-        public static float fixedTime => s_FixedTime;
-        public static double fixedTimeAsDouble => s_FixedTime;
-        public static float fixedUnscaledTime => s_FixedUnscaledTime;
         public static float fixedDeltaTime { get => s_FixedDeltaTime; set => s_FixedDeltaTime = Mathf.Max(0.0001f, value); }
-        public static float fixedUnscaledDeltaTime => s_FixedDeltaTime;
-        public static float maximumDeltaTime { get => s_MaximumDeltaTime; set => s_MaximumDeltaTime = value; }
         public static float timeScale { get => s_TimeScale; set => s_TimeScale = Mathf.Max(0f, value); }
         public static int frameCount => s_FrameCount;
         public static float realtimeSinceStartup => s_Realtime;
-        public static double realtimeSinceStartupAsDouble => s_Realtime;
-        public static float timeSinceLevelLoad => s_Time - s_LevelLoadTime;
-        public static bool inFixedTimeStep => s_InFixed;
-        public static int captureFramerate { get; set; }
-
-        internal static void ResetState()
-        {
-            s_Time = s_DeltaTime = s_UnscaledTime = s_UnscaledDeltaTime = s_FixedTime = s_FixedUnscaledTime = s_Realtime = s_LevelLoadTime = 0f;
-            s_FrameCount = 0; s_InFixed = false; s_TimeScale = 1f; s_FixedDeltaTime = 0.02f; s_MaximumDeltaTime = 0.3333333f;
-        }
     }
 
     public class YieldInstruction { }
@@ -79,13 +61,11 @@ namespace UnityEngine
     public sealed class WaitUntil : CustomYieldInstruction
     {
         private readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
         public override bool keepWaiting => !m_Predicate();
     }
     public sealed class WaitWhile : CustomYieldInstruction
     {
         private readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
         public override bool keepWaiting => m_Predicate();
     }
 
@@ -111,11 +91,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; } = true;
-        public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-        public event Action<AsyncOperation> completed;
-        internal void Complete() { isDone = true; completed?.Invoke(this); }
     }
 
     /// <summary>
@@ -129,12 +104,10 @@ namespace UnityEngine
         private static readonly List<MonoBehaviour> s_Behaviours = new List<MonoBehaviour>();
         private static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
         private static readonly List<KeyValuePair<Object, float>> s_PendingDestroy = new List<KeyValuePair<Object, float>>();
-        private static readonly List<InvokeEntry> s_Invokes = new List<InvokeEntry>();
         private static long s_Serial;
         private static int s_FixedStep;
         private static int s_Depth;
 
-        private sealed class InvokeEntry { internal MonoBehaviour target; internal string method; internal float due, repeat; }
 
         /// <summary>True while a frame is being run (Destroy is then deferred to the end of the current phase).</summary>
         public static bool InFrame => s_Depth > 0;
@@ -176,7 +149,6 @@ namespace UnityEngine
                 Flush();
                 CallAll(MessageKind.Update);
                 Flush();
-                RunInvokes();
                 RunCoroutines(CoroutinePass.Update);
                 Flush();
                 CallAll(MessageKind.LateUpdate);
@@ -214,42 +186,6 @@ namespace UnityEngine
             while (Time.unscaledTime < end) Step(deltaTime);
         }
 
-        /// <summary>Destroys every live object and clears the engine state (time, input, records, tables, events).</summary>
-        public static void Reset()
-        {
-            s_Depth++;
-            try
-            {
-                foreach (GameObject root in GameObject.SceneRoots()) Object.DestroyNow(root);
-                foreach (Object o in Object.LiveSnapshot()) if (o is GameObject go && go.transform.parent == null) Object.DestroyNow(go);
-                foreach (Object o in Object.LiveSnapshot()) Object.DestroyNow(o);
-            }
-            finally { s_Depth--; }
-            Object.ClearRegistry();
-            s_Behaviours.Clear();
-            s_Coroutines.Clear();
-            s_PendingDestroy.Clear();
-            s_Invokes.Clear();
-            s_FixedStep = 0;
-            Time.ResetState();
-            InputState.ResetState();
-            Cursor.ResetState();
-            GuiRecord.Clear();
-            GUI.ResetState();
-            AudioRecord.Clear();
-            LayerTable.ResetToDefaults();
-            ResourceTable.Clear();
-            Shader.ResetCache();
-            Screen.ResetState();
-            Physics.ResetState();
-            UnityEngine.AI.NavMeshAgent.ResetAll();
-            Random.ResetState();
-            Camera.onPreCull = null; Camera.onPreRender = null; Camera.onPostRender = null;
-            RenderPipelineManager.ResetState();
-            Application.ResetState();
-            UnityEngine.SceneManagement.SceneManager.ResetState("SampleScene");
-        }
-
         // ---- input ----
         /// <summary>Holds or releases a key (Keyboard.current and the legacy Input both read it).</summary>
         public static void SetKey(Key key, bool down) => InputState.SetKey(key, down);
@@ -257,12 +193,7 @@ namespace UnityEngine
         public static void SetMouseButton(int button, bool down) => InputState.SetMouse(button, down);
         /// <summary>Scroll delta reported during the next frame only.</summary>
         public static void SetScroll(Vector2 delta) => InputState.s_Scroll = delta;
-        public static void SetScroll(float y) => InputState.s_Scroll = new Vector2(0f, y);
-        /// <summary>Pointer movement reported during the next frame only.</summary>
-        public static void SetMouseDelta(Vector2 delta) => InputState.s_Delta = delta;
         public static void SetMousePosition(Vector2 position) => InputState.s_Position = position;
-        /// <summary>Releases every key and button.</summary>
-        public static void ReleaseAll() => InputState.ReleaseAll();
         /// <summary>Queues a click on the IMGUI button with this text; GUI.Button with that text returns true once.</summary>
         public static void ClickButton(string buttonText) => GuiRecord.QueueClick(buttonText);
 
@@ -399,27 +330,6 @@ namespace UnityEngine
                 case Coroutine other: return pass == CoroutinePass.Update && other.m_Done;
                 case AsyncOperation op: return pass == CoroutinePass.Update && op.isDone;
                 default: return pass == CoroutinePass.Update && Time.frameCount > co.m_YieldFrame;
-            }
-        }
-
-        // ---- Invoke ----
-        internal static void AddInvoke(MonoBehaviour target, string method, float time, float repeat)
-        {
-            s_Invokes.Add(new InvokeEntry { target = target, method = method, due = Time.s_Time + Mathf.Max(0f, time), repeat = repeat });
-        }
-        internal static void CancelInvoke(MonoBehaviour target, string method) => s_Invokes.RemoveAll(e => e.target == (object)target && (method == null || e.method == method));
-        internal static bool IsInvoking(MonoBehaviour target, string method) => s_Invokes.Exists(e => e.target == (object)target && (method == null || e.method == method));
-        private static void RunInvokes()
-        {
-            foreach (InvokeEntry e in s_Invokes.ToArray())
-            {
-                if (e.target == null) { s_Invokes.Remove(e); continue; }
-                if (Time.s_Time < e.due) continue;
-                if (e.repeat > 0f) e.due += e.repeat; else s_Invokes.Remove(e);
-                MethodInfo m = Messages.Find(e.target.GetType(), e.method);
-                if (m == null) { Debug.LogError("Trying to Invoke method: " + e.target.GetType().Name + "." + e.method + " couldn't be called."); continue; }
-                try { m.Invoke(e.target, null); }
-                catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
             }
         }
 

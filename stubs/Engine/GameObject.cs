@@ -37,7 +37,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
         public int layer { get => m_Layer; set => m_Layer = value; }
         public string tag { get => m_Tag; set => m_Tag = string.IsNullOrEmpty(value) ? "Untagged" : value; }
         public bool CompareTag(string tag) => m_Tag == tag;
@@ -50,8 +49,6 @@ namespace UnityEngine
                 return true;
             }
         }
-        public bool isStatic { get; set; }
-        [Obsolete] public bool active { get => activeInHierarchy; set => SetActive(value); }
 
         internal GameObject RootObject { get { Transform t = m_Transform; while (t.m_Parent != null) t = t.m_Parent; return t.m_GameObject; } }
         internal bool IsInAssetHierarchy => RootObject.m_IsAsset;
@@ -142,24 +139,6 @@ namespace UnityEngine
             foreach (Component c in m_Components) if (!c.m_Destroyed && c.GetType().Name == type) return c;
             return null;
         }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null && !(component is Object o && o == null); }
-        public T[] GetComponents<T>()
-        {
-            List<T> list = new List<T>();
-            foreach (Component c in m_Components) if (!c.m_Destroyed && c is T t) list.Add(t);
-            return list.ToArray();
-        }
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            foreach (Component c in m_Components) if (!c.m_Destroyed && c is T t) results.Add(t);
-        }
-        public Component[] GetComponents(Type type)
-        {
-            List<Component> list = new List<Component>();
-            foreach (Component c in m_Components) if (!c.m_Destroyed && type.IsInstanceOfType(c)) list.Add(c);
-            return list.ToArray();
-        }
 
         private void CollectInChildren(Type type, bool includeInactive, List<Component> into, bool firstOnly)
         {
@@ -182,7 +161,6 @@ namespace UnityEngine
             CollectInChildren(typeof(T), includeInactive, l, true);
             return l.Count > 0 ? (T)(object)l[0] : default;
         }
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
             List<Component> l = new List<Component>();
@@ -197,19 +175,6 @@ namespace UnityEngine
             T[] arr = new T[l.Count];
             for (int i = 0; i < l.Count; i++) arr[i] = (T)(object)l[i];
             return arr;
-        }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponentsInChildren<T>(includeInactive));
-        }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-        public Component[] GetComponentsInChildren(Type type) => GetComponentsInChildren(type, false);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive)
-        {
-            List<Component> l = new List<Component>();
-            CollectInChildren(type, includeInactive, l, false);
-            return l.ToArray();
         }
 
         private List<Component> CollectInParent(Type type, bool includeInactive, bool firstOnly)
@@ -229,20 +194,6 @@ namespace UnityEngine
         {
             var l = CollectInParent(typeof(T), includeInactive, true);
             return l.Count > 0 ? (T)(object)l[0] : default;
-        }
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-        public Component GetComponentInParent(Type type, bool includeInactive)
-        {
-            var l = CollectInParent(type, includeInactive, true);
-            return l.Count > 0 ? l[0] : null;
-        }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var l = CollectInParent(typeof(T), includeInactive, false);
-            T[] arr = new T[l.Count];
-            for (int i = 0; i < l.Count; i++) arr[i] = (T)(object)l[i];
-            return arr;
         }
 
         // ---- statics ----
@@ -266,20 +217,6 @@ namespace UnityEngine
             foreach (Object o in LiveSnapshot())
                 if (o is GameObject go && go.m_Name == name && IsSceneVisible(go, false)) return go;
             return null;
-        }
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (Object o in LiveSnapshot())
-                if (o is GameObject go && go.m_Tag == tag && IsSceneVisible(go, false)) return go;
-            return null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            List<GameObject> l = new List<GameObject>();
-            foreach (Object o in LiveSnapshot())
-                if (o is GameObject go && go.m_Tag == tag && IsSceneVisible(go, false)) l.Add(go);
-            return l.ToArray();
         }
 
         internal static List<GameObject> SceneRoots()
@@ -397,34 +334,18 @@ namespace UnityEngine
 
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject?.m_Transform;
-        public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
-        public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
         internal override string GetNameInternal() => m_GameObject != null ? m_GameObject.m_Name : m_Name;
         internal override void SetNameInternal(string value) { if (m_GameObject != null) m_GameObject.m_Name = value ?? ""; else m_Name = value ?? ""; }
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
         public Component GetComponent(string type) => m_GameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
-        public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
-        public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type t) => m_GameObject.GetComponentInChildren(t, false);
-        public Component GetComponentInChildren(Type t, bool includeInactive) => m_GameObject.GetComponentInChildren(t, includeInactive);
         public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => m_GameObject.GetComponentsInChildren(includeInactive, result);
-        public void GetComponentsInChildren<T>(List<T> results) => m_GameObject.GetComponentsInChildren(false, results);
-        public Component[] GetComponentsInChildren(Type t) => m_GameObject.GetComponentsInChildren(t, false);
-        public Component[] GetComponentsInChildren(Type t, bool includeInactive) => m_GameObject.GetComponentsInChildren(t, includeInactive);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type t) => m_GameObject.GetComponentInParent(t, false);
-        public Component GetComponentInParent(Type t, bool includeInactive) => m_GameObject.GetComponentInParent(t, includeInactive);
-        public T[] GetComponentsInParent<T>() => m_GameObject.GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
 
         internal virtual void EngineAwake() { }
         internal virtual void EngineOnEnable() { }
@@ -477,9 +398,6 @@ namespace UnityEngine
         [NonSerialized] internal int m_Order;
         [NonSerialized] internal readonly List<Coroutine> m_Coroutines = new List<Coroutine>();
 
-        public bool useGUILayout { get; set; } = true;
-        public static void print(object message) => Debug.Log(message);
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
@@ -494,10 +412,6 @@ namespace UnityEngine
             FrameDriver.Advance(co);
             return co;
         }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine co in m_Coroutines.ToArray()) if (ReferenceEquals(co.m_Root, routine)) co.Finish();
-        }
         public void StopCoroutine(Coroutine routine)
         {
             if (routine != null && routine.m_Owner == this) routine.Finish();
@@ -507,20 +421,11 @@ namespace UnityEngine
             foreach (Coroutine co in m_Coroutines.ToArray()) co.Finish();
             m_Coroutines.Clear();
         }
-
-        public void Invoke(string methodName, float time) => FrameDriver.AddInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => FrameDriver.AddInvoke(this, methodName, time, repeatRate);
-        public void CancelInvoke() => FrameDriver.CancelInvoke(this, null);
-        public void CancelInvoke(string methodName) => FrameDriver.CancelInvoke(this, methodName);
-        public bool IsInvoking(string methodName) => FrameDriver.IsInvoking(this, methodName);
-        public bool IsInvoking() => FrameDriver.IsInvoking(this, null);
     }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
-
     public struct Scene
     {
         private readonly int m_Handle;
@@ -528,18 +433,7 @@ namespace UnityEngine.SceneManagement
         public int handle => m_Handle;
         public bool IsValid() => m_Handle != 0 && SceneManager.s_Names.ContainsKey(m_Handle);
         public string name => SceneManager.s_Names.TryGetValue(m_Handle, out string n) ? n : null;
-        public string path => m_Handle == 0 ? null : "Assets/Scenes/" + name + ".unity";
         public bool isLoaded => IsValid();
-        public int buildIndex => m_Handle == SceneManager.DontDestroyHandle ? -1 : m_Handle == 0 ? -1 : 0;
-        public int rootCount => GetRootGameObjects().Length;
-        public GameObject[] GetRootGameObjects()
-        {
-            List<GameObject> l = new List<GameObject>();
-            foreach (GameObject go in GameObject.SceneRoots()) if (go.scene.m_Handle == m_Handle) l.Add(go);
-            return l.ToArray();
-        }
-        public static bool operator ==(Scene lhs, Scene rhs) => lhs.m_Handle == rhs.m_Handle;
-        public static bool operator !=(Scene lhs, Scene rhs) => lhs.m_Handle != rhs.m_Handle;
         public override bool Equals(object other) => other is Scene s && s.m_Handle == m_Handle;
         public override int GetHashCode() => m_Handle;
     }
@@ -548,28 +442,11 @@ namespace UnityEngine.SceneManagement
     {
         internal const int DontDestroyHandle = 1;
         internal static int s_ActiveHandle = 2;
-        private static int s_NextHandle = 3;
         internal static readonly Dictionary<int, string> s_Names = new Dictionary<int, string> { { DontDestroyHandle, "DontDestroyOnLoad" }, { 2, "SampleScene" } };
-
-        public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityAction<Scene> sceneUnloaded;
-        public static event UnityAction<Scene, Scene> activeSceneChanged;
-
-        public static int sceneCount => 1;
-        public static Scene GetActiveScene() => new Scene(s_ActiveHandle);
         public static Scene GetSceneByName(string name)
         {
             foreach (var kv in s_Names) if (kv.Key != DontDestroyHandle && kv.Value == name) return new Scene(kv.Key);
             return default;
-        }
-        public static Scene GetSceneAt(int index) => index == 0 ? GetActiveScene() : default;
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.IsValid() || scene.handle == DontDestroyHandle) return false;
-            Scene old = GetActiveScene();
-            s_ActiveHandle = scene.handle;
-            activeSceneChanged?.Invoke(old, scene);
-            return true;
         }
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {
@@ -577,38 +454,6 @@ namespace UnityEngine.SceneManagement
             GameObject root = go.RootObject;
             if (scene.handle == DontDestroyHandle) root.m_DontDestroy = true;
             else { root.m_DontDestroy = false; root.m_SceneHandle = scene.handle; }
-        }
-
-        /// <summary>Loads a scene the plain way: scene objects not kept by DontDestroyOnLoad are destroyed, then sceneLoaded is raised.</summary>
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
-        {
-            Scene old = GetActiveScene();
-            if (mode == LoadSceneMode.Single)
-            {
-                foreach (GameObject root in GameObject.SceneRoots())
-                    if (!root.m_DontDestroy && !root.m_IsAsset) Object.DestroyNow(root);
-                s_Names.Remove(old.handle);
-                sceneUnloaded?.Invoke(old);
-            }
-            int handle = s_NextHandle++;
-            s_Names[handle] = sceneName;
-            Scene loaded = new Scene(handle);
-            if (mode == LoadSceneMode.Single)
-            {
-                s_ActiveHandle = handle;
-                activeSceneChanged?.Invoke(old, loaded);
-            }
-            sceneLoaded?.Invoke(loaded, mode);
-        }
-
-        internal static void ResetState(string name)
-        {
-            s_Names.Clear();
-            s_Names[DontDestroyHandle] = "DontDestroyOnLoad";
-            s_ActiveHandle = s_NextHandle++;
-            s_Names[s_ActiveHandle] = name;
-            sceneLoaded = null; sceneUnloaded = null; activeSceneChanged = null;
         }
         internal static void RenameActive(string name) { s_Names[s_ActiveHandle] = name; }
     }

@@ -13,7 +13,6 @@ namespace UnityEngine
         Backspace = 8,
         Delete = 127,
         Tab = 9,
-        Clear = 12,
         Return = 13,
         Pause = 19,
         Escape = 27,
@@ -56,9 +55,6 @@ namespace UnityEngine
         F10 = 291,
         F11 = 292,
         F12 = 293,
-        F13 = 294,
-        F14 = 295,
-        F15 = 296,
         Alpha0 = 48,
         Alpha1 = 49,
         Alpha2 = 50,
@@ -69,33 +65,16 @@ namespace UnityEngine
         Alpha7 = 55,
         Alpha8 = 56,
         Alpha9 = 57,
-        Exclaim = 33,
-        DoubleQuote = 34,
-        Hash = 35,
-        Dollar = 36,
-        Percent = 37,
-        Ampersand = 38,
         Quote = 39,
-        LeftParen = 40,
-        RightParen = 41,
-        Asterisk = 42,
-        Plus = 43,
         Comma = 44,
         Minus = 45,
         Period = 46,
         Slash = 47,
-        Colon = 58,
         Semicolon = 59,
-        Less = 60,
         Equals = 61,
-        Greater = 62,
-        Question = 63,
-        At = 64,
         LeftBracket = 91,
         Backslash = 92,
         RightBracket = 93,
-        Caret = 94,
-        Underscore = 95,
         BackQuote = 96,
         A = 97,
         B = 98,
@@ -123,10 +102,6 @@ namespace UnityEngine
         X = 120,
         Y = 121,
         Z = 122,
-        LeftCurlyBracket = 123,
-        Pipe = 124,
-        RightCurlyBracket = 125,
-        Tilde = 126,
         Numlock = 300,
         CapsLock = 301,
         ScrollLock = 302,
@@ -143,30 +118,20 @@ namespace UnityEngine
         LeftWindows = 311,
         RightWindows = 312,
         AltGr = 313,
-        Help = 315,
         Print = 316,
-        SysReq = 317,
-        Break = 318,
         Menu = 319,
         Mouse0 = 323,
-        Mouse1 = 324,
-        Mouse2 = 325,
-        Mouse3 = 326,
-        Mouse4 = 327,
-        Mouse5 = 328,
         Mouse6 = 329,
     }
 
-    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
+    public enum CursorLockMode { None = 0, Locked = 1 }
 
     public static class Cursor
     {
         public static CursorLockMode lockState { get; set; }
         public static bool visible { get; set; } = true;
-        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { }
-        internal static void ResetState() { lockState = CursorLockMode.None; visible = true; }
     }
-    public enum CursorMode { Auto = 0, ForceSoftware = 1 }
+    public enum CursorMode { Auto = 0 }
 
     /// <summary>Current and previous-frame state of keys and mouse buttons (driven by FrameDriver).</summary>
     internal static class InputState
@@ -177,17 +142,11 @@ namespace UnityEngine
 
         internal static void SetKey(Key key, bool down) { int i = (int)key; if (i > 0 && i < s_Keys.Length) s_Keys[i] = down; }
         internal static void SetMouse(int button, bool down) { if (button >= 0 && button < s_Mouse.Length) s_Mouse[button] = down; }
-        internal static void ReleaseAll() { Array.Clear(s_Keys, 0, s_Keys.Length); Array.Clear(s_Mouse, 0, s_Mouse.Length); }
         internal static void EndFrame()
         {
             Array.Copy(s_Keys, s_PrevKeys, s_Keys.Length);
             Array.Copy(s_Mouse, s_PrevMouse, s_Mouse.Length);
             s_Scroll = Vector2.zero; s_Delta = Vector2.zero;
-        }
-        internal static void ResetState()
-        {
-            ReleaseAll(); Array.Clear(s_PrevKeys, 0, s_PrevKeys.Length); Array.Clear(s_PrevMouse, 0, s_PrevMouse.Length);
-            s_Scroll = s_Delta = Vector2.zero; s_Position = new Vector2(Screen.width / 2f, Screen.height / 2f);
         }
         internal static bool AnyKey(bool[] keys) { for (int i = 1; i < keys.Length; i++) if (keys[i]) return true; return false; }
     }
@@ -314,89 +273,8 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => Now(key);
         public static bool GetKeyDown(KeyCode key) => Now(key) && !Prev(key);
-        public static bool GetKeyUp(KeyCode key) => !Now(key) && Prev(key);
-        public static bool GetKey(string name) => TryParse(name, out KeyCode k) && GetKey(k);
-        public static bool GetKeyDown(string name) => TryParse(name, out KeyCode k) && GetKeyDown(k);
-        public static bool GetKeyUp(string name) => TryParse(name, out KeyCode k) && GetKeyUp(k);
-        private static bool TryParse(string name, out KeyCode k)
-        {
-            k = KeyCode.None;
-            if (string.IsNullOrEmpty(name)) return false;
-            if (name.Length == 1 && char.IsLetter(name[0])) { k = (KeyCode)char.ToLowerInvariant(name[0]); return true; }
-            if (name.Length == 1 && char.IsDigit(name[0])) { k = KeyCode.Alpha0 + (name[0] - '0'); return true; }
-            switch (name.ToLowerInvariant())
-            {
-                case "space": k = KeyCode.Space; return true;
-                case "return": case "enter": k = KeyCode.Return; return true;
-                case "escape": k = KeyCode.Escape; return true;
-                case "tab": k = KeyCode.Tab; return true;
-                case "left shift": k = KeyCode.LeftShift; return true;
-                case "right shift": k = KeyCode.RightShift; return true;
-                case "left ctrl": k = KeyCode.LeftControl; return true;
-                case "right ctrl": k = KeyCode.RightControl; return true;
-                case "up": k = KeyCode.UpArrow; return true;
-                case "down": k = KeyCode.DownArrow; return true;
-                case "left": k = KeyCode.LeftArrow; return true;
-                case "right": k = KeyCode.RightArrow; return true;
-            }
-            return Enum.TryParse(name, true, out k);
-        }
-        public static bool GetMouseButton(int button) => button >= 0 && button < 5 && InputState.s_Mouse[button];
         public static bool GetMouseButtonDown(int button) => button >= 0 && button < 5 && InputState.s_Mouse[button] && !InputState.s_PrevMouse[button];
-        public static bool GetMouseButtonUp(int button) => button >= 0 && button < 5 && !InputState.s_Mouse[button] && InputState.s_PrevMouse[button];
         public static Vector3 mousePosition => InputState.s_Position;
-        public static Vector2 mouseScrollDelta => InputState.s_Scroll;
-        public static bool anyKey => InputState.AnyKey(InputState.s_Keys) || Array.IndexOf(InputState.s_Mouse, true) >= 0;
-        public static bool anyKeyDown
-        {
-            get
-            {
-                for (int i = 1; i < InputState.s_Keys.Length; i++) if (InputState.s_Keys[i] && !InputState.s_PrevKeys[i]) return true;
-                for (int i = 0; i < 5; i++) if (InputState.s_Mouse[i] && !InputState.s_PrevMouse[i]) return true;
-                return false;
-            }
-        }
-        public static string inputString => "";
-        public static bool mousePresent => true;
-        public static float GetAxis(string axisName) => GetAxisRaw(axisName);
-        public static float GetAxisRaw(string axisName)
-        {
-            bool K(Key k) => InputState.s_Keys[(int)k];
-            switch (axisName)
-            {
-                case "Horizontal": return (K(Key.D) || K(Key.RightArrow) ? 1f : 0f) - (K(Key.A) || K(Key.LeftArrow) ? 1f : 0f);
-                case "Vertical": return (K(Key.W) || K(Key.UpArrow) ? 1f : 0f) - (K(Key.S) || K(Key.DownArrow) ? 1f : 0f);
-                case "Mouse X": return InputState.s_Delta.x * 0.1f;
-                case "Mouse Y": return InputState.s_Delta.y * 0.1f;
-                case "Mouse ScrollWheel": return InputState.s_Scroll.y / 120f;
-                case "Jump": return K(Key.Space) ? 1f : 0f;
-                case "Fire1": return InputState.s_Mouse[0] || K(Key.LeftCtrl) ? 1f : 0f;
-                case "Fire2": return InputState.s_Mouse[1] || K(Key.LeftAlt) ? 1f : 0f;
-                default: throw new ArgumentException("Input Axis " + axisName + " is not setup.");
-            }
-        }
-        public static bool GetButton(string buttonName) => GetAxisRaw(buttonName) != 0f;
-        public static bool GetButtonDown(string buttonName)
-        {
-            switch (buttonName)
-            {
-                case "Jump": return GetKeyDown(KeyCode.Space);
-                case "Fire1": return GetMouseButtonDown(0) || GetKeyDown(KeyCode.LeftControl);
-                case "Fire2": return GetMouseButtonDown(1) || GetKeyDown(KeyCode.LeftAlt);
-                default: return false;
-            }
-        }
-        public static bool GetButtonUp(string buttonName)
-        {
-            switch (buttonName)
-            {
-                case "Jump": return GetKeyUp(KeyCode.Space);
-                case "Fire1": return GetMouseButtonUp(0) || GetKeyUp(KeyCode.LeftControl);
-                case "Fire2": return GetMouseButtonUp(1) || GetKeyUp(KeyCode.LeftAlt);
-                default: return false;
-            }
-        }
-        public static void ResetInputAxes() => InputState.ReleaseAll();
     }
 }
 
@@ -512,24 +390,11 @@ namespace UnityEngine.InputSystem
         F9 = 102,
         F10 = 103,
         F11 = 104,
-        F12 = 105,
-        OEM1 = 106,
-        OEM2 = 107,
-        OEM3 = 108,
-        OEM4 = 109,
-        OEM5 = 110,
-        IMESelected = 111
+        F12 = 105
     }
 
     public class InputDevice : InputControl
     {
-        public bool added => true;
-        public bool enabled => true;
-        public int deviceId { get; internal set; }
-        public double lastUpdateTime => Time.realtimeSinceStartup;
-        public bool wasUpdatedThisFrame => true;
-        public InputControl[] allControls => new InputControl[0];
-        public void MakeCurrent() { }
     }
 
     public class Keyboard : InputDevice
@@ -557,74 +422,27 @@ namespace UnityEngine.InputSystem
                 return m_Keys[i];
             }
         }
-        public IReadOnlyList<KeyControl> allKeys { get { List<KeyControl> l = new List<KeyControl>(); for (int i = 1; i <= (int)Key.OEM5; i++) l.Add(m_Keys[i]); return l; } }
         public AnyKeyControl anyKey { get; }
         public ButtonControl shiftKey { get; }
         public ButtonControl ctrlKey { get; }
         public ButtonControl altKey { get; }
-        public KeyControl leftWindowsKey => this[Key.LeftMeta];
-        public KeyControl rightWindowsKey => this[Key.RightMeta];
-        public KeyControl leftCommandKey => this[Key.LeftMeta];
-        public KeyControl rightCommandKey => this[Key.RightMeta];
         public KeyControl spaceKey => this[Key.Space];
-        public KeyControl enterKey => this[Key.Enter];
-        public KeyControl tabKey => this[Key.Tab];
         public KeyControl backquoteKey => this[Key.Backquote];
-        public KeyControl quoteKey => this[Key.Quote];
-        public KeyControl semicolonKey => this[Key.Semicolon];
-        public KeyControl commaKey => this[Key.Comma];
-        public KeyControl periodKey => this[Key.Period];
-        public KeyControl slashKey => this[Key.Slash];
-        public KeyControl backslashKey => this[Key.Backslash];
-        public KeyControl leftBracketKey => this[Key.LeftBracket];
-        public KeyControl rightBracketKey => this[Key.RightBracket];
-        public KeyControl minusKey => this[Key.Minus];
-        public KeyControl equalsKey => this[Key.Equals];
         public KeyControl aKey => this[Key.A];
-        public KeyControl bKey => this[Key.B];
-        public KeyControl cKey => this[Key.C];
         public KeyControl dKey => this[Key.D];
         public KeyControl eKey => this[Key.E];
-        public KeyControl fKey => this[Key.F];
         public KeyControl gKey => this[Key.G];
-        public KeyControl hKey => this[Key.H];
-        public KeyControl iKey => this[Key.I];
-        public KeyControl jKey => this[Key.J];
-        public KeyControl kKey => this[Key.K];
-        public KeyControl lKey => this[Key.L];
-        public KeyControl mKey => this[Key.M];
-        public KeyControl nKey => this[Key.N];
-        public KeyControl oKey => this[Key.O];
-        public KeyControl pKey => this[Key.P];
-        public KeyControl qKey => this[Key.Q];
         public KeyControl rKey => this[Key.R];
         public KeyControl sKey => this[Key.S];
-        public KeyControl tKey => this[Key.T];
-        public KeyControl uKey => this[Key.U];
-        public KeyControl vKey => this[Key.V];
         public KeyControl wKey => this[Key.W];
-        public KeyControl xKey => this[Key.X];
-        public KeyControl yKey => this[Key.Y];
-        public KeyControl zKey => this[Key.Z];
         public KeyControl digit1Key => this[Key.Digit1];
         public KeyControl digit2Key => this[Key.Digit2];
         public KeyControl digit3Key => this[Key.Digit3];
         public KeyControl digit4Key => this[Key.Digit4];
-        public KeyControl digit5Key => this[Key.Digit5];
-        public KeyControl digit6Key => this[Key.Digit6];
-        public KeyControl digit7Key => this[Key.Digit7];
-        public KeyControl digit8Key => this[Key.Digit8];
-        public KeyControl digit9Key => this[Key.Digit9];
-        public KeyControl digit0Key => this[Key.Digit0];
         public KeyControl leftShiftKey => this[Key.LeftShift];
         public KeyControl rightShiftKey => this[Key.RightShift];
-        public KeyControl leftAltKey => this[Key.LeftAlt];
-        public KeyControl rightAltKey => this[Key.RightAlt];
         public KeyControl leftCtrlKey => this[Key.LeftCtrl];
         public KeyControl rightCtrlKey => this[Key.RightCtrl];
-        public KeyControl leftMetaKey => this[Key.LeftMeta];
-        public KeyControl rightMetaKey => this[Key.RightMeta];
-        public KeyControl contextMenuKey => this[Key.ContextMenu];
         public KeyControl escapeKey => this[Key.Escape];
         public KeyControl leftArrowKey => this[Key.LeftArrow];
         public KeyControl rightArrowKey => this[Key.RightArrow];
@@ -633,50 +451,11 @@ namespace UnityEngine.InputSystem
         public KeyControl backspaceKey => this[Key.Backspace];
         public KeyControl pageDownKey => this[Key.PageDown];
         public KeyControl pageUpKey => this[Key.PageUp];
-        public KeyControl homeKey => this[Key.Home];
-        public KeyControl endKey => this[Key.End];
-        public KeyControl insertKey => this[Key.Insert];
-        public KeyControl deleteKey => this[Key.Delete];
-        public KeyControl capsLockKey => this[Key.CapsLock];
-        public KeyControl numLockKey => this[Key.NumLock];
-        public KeyControl printScreenKey => this[Key.PrintScreen];
-        public KeyControl scrollLockKey => this[Key.ScrollLock];
-        public KeyControl pauseKey => this[Key.Pause];
-        public KeyControl numpadEnterKey => this[Key.NumpadEnter];
-        public KeyControl numpadDivideKey => this[Key.NumpadDivide];
-        public KeyControl numpadMultiplyKey => this[Key.NumpadMultiply];
-        public KeyControl numpadPlusKey => this[Key.NumpadPlus];
-        public KeyControl numpadMinusKey => this[Key.NumpadMinus];
-        public KeyControl numpadPeriodKey => this[Key.NumpadPeriod];
-        public KeyControl numpadEqualsKey => this[Key.NumpadEquals];
-        public KeyControl numpad0Key => this[Key.Numpad0];
-        public KeyControl numpad1Key => this[Key.Numpad1];
-        public KeyControl numpad2Key => this[Key.Numpad2];
-        public KeyControl numpad3Key => this[Key.Numpad3];
-        public KeyControl numpad4Key => this[Key.Numpad4];
-        public KeyControl numpad5Key => this[Key.Numpad5];
-        public KeyControl numpad6Key => this[Key.Numpad6];
-        public KeyControl numpad7Key => this[Key.Numpad7];
-        public KeyControl numpad8Key => this[Key.Numpad8];
-        public KeyControl numpad9Key => this[Key.Numpad9];
-        public KeyControl f1Key => this[Key.F1];
-        public KeyControl f2Key => this[Key.F2];
-        public KeyControl f3Key => this[Key.F3];
-        public KeyControl f4Key => this[Key.F4];
         public KeyControl f5Key => this[Key.F5];
         public KeyControl f6Key => this[Key.F6];
         public KeyControl f7Key => this[Key.F7];
         public KeyControl f8Key => this[Key.F8];
         public KeyControl f9Key => this[Key.F9];
-        public KeyControl f10Key => this[Key.F10];
-        public KeyControl f11Key => this[Key.F11];
-        public KeyControl f12Key => this[Key.F12];
-        public KeyControl oem1Key => this[Key.OEM1];
-        public KeyControl oem2Key => this[Key.OEM2];
-        public KeyControl oem3Key => this[Key.OEM3];
-        public KeyControl oem4Key => this[Key.OEM4];
-        public KeyControl oem5Key => this[Key.OEM5];
-        public KeyControl altGrKey => this[Key.RightAlt];
     }
 
     public class Pointer : InputDevice
@@ -710,7 +489,6 @@ namespace UnityEngine.InputSystem
             scroll = new Vector2Control("scroll", this, () => InputState.s_Scroll);
         }
         private ButtonControl Button(string name, int i) => new ButtonControl(name, this, () => InputState.s_Mouse[i], () => InputState.s_PrevMouse[i]);
-        public void WarpCursorPosition(Vector2 position) => InputState.s_Position = position;
     }
 }
 
@@ -726,7 +504,6 @@ namespace UnityEngine.InputSystem.Controls
     public class ButtonControl : AxisControl
     {
         internal readonly Func<bool> m_Now, m_Prev;
-        public float pressPoint = -1f;
         internal ButtonControl(string name, InputControl parent, Func<bool> now, Func<bool> prev) : base(name, parent, () => now() ? 1f : 0f) { m_Now = now; m_Prev = prev; }
         public bool isPressed => m_Now();
         public bool wasPressedThisFrame => m_Now() && !m_Prev();
@@ -737,8 +514,6 @@ namespace UnityEngine.InputSystem.Controls
     {
         private readonly Key m_Key;
         internal KeyControl(Key key, InputControl parent) : base(KeyName(key), parent, () => InputState.s_Keys[(int)key], () => InputState.s_PrevKeys[(int)key]) { m_Key = key; m_DisplayName = key.ToString(); }
-        public Key keyCode => m_Key;
-        public int scanCode => (int)m_Key;
         private static string KeyName(Key k) { string s = k.ToString(); return char.ToLowerInvariant(s[0]) + s.Substring(1); }
     }
 
@@ -769,18 +544,12 @@ namespace UnityEngine.InputSystem
         internal string m_Name = "", m_DisplayName;
         internal InputControl m_Parent;
         public string name => m_Name;
-        public string displayName => m_DisplayName ?? m_Name;
-        public string shortDisplayName => displayName;
-        public InputControl parent => m_Parent;
-        public InputDevice device { get { InputControl c = this; while (c != null && !(c is InputDevice)) c = c.m_Parent; return c as InputDevice; } }
         public string path => (m_Parent != null ? m_Parent.path : "") + "/" + m_Name;
-        public bool IsPressed() => this is ButtonControl b ? b.isPressed : false;
         public override string ToString() => GetType().Name + ":" + path;
     }
 
     public abstract class InputControl<TValue> : InputControl where TValue : struct
     {
         public abstract TValue ReadValue();
-        public TValue value => ReadValue();
     }
 }

@@ -13,12 +13,6 @@ namespace UnityEngine
     public enum HideFlags
     {
         None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
         DontSave = 52,
         HideAndDontSave = 61
     }
@@ -63,8 +57,6 @@ namespace UnityEngine
             return list;
         }
 
-        internal static void ClearRegistry() { s_Live.Clear(); s_DeadInList = 0; }
-
         public string name { get => GetNameInternal(); set => SetNameInternal(value); }
         internal virtual string GetNameInternal() => m_Name;
         internal virtual void SetNameInternal(string value) { m_Name = value ?? ""; }
@@ -104,12 +96,6 @@ namespace UnityEngine
             if (obj == null) return;
             if (t > 0f) { FrameDriver.QueueDestroy(obj, t); return; }
             if (FrameDriver.InFrame) { FrameDriver.QueueDestroy(obj, 0f); return; }
-            DestroyNow(obj);
-        }
-        public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
-        {
-            if (obj == null) return;
             DestroyNow(obj);
         }
         public static void DontDestroyOnLoad(Object target)
@@ -165,22 +151,9 @@ namespace UnityEngine
             foreach (Object o in LiveSnapshot()) if (o is T t && IsSceneVisible(o, includeInactive)) return t;
             return null;
         }
-        public static Object FindObjectOfType(Type type) => FindObjectOfType(type, false);
-        public static Object FindObjectOfType(Type type, bool includeInactive)
-        {
-            foreach (Object o in LiveSnapshot()) if (type.IsInstanceOfType(o) && IsSceneVisible(o, includeInactive)) return o;
-            return null;
-        }
 
         // ---- Instantiate ----
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, false, default, default);
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false, false, default, default);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Clone(original, parent, instantiateInWorldSpace, false, default, default);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, false, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Clone(original, parent, false, true, position, rotation);
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, false, default, default);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, false, default, default);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Clone(original, parent, worldPositionStays, false, default, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, false, true, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, true, position, rotation);
 
@@ -206,18 +179,6 @@ namespace UnityEngine
             Messages.Send(so, "OnEnable");
             return so;
         }
-        public static ScriptableObject CreateInstance(string className)
-        {
-            foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                Type t;
-                try { t = a.GetType(className); } catch { continue; }
-                if (t != null) return CreateInstance(t);
-                foreach (Type x in SafeTypes(a)) if (x.Name == className && typeof(ScriptableObject).IsAssignableFrom(x)) return CreateInstance(x);
-            }
-            return null;
-        }
-        private static Type[] SafeTypes(Assembly a) { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return Array.FindAll(e.Types, t => t != null); } }
 
         internal override void DestroyAsset()
         {
@@ -244,12 +205,6 @@ namespace UnityEngine
             foreach (Object o in Object.LiveSnapshot()) if (o is T t) list.Add(t);
             return list.ToArray();
         }
-        public static Object[] FindObjectsOfTypeAll(Type type)
-        {
-            List<Object> list = new List<Object>();
-            foreach (Object o in Object.LiveSnapshot()) if (type.IsInstanceOfType(o)) list.Add(o);
-            return list.ToArray();
-        }
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
         public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type systemTypeInstance)
@@ -263,14 +218,6 @@ namespace UnityEngine
             foreach (Object o in ResourceTable.Under(path, false)) if (o is T t) list.Add(t);
             return list.ToArray();
         }
-        public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
-        public static Object[] LoadAll(string path, Type systemTypeInstance)
-        {
-            List<Object> list = new List<Object>();
-            foreach (Object o in ResourceTable.Under(path, false)) if (systemTypeInstance.IsInstanceOfType(o)) list.Add(o);
-            return list.ToArray();
-        }
-        public static void UnloadAsset(Object assetToUnload) { }
     }
 
     /// <summary>
@@ -288,7 +235,6 @@ namespace UnityEngine
             if (asset is GameObject go) go.m_IsAsset = true;
             s_Entries.Add(new KeyValuePair<string, Object>(Normalize(path), asset));
         }
-        public static void Clear() => s_Entries.Clear();
         private static string Normalize(string p) => (p ?? "").Replace('\\', '/').Trim('/');
         internal static IEnumerable<Object> Under(string path, bool exact)
         {
@@ -320,8 +266,6 @@ namespace UnityEngine
             s_Cache[(type, name)] = result;
             return result;
         }
-
-        internal static bool Has(Object target, string name) => Find(target.GetType(), name) != null;
 
         /// <summary>Calls the message if the type declares it; exceptions are logged like the engine does.</summary>
         internal static object Send(Object target, string name)
@@ -521,34 +465,14 @@ namespace UnityEngine
     // ---- attributes ----
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeReference : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public class HeaderAttribute : Attribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
-    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Class | AttributeTargets.Struct, AllowMultiple = true)] public class TooltipAttribute : Attribute { public readonly string tooltip; public TooltipAttribute(string tooltip) { this.tooltip = tooltip; } }
-    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Class | AttributeTargets.Struct, AllowMultiple = true)] public class SpaceAttribute : Attribute { public readonly float height; public SpaceAttribute() { height = 8f; } public SpaceAttribute(float height) { this.height = height; } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public readonly float min, max; public RangeAttribute(float min, float max) { this.min = min; this.max = max; } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class MinAttribute : Attribute { public readonly float min; public MinAttribute(float min) { this.min = min; } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TextAreaAttribute : Attribute { public TextAreaAttribute() { } public TextAreaAttribute(int minLines, int maxLines) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class MultilineAttribute : Attribute { public MultilineAttribute() { } public MultilineAttribute(int lines) { } }
     [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public int order { get; } public DefaultExecutionOrder(int order) { this.order = order; } }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
         public Type m_Type0, m_Type1, m_Type2;
-        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
     }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteInEditMode : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteAlways : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class AddComponentMenu : Attribute { public AddComponentMenu(string menuName) { } public AddComponentMenu(string menuName, int order) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class CreateAssetMenuAttribute : Attribute { public string menuName { get; set; } public string fileName { get; set; } public int order { get; set; } }
-    [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)] public sealed class ContextMenu : Attribute { public ContextMenu(string itemName) { } }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute { public RuntimeInitializeOnLoadMethodAttribute() { } }
 }
 
 namespace UnityEngine.Serialization
 {
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public class FormerlySerializedAsAttribute : Attribute { public FormerlySerializedAsAttribute(string oldName) { } }
 }

@@ -10,8 +10,6 @@ namespace UnityEngine
     {
         private static readonly Dictionary<string, string[]> s_Table = new Dictionary<string, string[]>();
         private static readonly Dictionary<string, Shader> s_Cache = new Dictionary<string, Shader>();
-        private static readonly Dictionary<string, int> s_Ids = new Dictionary<string, int>();
-        private static readonly List<string> s_IdNames = new List<string>();
         internal string[] m_Properties = new string[0];
 
         static Shader()
@@ -43,14 +41,6 @@ namespace UnityEngine
             s_Table["TextMeshPro/Distance Field"] = new[] { "_FaceColor", "_OutlineColor", "_OutlineWidth", "_MainTex" };
         }
 
-        /// <summary>Stand-in only: adds or replaces a shader in the table that Shader.Find reads.</summary>
-        public static void Register(string name, params string[] properties)
-        {
-            s_Table[name] = properties ?? new string[0];
-            s_Cache.Remove(name);
-        }
-        internal static void ResetCache() => s_Cache.Clear();
-
         public static Shader Find(string name)
         {
             if (name == null || !s_Table.TryGetValue(name, out string[] props)) return null;
@@ -60,26 +50,8 @@ namespace UnityEngine
             return s;
         }
 
-        public static int PropertyToID(string name)
-        {
-            if (name == null) name = "";
-            if (!s_Ids.TryGetValue(name, out int id)) { id = s_IdNames.Count + 1; s_Ids[name] = id; s_IdNames.Add(name); }
-            return id;
-        }
-        internal static string IdToName(int id) => id >= 1 && id <= s_IdNames.Count ? s_IdNames[id - 1] : "";
-
         internal bool Declares(string property) => Array.IndexOf(m_Properties, property) >= 0;
-        public int GetPropertyCount() => m_Properties.Length;
-        public string GetPropertyName(int propertyIndex) => m_Properties[propertyIndex];
-        public int FindPropertyIndex(string propertyName) => Array.IndexOf(m_Properties, propertyName);
-        public bool isSupported => true;
-        public int maximumLOD { get; set; } = -1;
         public int renderQueue => 2000;
-        public static void EnableKeyword(string keyword) { }
-        public static void DisableKeyword(string keyword) { }
-        public static void SetGlobalFloat(string name, float value) { }
-        public static void SetGlobalColor(string name, Color value) { }
-        public static void SetGlobalTexture(string name, Texture value) { }
     }
 
     public class Material : Object
@@ -128,69 +100,29 @@ namespace UnityEngine
             if (m_Shader != null) foreach (string n in names) if (m_Shader.Declares(n)) return n;
             return fallback;
         }
-        private string MainColorName => FirstDeclared("_Color", "_BaseColor", "_UnlitColor", "_Color");
         private string MainTexName => FirstDeclared("_MainTex", "_BaseColorMap", "_BaseMap", "_UnlitColorMap", "_MainTex");
-        public Color color { get => GetColor(MainColorName); set => SetColor(MainColorName, value); }
         public Texture mainTexture { get => GetTexture(MainTexName); set => SetTexture(MainTexName, value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset(MainTexName); set => SetTextureOffset(MainTexName, value); }
-        public Vector2 mainTextureScale { get => GetTextureScale(MainTexName); set => SetTextureScale(MainTexName, value); }
         public int renderQueue { get => m_RenderQueue >= 0 ? m_RenderQueue : (m_Shader != null ? m_Shader.renderQueue : 2000); set => m_RenderQueue = value; }
         public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
-        public string[] shaderKeywords { get { string[] a = new string[m_Keywords.Count]; m_Keywords.CopyTo(a); return a; } set { m_Keywords = new HashSet<string>(value ?? new string[0]); } }
-        public int passCount => 1;
 
         public bool HasProperty(string name) => m_Shader != null && m_Shader.Declares(name);
-        public bool HasProperty(int nameID) => HasProperty(Shader.IdToName(nameID));
-        public bool HasColor(string name) => HasProperty(name);
-        public bool HasFloat(string name) => HasProperty(name);
-        public bool HasTexture(string name) => HasProperty(name);
 
         public void SetColor(string name, Color value) => m_Colors[name] = value;
-        public void SetColor(int nameID, Color value) => SetColor(Shader.IdToName(nameID), value);
         public Color GetColor(string name) => m_Colors.TryGetValue(name, out Color c) ? c : HasProperty(name) ? Color.white : new Color(0f, 0f, 0f, 0f);
-        public Color GetColor(int nameID) => GetColor(Shader.IdToName(nameID));
         public void SetFloat(string name, float value) => m_Floats[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.IdToName(nameID), value);
         public float GetFloat(string name) => m_Floats.TryGetValue(name, out float f) ? f : 0f;
-        public float GetFloat(int nameID) => GetFloat(Shader.IdToName(nameID));
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
-        public void SetInteger(string name, int value) => SetFloat(name, value);
-        public int GetInteger(string name) => (int)GetFloat(name);
         public void SetTexture(string name, Texture value) => m_Textures[name] = value;
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IdToName(nameID), value);
         public Texture GetTexture(string name) => m_Textures.TryGetValue(name, out Texture t) ? t : null;
-        public Texture GetTexture(int nameID) => GetTexture(Shader.IdToName(nameID));
         public void SetTextureOffset(string name, Vector2 value) => m_TexOffsets[name] = value;
-        public Vector2 GetTextureOffset(string name) => m_TexOffsets.TryGetValue(name, out Vector2 v) ? v : Vector2.zero;
         public void SetTextureScale(string name, Vector2 value) => m_TexScales[name] = value;
-        public Vector2 GetTextureScale(string name) => m_TexScales.TryGetValue(name, out Vector2 v) ? v : Vector2.one;
-        public void SetVector(string name, Vector4 value) => m_Vectors[name] = value;
-        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.IdToName(nameID), value);
-        public Vector4 GetVector(string name) => m_Vectors.TryGetValue(name, out Vector4 v) ? v : Vector4.zero;
-        public Vector4 GetVector(int nameID) => GetVector(Shader.IdToName(nameID));
 
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string val) => m_Tags[tag] = val;
-        public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue) => m_Tags.TryGetValue(tag, out string v) ? v : defaultValue;
         public void SetShaderPassEnabled(string passName, bool enabled) => m_Passes[passName] = enabled;
-        public bool GetShaderPassEnabled(string passName) => !m_Passes.TryGetValue(passName, out bool e) || e;
-        public void CopyPropertiesFromMaterial(Material mat) { if (mat != null) { Shader keep = m_Shader; CopyFrom(mat); m_Shader = keep; } }
-        public void Lerp(Material start, Material end, float t)
-        {
-            foreach (var kv in start.m_Colors) SetColor(kv.Key, Color.Lerp(kv.Value, end.GetColor(kv.Key), t));
-            foreach (var kv in start.m_Floats) SetFloat(kv.Key, Mathf.Lerp(kv.Value, end.GetFloat(kv.Key), t));
-        }
     }
 
-    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
+    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0 }
 
     public sealed class MaterialPropertyBlock
     {
@@ -198,27 +130,9 @@ namespace UnityEngine
         public bool isEmpty => m_Values.Count == 0;
         public void Clear() => m_Values.Clear();
         public void SetColor(string name, Color value) => m_Values[name] = value;
-        public void SetColor(int nameID, Color value) => m_Values[Shader.IdToName(nameID)] = value;
-        public void SetFloat(string name, float value) => m_Values[name] = value;
-        public void SetFloat(int nameID, float value) => m_Values[Shader.IdToName(nameID)] = value;
-        public void SetInt(string name, int value) => m_Values[name] = (float)value;
-        public void SetVector(string name, Vector4 value) => m_Values[name] = value;
-        public void SetVector(int nameID, Vector4 value) => m_Values[Shader.IdToName(nameID)] = value;
-        public void SetTexture(string name, Texture value) => m_Values[name] = value;
-        public void SetTexture(int nameID, Texture value) => m_Values[Shader.IdToName(nameID)] = value;
         public Color GetColor(string name) => m_Values.TryGetValue(name, out object v) && v is Color c ? c : new Color(0f, 0f, 0f, 0f);
-        public Color GetColor(int nameID) => GetColor(Shader.IdToName(nameID));
-        public float GetFloat(string name) => m_Values.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public float GetFloat(int nameID) => GetFloat(Shader.IdToName(nameID));
-        public Vector4 GetVector(string name) => m_Values.TryGetValue(name, out object v) && v is Vector4 f ? f : Vector4.zero;
-        public Texture GetTexture(string name) => m_Values.TryGetValue(name, out object v) ? v as Texture : null;
-        public bool HasProperty(string name) => m_Values.ContainsKey(name);
-        public bool HasColor(string name) => m_Values.TryGetValue(name, out object v) && v is Color;
-        public bool HasFloat(string name) => m_Values.TryGetValue(name, out object v) && v is float;
         internal void CopyTo(MaterialPropertyBlock other) { other.m_Values.Clear(); foreach (var kv in m_Values) other.m_Values[kv.Key] = kv.Value; }
     }
-
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
 
     public struct BoneWeight
     {
@@ -235,7 +149,6 @@ namespace UnityEngine
         private Color[] m_Colors = new Color[0];
         private List<int[]> m_SubMeshes = new List<int[]> { new int[0] };
         private Bounds m_Bounds;
-        private readonly Dictionary<string, float> m_BlendShapes = new Dictionary<string, float>();
 
         public Mesh() { }
 
@@ -271,17 +184,11 @@ namespace UnityEngine
         public Vector2[] uv3 { get => (Vector2[])m_UV3.Clone(); set => m_UV3 = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
         public Vector2[] uv4 { get => (Vector2[])m_UV4.Clone(); set => m_UV4 = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
         public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = value != null ? (Color[])value.Clone() : new Color[0]; }
-        public Color32[] colors32
-        {
-            get { Color32[] a = new Color32[m_Colors.Length]; for (int i = 0; i < a.Length; i++) a[i] = m_Colors[i]; return a; }
-            set { m_Colors = new Color[value?.Length ?? 0]; for (int i = 0; i < m_Colors.Length; i++) m_Colors[i] = value[i]; }
-        }
         public int[] triangles
         {
             get { List<int> all = new List<int>(); foreach (int[] t in m_SubMeshes) all.AddRange(t); return all.ToArray(); }
             set { m_SubMeshes = new List<int[]> { value != null ? (int[])value.Clone() : new int[0] }; RecalculateBounds(); }
         }
-        public int blendShapeCount => m_BlendShapes.Count;
 
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
@@ -292,15 +199,9 @@ namespace UnityEngine
             m_Bounds = default;
         }
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices?.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
-        public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(m_Vertices); }
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void GetNormals(List<Vector3> normals) { normals.Clear(); normals.AddRange(m_Normals); }
         public void SetTangents(List<Vector4> inTangents) => tangents = inTangents?.ToArray();
-        public void SetTangents(Vector4[] inTangents) => tangents = inTangents;
         public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
-        public void SetColors(Color[] inColors) => colors = inColors;
         public void SetUVs(int channel, List<Vector2> uvs) => SetUVs(channel, uvs?.ToArray());
         public void SetUVs(int channel, Vector2[] uvs)
         {
@@ -313,11 +214,6 @@ namespace UnityEngine
             foreach (Vector2 v in channel == 0 ? m_UV : channel == 1 ? m_UV2 : channel == 2 ? m_UV3 : m_UV4) uvs.Add(v);
         }
         public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
-        public void GetUVs(int channel, List<Vector2> uvs)
-        {
-            uvs.Clear();
-            uvs.AddRange(channel == 0 ? m_UV : channel == 1 ? m_UV2 : channel == 2 ? m_UV3 : m_UV4);
-        }
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetTriangles(triangles, submesh, calculateBounds, 0);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex)
@@ -331,10 +227,6 @@ namespace UnityEngine
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles?.ToArray(), submesh, true, 0);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles?.ToArray(), submesh, calculateBounds, 0);
         public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].Clone();
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetTriangles(indices, submesh, true, 0);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds) => SetTriangles(indices, submesh, calculateBounds, 0);
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
-        public MeshTopology GetTopology(int submesh) => MeshTopology.Triangles;
 
         public void RecalculateBounds()
         {
@@ -362,11 +254,7 @@ namespace UnityEngine
             m_Tangents = new Vector4[m_Vertices.Length];
             for (int i = 0; i < m_Tangents.Length; i++) m_Tangents[i] = new Vector4(1f, 0f, 0f, 1f);
         }
-        public void Optimize() { }
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public string GetBlendShapeName(int shapeIndex) { int i = 0; foreach (string k in m_BlendShapes.Keys) if (i++ == shapeIndex) return k; return null; }
-        public int GetBlendShapeIndex(string blendShapeName) { int i = 0; foreach (string k in m_BlendShapes.Keys) { if (k == blendShapeName) return i; i++; } return -1; }
 
         internal static Mesh Primitive(PrimitiveType type)
         {
@@ -437,15 +325,6 @@ namespace UnityEngine
         internal Mesh m_Mesh;
         [NonSerialized] private bool m_Instanced;
         public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; m_Instanced = false; } }
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh != null && !m_Instanced) { Mesh copy = (Mesh)m_Mesh.CloneAsset(); copy.name = m_Mesh.name + " Instance"; m_Mesh = copy; m_Instanced = true; }
-                return m_Mesh;
-            }
-            set { m_Mesh = value; m_Instanced = true; }
-        }
     }
 
     public class Renderer : Component
@@ -461,16 +340,9 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode { get => m_ShadowCastingMode; set => m_ShadowCastingMode = value; }
         public bool receiveShadows { get => m_ReceiveShadows; set => m_ReceiveShadows = value; }
         public bool forceRenderingOff { get; set; }
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public uint renderingLayerMask { get; set; } = 1;
-        public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
         public bool isVisible => m_Enabled && !forceRenderingOff && gameObject != null && gameObject.activeInHierarchy;
         /// <summary>Nothing is statically batched here.</summary>
         public bool isPartOfStaticBatch => false;
-        public int lightmapIndex { get; set; } = -1;
-        public Transform probeAnchor { get; set; }
 
         public Material sharedMaterial
         {
@@ -506,12 +378,9 @@ namespace UnityEngine
             m_Instanced[i] = true;
         }
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_Materials); }
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) { if (properties == null) { m_Block = null; return; } m_Block = new MaterialPropertyBlock(); properties.CopyTo(m_Block); }
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
         public void GetPropertyBlock(MaterialPropertyBlock properties) { if (m_Block != null) m_Block.CopyTo(properties); else properties.Clear(); }
-        public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => GetPropertyBlock(properties);
         public bool HasPropertyBlock() => m_Block != null && !m_Block.isEmpty;
 
         internal virtual Mesh BoundsMesh => GetComponent<MeshFilter>()?.sharedMesh;
@@ -533,17 +402,15 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
     }
 
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+    public enum SkinQuality { Auto = 0 }
 
     public class SkinnedMeshRenderer : Renderer
     {
         internal Mesh m_SharedMesh;
         internal Transform[] m_Bones = new Transform[0];
         internal Transform m_RootBone;
-        private Dictionary<int, float> m_BlendWeights = new Dictionary<int, float>();
         public Mesh sharedMesh { get => m_SharedMesh; set => m_SharedMesh = value; }
         public Transform[] bones { get => (Transform[])m_Bones.Clone(); set => m_Bones = value != null ? (Transform[])value.Clone() : new Transform[0]; }
         public Transform rootBone { get => m_RootBone; set => m_RootBone = value; }
@@ -557,11 +424,9 @@ namespace UnityEngine
             if (m_SharedMesh == null) { mesh.Clear(); return; }
             mesh.CopyFrom(m_SharedMesh);
         }
-        public float GetBlendShapeWeight(int index) => m_BlendWeights.TryGetValue(index, out float w) ? w : 0f;
-        public void SetBlendShapeWeight(int index, float value) => m_BlendWeights[index] = value;
     }
 
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Depth = 3 }
 
     public class Camera : Behaviour
     {
@@ -570,7 +435,7 @@ namespace UnityEngine
         public static CameraCallback onPreRender;
         public static CameraCallback onPostRender;
 
-        internal float m_FieldOfView = 60f, m_Near = 0.3f, m_Far = 1000f, m_Aspect = -1f, m_OrthoSize = 5f, m_Depth;
+        internal float m_FieldOfView = 60f, m_Near = 0.3f, m_Aspect = -1f, m_OrthoSize = 5f, m_Depth;
         internal bool m_Orthographic;
         internal int m_CullingMask = -1;
         internal Rect m_Rect = new Rect(0f, 0f, 1f, 1f);
@@ -584,8 +449,6 @@ namespace UnityEngine
                 return null;
             }
         }
-        public static Camera[] allCameras => ActiveCameras().ToArray();
-        public static int allCamerasCount => ActiveCameras().Count;
         internal static List<Camera> ActiveCameras()
         {
             List<Camera> list = new List<Camera>();
@@ -593,30 +456,13 @@ namespace UnityEngine
             list.Sort((a, b) => a.m_Depth.CompareTo(b.m_Depth));
             return list;
         }
-
-        public float fieldOfView { get => m_FieldOfView; set => m_FieldOfView = value; }
         public float nearClipPlane { get => m_Near; set => m_Near = value; }
-        public float farClipPlane { get => m_Far; set => m_Far = value; }
         public float aspect { get => m_Aspect > 0f ? m_Aspect : (float)pixelWidth / Mathf.Max(1, pixelHeight); set => m_Aspect = value; }
-        public void ResetAspect() => m_Aspect = -1f;
-        public bool orthographic { get => m_Orthographic; set => m_Orthographic = value; }
-        public float orthographicSize { get => m_OrthoSize; set => m_OrthoSize = value; }
-        public float depth { get => m_Depth; set => m_Depth = value; }
         public int cullingMask { get => m_CullingMask; set => m_CullingMask = value; }
-        public int eventMask { get; set; } = -1;
         public RenderTexture targetTexture { get; set; }
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
-        public Rect rect { get => m_Rect; set => m_Rect = value; }
         public Rect pixelRect => new Rect(m_Rect.x * Screen.width, m_Rect.y * Screen.height, m_Rect.width * Screen.width, m_Rect.height * Screen.height);
         public int pixelWidth => Mathf.RoundToInt(m_Rect.width * Screen.width);
         public int pixelHeight => Mathf.RoundToInt(m_Rect.height * Screen.height);
-        public bool useOcclusionCulling { get; set; } = true;
-        public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
-        public DepthTextureMode depthTextureMode { get; set; }
-        public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
 
         private float TanHalf => Mathf.Tan(m_FieldOfView * 0.5f * Mathf.Deg2Rad);
 
@@ -642,23 +488,6 @@ namespace UnityEngine
                 : new Vector3((position.x - 0.5f) * 2f * position.z * TanHalf * aspect, (position.y - 0.5f) * 2f * position.z * TanHalf, position.z);
             return transform.position + transform.rotation * local;
         }
-        public Vector3 ScreenToViewportPoint(Vector3 position) { Rect r = pixelRect; return new Vector3((position.x - r.x) / r.width, (position.y - r.y) / r.height, position.z); }
-        public Vector3 ViewportToScreenPoint(Vector3 position) { Rect r = pixelRect; return new Vector3(r.x + position.x * r.width, r.y + position.y * r.height, position.z); }
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
-        public Ray ViewportPointToRay(Vector3 pos)
-        {
-            Vector3 near = ViewportToWorldPoint(new Vector3(pos.x, pos.y, m_Near));
-            Vector3 origin = m_Orthographic ? near : transform.position;
-            Vector3 dir = m_Orthographic ? transform.forward : near - transform.position;
-            return new Ray(m_Orthographic ? near : origin, dir);
-        }
-        public Ray ScreenPointToRay(Vector3 pos) => ViewportPointToRay(ScreenToViewportPoint(pos));
-
-        public void Render()
-        {
-            ScriptableRenderContext ctx = new ScriptableRenderContext();
-            RenderInternal(ctx);
-        }
 
         internal void RenderInternal(ScriptableRenderContext ctx)
         {
@@ -683,10 +512,10 @@ namespace UnityEngine
         }
     }
 
-    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
+    [Flags] public enum DepthTextureMode { None = 0, Depth = 1 }
+    public enum LightType { Spot = 0, Point = 2 }
+    public enum LightShadows { None = 0 }
+    public enum LightRenderMode { Auto = 0 }
 
     public class Light : Behaviour
     {
@@ -694,27 +523,17 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; } = 21.8f;
-        public float bounceIntensity { get; set; } = 1f;
-        public float colorTemperature { get; set; } = 6570f;
-        public bool useColorTemperature { get; set; }
         public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
-        public int cullingMask { get; set; } = -1;
-        public LightRenderMode renderMode { get; set; }
-        public int renderingLayerMask { get; set; } = 1;
     }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
+    public enum BlendMode { Zero = 0, One = 1 }
     public enum CullMode { Off = 0, Front = 1, Back = 2 }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
+    public enum RenderQueue { Geometry = 2000, Transparent = 3000 }
 
     public struct ScriptableRenderContext { }
 
@@ -732,8 +551,6 @@ namespace UnityEngine.Rendering
         public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
         public static event Action<ScriptableRenderContext, Camera[]> beginFrameRendering;
         public static event Action<ScriptableRenderContext, Camera[]> endFrameRendering;
-
-        internal static void ResetState() { beginCameraRendering = null; endCameraRendering = null; beginFrameRendering = null; endFrameRendering = null; }
         internal static void RaiseBeginCamera(ScriptableRenderContext ctx, Camera cam) => Raise(beginCameraRendering, ctx, cam);
         internal static void RaiseEndCamera(ScriptableRenderContext ctx, Camera cam) => Raise(endCameraRendering, ctx, cam);
         internal static void RaiseBeginFrame(ScriptableRenderContext ctx, Camera[] cams) => Raise(beginFrameRendering, ctx, cams);

@@ -5,10 +5,10 @@ using System.IO.Compression;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63, RG16 = 62 }
-    public enum SpriteMeshType { FullRect = 0, Tight = 1 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
+    public enum SpriteMeshType { FullRect = 0 }
 
     public class Texture : Object
     {
@@ -17,12 +17,7 @@ namespace UnityEngine
         public virtual int height { get => m_Height; set => m_Height = value; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public TextureWrapMode wrapModeU { get => wrapMode; set => wrapMode = value; }
-        public TextureWrapMode wrapModeV { get => wrapMode; set => wrapMode = value; }
         public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
-        public virtual int mipmapCount => 1;
-        public Vector2 texelSize => new Vector2(1f / Mathf.Max(1, m_Width), 1f / Mathf.Max(1, m_Height));
     }
 
     public sealed class RenderTexture : Texture { }
@@ -33,7 +28,6 @@ namespace UnityEngine
         private bool m_MipChain;
         public TextureFormat format { get; private set; }
         public bool isReadable { get; private set; } = true;
-        public override int mipmapCount => m_MipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(m_Width, m_Height)), 2)) : 1;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -54,38 +48,11 @@ namespace UnityEngine
         }
 
         public static Texture2D whiteTexture { get { Texture2D t = new Texture2D(4, 4); t.SetPixels(Fill(16, Color.white)); return t; } }
-        public static Texture2D blackTexture { get { Texture2D t = new Texture2D(4, 4); t.SetPixels(Fill(16, Color.black)); return t; } }
         private static Color[] Fill(int n, Color c) { Color[] a = new Color[n]; for (int i = 0; i < n; i++) a[i] = c; return a; }
-
-        public Color GetPixel(int x, int y)
-        {
-            x = wrapMode == TextureWrapMode.Repeat ? ((x % m_Width) + m_Width) % m_Width : Mathf.Clamp(x, 0, m_Width - 1);
-            y = wrapMode == TextureWrapMode.Repeat ? ((y % m_Height) + m_Height) % m_Height : Mathf.Clamp(y, 0, m_Height - 1);
-            return m_Pixels[y * m_Width + x];
-        }
-        public Color GetPixelBilinear(float u, float v) => GetPixel(Mathf.FloorToInt(u * m_Width), Mathf.FloorToInt(v * m_Height));
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
-            m_Pixels[y * m_Width + x] = color;
-        }
-        public Color[] GetPixels() => (Color[])m_Pixels.Clone();
-        public Color[] GetPixels(int miplevel) => GetPixels();
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            Color[] r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = GetPixel(x + i, y + j);
-            return r;
-        }
         public void SetPixels(Color[] colors)
         {
             if (colors == null || colors.Length < m_Pixels.Length) throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than the size of data provided");
             Array.Copy(colors, m_Pixels, m_Pixels.Length);
-        }
-        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
         }
         public Color32[] GetPixels32()
         {
@@ -93,25 +60,12 @@ namespace UnityEngine
             for (int i = 0; i < r.Length; i++) r[i] = m_Pixels[i];
             return r;
         }
-        public Color32[] GetPixels32(int miplevel) => GetPixels32();
         public void SetPixels32(Color32[] colors)
         {
             if (colors == null || colors.Length < m_Pixels.Length) throw new ArgumentException("Texture2D.SetPixels32: size of data to be filled was larger than the size of data provided");
             for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = colors[i];
         }
-        public void SetPixels32(Color32[] colors, int miplevel) => SetPixels32(colors);
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, format, m_MipChain);
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
-        {
-            m_Width = Math.Max(1, width); m_Height = Math.Max(1, height); this.format = format; m_MipChain = hasMipMap;
-            m_Pixels = new Color[m_Width * m_Height];
-            return true;
-        }
-        [Obsolete] public bool Resize(int width, int height) => Reinitialize(width, height);
-        public void Compress(bool highQuality) { }
 
         internal void SetDecoded(int w, int h, Color32[] px, bool alpha)
         {
@@ -120,7 +74,6 @@ namespace UnityEngine
             for (int i = 0; i < px.Length; i++) m_Pixels[i] = px[i];
             format = alpha ? TextureFormat.RGBA32 : TextureFormat.RGB24;
         }
-        internal Color[] RawPixels => m_Pixels;
     }
 
     public sealed class Sprite : Object
@@ -131,7 +84,6 @@ namespace UnityEngine
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
         public Vector4 border { get; private set; }
-        public Bounds bounds => new Bounds(new Vector3((rect.width * 0.5f - pivot.x) / pixelsPerUnit, (rect.height * 0.5f - pivot.y) / pixelsPerUnit, 0f), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0.2f));
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
@@ -163,7 +115,6 @@ namespace UnityEngine
             }
             catch (Exception) { return false; }
         }
-        public static byte[] EncodeToPNG(this Texture2D tex) => Png.Encode(tex.width, tex.height, tex.RawPixels);
     }
 
     /// <summary>Minimal PNG codec (non-interlaced, all color types, bit depths 1-16).</summary>
@@ -281,60 +232,6 @@ namespace UnityEngine
                 byte[] t = prev; prev = cur; cur = t;
             }
             return true;
-        }
-
-        internal static byte[] Encode(int width, int height, Color[] pixels)
-        {
-            byte[] raw = new byte[(width * 4 + 1) * height];
-            for (int y = 0; y < height; y++)
-            {
-                int row = y * (width * 4 + 1);
-                raw[row] = 0;
-                int src = (height - 1 - y) * width;
-                for (int x = 0; x < width; x++)
-                {
-                    Color32 c = pixels[src + x];
-                    int o = row + 1 + x * 4;
-                    raw[o] = c.r; raw[o + 1] = c.g; raw[o + 2] = c.b; raw[o + 3] = c.a;
-                }
-            }
-            byte[] compressed;
-            using (MemoryStream ms = new MemoryStream())
-            {
-                using (ZLibStream z = new ZLibStream(ms, CompressionLevel.Optimal, true)) z.Write(raw, 0, raw.Length);
-                compressed = ms.ToArray();
-            }
-            using (MemoryStream png = new MemoryStream())
-            {
-                png.Write(Signature, 0, 8);
-                byte[] ihdr = new byte[13];
-                WriteBE(ihdr, 0, width); WriteBE(ihdr, 4, height);
-                ihdr[8] = 8; ihdr[9] = 6; ihdr[10] = 0; ihdr[11] = 0; ihdr[12] = 0;
-                Chunk(png, "IHDR", ihdr);
-                Chunk(png, "IDAT", compressed);
-                Chunk(png, "IEND", new byte[0]);
-                return png.ToArray();
-            }
-        }
-
-        private static void WriteBE(byte[] b, int o, int v) { b[o] = (byte)(v >> 24); b[o + 1] = (byte)(v >> 16); b[o + 2] = (byte)(v >> 8); b[o + 3] = (byte)v; }
-        private static void Chunk(Stream s, string type, byte[] data)
-        {
-            byte[] len = new byte[4]; WriteBE(len, 0, data.Length); s.Write(len, 0, 4);
-            byte[] t = System.Text.Encoding.ASCII.GetBytes(type); s.Write(t, 0, 4); s.Write(data, 0, data.Length);
-            uint crc = Crc(t, 0xFFFFFFFFu); crc = Crc(data, crc) ^ 0xFFFFFFFFu;
-            byte[] c = new byte[4]; WriteBE(c, 0, (int)crc); s.Write(c, 0, 4);
-        }
-        private static uint[] s_CrcTable;
-        private static uint Crc(byte[] data, uint crc)
-        {
-            if (s_CrcTable == null)
-            {
-                s_CrcTable = new uint[256];
-                for (uint n = 0; n < 256; n++) { uint c = n; for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1; s_CrcTable[n] = c; }
-            }
-            foreach (byte b in data) crc = s_CrcTable[(crc ^ b) & 0xFF] ^ (crc >> 8);
-            return crc;
         }
     }
 }

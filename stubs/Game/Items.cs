@@ -6,7 +6,6 @@ using UnityEngine;
 
 public class ItemGroup : ScriptableObject
 {
-    public string itemSpawnTypeName;
 }
 
 public class Item : ScriptableObject

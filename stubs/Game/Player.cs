@@ -11,10 +11,7 @@ namespace GameNetcodeStuff
     {
         /// <summary>How visible the player is to an enemy looking for threats.</summary>
         float IVisibleThreat.GetVisibility() => isPlayerDead ? 0f : 1f;
-
-        public ulong playerClientId;
         public ulong actualClientId;
-        public string playerUsername = "Player";
         public bool isPlayerControlled = true;
         public bool isPlayerDead;
         public bool isTypingChat;

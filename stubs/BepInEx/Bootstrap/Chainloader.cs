@@ -52,18 +52,6 @@ namespace BepInEx.Bootstrap
             return LoadFrom(assemblies.Where(a => a != null).Select(a => (a, a.Location)).ToArray());
         }
 
-        /// <summary>
-        /// Stand-in only: destroys the manager GameObject (and with it every plugin component) and
-        /// forgets every loaded plugin, so that a test can load again.
-        /// </summary>
-        public static void Reset()
-        {
-            GameObject manager = ManagerObject;
-            ManagerObject = null;
-            PluginInfos.Clear();
-            if (manager != null) UnityEngine.Object.Destroy(manager);
-        }
-
         internal static BepInPlugin MetadataOf(Type type)
         {
             return type == null ? null : (BepInPlugin)Attribute.GetCustomAttribute(type, typeof(BepInPlugin), false);

@@ -20,12 +20,6 @@ namespace BepInEx.Logging
         /// <summary>Stand-in only: whether lines are also written to the console (on by default).</summary>
         public static bool WriteToConsole { get; set; } = true;
 
-        /// <summary>Stand-in only: forgets the lines kept so far.</summary>
-        public static void Clear()
-        {
-            lock (Gate) AllLines.Clear();
-        }
-
         internal static ManualLogSource CreateLogSource(string sourceName)
         {
             return new ManualLogSource(sourceName);

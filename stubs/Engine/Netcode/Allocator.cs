@@ -7,7 +7,5 @@ namespace Unity.Collections
         Invalid = 0,
         None = 1,
         Temp = 2,
-        TempJob = 3,
-        Persistent = 4,
     }
 }

@@ -37,9 +37,6 @@ namespace Unity.Netcode
         /// <summary>Current read position in bytes.</summary>
         public int Position => H.Position;
 
-        /// <summary>Total readable bytes.</summary>
-        public int Length => H.Length;
-
         public void Dispose()
         {
             if (m_Handle == null || m_Handle.Disposed) return;

@@ -38,9 +38,6 @@ namespace Unity.Netcode
         /// <summary>Current write position in bytes.</summary>
         public int Position => H.Position;
 
-        /// <summary>Number of bytes written so far.</summary>
-        public int Length => Math.Max(H.Length, H.Position);
-
         /// <summary>Copy of the written bytes.</summary>
         public byte[] ToArray()
         {

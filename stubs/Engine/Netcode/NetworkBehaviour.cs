@@ -29,13 +29,10 @@ namespace Unity.Netcode
         }
 
         public bool IsServer { get { NetworkManager m = NetworkManager; return m != null && m.IsListening && m.IsServer; } }
-        public bool IsClient { get { NetworkManager m = NetworkManager; return m != null && m.IsListening && m.IsClient; } }
-        public bool IsHost { get { NetworkManager m = NetworkManager; return m != null && m.IsListening && m.IsHost; } }
 
         public bool IsOwner { get { NetworkObject obj = NetworkObject; return obj != null && obj.IsOwner; } }
         public bool IsSpawned { get { NetworkObject obj = NetworkObject; return obj != null && obj.IsSpawned; } }
         public ulong NetworkObjectId { get { NetworkObject obj = NetworkObject; return obj != null ? obj.NetworkObjectId : 0; } }
-        public ulong OwnerClientId { get { NetworkObject obj = NetworkObject; return obj != null ? obj.OwnerClientId : NetworkManager.ServerClientId; } }
 
         /// <summary>Called when the object is spawned.</summary>
         public virtual void OnNetworkSpawn() { }

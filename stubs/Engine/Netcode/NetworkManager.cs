@@ -107,14 +107,6 @@ namespace Unity.Netcode
             if (SpawnManager != null) SpawnManager.OnClientRemoved(clientId);
         }
 
-        /// <summary>Stand-in only: shuts the current manager down and forgets it, for a fresh start.</summary>
-        public static void ResetStandIn()
-        {
-            NetworkManager current = Singleton;
-            if (!ReferenceEquals(current, null)) current.Shutdown();
-            Singleton = null;
-        }
-
         private void AddClient(ulong clientId)
         {
             m_ConnectedClientIds.Add(clientId);

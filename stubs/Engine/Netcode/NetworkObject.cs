@@ -67,8 +67,6 @@ namespace Unity.Netcode
             }
         }
 
-        public bool IsOwnedByServer => OwnerClientId == NetworkManager.ServerClientId;
-
         /// <summary>Spawns the object across the network, owned by the server.</summary>
         public void Spawn(bool destroyWithScene = false)
         {
@@ -85,16 +83,6 @@ namespace Unity.Netcode
             }
             RequireServer();
             DespawnInternal(destroy);
-        }
-
-        /// <summary>Gives ownership to another connected client (server only).</summary>
-        public void ChangeOwnership(ulong newOwnerClientId)
-        {
-            if (!IsSpawned) throw new SpawnStateException("Object is not spawned");
-            RequireServer();
-            if (!NetworkManager.ConnectedClients.ContainsKey(newOwnerClientId))
-                throw new ArgumentException("Client " + newOwnerClientId + " is not connected.", nameof(newOwnerClientId));
-            State.OwnerClientId = newOwnerClientId;
         }
 
         /// <summary>Gives ownership back to the server (server only).</summary>
