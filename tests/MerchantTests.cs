@@ -439,9 +439,8 @@ public class MerchantTests
     [Fact]
     public void PoppyIsThrownToTheAimedSpotShortOfAWallAndStandsUprightHeldOrDropped()
     {
-        GameObject wall = GameObject.CreatePrimitive(PrimitiveType.Cube), ground = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        GameObject wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
         (wall.transform.position, wall.transform.localScale) = (new Vector3(0f, 1.6f, 4f), new Vector3(4f, 4f, 0.2f));
-        (ground.transform.position, ground.transform.localScale) = (new Vector3(0f, -0.05f, 2f), new Vector3(4f, 0.1f, 4f));
         GameObject dog = Play.Spawn(AlnoFen.GJDogDollPlugin.DogItem.spawnPrefab, Vector3.down * 20f);
         try
         {
@@ -467,7 +466,6 @@ public class MerchantTests
             player.DiscardHeldObject();
             dog.GetComponent<NetworkObject>().Despawn();
             Object.Destroy(wall);
-            Object.Destroy(ground);
             FrameDriver.Step();
         }
     }

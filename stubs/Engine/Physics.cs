@@ -24,7 +24,7 @@ namespace UnityEngine
         {
             for (int i = 0; i < 32; i++) Names[i] = "";
             Names[0] = "Default"; Names[1] = "TransparentFX"; Names[2] = "Ignore Raycast"; Names[3] = "Player";
-            Names[4] = "Water"; Names[5] = "UI"; Names[6] = "Props"; Names[7] = "Room"; Names[8] = "Colliders";
+            Names[4] = "Water"; Names[5] = "UI"; Names[6] = "Props"; Names[7] = "Colliders"; Names[8] = "Room";
             Names[9] = "InteractableObject"; Names[10] = "Enemies"; Names[11] = "PlayerRagdoll"; Names[12] = "Triggers";
             Names[13] = "Terrain"; Names[14] = "MapRadar"; Names[22] = "ScanNode";
         }
