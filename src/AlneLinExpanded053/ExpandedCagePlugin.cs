@@ -18,7 +18,7 @@ namespace AlneLinExpanded053
         static readonly string[] Classes = { "FlowermanAI", "ButlerEnemyAI", "MaskedPlayerEnemy", "CaveDwellerAI", "StingrayAI", "CadaverBloomAI", "BushWolfEnemy", "PumaAI", "DoublewingAI", "FlowerSnakeEnemy" };
         static readonly string[] Codes = { "bracken", "butler", "masked", "cavedweller", "stingray", "cadaverbloom", "fox", "puma", "doublewing", "flowersnake" };
         static readonly string[] NamesKo = { "브래컨", "버틀러", "마스크드", "케이브드웰러", "스팅레이", "카다버블룸", "폭스", "퓨마", "더블윙", "플라워스네이크" };
-        static readonly string[] NamesEn = { "Bracken", "Butler", "Masked", "Cave Dweller", "Stingray", "Cadaver Bloom", "Fox", "Puma", "Doublewing", "Flower Snake" };
+        static readonly string[] NamesEn = { "Bracken", "Butler", "Masked", "Cave Dweller", "Stingray", "Cadaver Bloom", "Kidnapper Fox", "Puma", "Doublewing", "Flower Snake" };
         static readonly int[] Values = { 200, 100, 60, 300, 70, 150, 115, 200, 30, 30 };
         Harmony harmony;
 

@@ -534,7 +534,7 @@ namespace CyviVik
             {
                 GJContainerDoorRuntime door = AimedDoor(player);
                 if (door != null) door.SetOpen(!door.IsOpen);
-                else TryMerchantReach();
+                else if (player != null && player.currentlyHeldObjectServer == _heldLastTick) TryMerchantReach(); // not the E that just picked an item up
             }
             TickDetachedItems();
         }
