@@ -291,21 +291,9 @@ public class CardboardTests : System.IDisposable
         }
     }
 
-    /// <summary>A suit whose visor glass carries the five landmarks the visor fit looks for.</summary>
-    private static Mesh Suit()
-    {
-        System.Reflection.BindingFlags hidden = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
-        Mesh suit = new Mesh { name = "Suit", vertices = (Vector3[])typeof(GJCardboardVisor).GetField("LensReference", hidden).GetValue(null) };
-        suit.uv = (Vector2[])typeof(GJCardboardVisor).GetField("LensUv", hidden).GetValue(null);
-        suit.triangles = new[] { 0, 1, 2, 1, 3, 2, 0, 4, 1, 0, 2, 3 };
-        return suit;
-    }
-
     [Fact]
     public void TheArmsHoldTheBoxOthersSeeItOnTheWearerAndTheVisorShowsInside()
     {
-        player.thisPlayerModel = Play.Rig(player.transform, "ScavengerModel", Vector3.zero);
-        player.thisPlayerModelArms = Play.Rig(player.gameplayCamera.transform, "ScavengerModelArms", new Vector3(0f, -1.6f, 0.2f));
         Camera other = new GameObject("OtherPlayerCamera").AddComponent<Camera>();
         other.transform.position = new Vector3(0f, 1.6f, 4f);
         bool? boxSeen = null, visorSeen = null;
@@ -319,7 +307,6 @@ public class CardboardTests : System.IDisposable
         Camera.onPreRender += look;
         try
         {
-            player.thisPlayerModel.sharedMesh = Suit();
             Stow();
             Assert.NotNull(GameObject.Find("GJ_ORIGINAL_LethalCompany_ArmsSkinRig_BOX"));
             Assert.Contains("both rim contacts active", Play.Log());
@@ -337,11 +324,6 @@ public class CardboardTests : System.IDisposable
         {
             Camera.onPreRender -= look;
             Object.Destroy(other.gameObject);
-            GJCardboard.ResetVirtualBoxesForNewRun();
-            Play.Seconds(0.1f);
-            Object.Destroy(player.thisPlayerModel.gameObject);
-            Object.Destroy(player.thisPlayerModelArms.gameObject);
-            player.thisPlayerModel = player.thisPlayerModelArms = null;
         }
     }
 

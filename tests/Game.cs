@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using GameNetcodeStuff;
@@ -133,44 +132,5 @@ internal static class Play
         body.transform.position = at;
         body.GetComponent<NetworkObject>().Spawn();
         return enemy;
-    }
-
-    public static Transform Bone(Transform parent, string name, Vector3 local)
-    {
-        Transform bone = new GameObject(name).transform;
-        bone.SetParent(parent, false);
-        bone.localPosition = local;
-        return bone;
-    }
-
-    /// <summary>
-    /// A player model as the game's is rigged, with the game's bone names: spine, spine.004 (the head), arm.L_upper,
-    /// arm.L_lower, hand.L with finger1.L..finger5.L and their .001 tips, the same for R.
-    /// </summary>
-    public static SkinnedMeshRenderer Rig(Transform parent, string name, Vector3 at)
-    {
-        GameObject model = new GameObject(name) { layer = parent.gameObject.layer };
-        model.transform.SetParent(parent, false);
-        model.transform.localPosition = at;
-        Transform spine = Bone(model.transform, "spine", new Vector3(0f, 1.1f, 0f));
-        List<Transform> bones = new List<Transform> { spine, Bone(spine, "spine.004", new Vector3(0f, 0.45f, 0f)) };
-        foreach (string side in new[] { "L", "R" })
-        {
-            Transform upper = Bone(spine, "arm." + side + "_upper", new Vector3(side == "L" ? -0.2f : 0.2f, 0.3f, 0f));
-            Transform lower = Bone(upper, "arm." + side + "_lower", new Vector3(0f, -0.28f, 0f));
-            Transform hand = Bone(lower, "hand." + side, new Vector3(0f, -0.25f, 0f));
-            bones.AddRange(new[] { upper, lower, hand });
-            for (int f = 1; f <= 5; f++)
-            {
-                Transform finger = Bone(hand, "finger" + f + "." + side, new Vector3(0.02f * (f - 3), -0.06f, 0f));
-                bones.Add(finger);
-                bones.Add(Bone(finger, finger.name + ".001", new Vector3(0f, -0.03f, 0f)));
-            }
-        }
-        SkinnedMeshRenderer skin = model.AddComponent<SkinnedMeshRenderer>();
-        skin.sharedMesh = new Mesh { name = name, vertices = new[] { Vector3.zero, Vector3.up, Vector3.right }, triangles = new[] { 0, 1, 2 } };
-        skin.bones = bones.ToArray();
-        skin.rootBone = spine;
-        return skin;
     }
 }

@@ -21,6 +21,8 @@ public class ScooterTests : System.IDisposable
 
     public void Dispose() => Play.English(false);
 
+    private Transform BodyBone(string name) => player.thisPlayerModel.bones.Single(b => b.name == name);
+
     private static ScooterItem Spawn(Vector3 at) => Play.Spawn(ScooterPlugin.Prefab, at).GetComponent<ScooterItem>();
 
     private static void Remove(ScooterItem scooter)
@@ -221,12 +223,7 @@ public class ScooterTests : System.IDisposable
     [Fact]
     public void RiderTakesTheConfiguredStanceWithBlendsFeetOnDeckHandsOnGripsAndThePoseEditorSaves()
     {
-        Transform rig = Play.Bone(player.transform, "metarig", Vector3.zero);
-        Transform spine = Play.Bone(rig, "spine", new Vector3(0f, 1f, 0f));
-        Transform shoulder = Play.Bone(rig, "shoulder.R", new Vector3(0.15f, 1.45f, 0f));
-        Transform foot = Play.Bone(Play.Bone(Play.Bone(rig, "thigh.L", new Vector3(-0.1f, 0.9f, 0f)), "shin.L", new Vector3(0f, -0.45f, 0f)), "foot.L", new Vector3(0f, -0.4f, 0f));
-        Transform arms = Play.Bone(player.gameplayCamera.transform, "ArmsOnly", Vector3.zero);
-        Transform hand = Play.Bone(Play.Bone(Play.Bone(arms, "arm.L_upper", new Vector3(-0.2f, -0.2f, 0.1f)), "arm.L_lower", new Vector3(0f, -0.25f, 0.05f)), "hand.L", new Vector3(0f, -0.25f, 0.05f));
+        Transform spine = BodyBone("spine"), shoulder = BodyBone("shoulder.R"), foot = BodyBone("foot.L");
         BepInEx.Configuration.ConfigEntry<string> saved = ScooterPlugin.Instance.Config.Bind("Pose.ThirdPerson", "spine", "");
         ScooterItem scooter = Spawn(new Vector3(0f, 0f, 2.5f));
         Play.Seconds(0.6f);
@@ -265,17 +262,13 @@ public class ScooterTests : System.IDisposable
         Play.Seconds(0.6f);
         Assert.Null(player.GetComponent<ScooterPose>());
         Assert.True(Quaternion.Angle(Quaternion.identity, spine.localRotation) < 0.01f);
-        Object.Destroy(rig.gameObject);
-        Object.Destroy(arms.gameObject);
         Remove(scooter);
     }
 
     [Fact]
     public void TheMerchantPutsTheFirstPersonHandsOnTheGrips()
     {
-        SkinnedMeshRenderer arms = Play.Rig(player.gameplayCamera.transform, "ScavengerModelArms", new Vector3(0f, -1.6f, 0.2f));
-        player.thisPlayerModelArms = arms;
-        Transform left = arms.bones.Single(b => b.name == "hand.L"), right = arms.bones.Single(b => b.name == "hand.R");
+        Transform left = player.thisPlayerModelArms.bones.Single(b => b.name == "hand.L"), right = player.thisPlayerModelArms.bones.Single(b => b.name == "hand.R");
         ScooterItem scooter = Spawn(new Vector3(0f, 0f, 2.5f));
         try
         {
@@ -289,12 +282,7 @@ public class ScooterTests : System.IDisposable
             Play.Seconds(1f);
             Assert.Equal(Quaternion.identity, left.parent.parent.localRotation);
         }
-        finally
-        {
-            player.thisPlayerModelArms = null;
-            Object.Destroy(arms.gameObject);
-            Remove(scooter);
-        }
+        finally { Remove(scooter); }
     }
 
     private sealed class Tool : GrabbableObject

@@ -1,6 +1,7 @@
 // Stand-in for the game: one scene helper that builds a minimal level for the start and the tests
 // (host network manager, StartOfRound with the local player, ship room, terminal with its buy verb,
 // HUD, round manager, a floor), and the company level on landing there.
+using System.Collections.Generic;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -35,6 +36,7 @@ public static class GameScene
         eye.transform.SetParent(body.transform, false);
         eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
         player.gameplayCamera = eye.AddComponent<Camera>();
+        BuildPlayerModel(player);
         body.GetComponent<NetworkObject>().Spawn();
 
         GameObject managers = new GameObject("Systems");
@@ -88,6 +90,86 @@ public static class GameScene
         desk.transform.position = new Vector3(20f, 0f, 24f);
         desk.AddComponent<DepositItemsDesk>();
         return environment;
+    }
+
+    /// <summary>
+    /// The player's model as the game rigs it, with the game's bone names: the body (ScavengerModel
+    /// with its metarig, the suit renderer LOD1 and the body animator) and the first-person arms under
+    /// the camera (ScavengerModelArmsOnly with its own metarig), and the local visor before the eyes.
+    /// </summary>
+    private static void BuildPlayerModel(PlayerControllerB player)
+    {
+        Transform model = Bone(player.transform, "ScavengerModel", Vector3.zero, null);
+        player.playerBodyAnimator = model.gameObject.AddComponent<Animator>();
+        List<Transform> bones = new List<Transform>();
+        Transform hips = Bone(Bone(model, "metarig", Vector3.zero, null), "spine", new Vector3(0f, 0.9f, 0f), bones);
+        Vector3 up = new Vector3(0f, 0.15f, 0f);
+        Transform chest = Bone(Bone(Bone(hips, "spine.001", up, bones), "spine.002", up, bones), "spine.003", up, bones);
+        Bone(chest, "spine.004", new Vector3(0f, 0.25f, 0f), bones);
+        Arms(chest, bones);
+        foreach (float side in new[] { -1f, 1f })
+        {
+            string s = side < 0f ? ".L" : ".R";
+            Bone(Bone(Bone(hips, "thigh" + s, new Vector3(0.1f * side, 0f, 0f), bones), "shin" + s, new Vector3(0f, -0.45f, 0f), bones), "foot" + s, new Vector3(0f, -0.4f, 0f), bones);
+        }
+        player.thisPlayerModel = Skin(Bone(model, "LOD1", Vector3.zero, null), Suit(), bones, hips);
+
+        Transform armsOnly = Bone(player.gameplayCamera.transform, "ScavengerModelArmsOnly", Vector3.zero, null);
+        player.playerModelArmsMetarig = Bone(armsOnly, "metarig", Vector3.zero, null);
+        List<Transform> armBones = new List<Transform>();
+        Transform armsChest = Bone(player.playerModelArmsMetarig, "spine.003", new Vector3(0f, -0.35f, 0.2f), armBones);
+        Arms(armsChest, armBones);
+        Mesh arms = new Mesh { name = "ScavengerArms", vertices = new[] { new Vector3(-0.2f, -0.2f, 0.2f), new Vector3(0.2f, -0.2f, 0.2f), new Vector3(0f, -0.7f, 0.3f) }, triangles = new[] { 0, 1, 2 } };
+        player.thisPlayerModelArms = Skin(armsOnly, arms, armBones, armsChest);
+        player.localVisor = Bone(player.gameplayCamera.transform, "ScavengerHelmet", new Vector3(0f, 0f, 0.1f), null);
+    }
+
+    /// <summary>Both arms from the chest: shoulder, upper and lower arm, hand, and five two-bone fingers.</summary>
+    private static void Arms(Transform chest, List<Transform> bones)
+    {
+        foreach (float side in new[] { -1f, 1f })
+        {
+            string s = side < 0f ? ".L" : ".R";
+            Transform shoulder = Bone(chest, "shoulder" + s, new Vector3(0.05f * side, 0.15f, 0f), bones);
+            Transform hand = Bone(Bone(Bone(shoulder, "arm" + s + "_upper", new Vector3(0.15f * side, 0f, 0f), bones), "arm" + s + "_lower", new Vector3(0f, -0.28f, 0f), bones), "hand" + s, new Vector3(0f, -0.25f, 0f), bones);
+            for (int f = 1; f <= 5; f++)
+                Bone(Bone(hand, "finger" + f + s, new Vector3(0.02f * (f - 3), -0.06f, 0f), bones), "finger" + f + s + ".001", new Vector3(0f, -0.03f, 0f), bones);
+        }
+    }
+
+    private static Transform Bone(Transform parent, string name, Vector3 local, List<Transform> bones)
+    {
+        Transform bone = new GameObject(name) { layer = parent.gameObject.layer }.transform;
+        bone.SetParent(parent, false);
+        bone.localPosition = local;
+        bones?.Add(bone);
+        return bone;
+    }
+
+    private static SkinnedMeshRenderer Skin(Transform at, Mesh mesh, List<Transform> bones, Transform root)
+    {
+        SkinnedMeshRenderer skin = at.gameObject.AddComponent<SkinnedMeshRenderer>();
+        skin.sharedMesh = mesh;
+        skin.bones = bones.ToArray();
+        skin.rootBone = root;
+        return skin;
+    }
+
+    /// <summary>
+    /// The suit: the body, and the helmet's visor glass, whose five corners lie where the game's suit
+    /// has them, with the visor texture's coordinates there.
+    /// </summary>
+    private static Mesh Suit()
+    {
+        Mesh suit = new Mesh { name = "ScavengerSuit" };
+        suit.vertices = new[] { new Vector3(-0.3f, 1f, 0f), new Vector3(0.3f, 1f, 0f), new Vector3(0.3f, 2f, 0f), new Vector3(-0.3f, 2f, 0f),
+            new Vector3(-.10673354f, 2.2081149f, .1003209f), new Vector3(.11110478f, 2.2310205f, .095783554f), new Vector3(-.016101908f, 2.2735808f, .15737589f),
+            new Vector3(.012891366f, 2.204708f, .16926575f), new Vector3(-.062049422f, 2.149198f, .14774671f) };
+        suit.uv = new[] { new Vector2(0.1f, 0.3f), new Vector2(0.3f, 0.3f), new Vector2(0.3f, 0.5f), new Vector2(0.1f, 0.5f),
+            new Vector2(0.746301f, .027525485f), new Vector2(.5316764f, .018176198f), new Vector2(.90864474f, .6851012f),
+            new Vector2(.9225086f, .6796042f), new Vector2(.73953396f, .013312161f) };
+        suit.triangles = new[] { 0, 1, 2, 0, 2, 3, 4, 5, 6, 5, 7, 6, 4, 8, 5, 4, 6, 7 };
+        return suit;
     }
 
     private static void BuildTerminal()
