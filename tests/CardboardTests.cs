@@ -201,35 +201,40 @@ public class CardboardTests : System.IDisposable
     }
 
     [Fact]
-    public void OwnedBoxesAreSavedAsShipItemsDroppedOnLeavingAndClearedForANewRun()
+    public void OwnedBoxesAreSavedAsShipItemsDroppedOnLeavingLoadedBackAndClearedForANewRun()
     {
         GameNetworkManager game = GameNetworkManager.Instance;
-        player.isInHangarShipRoom = true;
-        try
-        {
-            Stow();
-            game.SaveGame();
-            int box = StartOfRound.Instance.allItemsList.itemsList.IndexOf(GJCardboard.CardboardItem);
-            Assert.Single(ES3.Load<int[]>("shipGrabbableItemIDs", game.currentSaveFileName), box);
-            Assert.Contains("box=1", Play.Log());
-            Assert.Empty(Object.FindObjectsOfType<GrabbableObject>().Where(GJCardboard.IsCardboard));
-            Assert.True(GJCardboard.OwnsDedicatedBox(player.actualClientId));
+        Play.StandAt(player, StartOfRound.Instance.elevatorTransform.position);
+        Stow();
+        game.SaveGame();
+        int box = StartOfRound.Instance.allItemsList.itemsList.IndexOf(GJCardboard.CardboardItem);
+        Assert.Single(ES3.Load<int[]>("shipGrabbableItemIDs", game.currentSaveFileName), box);
+        Assert.Contains("box=1", Play.Log());
+        Assert.Empty(Object.FindObjectsOfType<GrabbableObject>().Where(GJCardboard.IsCardboard));
+        Assert.True(GJCardboard.OwnsDedicatedBox(player.actualClientId));
 
-            game.Disconnect();
-            Assert.False(GJCardboard.OwnsDedicatedBox(player.actualClientId));
-            GrabbableObject left = Object.FindObjectsOfType<GrabbableObject>().Single(GJCardboard.IsCardboard);
-            Assert.True(left.isInShipRoom);
-            game.Disconnect();
-            Assert.Single(Object.FindObjectsOfType<GrabbableObject>().Where(GJCardboard.IsCardboard));
-            left.NetworkObject.Despawn(true);
-            Play.Seconds(0.1f);
+        game.Disconnect();
+        Assert.False(GJCardboard.OwnsDedicatedBox(player.actualClientId));
+        GrabbableObject left = Object.FindObjectsOfType<GrabbableObject>().Single(GJCardboard.IsCardboard);
+        Assert.True(left.isInShipRoom);
+        game.Disconnect();
+        Assert.Single(Object.FindObjectsOfType<GrabbableObject>().Where(GJCardboard.IsCardboard));
 
-            Stow();
-            Assert.True(GJCardboard.OwnsDedicatedBox(player.actualClientId));
-            game.ResetSavedGameValues();
-            Assert.False(GJCardboard.OwnsDedicatedBox(player.actualClientId));
-        }
-        finally { player.isInHangarShipRoom = false; }
+        // A restart on the same save: the box left in the ship is saved, and the round's load puts it back at its spot.
+        game.SaveGame();
+        Vector3 spot = left.transform.position;
+        left.NetworkObject.Despawn(true);
+        Play.Seconds(0.1f);
+        StartOfRound.Instance.LoadShipGrabbableItems();
+        GrabbableObject loaded = Object.FindObjectsOfType<GrabbableObject>().Single(GJCardboard.IsCardboard);
+        Assert.Equal(spot, loaded.transform.position);
+        loaded.NetworkObject.Despawn(true);
+        Play.Seconds(0.1f);
+
+        Stow();
+        Assert.True(GJCardboard.OwnsDedicatedBox(player.actualClientId));
+        game.ResetSavedGameValues();
+        Assert.False(GJCardboard.OwnsDedicatedBox(player.actualClientId));
     }
 
     private static string Config(string name) => Path.Combine(BepInEx.Paths.ConfigPath, "gj.items.cardboard." + name + ".cfg");

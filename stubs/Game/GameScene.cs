@@ -1,5 +1,5 @@
 // Stand-in for the game: one scene helper that builds a minimal level for the start and the tests
-// (host network manager, StartOfRound with the local player, ship room, terminal with its buy verb,
+// (host network manager, StartOfRound with the local player and its rigged model, ship room, terminal with its buy verb,
 // HUD, round manager, a floor), and the company level on landing there.
 using System.Collections.Generic;
 using GameNetcodeStuff;

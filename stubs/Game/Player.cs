@@ -59,6 +59,7 @@ namespace GameNetcodeStuff
 
         private void Update()
         {
+            SetShipRoomFlags();
             if (!IsOwner || isPlayerDead) return;
             Keyboard keyboard = Keyboard.current;
             Mouse mouse = Mouse.current;
@@ -196,6 +197,7 @@ namespace GameNetcodeStuff
                 item.DiscardItem();
                 item.EnablePhysics(true);
                 DropToFloor(item);
+                SetItemInShipRoom(item);
             }
             currentlyHeldObjectServer = null;
             isHoldingObject = false;
@@ -253,7 +255,22 @@ namespace GameNetcodeStuff
             item.EnablePhysics(true);
             if (placeObject) item.transform.position = placePosition;
             else DropToFloor(item);
+            SetItemInShipRoom(item);
         }
+
+        /// <summary>The player is in the ship's room, and so in the ship, while inside the room's bounds.</summary>
+        private void SetShipRoomFlags()
+        {
+            isInHangarShipRoom = isInElevator = InShipRoom(transform.position);
+        }
+
+        /// <summary>An item let go of lies in the ship's room, and so in the ship, when inside the room's bounds.</summary>
+        private static void SetItemInShipRoom(GrabbableObject item)
+        {
+            item.isInShipRoom = item.isInElevator = InShipRoom(item.transform.position);
+        }
+
+        private static bool InShipRoom(Vector3 position) => StartOfRound.Instance.shipInnerRoomBounds.bounds.Contains(position);
     }
 }
 

@@ -26,8 +26,22 @@ public class StartOfRound : NetworkBehaviour
 
     private void LateUpdate() { }
 
-    /// <summary>Spawns the saved ship items; in the stand-in they stay where they are.</summary>
-    public void LoadShipGrabbableItems() { }
+    /// <summary>The round starts: the host loads the ship's saved items.</summary>
+    private void Start() { if (IsServer) LoadShipGrabbableItems(); }
+
+    /// <summary>Spawns the saved ship items: each one's prefab at its saved position, lying in the ship.</summary>
+    public void LoadShipGrabbableItems()
+    {
+        string save = GameNetworkManager.Instance.currentSaveFileName;
+        int[] ids = ES3.Load("shipGrabbableItemIDs", save, new int[0]);
+        Vector3[] positions = ES3.Load("shipGrabbableItemPos", save, new Vector3[0]);
+        for (int i = 0; i < ids.Length; i++)
+        {
+            GrabbableObject item = Object.Instantiate(allItemsList.itemsList[ids[i]].spawnPrefab, positions[i], Quaternion.identity).GetComponent<GrabbableObject>();
+            item.isInShipRoom = item.isInElevator = true;
+            item.NetworkObject.Spawn();
+        }
+    }
 }
 
 /// <summary>The company's counter where scrap is sold.</summary>
@@ -71,14 +85,20 @@ public class GameNetworkManager : MonoBehaviour
     /// <summary>Saves the game; the ship's items are part of it.</summary>
     public void SaveGame() { SaveItemsInShip(); }
 
-    /// <summary>Saves the loose items in the ship: each one's index in the round's item list.</summary>
+    /// <summary>Saves the loose items in the ship: each one's index in the round's item list and its position.</summary>
     public void SaveItemsInShip()
     {
         List<int> ids = new List<int>();
+        List<Vector3> positions = new List<Vector3>();
         List<Item> all = StartOfRound.Instance != null && StartOfRound.Instance.allItemsList != null ? StartOfRound.Instance.allItemsList.itemsList : new List<Item>();
         foreach (GrabbableObject item in Object.FindObjectsOfType<GrabbableObject>())
-            if (item.isInShipRoom && !item.isHeld && !item.deactivated && all.Contains(item.itemProperties)) ids.Add(all.IndexOf(item.itemProperties));
+            if (item.isInShipRoom && !item.isHeld && !item.deactivated && all.Contains(item.itemProperties))
+            {
+                ids.Add(all.IndexOf(item.itemProperties));
+                positions.Add(item.transform.position);
+            }
         ES3.Save("shipGrabbableItemIDs", ids.ToArray(), currentSaveFileName);
+        ES3.Save("shipGrabbableItemPos", positions.ToArray(), currentSaveFileName);
     }
 
     /// <summary>Leaves the game; the stand-in has no menu to go back to, so the session stays up.</summary>
