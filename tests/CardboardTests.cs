@@ -201,35 +201,40 @@ public class CardboardTests : System.IDisposable
     }
 
     [Fact]
-    public void OwnedBoxesAreSavedAsShipItemsDroppedOnLeavingAndClearedForANewRun()
+    public void OwnedBoxesAreSavedAsShipItemsDroppedOnLeavingLoadedBackAndClearedForANewRun()
     {
         GameNetworkManager game = GameNetworkManager.Instance;
-        player.isInHangarShipRoom = true;
-        try
-        {
-            Stow();
-            game.SaveGame();
-            int box = StartOfRound.Instance.allItemsList.itemsList.IndexOf(GJCardboard.CardboardItem);
-            Assert.Single(ES3.Load<int[]>("shipGrabbableItemIDs", game.currentSaveFileName), box);
-            Assert.Contains("box=1", Play.Log());
-            Assert.Empty(Object.FindObjectsOfType<GrabbableObject>().Where(GJCardboard.IsCardboard));
-            Assert.True(GJCardboard.OwnsDedicatedBox(player.actualClientId));
+        Play.StandAt(player, StartOfRound.Instance.elevatorTransform.position);
+        Stow();
+        game.SaveGame();
+        int box = StartOfRound.Instance.allItemsList.itemsList.IndexOf(GJCardboard.CardboardItem);
+        Assert.Single(ES3.Load<int[]>("shipGrabbableItemIDs", game.currentSaveFileName), box);
+        Assert.Contains("box=1", Play.Log());
+        Assert.Empty(Object.FindObjectsOfType<GrabbableObject>().Where(GJCardboard.IsCardboard));
+        Assert.True(GJCardboard.OwnsDedicatedBox(player.actualClientId));
 
-            game.Disconnect();
-            Assert.False(GJCardboard.OwnsDedicatedBox(player.actualClientId));
-            GrabbableObject left = Object.FindObjectsOfType<GrabbableObject>().Single(GJCardboard.IsCardboard);
-            Assert.True(left.isInShipRoom);
-            game.Disconnect();
-            Assert.Single(Object.FindObjectsOfType<GrabbableObject>().Where(GJCardboard.IsCardboard));
-            left.NetworkObject.Despawn(true);
-            Play.Seconds(0.1f);
+        game.Disconnect();
+        Assert.False(GJCardboard.OwnsDedicatedBox(player.actualClientId));
+        GrabbableObject left = Object.FindObjectsOfType<GrabbableObject>().Single(GJCardboard.IsCardboard);
+        Assert.True(left.isInShipRoom);
+        game.Disconnect();
+        Assert.Single(Object.FindObjectsOfType<GrabbableObject>().Where(GJCardboard.IsCardboard));
 
-            Stow();
-            Assert.True(GJCardboard.OwnsDedicatedBox(player.actualClientId));
-            game.ResetSavedGameValues();
-            Assert.False(GJCardboard.OwnsDedicatedBox(player.actualClientId));
-        }
-        finally { player.isInHangarShipRoom = false; }
+        // A restart on the same save: the box left in the ship is saved, and the round's load puts it back at its spot.
+        game.SaveGame();
+        Vector3 spot = left.transform.position;
+        left.NetworkObject.Despawn(true);
+        Play.Seconds(0.1f);
+        StartOfRound.Instance.LoadShipGrabbableItems();
+        GrabbableObject loaded = Object.FindObjectsOfType<GrabbableObject>().Single(GJCardboard.IsCardboard);
+        Assert.Equal(spot, loaded.transform.position);
+        loaded.NetworkObject.Despawn(true);
+        Play.Seconds(0.1f);
+
+        Stow();
+        Assert.True(GJCardboard.OwnsDedicatedBox(player.actualClientId));
+        game.ResetSavedGameValues();
+        Assert.False(GJCardboard.OwnsDedicatedBox(player.actualClientId));
     }
 
     private static string Config(string name) => Path.Combine(BepInEx.Paths.ConfigPath, "gj.items.cardboard." + name + ".cfg");
@@ -291,21 +296,9 @@ public class CardboardTests : System.IDisposable
         }
     }
 
-    /// <summary>A suit whose visor glass carries the five landmarks the visor fit looks for.</summary>
-    private static Mesh Suit()
-    {
-        System.Reflection.BindingFlags hidden = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
-        Mesh suit = new Mesh { name = "Suit", vertices = (Vector3[])typeof(GJCardboardVisor).GetField("LensReference", hidden).GetValue(null) };
-        suit.uv = (Vector2[])typeof(GJCardboardVisor).GetField("LensUv", hidden).GetValue(null);
-        suit.triangles = new[] { 0, 1, 2, 1, 3, 2, 0, 4, 1, 0, 2, 3 };
-        return suit;
-    }
-
     [Fact]
     public void TheArmsHoldTheBoxOthersSeeItOnTheWearerAndTheVisorShowsInside()
     {
-        player.thisPlayerModel = Play.Rig(player.transform, "ScavengerModel", Vector3.zero);
-        player.thisPlayerModelArms = Play.Rig(player.gameplayCamera.transform, "ScavengerModelArms", new Vector3(0f, -1.6f, 0.2f));
         Camera other = new GameObject("OtherPlayerCamera").AddComponent<Camera>();
         other.transform.position = new Vector3(0f, 1.6f, 4f);
         bool? boxSeen = null, visorSeen = null;
@@ -319,7 +312,6 @@ public class CardboardTests : System.IDisposable
         Camera.onPreRender += look;
         try
         {
-            player.thisPlayerModel.sharedMesh = Suit();
             Stow();
             Assert.NotNull(GameObject.Find("GJ_ORIGINAL_LethalCompany_ArmsSkinRig_BOX"));
             Assert.Contains("both rim contacts active", Play.Log());
@@ -337,11 +329,6 @@ public class CardboardTests : System.IDisposable
         {
             Camera.onPreRender -= look;
             Object.Destroy(other.gameObject);
-            GJCardboard.ResetVirtualBoxesForNewRun();
-            Play.Seconds(0.1f);
-            Object.Destroy(player.thisPlayerModel.gameObject);
-            Object.Destroy(player.thisPlayerModelArms.gameObject);
-            player.thisPlayerModel = player.thisPlayerModelArms = null;
         }
     }
 
