@@ -1,6 +1,6 @@
 // The start: does the loader's part and the game's part and no more. It points the loader at a
 // work folder, builds the stand-in level, loads the plugins through the stand-in chainloader,
-// steps frames and prints the log.
+// lands the ship, steps frames and prints the log.
 using System;
 using System.IO;
 using BepInEx.Bootstrap;
@@ -23,6 +23,7 @@ public static class Start
     {
         string work = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "soltedor-example");
         Run(work);
+        GameScene.LandShip();
         FrameDriver.Steps(args.Length > 1 ? int.Parse(args[1]) : 120);
         Console.WriteLine("Plugins loaded: " + string.Join(", ", Chainloader.PluginInfos.Keys));
         foreach (var item in LethalLib.Modules.Items.shopItems) Console.WriteLine("Shop item: " + item.item.itemName + " (" + item.price + " credits)");

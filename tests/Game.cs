@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 
-/// <summary>One program for all tests, started as the example starts it.</summary>
+/// <summary>One program for all tests, started as the example starts it, with the ship landed.</summary>
 public sealed class GameFixture
 {
     public PlayerControllerB Player { get; }
@@ -19,6 +19,7 @@ public sealed class GameFixture
         Directory.CreateDirectory(Path.Combine(work, "BepInEx", "config"));
         File.WriteAllText(Path.Combine(work, "BepInEx", "config", "BelbeZa.SolteDor.cfg"), "[General]\nLanguage = Korean\n");
         Player = Start.Run(work);
+        GameScene.LandShip();
         FrameDriver.Steps(5);
     }
 }
@@ -45,6 +46,9 @@ internal static class Play
         FrameDriver.SetKey(key, false);
         FrameDriver.Step();
     }
+
+    /// <summary>The item of the game's item list with the name.</summary>
+    public static Item GameItem(string name) => StartOfRound.Instance.allItemsList.itemsList.Single(i => i.itemName == name);
 
     public static GameObject Spawn(GameObject prefab, Vector3 position)
     {

@@ -55,22 +55,20 @@ public class ItemsTests
         return 100 - terminal.groupCredits;
     }
 
-    /// <summary>A closed door 1.5 m ahead: the lock on the frame, the leaf with its collider and E trigger.</summary>
-    private static DoorLock Door(float z = 1.5f)
+    /// <summary>Stands before the level's single door (or a leaf of its double door), 1.5 m away, looking at it.</summary>
+    private DoorLock AtDoor(bool paired = false, float distance = 1.5f)
     {
-        GameObject frame = new GameObject("Door");
-        frame.transform.position = new Vector3(0f, 0f, z);
-        frame.AddComponent<NetworkObject>();
-        DoorLock door = frame.AddComponent<DoorLock>();
-        frame.AddComponent<AnimatedObjectTrigger>();
-        GameObject leaf = new GameObject("Leaf");
-        leaf.transform.SetParent(frame.transform, false);
-        leaf.transform.localPosition = Vector3.up;
-        leaf.AddComponent<BoxCollider>().size = new Vector3(1f, 2f, 0.1f);
-        door.doorTrigger = leaf.AddComponent<InteractTrigger>();
-        door.doorTrigger.onInteract.AddListener(door.OpenOrCloseDoor);
-        frame.GetComponent<NetworkObject>().Spawn();
+        DoorLock door = Object.FindObjectsOfType<DoorLock>().First(d => (d.twinDoor != null) == paired);
+        Play.StandAt(player, door.transform.position - door.transform.forward * distance);
         return door;
+    }
+
+    /// <summary>Takes the boards away and leaves the door unlocked and closed, as the next test finds it.</summary>
+    private void Reset(DoorLock door)
+    {
+        WoodPlankSystem.ClearBoards();
+        door.UnlockDoor();
+        if (Opened(door)) door.OpenOrCloseDoor(player);
     }
 
     /// <summary>Picks up a new plank and clicks it onto the door ahead.</summary>
@@ -144,7 +142,6 @@ public class ItemsTests
         NetworkManager network = NetworkManager.Singleton;
         network.AddRemoteClient(7);
         GameObject dog = Dog(0.02f);
-        GameObject charger = new GameObject("Charger");
         try
         {
             Hold(dog);
@@ -159,11 +156,9 @@ public class ItemsTests
             Assert.DoesNotContain(network.CustomMessagingManager.Outbox, m => m.MessageName == "gj.dogdoll.v034.flightstart");
 
             Hold(dog);
-            charger.transform.position = new Vector3(1f, 1f, 1f);
-            charger.AddComponent<BoxCollider>();
-            ItemCharger charging = charger.AddComponent<ItemCharger>();
-            charger.AddComponent<InteractTrigger>().onInteract.AddListener(_ => charging.ChargeItem());
-            player.gameplayCamera.transform.LookAt(charger.transform.position);
+            Transform charger = Object.FindObjectOfType<ItemCharger>().transform;
+            Play.StandAt(player, charger.position + new Vector3(-1.5f, -1.2f, 0f), 90f);
+            player.gameplayCamera.transform.LookAt(charger.position);
             Play.Press(Key.E);
             Assert.Equal(300f, dog.GetComponent<DogDollController>().SecondsLeft);
             Assert.Contains(network.CustomMessagingManager.Outbox, m => m.MessageName == "gj.dogdoll.v030.state" && m.ClientId == 7);
@@ -172,7 +167,6 @@ public class ItemsTests
         {
             player.DiscardHeldObject();
             Despawn(dog.transform);
-            Object.Destroy(charger);
             network.RemoveRemoteClient(7);
         }
     }
@@ -182,12 +176,10 @@ public class ItemsTests
     {
         Assert.Contains(LethalLib.Modules.Items.shopItems, i => i.item == WoodPlankSystem.PlankItem && i.price == 20);
         Assert.Equal(20, Buy("woodplank"));
-        StartOfRound.Instance.shipHasLanded = true;
-        DoorLock door = null;
+        DoorLock door = AtDoor();
         try
         {
             GrabbableObject plank = Hold(Play.Spawn(WoodPlankSystem.PlankItem.spawnPrefab, Vector3.zero));
-            door = Door();
             player.gameplayCamera.transform.localRotation = Quaternion.identity;
             Play.Press(Key.E);
             Assert.True(Opened(door));
@@ -206,20 +198,14 @@ public class ItemsTests
             Assert.Null(GameObject.Find("WoodPlank_ActualHeadStrikes"));
             Assert.Equal(4, AudioRecord.Plays.Count(p => p.clipName == "woodhammer"));
         }
-        finally
-        {
-            WoodPlankSystem.ClearBoards();
-            if (door != null) Object.Destroy(door.gameObject);
-            StartOfRound.Instance.shipHasLanded = false;
-        }
+        finally { Reset(door); }
     }
 
     [Fact]
     public void ABoardedDoorBlocksPlayersAndEnemiesUntilThreeShovelHitsBreakIt()
     {
-        StartOfRound.Instance.shipHasLanded = true;
-        DoorLock door = Door();
-        GameObject shovel = new GameObject("Shovel");
+        DoorLock door = AtDoor();
+        GameObject shovel = Play.Spawn(Play.GameItem("Shovel").spawnPrefab, Vector3.down * 20f);
         try
         {
             Board();
@@ -229,10 +215,6 @@ public class ItemsTests
             door.OpenDoorAsEnemy();
             Assert.False(Opened(door));
 
-            shovel.AddComponent<NetworkObject>();
-            shovel.AddComponent<BoxCollider>().size = Vector3.one * 0.3f;
-            shovel.AddComponent<Shovel>().itemProperties = ScriptableObject.CreateInstance<Item>();
-            shovel.GetComponent<NetworkObject>().Spawn();
             Hold(shovel);
             player.gameplayCamera.transform.localRotation = Quaternion.identity;
             Play.Click();
@@ -254,38 +236,37 @@ public class ItemsTests
         finally
         {
             player.DiscardHeldObject();
-            WoodPlankSystem.ClearBoards();
-            Object.Destroy(door.gameObject);
-            Object.Destroy(shovel);
-            StartOfRound.Instance.shipHasLanded = false;
+            Despawn(shovel.transform);
+            Reset(door);
         }
     }
 
     [Fact]
     public void MonsterHitsAndANutcrackerShotBreakTheBoardAndBoardsClearBetweenRounds()
     {
-        StartOfRound.Instance.shipHasLanded = true;
-        DoorLock door = Door();
+        DoorLock door = AtDoor();
         GameObject crawler = new GameObject("Crawler"), nutcracker = new GameObject("Nutcracker");
         try
         {
             Board();
+            Play.Seconds(1f);
             Assert.True(WoodPlankSystem.IsBoarded(door));
-            StartOfRound.Instance.inShipPhase = true;
+            GameScene.EndRound();
             FrameDriver.Step();
-            StartOfRound.Instance.inShipPhase = false;
+            GameScene.LandShip();
             Assert.False(WoodPlankSystem.IsBoarded(door));
             Play.Seconds(0.1f);
             Assert.Null(Barricade(door));
 
             door.UnlockDoor();
             Board();
+            Vector3 at = player.transform.position;
             ShotgunItem gun = nutcracker.AddComponent<ShotgunItem>();
-            nutcracker.transform.position = new Vector3(0f, 0f, 30f);
+            nutcracker.transform.position = at + new Vector3(0f, 0f, 30f);
             gun.heldByEnemy = nutcracker.AddComponent<NutcrackerEnemyAI>();
-            gun.ShootGun(new Vector3(0f, 1f, 3f), Vector3.back);
+            gun.ShootGun(at + new Vector3(0f, 1f, 3f), Vector3.back);
             Assert.Contains("NutcrackerEnemyAI attacked barricade=" + door.NetworkObjectId + " 1/7", Play.Log());
-            crawler.transform.position = new Vector3(0f, 0f, 2.5f);
+            crawler.transform.position = at + new Vector3(0f, 0f, 2.5f);
             crawler.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
             crawler.AddComponent<CrawlerAI>();
             Play.Seconds(6f);
@@ -296,11 +277,9 @@ public class ItemsTests
         }
         finally
         {
-            WoodPlankSystem.ClearBoards();
-            Object.Destroy(door.gameObject);
+            Reset(door);
             Object.Destroy(crawler);
             Object.Destroy(nutcracker);
-            StartOfRound.Instance.shipHasLanded = false;
         }
     }
 
@@ -329,14 +308,14 @@ public class ItemsTests
             Despawn(dog.transform);
 
             settings.PlankDurability = 1;
-            StartOfRound.Instance.shipHasLanded = true;
-            door = Door();
+            door = AtDoor();
             Board();
             Assert.True(WoodPlankSystem.IsBoarded(door));
+            Vector3 at = player.transform.position;
             ShotgunItem gun = nutcracker.AddComponent<ShotgunItem>();
-            nutcracker.transform.position = new Vector3(0f, 0f, 30f);
+            nutcracker.transform.position = at + new Vector3(0f, 0f, 30f);
             gun.heldByEnemy = nutcracker.AddComponent<NutcrackerEnemyAI>();
-            gun.ShootGun(new Vector3(0f, 1f, 3f), Vector3.back);
+            gun.ShootGun(at + new Vector3(0f, 1f, 3f), Vector3.back);
             Assert.False(WoodPlankSystem.IsBoarded(door));
         }
         finally
@@ -344,11 +323,9 @@ public class ItemsTests
             (settings.HearRange, settings.PlankDurability) = (range, durability);
             player.DiscardHeldObject();
             Despawn(dog.transform);
-            WoodPlankSystem.ClearBoards();
-            if (door != null) Object.Destroy(door.gameObject);
+            if (door != null) Reset(door);
             Object.Destroy(nutcracker);
             Object.Destroy(ears.gameObject);
-            StartOfRound.Instance.shipHasLanded = false;
         }
     }
 
@@ -368,11 +345,12 @@ public class ItemsTests
         Assert.True(new[] { "종이박스", "종이", "박스" }.All(alias => terminal.Submit(alias) == box));
         terminal.Submit("info 뽀삐");
         Assert.StartsWith("뽀삐: 음악을 재생하고", terminal.currentText);
-        terminal.terminalInUse = true;
-        // The store list prints each item under its current name.
-        terminal.screenText.text = "* " + GJDogDollPlugin.DogItem.itemName + " // Price: $30\n* " + WoodPlankSystem.PlankItem.itemName + " // Price: $20\n* " + GJCardboard.CardboardItem.itemName + " // Price: $25";
+        Play.StandAt(player, terminal.transform.position + new Vector3(1.5f, -1.2f, 0f), -90f);
+        player.gameplayCamera.transform.LookAt(terminal.transform.position);
+        Play.Press(Key.E);
+        terminal.Submit("store");
         Play.Seconds(0.3f);
-        Assert.Equal("* 뽀삐 // 가격: $30\n* 나무판자 // 가격: $20\n* 종이박스 // 가격: $25", terminal.screenText.text);
+        Assert.Contains("* 뽀삐 // 가격: $30\n* 나무판자 // 가격: $20\n* 종이박스 // 가격: $25\n", terminal.screenText.text);
 
         language.Value = "English";
         Play.English(true);
@@ -380,7 +358,7 @@ public class ItemsTests
         {
             Play.Seconds(1.2f);
             Assert.Equal("LMB: Barricade a key-lockable door", WoodPlankSystem.PlankItem.toolTips[0]);
-            Assert.Equal("* Poppy // Price: $30\n* Wood Plank // Price: $20\n* Cardboard // Price: $25", terminal.screenText.text);
+            Assert.Contains("* Poppy // Price: $30\n* Wood Plank // Price: $20\n* Cardboard // Price: $25\n", terminal.screenText.text);
             terminal.Submit("buy 나무판자");
             Assert.StartsWith("\n\n\nYou have requested to order Wood Plank. Amount: 1.\nTotal cost of items: $20.", terminal.currentText);
             terminal.Submit("info woodplank");
@@ -388,7 +366,7 @@ public class ItemsTests
         }
         finally
         {
-            terminal.terminalInUse = false;
+            Play.Press(Key.Escape);
             language.Value = "Korean";
             Play.English(false);
             Play.Seconds(1.2f);
@@ -429,20 +407,16 @@ public class ItemsTests
     [Fact]
     public void APlankIsNotPlacedOnADoorOutOfReachOrAPairedDoor()
     {
-        StartOfRound.Instance.shipHasLanded = true;
-        DoorLock far = Door(2.8f), near = null;
-        GameObject twin = new GameObject("Twin");
+        DoorLock far = AtDoor(false, 2.8f);
         GrabbableObject plank = null;
         try
         {
             plank = Board();
             Assert.False(WoodPlankSystem.IsBoarded(far));
-            Object.Destroy(far.gameObject);
-            near = Door();
-            near.twinDoor = twin.AddComponent<DoorLock>();
+            DoorLock paired = AtDoor(true);
             Play.Seconds(0.4f);
             Play.Click();
-            Assert.False(WoodPlankSystem.IsBoarded(near) || near.isLocked);
+            Assert.False(WoodPlankSystem.IsBoarded(paired) || paired.isLocked);
             Assert.Same(plank, player.currentlyHeldObjectServer);
         }
         finally
@@ -450,10 +424,6 @@ public class ItemsTests
             player.DiscardHeldObject();
             Despawn(plank);
             WoodPlankSystem.ClearBoards();
-            Object.Destroy(far.gameObject);
-            if (near != null) Object.Destroy(near.gameObject);
-            Object.Destroy(twin);
-            StartOfRound.Instance.shipHasLanded = false;
         }
     }
 }

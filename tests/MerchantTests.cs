@@ -73,37 +73,11 @@ public class MerchantTests
         return cage;
     }
 
-    private static GameObject shovelPrefab;
-
-    /// <summary>The game's shovel: an item asset with its prefab.</summary>
-    private static Item ShovelItem()
-    {
-        if (shovelPrefab == null)
-        {
-            Item item = ScriptableObject.CreateInstance<Item>();
-            item.itemName = "Shovel";
-            item.weight = 1.2f;
-            shovelPrefab = new GameObject("ShovelItem");
-            shovelPrefab.AddComponent<NetworkObject>();
-            Shovel shovel = shovelPrefab.AddComponent<Shovel>();
-            shovel.itemProperties = item;
-            shovel.shovelAudio = shovelPrefab.AddComponent<AudioSource>();
-            BoxCollider blade = shovelPrefab.AddComponent<BoxCollider>();
-            (blade.center, blade.size) = (new Vector3(0f, 0.6f, 0f), new Vector3(0.3f, 1.4f, 0.3f));
-            shovelPrefab.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { new Vector3(-0.1f, 0f, -0.5f), new Vector3(0.1f, 0.05f, 0.5f) } };
-            shovelPrefab.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-            item.spawnPrefab = shovelPrefab;
-            FrameDriver.MakePrefabAsset(shovelPrefab);
-        }
-        return shovelPrefab.GetComponent<Shovel>().itemProperties;
-    }
-
     private static Shovel[] MerchantShovels() => Object.FindObjectsOfType<Shovel>().Where(s => Store.StateOf(s.NetworkObjectId) != null).ToArray();
 
     /// <summary>Buys the shovel of the shop's grid cell with the window open on its main page.</summary>
     private static Shovel Buy(int cell)
     {
-        ShovelItem();
         Click(300f, 470f);
         Click(627f + cell % 4 * 115f, 230f + cell / 4 * 115f);
         Click(800f, 814f);
@@ -279,7 +253,7 @@ public class MerchantTests
             GameNetworkManager.Instance.SaveItemsInShip();
             Vector3 spot = saved.transform.position;
             Object.Destroy(saved.gameObject);
-            Shovel loaded = Play.Spawn(shovelPrefab, spot).GetComponent<Shovel>();
+            Shovel loaded = Play.Spawn(Play.GameItem("Shovel").spawnPrefab, spot).GetComponent<Shovel>();
             StartOfRound.Instance.LoadShipGrabbableItems();
             Assert.Equal((0, 2), (Store.StateOf(loaded.NetworkObjectId).Color, Store.StateOf(loaded.NetworkObjectId).Spd));
         });
@@ -303,10 +277,9 @@ public class MerchantTests
             Settings.Active.On[Settings.Poppy] = false;
             terminal.Submit("buy poppy");
             Assert.Equal("이 아이템은 이 서버에서 판매하지 않아요.\n\n", terminal.currentText);
-            TerminalNode store = ScriptableObject.CreateInstance<TerminalNode>();
-            store.displayText = "* 뽀삐 // 가격: $30\n* 나무판자 // 가격: $20\n";
-            terminal.LoadNewNode(store);
-            Assert.Equal("* 나무판자 // 가격: $20\n", terminal.currentText);
+            terminal.Submit("store");
+            Assert.Contains("* 나무판자 // ", terminal.currentText);
+            Assert.DoesNotContain("뽀삐", terminal.currentText);
         }
         finally
         {
@@ -383,10 +356,6 @@ public class MerchantTests
     {
         NetworkManager net = NetworkManager.Singleton;
         net.AddRemoteClient(9);
-        Item engine = ScriptableObject.CreateInstance<Item>();
-        (engine.itemName, engine.isScrap, engine.grabSFX) = ("V-type engine", true, AudioClip.Create("EngineGrab", 2400, 1, 24000, false));
-        AudioClip grab = GJCageTrap.TrapItem.grabSFX, drop = GJCageTrap.TrapItem.dropSFX;
-        StartOfRound.Instance.allItemsList.itemsList.Add(engine);
         try
         {
             foreach (byte active in new byte[] { 1, 0 })
@@ -400,13 +369,11 @@ public class MerchantTests
                 GameObject ghost = GameObject.Find("GJ_Cage_Placement_Ghost_Remote");
                 Assert.Equal(active == 1, ghost != null && ghost.transform.position == at);
             }
-            Play.Seconds(3.1f);
-            Assert.Same(engine.grabSFX, GJCageTrap.TrapItem.grabSFX);
+            Item engine = Play.GameItem("V-type engine");
+            Assert.All(GJCageTrap.Captured.Append(GJCageTrap.TrapItem), cage => Assert.True(cage.grabSFX == engine.grabSFX && cage.dropSFX == engine.dropSFX));
         }
         finally
         {
-            StartOfRound.Instance.allItemsList.itemsList.Remove(engine);
-            (GJCageTrap.TrapItem.grabSFX, GJCageTrap.TrapItem.dropSFX) = (grab, drop);
             net.RemoveRemoteClient(9);
         }
     }
@@ -452,10 +419,14 @@ public class MerchantTests
             Transform visual = (Transform)typeof(AlnoFen.DogDollController).GetField("visual", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(dog.GetComponent<AlnoFen.DogDollController>());
             Assert.Equal(0f, Quaternion.Angle(Quaternion.Euler(0f, -90f, 0f), visual.rotation), 1);
             player.gameplayCamera.transform.localRotation = Quaternion.identity;
-            FrameDriver.SetMouseButton(0, true);
-            FrameDriver.Step();
-            FrameDriver.SetMouseButton(0, false);
-            FrameDriver.Step();
+            Vector3 hand = dog.transform.position;
+            Play.Click();
+            // It flies the stun grenade's arc, above the straight line from the hand, and lands short of the wall.
+            float above = 0f;
+            for (int frame = 0; frame < 30; frame++, FrameDriver.Step())
+                above = Mathf.Max(above, dog.transform.position.y - Mathf.Lerp(hand.y, 0.05f, (dog.transform.position.z - hand.z) / (3.85f - hand.z)));
+            Assert.Contains("Poppy throw arc from Stun grenade", Play.Log());
+            Assert.True(above > 0.1f);
             Assert.True(Vector3.Distance(new Vector3(0f, 0.05f, 3.85f), dog.transform.position) < 0.01f);
             dog.transform.rotation = Quaternion.Euler(70f, 30f, 0f);
             Play.Seconds(2.2f);

@@ -419,8 +419,10 @@ public class ScooterTests : System.IDisposable
             Transform ship = StartOfRound.Instance.elevatorTransform;
             tool.transform.position = ship.position + Vector3.up * 0.2f;
             net.CustomMessagingManager.Outbox.Clear();
+            GameScene.EndRound();
             for (int i = 0; i < 5; i++) { ship.position += Vector3.up * 0.05f; FrameDriver.Step(); }
             ship.position -= Vector3.up * 0.25f;
+            GameScene.LandShip();
             Assert.Contains(net.CustomMessagingManager.Outbox, m => m.MessageName == "soltedor.ship.floor.v036" && m.ClientId == 9);
         }
         finally

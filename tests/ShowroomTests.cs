@@ -124,22 +124,10 @@ public class ShowroomTests
         });
     }
 
-    private static GameObject MakeShovel()
-    {
-        Item item = ScriptableObject.CreateInstance<Item>();
-        item.itemName = "Shovel";
-        GameObject go = new GameObject("Shovel");
-        go.AddComponent<Shovel>().itemProperties = item;
-        BoxCollider blade = go.AddComponent<BoxCollider>();
-        blade.center = new Vector3(0f, 0.5f, 0f);
-        blade.size = new Vector3(0.3f, 1.4f, 0.3f);
-        return go;
-    }
-
     [Fact]
     public void DeskSlotTakesTheHeldShovelWithEAndGivesItBack()
     {
-        GameObject shovel = MakeShovel();
+        GameObject shovel = Play.Spawn(Play.GameItem("Shovel").spawnPrefab, Vector3.down * 20f);
         try
         {
             AtCompany(() =>
@@ -153,6 +141,7 @@ public class ShowroomTests
                 Assert.True(GuiRecord.Contains("[E] 책상 전용 슬롯에 삽 놓기"));
                 Play.Press(Key.E);
                 Assert.Null(player.currentlyHeldObjectServer);
+                Play.Seconds(0.3f);
                 Assert.Equal(Plugin.DeskSlotWorld23(), shovel.transform.position);
                 Assert.True(GuiRecord.Contains("[E] 책상 위 삽 집기"));
                 Play.Press(Key.E);
@@ -162,8 +151,7 @@ public class ShowroomTests
         finally
         {
             player.DiscardHeldObject();
-            Object.Destroy(shovel.GetComponent<GrabbableObject>().itemProperties);
-            Object.Destroy(shovel);
+            shovel.GetComponent<Unity.Netcode.NetworkObject>().Despawn();
             FrameDriver.Step();
         }
     }
@@ -187,7 +175,7 @@ public class ShowroomTests
     [Fact]
     public void ASecondShovelIsRefusedWhileTheDeskSlotIsTaken()
     {
-        GameObject first = MakeShovel(), second = MakeShovel();
+        GameObject first = Play.Spawn(Play.GameItem("Shovel").spawnPrefab, Vector3.down * 20f), second = Play.Spawn(Play.GameItem("Shovel").spawnPrefab, Vector3.down * 20f);
         try
         {
             AtCompany(() =>
@@ -205,11 +193,7 @@ public class ShowroomTests
         finally
         {
             player.DiscardHeldObject();
-            foreach (GameObject shovel in new[] { first, second })
-            {
-                Object.Destroy(shovel.GetComponent<GrabbableObject>().itemProperties);
-                Object.Destroy(shovel);
-            }
+            foreach (GameObject shovel in new[] { first, second }) shovel.GetComponent<Unity.Netcode.NetworkObject>().Despawn();
             FrameDriver.Step();
         }
     }

@@ -1,6 +1,7 @@
 // Stand-in for the game: one scene helper that builds a minimal level for the start and the tests
-// (host network manager, StartOfRound with the local player, ship room, terminal with its buy verb,
-// HUD, round manager, a floor), and the company level on landing there.
+// (host network manager, StartOfRound with the local player, ship room with its charger, terminal with
+// its buy verb and store page, HUD, round manager, the game's items, a floor and the facility's doors),
+// the company level on landing there, and the round's landing and end (stand-in-only steps).
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -46,6 +47,8 @@ public static class GameScene
         round.shipInnerRoomBounds = room;
         round.playerJumpSFX = AudioClip.Create("PlayerJump", 2400, 1, 24000, false);
         round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
+        round.inShipPhase = true;
+        BuildItems(round.allItemsList);
         managers.AddComponent<RoundManager>().spawnedScrapContainer = new GameObject("SpawnedScrap").transform;
         HUDManager hud = managers.AddComponent<HUDManager>();
         // The four item slots, 40 wide and 50 apart, along the bottom of the screen.
@@ -62,8 +65,105 @@ public static class GameScene
         managers.AddComponent<GameNetworkManager>().localPlayerController = player;
         managers.GetComponent<NetworkObject>().Spawn();
 
-        BuildTerminal();
+        BuildTerminal(ship.transform);
+        BuildCharger(ship.transform);
+        BuildDoors();
         return player;
+    }
+
+    /// <summary>Stand-in-only step for the round's start: the ship has landed on the level and the round runs.</summary>
+    public static void LandShip()
+    {
+        StartOfRound round = StartOfRound.Instance;
+        (round.inShipPhase, round.shipIsLeaving, round.shipHasLanded) = (false, false, true);
+    }
+
+    /// <summary>Stand-in-only step for the round's end: the ship leaves the level and is back in orbit between rounds.</summary>
+    public static void EndRound()
+    {
+        StartOfRound round = StartOfRound.Instance;
+        (round.shipHasLanded, round.shipIsLeaving, round.inShipPhase) = (false, false, true);
+    }
+
+    /// <summary>The game's items the code names, each with its spawnable prefab: the shovel, the stun grenade with its fall curves, the V-type engine.</summary>
+    private static void BuildItems(AllItemsList items)
+    {
+        Shovel shovel = ItemPrefab<Shovel>(items, "Shovel", 1.2f, new Vector3(0.3f, 1.4f, 0.3f));
+        shovel.shovelAudio = shovel.GetComponent<AudioSource>();
+        // The grenade's arc: across at an even pace while the drop speeds up (t squared), with or without a bounce on landing.
+        StunGrenadeItem grenade = ItemPrefab<StunGrenadeItem>(items, "Stun grenade", 1.05f, new Vector3(0.12f, 0.18f, 0.12f));
+        grenade.grenadeFallCurve = Curve((0f, 0f, 1f), (1f, 1f, 1f));
+        grenade.grenadeVerticalFallCurveNoBounce = Curve((0f, 0f, 0f), (1f, 1f, 2f));
+        grenade.grenadeVerticalFallCurve = Curve((0f, 0f, 0f), (0.75f, 1f, 2f / 0.75f), (0.87f, 0.9f, 0f), (1f, 1f, 0f));
+        Item engine = ItemPrefab<PhysicsProp>(items, "V-type engine", 1.8f, new Vector3(0.8f, 0.6f, 0.6f)).itemProperties;
+        engine.isScrap = true;
+        (engine.grabSFX, engine.dropSFX) = (AudioClip.Create("EngineGrab", 2400, 1, 24000, false), AudioClip.Create("EngineDrop", 2400, 1, 24000, false));
+    }
+
+    /// <summary>An item of the game's list with its prefab asset: the item kind, a NetworkObject, a box collider and mesh of the size.</summary>
+    private static T ItemPrefab<T>(AllItemsList items, string name, float weight, Vector3 size) where T : GrabbableObject
+    {
+        Item item = ScriptableObject.CreateInstance<Item>();
+        (item.name, item.itemName, item.weight) = (name, name, weight);
+        GameObject prefab = new GameObject(name);
+        prefab.AddComponent<NetworkObject>();
+        T grabbable = prefab.AddComponent<T>();
+        grabbable.itemProperties = item;
+        BoxCollider box = prefab.AddComponent<BoxCollider>();
+        (box.center, box.size) = (new Vector3(0f, size.y / 2f, 0f), size);
+        prefab.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name, vertices = new[] { new Vector3(-size.x / 2f, 0f, -size.z / 2f), new Vector3(size.x / 2f, size.y, size.z / 2f) } };
+        grabbable.mainObjectRenderer = prefab.AddComponent<MeshRenderer>();
+        grabbable.mainObjectRenderer.sharedMaterial = new Material(Shader.Find("Standard"));
+        prefab.AddComponent<AudioSource>();
+        item.spawnPrefab = prefab;
+        FrameDriver.MakePrefabAsset(prefab);
+        items.itemsList.Add(item);
+        return grabbable;
+    }
+
+    private static AnimationCurve Curve(params (float time, float value, float tangent)[] keys)
+    {
+        return new AnimationCurve { keys = System.Array.ConvertAll(keys, k => new Keyframe { time = k.time, value = k.value, inTangent = k.tangent, outTangent = k.tangent }) };
+    }
+
+    /// <summary>The ship's charger against the ship room's wall: E on it charges the held item.</summary>
+    private static void BuildCharger(Transform ship)
+    {
+        GameObject go = new GameObject("ChargeStation");
+        go.transform.SetParent(ship, false);
+        go.transform.localPosition = new Vector3(4.6f, 1.2f, 2f);
+        go.AddComponent<BoxCollider>().size = new Vector3(0.4f, 0.5f, 0.6f);
+        ItemCharger charger = go.AddComponent<ItemCharger>();
+        go.AddComponent<InteractTrigger>().onInteract.AddListener(_ => charger.ChargeItem());
+        go.AddComponent<NetworkObject>().Spawn();
+    }
+
+    /// <summary>
+    /// The facility's lockable doors, facing +z at z 40: a single door at x -30 and a double door (two twinned
+    /// leaves) at x -36. Each has its lock, its animated leaf 1 m wide and 2 m high and the leaf's E trigger.
+    /// </summary>
+    private static void BuildDoors()
+    {
+        Door(new Vector3(-30f, 0f, 40f));
+        DoorLock left = Door(new Vector3(-36.5f, 0f, 40f)), right = Door(new Vector3(-35.5f, 0f, 40f));
+        (left.twinDoor, right.twinDoor) = (right, left);
+    }
+
+    private static DoorLock Door(Vector3 at)
+    {
+        GameObject frame = new GameObject("DoorFrame");
+        frame.transform.position = at;
+        frame.AddComponent<NetworkObject>();
+        DoorLock door = frame.AddComponent<DoorLock>();
+        GameObject leaf = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        leaf.name = "DoorLeaf";
+        leaf.transform.SetParent(frame.transform, false);
+        (leaf.transform.localPosition, leaf.transform.localScale) = (Vector3.up, new Vector3(1f, 2f, 0.1f));
+        frame.AddComponent<AnimatedObjectTrigger>().triggerAnimator = leaf.AddComponent<Animator>();
+        door.doorTrigger = leaf.AddComponent<InteractTrigger>();
+        door.doorTrigger.onInteract.AddListener(door.OpenOrCloseDoor);
+        frame.GetComponent<NetworkObject>().Spawn();
+        return door;
     }
 
     /// <summary>
@@ -90,15 +190,24 @@ public static class GameScene
         return environment;
     }
 
-    private static void BuildTerminal()
+    /// <summary>The terminal against the ship room's wall: E on it begins using it.</summary>
+    private static void BuildTerminal(Transform ship)
     {
         GameObject go = new GameObject("Terminal");
+        go.transform.SetParent(ship, false);
+        go.transform.localPosition = new Vector3(-4.6f, 1.2f, 2f);
+        go.AddComponent<BoxCollider>().size = new Vector3(0.4f, 0.6f, 0.8f);
         Terminal terminal = go.AddComponent<Terminal>();
+        go.AddComponent<InteractTrigger>().onInteract.AddListener(_ => terminal.BeginUsingTerminal());
         GameObject screen = new GameObject("ScreenText");
         screen.transform.SetParent(go.transform, false);
         terminal.screenText = screen.AddComponent<TMPro.TMP_InputField>();
         terminal.terminalNodes = ScriptableObject.CreateInstance<TerminalNodesList>();
-        terminal.terminalNodes.allKeywords = new[] { Keyword("buy", true), Keyword("info", true), Keyword("confirm", false), Keyword("deny", false) };
+        terminal.terminalNodes.allKeywords = new[] { Keyword("buy", true), Keyword("info", true), Keyword("confirm", false), Keyword("deny", false), Keyword("store", false) };
+        // The store page: its text lists the buyable items when the terminal fills it in.
+        TerminalNode store = ScriptableObject.CreateInstance<TerminalNode>();
+        (store.name, store.displayText) = ("store", "[buyableItemsList]\n\n");
+        terminal.terminalNodes.allKeywords[4].specialKeywordResult = store;
     }
 
     private static TerminalKeyword Keyword(string word, bool verb)

@@ -56,7 +56,7 @@ public class GrabbableObject : NetworkBehaviour
     public bool isPocketed;
     public bool deactivated;
     public Battery insertedBattery;
-    public bool reachedFloorTarget;
+    public bool reachedFloorTarget = true;
     public bool hasHitGround;
     public Vector3 targetFloorPosition;
     public Vector3 startFallingPosition;
@@ -67,7 +67,8 @@ public class GrabbableObject : NetworkBehaviour
         foreach (Renderer renderer in GetComponentsInChildren<Renderer>(true))
             if (renderer is MeshRenderer || renderer is SkinnedMeshRenderer) renderer.enabled = enable;
     }
-    public float fallTime;
+    /// <summary>How far the fall to the floor target has come (0 to 1); 1 at rest.</summary>
+    public float fallTime = 1f;
 
     /// <summary>Turns the item's colliders on or off (off while held).</summary>
     public void EnablePhysics(bool enable)
@@ -115,11 +116,25 @@ public class GrabbableObject : NetworkBehaviour
         if (itemProperties != null && itemProperties.dropSFX != null && source != null) source.PlayOneShot(itemProperties.dropSFX);
     }
 
-    /// <summary>One step of the fall to the floor target: the stand-in moves straight there.</summary>
+    /// <summary>One step of the fall to the floor target: the stand-in moves straight there in 0.25 s.</summary>
     public void FallWithCurve()
     {
-        transform.localPosition = Vector3.Lerp(startFallingPosition, targetFloorPosition, fallTime);
         fallTime = Mathf.Min(1f, fallTime + Time.deltaTime * 4f);
+        transform.localPosition = Vector3.Lerp(startFallingPosition, targetFloorPosition, fallTime);
+    }
+
+    /// <summary>A new item lies where it appears.</summary>
+    public virtual void Start()
+    {
+        startFallingPosition = targetFloorPosition = transform.localPosition;
+    }
+
+    /// <summary>An item let go falls (FallWithCurve) until its fall time reaches 1, then lies at its floor target.</summary>
+    public virtual void Update()
+    {
+        if (isHeld) return;
+        if (fallTime < 1f) { reachedFloorTarget = false; FallWithCurve(); }
+        else if (!reachedFloorTarget) { reachedFloorTarget = hasHitGround = true; transform.localPosition = targetFloorPosition; }
     }
 
     public virtual void LateUpdate()

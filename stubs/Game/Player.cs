@@ -203,10 +203,19 @@ namespace GameNetcodeStuff
 
         private void DropToFloor(GrabbableObject item)
         {
-            Vector3 from = transform.position + transform.forward * 0.5f + Vector3.up;
-            item.transform.position = transform.position;
+            Vector3 from = transform.position + transform.forward * 0.5f + Vector3.up, floor = transform.position;
             foreach (RaycastHit hit in System.Linq.Enumerable.OrderBy(Physics.RaycastAll(from, Vector3.down, 30f, ~0, QueryTriggerInteraction.Ignore), h => h.distance))
-                if (!hit.transform.IsChildOf(item.transform)) { item.transform.position = hit.point; break; }
+                if (!hit.transform.IsChildOf(item.transform)) { floor = hit.point; break; }
+            FallTo(item, floor);
+        }
+
+        /// <summary>The let-go item falls from where it is to the point, as the game's items fall (GrabbableObject.Update).</summary>
+        private static void FallTo(GrabbableObject item, Vector3 point)
+        {
+            item.startFallingPosition = item.transform.localPosition;
+            item.targetFloorPosition = item.transform.parent != null ? item.transform.parent.InverseTransformPoint(point) : point;
+            item.fallTime = 0f;
+            item.reachedFloorTarget = item.hasHitGround = false;
         }
 
         /// <summary>Makes the slot current: its item is held, the one before goes to the pocket.</summary>
@@ -251,7 +260,7 @@ namespace GameNetcodeStuff
             carryWeight -= Weight(item);
             item.DiscardItem();
             item.EnablePhysics(true);
-            if (placeObject) item.transform.position = placePosition;
+            if (placeObject) FallTo(item, placePosition);
             else DropToFloor(item);
         }
     }

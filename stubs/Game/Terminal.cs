@@ -1,4 +1,5 @@
-// Stand-in for the game: the terminal, its keywords and nodes; a buy node takes credits.
+// Stand-in for the game: the terminal (E begins using it, Escape quits), its keywords and nodes; a buy
+// node takes credits; the store page lists the buyable items.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -18,6 +19,8 @@ public class TerminalKeyword : ScriptableObject
     public string word;
     public bool isVerb;
     public TerminalKeyword defaultVerb;
+    /// <summary>The node a keyword typed alone leads to (as "store" to the store page).</summary>
+    public TerminalNode specialKeywordResult;
     public CompatibleNoun[] compatibleNouns = new CompatibleNoun[0];
 }
 
@@ -52,6 +55,22 @@ public class Terminal : MonoBehaviour
 
     private string typedSentence = "";
 
+    /// <summary>The local player uses the terminal until Escape quits it.</summary>
+    public void BeginUsingTerminal()
+    {
+        terminalInUse = GameNetworkManager.Instance.localPlayerController.inTerminalMenu = true;
+    }
+
+    public void QuitTerminal()
+    {
+        terminalInUse = GameNetworkManager.Instance.localPlayerController.inTerminalMenu = false;
+    }
+
+    private void Update()
+    {
+        if (terminalInUse && UnityEngine.InputSystem.Keyboard.current.escapeKey.wasPressedThisFrame) QuitTerminal();
+    }
+
     /// <summary>Stand-in for the typed sentence: "verb noun [amount]", or an option word of the node on screen.</summary>
     public TerminalNode Submit(string sentence)
     {
@@ -70,6 +89,7 @@ public class Terminal : MonoBehaviour
         if (option != null) return option.result;
         TerminalKeyword first = Keyword(words[0]);
         if (first == null) return null;
+        if (first.specialKeywordResult != null) return first.specialKeywordResult;
         TerminalKeyword verb = first.isVerb ? first : first.defaultVerb;
         TerminalKeyword noun = first.isVerb ? (words.Length > 1 ? Keyword(words[1]) : null) : first;
         int amountAt = first.isVerb ? 2 : 1;
@@ -95,10 +115,11 @@ public class Terminal : MonoBehaviour
         ShowText(TextPostProcess(node.displayText, node));
     }
 
-    /// <summary>Fills the node text's [tokens] in.</summary>
+    /// <summary>Fills the node text's [tokens] in; [buyableItemsList] becomes one "* name // Price: $cost" row per buyable item.</summary>
     private string TextPostProcess(string modifiedDisplayText, TerminalNode node)
     {
-        return (modifiedDisplayText ?? "").Replace("[variableAmount]", playerDefinedAmount.ToString()).Replace("[totalCost]", "$" + totalCostOfItems).Replace("[playerCredits]", "$" + groupCredits);
+        string rows = string.Concat(buyableItemsList.Select(item => "* " + item.itemName + " // Price: $" + item.creditsWorth + "\n"));
+        return (modifiedDisplayText ?? "").Replace("[buyableItemsList]", rows).Replace("[variableAmount]", playerDefinedAmount.ToString()).Replace("[totalCost]", "$" + totalCostOfItems).Replace("[playerCredits]", "$" + groupCredits);
     }
 
     private void ShowText(string text)

@@ -1,5 +1,5 @@
 // Small working replacement of the LethalLib library: shop items land in the terminal (buy, confirm,
-// deny and info nodes), scrap is kept in a list, network prefabs are inactive templates.
+// deny and info nodes), shop items and scrap join the game's item list, network prefabs are inactive templates.
 using System.Collections.Generic;
 using System.Linq;
 using Unity.Netcode;
@@ -45,8 +45,7 @@ namespace LethalLib.Modules
         {
             if (price >= 0) shopItem.creditsWorth = price;
             shopItems.Add(new ShopItem { item = shopItem, buyNode1 = buyNode1, buyNode2 = buyNode2, itemInfo = itemInfo, price = shopItem.creditsWorth, registeredName = shopItem.itemName });
-            // Registered items join the game's item list, by which saves name them.
-            if (StartOfRound.Instance != null && StartOfRound.Instance.allItemsList != null && !StartOfRound.Instance.allItemsList.itemsList.Contains(shopItem)) StartOfRound.Instance.allItemsList.itemsList.Add(shopItem);
+            AddToItemList(shopItem);
         }
 
         public static void UpdateShopItemPrice(Item shopItem, int price)
@@ -63,6 +62,13 @@ namespace LethalLib.Modules
         public static void RegisterScrap(Item spawnableItem, int rarity, Levels.LevelTypes levelFlags)
         {
             scrapItems.Add(new ScrapItem { item = spawnableItem, rarity = rarity, spawnLevels = levelFlags });
+            AddToItemList(spawnableItem);
+        }
+
+        /// <summary>Registered items (shop and scrap) join the game's item list, by which saves name them.</summary>
+        private static void AddToItemList(Item item)
+        {
+            if (StartOfRound.Instance != null && StartOfRound.Instance.allItemsList != null && !StartOfRound.Instance.allItemsList.itemsList.Contains(item)) StartOfRound.Instance.allItemsList.itemsList.Add(item);
         }
 
         /// <summary>Adds every shop item not yet in this terminal: a buyable entry, its noun, and buy/info nodes.</summary>
