@@ -333,29 +333,29 @@ public class ItemsTests
     public void TooltipsAliasesOrderTextsAndStoreRowsFollowTheLanguage()
     {
         BepInEx.Configuration.ConfigEntry<string> language = GJDogDollPlugin.Instance.Config.Bind("General", "Language", "Korean");
-        Play.Seconds(1.2f);
-        Assert.Equal("좌클릭: 던지기", GJDogDollPlugin.DogItem.toolTips[0]);
-        TerminalNode poppy = terminal.Submit("buy poppy");
-        Assert.StartsWith("뽀삐 주문을 요청했습니다. 수량: 1.\n아이템 총 가격: $30.", terminal.currentText);
-        Assert.Same(poppy, terminal.Submit("뽀삐"));
-        TerminalNode plank = terminal.Submit("buy woodplank");
-        Assert.Same(plank, terminal.Submit("buy 나무판자"));
-        Assert.Same(plank, terminal.Submit("나무"));
-        TerminalNode box = terminal.Submit("buy cardboard");
-        Assert.True(new[] { "종이박스", "종이", "박스" }.All(alias => terminal.Submit(alias) == box));
-        terminal.Submit("info 뽀삐");
-        Assert.StartsWith("뽀삐: 음악을 재생하고", terminal.currentText);
         Play.StandAt(player, terminal.transform.position + new Vector3(1.5f, -1.2f, 0f), -90f);
         player.gameplayCamera.transform.LookAt(terminal.transform.position);
         Play.Press(Key.E);
-        terminal.Submit("store");
-        Play.Seconds(0.3f);
-        Assert.Contains("* 뽀삐 // 가격: $30\n* 나무판자 // 가격: $20\n* 종이박스 // 가격: $25\n", terminal.screenText.text);
-
-        language.Value = "English";
-        Play.English(true);
         try
         {
+            Play.Seconds(1.2f);
+            Assert.Equal("좌클릭: 던지기", GJDogDollPlugin.DogItem.toolTips[0]);
+            TerminalNode poppy = terminal.Submit("buy poppy");
+            Assert.StartsWith("뽀삐 주문을 요청했습니다. 수량: 1.\n아이템 총 가격: $30.", terminal.currentText);
+            Assert.Same(poppy, terminal.Submit("뽀삐"));
+            TerminalNode plank = terminal.Submit("buy woodplank");
+            Assert.Same(plank, terminal.Submit("buy 나무판자"));
+            Assert.Same(plank, terminal.Submit("나무"));
+            TerminalNode box = terminal.Submit("buy cardboard");
+            Assert.True(new[] { "종이박스", "종이", "박스" }.All(alias => terminal.Submit(alias) == box));
+            terminal.Submit("info 뽀삐");
+            Assert.StartsWith("뽀삐: 음악을 재생하고", terminal.currentText);
+            terminal.Submit("store");
+            Play.Seconds(0.3f);
+            Assert.Contains("* 뽀삐 // 가격: $30\n* 나무판자 // 가격: $20\n* 종이박스 // 가격: $25\n", terminal.screenText.text);
+
+            language.Value = "English";
+            Play.English(true);
             Play.Seconds(1.2f);
             Assert.Equal("LMB: Barricade a key-lockable door", WoodPlankSystem.PlankItem.toolTips[0]);
             Assert.Contains("* Poppy // Price: $30\n* Wood Plank // Price: $20\n* Cardboard // Price: $25\n", terminal.screenText.text);

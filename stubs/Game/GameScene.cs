@@ -190,7 +190,7 @@ public static class GameScene
         return environment;
     }
 
-    /// <summary>The terminal against the ship room's wall: E on it begins using it.</summary>
+    /// <summary>The terminal against the ship room's wall: E on it begins using it (Escape quits).</summary>
     private static void BuildTerminal(Transform ship)
     {
         GameObject go = new GameObject("Terminal");
@@ -198,7 +198,7 @@ public static class GameScene
         go.transform.localPosition = new Vector3(-4.6f, 1.2f, 2f);
         go.AddComponent<BoxCollider>().size = new Vector3(0.4f, 0.6f, 0.8f);
         Terminal terminal = go.AddComponent<Terminal>();
-        go.AddComponent<InteractTrigger>().onInteract.AddListener(_ => terminal.BeginUsingTerminal());
+        go.AddComponent<InteractTrigger>().onInteract.AddListener(user => terminal.terminalInUse = user.inTerminalMenu = true);
         GameObject screen = new GameObject("ScreenText");
         screen.transform.SetParent(go.transform, false);
         terminal.screenText = screen.AddComponent<TMPro.TMP_InputField>();

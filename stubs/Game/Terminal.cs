@@ -55,20 +55,11 @@ public class Terminal : MonoBehaviour
 
     private string typedSentence = "";
 
-    /// <summary>The local player uses the terminal until Escape quits it.</summary>
-    public void BeginUsingTerminal()
-    {
-        terminalInUse = GameNetworkManager.Instance.localPlayerController.inTerminalMenu = true;
-    }
-
-    public void QuitTerminal()
-    {
-        terminalInUse = GameNetworkManager.Instance.localPlayerController.inTerminalMenu = false;
-    }
-
+    /// <summary>Escape quits the terminal the local player uses.</summary>
     private void Update()
     {
-        if (terminalInUse && UnityEngine.InputSystem.Keyboard.current.escapeKey.wasPressedThisFrame) QuitTerminal();
+        if (terminalInUse && UnityEngine.InputSystem.Keyboard.current.escapeKey.wasPressedThisFrame)
+            terminalInUse = GameNetworkManager.Instance.localPlayerController.inTerminalMenu = false;
     }
 
     /// <summary>Stand-in for the typed sentence: "verb noun [amount]", or an option word of the node on screen.</summary>
