@@ -146,11 +146,12 @@ public class CageTrapTests
     }
 
     [Fact]
-    public void HostSendsStateToClientsAnswersSyncAndRejectsAPlaceFromANonPlayer()
+    public void HostSendsStateToClientsAnswersSyncAndRejectsAPlaceFromANonPlayerAndAClientAppliesTheState()
     {
         NetworkManager network = NetworkManager.Singleton;
         var outbox = network.CustomMessagingManager.Outbox;
         network.AddRemoteClient(7);
+        GameObject copy = null;
         try
         {
             GJCageTrapController cage = Install();
@@ -169,10 +170,25 @@ public class CageTrapTests
             Assert.Equal(0, ack.Payload[8]);
             Assert.Equal(0, loose.GetComponent<GJCageTrapController>().Phase);
             Object.Destroy(loose);
+
+            // Client 7's side: its copy of the cage spawns, the host's state places it, and it asks the host for a sync.
+            ulong id = cage.GetComponent<NetworkObject>().NetworkObjectId;
+            Vector3 placed = cage.transform.position;
             Object.Destroy(cage.gameObject);
+            network.RunAsClient(7);
+            copy = Object.Instantiate(GJCageTrap.TrapItem.spawnPrefab, new Vector3(5f, 0f, 5f), Quaternion.identity);
+            copy.GetComponent<NetworkObject>().SpawnFromServer(id);
+            outbox.Clear();
+            Assert.True(network.CustomMessagingManager.DeliverFromServer(GJCageTrap.StateMsg, state.Payload));
+            Assert.Equal(1, copy.GetComponent<GJCageTrapController>().Phase);
+            Assert.Equal(placed, copy.transform.position);
+            FrameDriver.Step();
+            Assert.Contains(outbox, m => m.MessageName == GJCageTrap.SyncMsg && m.ClientId == NetworkManager.ServerClientId);
         }
         finally
         {
+            network.RunAsHost();
+            Object.Destroy(copy);
             network.RemoveRemoteClient(7);
             outbox.Clear();
         }

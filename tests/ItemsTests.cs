@@ -396,10 +396,12 @@ public class ItemsTests
     }
 
     [Fact]
-    public void OnlyTheHolderTogglesPoppyAndAnEmptyOneStaysSilent()
+    public void OnlyTheHolderTogglesPoppyAnEmptyOneStaysSilentAndAClientFollowsTheHost()
     {
         GameObject dog = Dog(0f);
-        NetworkManager.Singleton.AddRemoteClient(7);
+        NetworkManager network = NetworkManager.Singleton;
+        var outbox = network.CustomMessagingManager.Outbox;
+        network.AddRemoteClient(7);
         try
         {
             DogDollController doll = dog.GetComponent<DogDollController>();
@@ -417,12 +419,28 @@ public class ItemsTests
             Play.Seconds(0.3f);
             Play.Press(Key.R);
             Assert.True(doll.Playing);
+
+            // Client 7's side: the host's "playing" state starts its Poppy, and its own R is a request to the host.
+            byte[] playing = outbox.Last(m => m.MessageName == "gj.dogdoll.v030.state" && m.ClientId == 7).Payload;
+            Play.Seconds(0.3f);
+            Play.Press(Key.R);
+            Assert.False(doll.Playing);
+            network.RunAsClient(7);
+            outbox.Clear();
+            Assert.True(network.CustomMessagingManager.DeliverFromServer("gj.dogdoll.v030.state", playing));
+            Assert.True(doll.Playing);
+            Play.Seconds(0.3f);
+            Play.Press(Key.R);
+            Assert.True(doll.Playing);
+            Assert.Contains(outbox, m => m.MessageName == "gj.dogdoll.v030.toggle" && m.ClientId == NetworkManager.ServerClientId);
         }
         finally
         {
+            network.RunAsHost();
             player.DiscardHeldObject();
             Despawn(dog.transform);
-            NetworkManager.Singleton.RemoveRemoteClient(7);
+            network.RemoveRemoteClient(7);
+            outbox.Clear();
         }
     }
 

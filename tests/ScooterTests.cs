@@ -176,11 +176,11 @@ public class ScooterTests : System.IDisposable
     }
 
     [Fact]
-    public void HostPicksAColourAndAnswersSnapshotsTheModelComesFromTheMeshFilePinkIsAPropertyBlockAndPitchFollowsSpeed()
+    public void HostPicksAColourAndAnswersSnapshotsTheModelComesFromTheMeshFilePinkIsAPropertyBlockPitchFollowsSpeedAndAClientReplaysAnEarlyState()
     {
         NetworkManager net = NetworkManager.Singleton;
         net.AddRemoteClient(8);
-        ScooterItem scooter = Spawn(new Vector3(0f, 0f, 2.5f));
+        ScooterItem scooter = Spawn(new Vector3(0f, 0f, 2.5f)), copy = null;
         try
         {
             Assert.InRange(scooter.Variant, (byte)0, (byte)1);
@@ -201,6 +201,7 @@ public class ScooterTests : System.IDisposable
             Assert.False(deck.HasPropertyBlock());
 
             Ride(scooter);
+            byte[] ridden = net.CustomMessagingManager.Outbox.Last(m => m.MessageName == ScooterPlugin.StateName && m.ClientId == 8).Payload;
             Play.Seconds(1f);
             AudioSource motor = GameObject.Find("GJ_Scooter_Riding_Visual_Only").GetComponent<AudioSource>();
             Hold(Key.W, 0.4f);
@@ -209,12 +210,25 @@ public class ScooterTests : System.IDisposable
             Assert.True(motor.isPlaying);
             Assert.True(slow < motor.pitch && motor.pitch > 1.05f);
             Play.Press(Key.E);
+
+            // Client 8's side: the host's "ridden by 0" state comes before the scooter's spawn and is replayed when it spawns.
+            ulong id = scooter.NetworkObjectId;
+            Remove(scooter);
+            net.RunAsClient(8);
+            net.CustomMessagingManager.Outbox.Clear();
+            Assert.True(net.CustomMessagingManager.DeliverFromServer(ScooterPlugin.StateName, ridden));
+            copy = Object.Instantiate(ScooterPlugin.Prefab).GetComponent<ScooterItem>();
+            copy.NetworkObject.SpawnFromServer(id);
+            Assert.Equal(0UL, copy.RiderId);
+            Assert.Contains(net.CustomMessagingManager.Outbox, m => m.MessageName == ScooterPlugin.SnapshotName && m.ClientId == NetworkManager.ServerClientId);
         }
         finally
         {
+            net.RunAsHost();
+            if (copy != null) Object.Destroy(copy.gameObject);
             net.RemoveRemoteClient(8);
             net.CustomMessagingManager.Outbox.Clear();
-            Remove(scooter);
+            if (scooter.IsSpawned) Remove(scooter);
         }
     }
 

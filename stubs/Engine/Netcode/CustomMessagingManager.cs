@@ -5,7 +5,8 @@
 //   local client id as sender (as the package does for a host).
 // - To any other connected client the message goes to Outbox (stand-in only), where a run can
 //   read it. Messages for ids that are not connected are dropped.
-// - DeliverFromClient (stand-in only) hands the host a message as if a remote client sent it.
+// - DeliverFromClient (stand-in only) hands the host a message as if a remote client sent it;
+//   DeliverFromServer (stand-in only) hands a session run as a client a message from the server.
 using System;
 using System.Collections.Generic;
 using Unity.Collections;
@@ -83,6 +84,24 @@ namespace Unity.Netcode
             RequireListening();
             if (!m_NetworkManager.ConnectedClients.ContainsKey(senderClientId))
                 throw new ArgumentException("Client " + senderClientId + " is not connected.", nameof(senderClientId));
+            return Receive(senderClientId, messageName, payload);
+        }
+
+        /// <summary>Stand-in only: a session run as a client receives a named message from the server
+        /// (sender <see cref="NetworkManager.ServerClientId"/>), as the transport would hand it over.
+        /// Returns whether a handler was registered for the name.</summary>
+        public bool DeliverFromServer(string messageName, byte[] payload)
+        {
+            if (messageName == null) throw new ArgumentNullException(nameof(messageName));
+            if (payload == null) throw new ArgumentNullException(nameof(payload));
+            RequireListening();
+            if (m_NetworkManager.IsServer) throw new InvalidOperationException("The server's own messages reach it at once; run as a client first.");
+            return Receive(NetworkManager.ServerClientId, messageName, payload);
+        }
+
+        // A handler's exception is logged, as the package does for received messages.
+        private bool Receive(ulong senderClientId, string messageName, byte[] payload)
+        {
             if (!m_Handlers.TryGetValue(messageName, out HandleNamedMessageDelegate handler) || handler == null) return false;
             try
             {

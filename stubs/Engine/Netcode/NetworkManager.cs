@@ -1,7 +1,8 @@
 // Stand-in for the netcode package (Unity.Netcode): NetworkManager in host mode. StartHost
 // makes it listening as server and client at once, with local client id 0. Remote clients
 // exist only as ids that a run adds (AddRemoteClient, stand-in only); what is sent to them
-// lands in CustomMessagingManager.Outbox.
+// lands in CustomMessagingManager.Outbox. A run may turn the session to a remote client's side
+// (RunAsClient, stand-in only), as the game is when it joined a lobby, and back (RunAsHost).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -105,6 +106,24 @@ namespace Unity.Netcode
             if (!m_ConnectedClients.Remove(clientId)) return;
             m_ConnectedClientIds.Remove(clientId);
             if (SpawnManager != null) SpawnManager.OnClientRemoved(clientId);
+        }
+
+        /// <summary>Stand-in only: the running session is seen from a remote client's side, as when the
+        /// game joined a lobby: not the server, local client id <paramref name="clientId"/>. The spawned
+        /// objects, handlers and outbox stay; what it sends to the server goes to the outbox.</summary>
+        public void RunAsClient(ulong clientId)
+        {
+            if (!IsListening) throw new NotListeningException("Start the host before running as a client.");
+            IsServer = false;
+            LocalClientId = clientId;
+        }
+
+        /// <summary>Stand-in only: the session is the host's again (server and client 0).</summary>
+        public void RunAsHost()
+        {
+            if (!IsListening) throw new NotListeningException("Start the host before running as the host.");
+            IsServer = true;
+            LocalClientId = ServerClientId;
         }
 
         private void AddClient(ulong clientId)

@@ -1,6 +1,7 @@
 // Stand-in for the netcode package (Unity.Netcode): NetworkObject, the component that makes a
 // GameObject a networked object. Spawn (server only) gives it the next NetworkObjectId, enters it
-// in SpawnManager.SpawnedObjects and calls OnNetworkSpawn on its NetworkBehaviours; Despawn calls
+// in SpawnManager.SpawnedObjects and calls OnNetworkSpawn on its NetworkBehaviours (on a session run
+// as a client, SpawnFromServer, stand-in only, does the same with the server's id); Despawn calls
 // OnNetworkDespawn, removes it and (by default) destroys the GameObject. Destroying a spawned
 // object despawns it. The spawn state is kept per instance outside the component's fields, so a
 // copy made by Instantiate starts unspawned, as a copy of the package's component does.
@@ -112,10 +113,26 @@ namespace Unity.Netcode
             if (!manager.IsServer)
                 throw new NotServerException("Only server can spawn NetworkObjects");
             if (IsSpawned) throw new SpawnStateException("Object is already spawned");
+            Enter(manager, manager.SpawnManager.NextNetworkObjectId(), ownerClientId);
+        }
 
+        /// <summary>Stand-in only: on a session run as a client, the server's spawn of this object
+        /// arrives: it is spawned with the server's id, owned by the server.</summary>
+        public void SpawnFromServer(ulong networkObjectId)
+        {
+            NetworkManager manager = NetworkManager.Singleton;
+            if (manager == null || !manager.IsListening || manager.SpawnManager == null)
+                throw new NotListeningException("NetworkManager is not listening");
+            if (manager.IsServer) throw new InvalidOperationException("The server spawns with Spawn; run as a client first.");
+            if (IsSpawned) throw new SpawnStateException("Object is already spawned");
+            Enter(manager, networkObjectId, NetworkManager.ServerClientId);
+        }
+
+        private void Enter(NetworkManager manager, ulong networkObjectId, ulong ownerClientId)
+        {
             SpawnState s = State;
             s.Manager = manager;
-            s.NetworkObjectId = manager.SpawnManager.NextNetworkObjectId();
+            s.NetworkObjectId = networkObjectId;
             s.OwnerClientId = ownerClientId;
             s.Spawned = true;
             manager.SpawnManager.SpawnedObjects[s.NetworkObjectId] = this;
