@@ -4,8 +4,9 @@
 //   # Setting type: Single
 //   # Default value: 1
 //   Key = Value
-// Values read from the file whose key is not bound yet are kept ("orphaned") and written back, so a
-// later Bind of that key picks the stored value up.
+// Values read from the file whose key is not bound yet are kept ("orphaned") and written back with
+// their comment lines, so a later Bind of that key picks the stored value up. The file is written
+// only when its text changes, so a file that is already as it would be written keeps its time.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -28,6 +29,8 @@ namespace BepInEx.Configuration
         // Values from the file whose key is not bound, in the order they were read.
         private readonly Dictionary<(string, string), string> _orphans = new Dictionary<(string, string), string>();
         private readonly List<(string, string)> _orphanOrder = new List<(string, string)>();
+        // The comment lines read above each orphaned value.
+        private readonly Dictionary<(string, string), List<string>> _orphanComments = new Dictionary<(string, string), List<string>>();
         private bool _reading;
 
         public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
@@ -75,6 +78,7 @@ namespace BepInEx.Configuration
                 {
                     _orphans.Remove(id);
                     _orphanOrder.Remove(id);
+                    _orphanComments.Remove(id);
                     bool wasReading = _reading;
                     _reading = true;
                     try { Apply(entry, stored); }
@@ -106,14 +110,18 @@ namespace BepInEx.Configuration
                 {
                     _orphans.Clear();
                     _orphanOrder.Clear();
+                    _orphanComments.Clear();
                     string section = string.Empty;
+                    List<string> comments = new List<string>();
                     foreach (string raw in lines)
                     {
                         string line = raw.Trim();
+                        if (line.StartsWith("#", StringComparison.Ordinal)) comments.Add(line);
                         if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal)) continue;
                         if (line.StartsWith("[", StringComparison.Ordinal) && line.EndsWith("]", StringComparison.Ordinal))
                         {
                             section = line.Substring(1, line.Length - 2).Trim();
+                            comments = new List<string>();
                             continue;
                         }
                         int eq = line.IndexOf('=');
@@ -126,14 +134,16 @@ namespace BepInEx.Configuration
                         {
                             if (!_orphans.ContainsKey(id)) _orphanOrder.Add(id);
                             _orphans[id] = value;
+                            _orphanComments[id] = comments;
                         }
+                        comments = new List<string>();
                     }
                 }
                 finally { _reading = false; }
             }
         }
 
-        /// <summary>Writes every bound entry (with its comments) and every orphaned value to the file.</summary>
+        /// <summary>Writes every bound entry (with its comments) and every orphaned value to the file, if that changes its text.</summary>
         public void Save()
         {
             lock (_gate)
@@ -156,12 +166,14 @@ namespace BepInEx.Configuration
                     foreach (var row in group)
                     {
                         text.WriteLine();
-                        row.Entry?.WriteDescription(text);
+                        if (row.Entry != null) row.Entry.WriteDescription(text);
+                        else foreach (string comment in _orphanComments[(row.Section, row.Key)]) text.WriteLine(comment);
                         text.WriteLine(row.Key + " = " + row.Value);
                     }
                     text.WriteLine();
                 }
 
+                if (File.Exists(ConfigFilePath) && File.ReadAllText(ConfigFilePath, Encoding.UTF8) == text.ToString()) return;
                 string dir = Path.GetDirectoryName(ConfigFilePath);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                 File.WriteAllText(ConfigFilePath, text.ToString(), new UTF8Encoding(false));
