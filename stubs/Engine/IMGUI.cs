@@ -233,10 +233,16 @@ namespace UnityEngine
             return r;
         }
 
+        /// <summary>The left button held with the mouse on the slider (a click or a drag) sets the value from the mouse's x.</summary>
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
         {
-            GuiRecord.Add("Slider", Abs(position), value.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            return value;
+            Rect r = Abs(position);
+            GuiRecord.Add("Slider", r, value.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            if (!enabled || !InputState.s_Mouse[0]) return value;
+            Vector3 mouse = matrix.inverse.MultiplyPoint3x4(new Vector3(Input.mousePosition.x, Screen.height - Input.mousePosition.y, 0f));
+            if (!r.Contains(new Vector2(mouse.x, mouse.y))) return value;
+            changed = true;
+            return Mathf.Lerp(leftValue, rightValue, (mouse.x - r.x) / r.width);
         }
 
         public static void DrawTexture(Rect position, Texture image) => GuiRecord.Add("Texture", Abs(position), image != null ? image.name : "", image);
