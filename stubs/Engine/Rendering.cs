@@ -168,7 +168,9 @@ namespace UnityEngine
         }
 
         public IndexFormat indexFormat { get; set; }
-        public bool isReadable => true;
+        /// <summary>Whether the vertex data can be read back. The setter is stand-in only: the scene sets it
+        /// (the engine takes it from the mesh's import settings).</summary>
+        public bool isReadable { get; set; } = true;
         public int vertexCount => m_Vertices.Length;
         public int subMeshCount
         {
@@ -341,8 +343,9 @@ namespace UnityEngine
         public bool receiveShadows { get => m_ReceiveShadows; set => m_ReceiveShadows = value; }
         public bool forceRenderingOff { get; set; }
         public bool isVisible => m_Enabled && !forceRenderingOff && gameObject != null && gameObject.activeInHierarchy;
-        /// <summary>Nothing is statically batched here.</summary>
-        public bool isPartOfStaticBatch => false;
+        /// <summary>Whether the renderer draws as part of a static batch. The setter is stand-in only: the
+        /// scene sets it (the engine batches the level's static objects when it is built).</summary>
+        public bool isPartOfStaticBatch { get; set; }
 
         public Material sharedMaterial
         {
