@@ -1,9 +1,12 @@
 // Stand-in for the game: doors (DoorLock with its AnimatedObjectTrigger and InteractTrigger). E on a
 // door's trigger opens or closes it unless it is locked; enemies open doors through OpenDoorAsEnemy.
+// E on a ladder's trigger starts the climb, a special interact, until E lets go.
+using System.Collections;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.InputSystem;
 
 public class DoorLock : NetworkBehaviour
 {
@@ -73,6 +76,18 @@ public class InteractTrigger : MonoBehaviour
 
     public void Interact(Transform playerTransform)
     {
-        if (interactable) onInteract.Invoke(playerTransform.GetComponent<PlayerControllerB>());
+        if (!interactable) return;
+        if (isLadder) StartCoroutine(ClimbLadder(playerTransform.GetComponent<PlayerControllerB>()));
+        onInteract.Invoke(playerTransform.GetComponent<PlayerControllerB>());
+    }
+
+    /// <summary>The player climbs the ladder, busy in a special interact, until he presses E again to let go.</summary>
+    private IEnumerator ClimbLadder(PlayerControllerB player)
+    {
+        player.isClimbingLadder = true;
+        player.inSpecialInteractAnimation = true;
+        do yield return null; while (!Keyboard.current.eKey.wasPressedThisFrame);
+        player.isClimbingLadder = false;
+        player.inSpecialInteractAnimation = false;
     }
 }

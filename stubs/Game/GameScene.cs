@@ -1,6 +1,6 @@
 // Stand-in for the game: one scene helper that builds a minimal level for the start and the tests
 // (host network manager, StartOfRound with the local player, ship room, terminal with its buy verb,
-// HUD, round manager, a floor), and the company level on landing there.
+// HUD, round manager, a floor, a ladder), and the company level on landing there.
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -63,6 +63,7 @@ public static class GameScene
         managers.GetComponent<NetworkObject>().Spawn();
 
         BuildTerminal();
+        BuildLadder();
         return player;
     }
 
@@ -99,6 +100,17 @@ public static class GameScene
         terminal.screenText = screen.AddComponent<TMPro.TMP_InputField>();
         terminal.terminalNodes = ScriptableObject.CreateInstance<TerminalNodesList>();
         terminal.terminalNodes.allKeywords = new[] { Keyword("buy", true), Keyword("info", true), Keyword("confirm", false), Keyword("deny", false) };
+    }
+
+    /// <summary>A ladder, 4 m tall, with its E trigger, standing at (-30, 0, 10) off the paths of the level.</summary>
+    private static void BuildLadder()
+    {
+        GameObject ladder = new GameObject("Ladder");
+        ladder.transform.position = new Vector3(-30f, 2f, 10f);
+        BoxCollider box = ladder.AddComponent<BoxCollider>();
+        box.isTrigger = true;
+        box.size = new Vector3(0.8f, 4f, 0.3f);
+        ladder.AddComponent<InteractTrigger>().isLadder = true;
     }
 
     private static TerminalKeyword Keyword(string word, bool verb)
