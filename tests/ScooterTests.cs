@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using GameNetcodeStuff;
 using Unity.Collections;
@@ -152,20 +153,38 @@ public class ScooterTests : System.IDisposable
         Assert.False(player.isCrouching);
         Assert.DoesNotContain(AudioRecord.Plays, p => p.clipName == "PlayerJump" || p.clipName == "Footstep");
 
-        InteractTrigger ladder = new GameObject("Ladder").AddComponent<InteractTrigger>();
-        ladder.isLadder = true;
-        ladder.gameObject.AddComponent<BoxCollider>().isTrigger = true;
-        int climbs = 0;
-        ladder.onInteract.AddListener(_ => climbs++);
-        ladder.transform.position = player.gameplayCamera.transform.position + player.gameplayCamera.transform.forward * 1.5f;
+        Transform ladder = Object.FindObjectsOfType<InteractTrigger>().Single(t => t.isLadder).transform;
+        Vector3 standing = ladder.position;
+        ladder.position = player.gameplayCamera.transform.position + player.gameplayCamera.transform.forward * 1.5f;
         Play.Press(Key.E);
-        Assert.Equal(0, climbs);
+        ladder.position = standing;
+        Assert.False(player.isClimbingLadder);
         Assert.Null(ScooterPlugin.LocalRider);
-        Object.Destroy(ladder.gameObject);
 
         Play.Press(Key.Space);
         Assert.Contains(AudioRecord.Plays, p => p.clipName == "PlayerJump");
         Remove(scooter);
+    }
+
+    [Fact]
+    public void EAtALadderWithAScooterBehindItClimbsInsteadOfMountingAndEAgainLetsGo()
+    {
+        InteractTrigger ladder = Object.FindObjectsOfType<InteractTrigger>().Single(t => t.isLadder);
+        Vector3 foot = new Vector3(ladder.transform.position.x, 0f, ladder.transform.position.z);
+        ScooterItem scooter = Spawn(foot + Vector3.forward * 1.2f);
+        try
+        {
+            Play.StandAt(player, foot - Vector3.forward);
+            player.gameplayCamera.transform.LookAt(scooter.transform.Find("ScooterRideInteraction_Deck").position);
+            Play.Seconds(0.3f);
+            Play.Press(Key.E);
+            Assert.True(player.isClimbingLadder && player.inSpecialInteractAnimation);
+            Assert.Null(ScooterPlugin.LocalRider);
+            Play.Press(Key.E);
+            Assert.False(player.isClimbingLadder || player.inSpecialInteractAnimation);
+            Assert.Null(ScooterPlugin.LocalRider);
+        }
+        finally { Remove(scooter); }
     }
 
     private static byte[] Payload(ulong item, byte value)
@@ -233,7 +252,7 @@ public class ScooterTests : System.IDisposable
     }
 
     [Fact]
-    public void RiderTakesTheConfiguredStanceWithBlendsFeetOnDeckHandsOnGripsAndThePoseEditorSaves()
+    public void RiderTakesTheConfiguredStanceWithBlendsFeetOnDeckHandsOnGripsAndThePoseEditorsSlidersAndSaveOutliveARestart()
     {
         Transform rig = Play.Bone(player.transform, "metarig", Vector3.zero);
         Transform spine = Play.Bone(rig, "spine", new Vector3(0f, 1f, 0f));
@@ -263,12 +282,41 @@ public class ScooterTests : System.IDisposable
         // The hand on the grip is the merchant plugin's own arm IK now (TheMerchantPutsTheFirstPersonHandsOnTheGrips).
 
         Play.Press(Key.F6);
+        // A drag along the spine's X slider, from a quarter to three quarters of its width (-65..65).
+        Rect slider = GuiRecord.LastFrame.First(g => g.kind == "Slider").rect;
+        FrameDriver.SetMousePosition(new Vector2(slider.x + slider.width * 0.25f, Screen.height - slider.y - slider.height / 2f));
+        FrameDriver.SetMouseButton(0, true);
+        FrameDriver.Step();
+        FrameDriver.SetMousePosition(new Vector2(slider.x + slider.width * 0.75f, Screen.height - slider.y - slider.height / 2f));
+        FrameDriver.Step();
+        FrameDriver.SetMouseButton(0, false);
+        Assert.Equal(new Vector3(32.5f, 0f, 0f), ScooterPoseEditor.GetAngle("spine", false));
+        Play.Press(Key.F8);
+
+        // A restart on the same work folder (the program run again, past the merchant's 2 s of slack) keeps
+        // the saved pose and a plank setting the player changed in its file; the first-run copy is left out.
+        string pose = ScooterPlugin.Instance.Config.ConfigFilePath, plank = Path.Combine(BepInEx.Paths.ConfigPath, "gj.items.woodplank.cfg");
+        File.WriteAllText(plank, File.ReadAllText(plank).Replace("Scale = 0.82", "Scale = 0.9"));
+        System.Threading.Thread.Sleep(2100);
+        string work = Path.GetDirectoryName(Path.GetDirectoryName(BepInEx.Paths.ConfigPath));
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet", "Example.dll \"" + work + "\" 5") { WorkingDirectory = System.AppContext.BaseDirectory, RedirectStandardOutput = true };
+        using (var restart = System.Diagnostics.Process.Start(start))
+        {
+            string log = restart.StandardOutput.ReadToEnd();
+            restart.WaitForExit();
+            Assert.Contains("Plugins loaded", log);
+            Assert.DoesNotContain("first run", log);
+        }
+        Assert.Contains("spine = 32.5,0,0", File.ReadAllText(pose));
+        Assert.Contains("Scale = 0.9", File.ReadAllText(plank));
+        File.WriteAllText(plank, File.ReadAllText(plank).Replace("Scale = 0.9", "Scale = 0.82"));
+
         Play.Press(Key.F9);
         Assert.Equal(new Vector3(2f, 0f, 0f), ScooterPoseEditor.GetAngle("spine", false));
         Play.Press(Key.F7);
         Play.Press(Key.F8);
         Assert.Equal("2,0,0", saved.Value);
-        Assert.Contains("spine = 2,0,0", System.IO.File.ReadAllText(ScooterPlugin.Instance.Config.ConfigFilePath));
+        Assert.Contains("spine = 2,0,0", File.ReadAllText(pose));
         Play.Press(Key.F6);
         Assert.False(ScooterPoseEditor.IsEditing);
 
