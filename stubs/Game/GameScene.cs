@@ -1,7 +1,7 @@
 // Stand-in for the game: one scene helper that builds a minimal level for the start and the tests
 // (host network manager, StartOfRound with the local player and its rigged model, ship room with its
 // charger, terminal with its buy verb and store page, HUD, round manager, the game's items, a floor and
-// the facility's doors), the company level on landing there, and the round's landing and end
+// the facility's doors and a ladder), the company level on landing there, and the round's landing and end
 // (stand-in-only steps).
 using System.Collections.Generic;
 using GameNetcodeStuff;
@@ -71,6 +71,7 @@ public static class GameScene
         BuildTerminal(ship.transform);
         BuildCharger(ship.transform);
         BuildDoors();
+        BuildLadder();
         return player;
     }
 
@@ -291,6 +292,17 @@ public static class GameScene
         TerminalNode store = ScriptableObject.CreateInstance<TerminalNode>();
         (store.name, store.displayText) = ("store", "[buyableItemsList]\n\n");
         terminal.terminalNodes.allKeywords[4].specialKeywordResult = store;
+    }
+
+    /// <summary>A ladder, 4 m tall, with its E trigger, standing at (-30, 0, 10) off the paths of the level.</summary>
+    private static void BuildLadder()
+    {
+        GameObject ladder = new GameObject("Ladder");
+        ladder.transform.position = new Vector3(-30f, 2f, 10f);
+        BoxCollider box = ladder.AddComponent<BoxCollider>();
+        box.isTrigger = true;
+        box.size = new Vector3(0.8f, 4f, 0.3f);
+        ladder.AddComponent<InteractTrigger>().isLadder = true;
     }
 
     private static TerminalKeyword Keyword(string word, bool verb)
