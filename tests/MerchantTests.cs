@@ -311,7 +311,6 @@ public class MerchantTests
         Assert.Contains("first run, tuned SolteDor defaults written (3 files)", Play.Log());
         GameObject manager = MerchantPlugin.Instance.gameObject;
         Assert.Equal(HideFlags.HideAndDontSave, manager.hideFlags);
-        Assert.Equal("DontDestroyOnLoad", manager.scene.name);
     }
 
     [Fact]

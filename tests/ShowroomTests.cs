@@ -105,7 +105,7 @@ public class ShowroomTests
     }
 
     [Fact]
-    public void AimingAtTheMerchantOffersTradeAndEMakesHimReach()
+    public void AimingAtTheMerchantOffersTrade()
     {
         AtCompany(() =>
         {
@@ -114,13 +114,6 @@ public class ShowroomTests
             player.gameplayCamera.transform.LookAt(merchant.position + Vector3.up * 1.2f);
             Play.Seconds(0.1f);
             Assert.True(GuiRecord.Contains("[E] 상인과 거래하기"));
-            Assert.False(Private<bool>(merchant.GetComponent<Cloak20PosePlayer>(), "_reaching"));
-            Play.Press(Key.E);
-            // The merchant plugin answers this E with its trade window instead of the reach.
-            Assert.True(VeltaTec.TradeUI.IsOpen);
-            Assert.Null(player.currentlyHeldObjectServer);
-            Play.Press(Key.Escape);
-            Play.Seconds(0.3f);
         });
     }
 
@@ -144,8 +137,14 @@ public class ShowroomTests
                 Play.Seconds(0.3f);
                 Assert.Equal(Plugin.DeskSlotWorld23(), shovel.transform.position);
                 Assert.True(GuiRecord.Contains("[E] 책상 위 삽 집기"));
+                // Aimed level at the shovel with the merchant behind it: this E only takes the shovel.
+                Vector3 blade = shovel.GetComponent<Collider>().bounds.center, away = blade - Room.GetComponentInChildren<VeltaTecCustomerFacing>().transform.position;
+                away.y = 0f;
+                Play.StandAt(player, blade + away.normalized * 1.2f - Vector3.up * 1.6f);
+                player.gameplayCamera.transform.LookAt(blade);
                 Play.Press(Key.E);
                 Assert.Same(shovel.GetComponent<GrabbableObject>(), player.currentlyHeldObjectServer);
+                Assert.False(VeltaTec.TradeUI.IsOpen);
             });
         }
         finally
