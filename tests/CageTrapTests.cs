@@ -81,7 +81,7 @@ public class CageTrapTests
     public void AnEnemyWithOneHpIsCapturedIntoScrapAndAStrongerOneBreaksOut()
     {
         GJCageTrapController cage = Install();
-        EnemyAI weak = Play.Enemy(typeof(CrawlerAI), cage.transform.position, 1);
+        EnemyAI weak = Play.Enemy(typeof(CrawlerAI), cage.transform.position, true);
         Play.Seconds(0.3f);
         Assert.Equal(2, cage.Phase);
         Assert.False(weak.enabled);
@@ -94,7 +94,7 @@ public class CageTrapTests
         Object.Destroy(captured.gameObject);
 
         cage = Install();
-        EnemyAI strong = Play.Enemy(typeof(HoarderBugAI), cage.transform.position, 3);
+        EnemyAI strong = Play.Enemy(typeof(HoarderBugAI), cage.transform.position);
         Play.Seconds(0.3f);
         Assert.Equal(3, cage.Phase);
         Assert.DoesNotContain(strong, GJCageTrap.ActiveEnemies());
@@ -112,19 +112,8 @@ public class CageTrapTests
     [Fact]
     public void CapturedScrapShowsTheEnemysLookInItsOrbAndReachesTheScanner()
     {
-        GameObject prefab = new GameObject("CrawlerPrefab");
-        prefab.AddComponent<CrawlerAI>();
-        GameObject part = new GameObject("Body");
-        part.transform.SetParent(prefab.transform, false);
-        part.AddComponent<MeshFilter>().sharedMesh = GJCageTrap.BaseMesh;
-        part.AddComponent<MeshRenderer>().sharedMaterial = GJCageTrap.Steel;
-        FrameDriver.MakePrefabAsset(prefab);
-        EnemyType type = ScriptableObject.CreateInstance<EnemyType>();
-        type.enemyName = "Crawler";
-        type.enemyPrefab = prefab;
-
         GJCageTrapController cage = Install();
-        Play.Enemy(typeof(CrawlerAI), cage.transform.position, 1);
+        Play.Enemy(typeof(CrawlerAI), cage.transform.position, true);
         Play.Seconds(8.6f);
         CapturedCageController captured = Object.FindObjectsOfType<CapturedCageController>().Single();
         Assert.NotNull(captured.transform.Find("Full_Size_Captured_Cage/ROUND_Cyan_Orb/OriginalVanilla_thumper/Baked_Enemy_Actual_Meshes/Vanilla_Render_Part"));
@@ -141,8 +130,6 @@ public class CageTrapTests
         GameNetworkManager.Instance.ResetSavedGameValues();
         Assert.Contains("Vanilla save reset observed", Play.Log());
         Object.Destroy(captured.gameObject);
-        Object.Destroy(prefab);
-        Object.Destroy(type);
     }
 
     [Fact]
@@ -184,7 +171,7 @@ public class CageTrapTests
         GJCageTrapController cage = Install();
         // The merchant plugin clicks the Locked clip as placing starts; the capture's own timeline follows.
         AudioRecord.Clear();
-        EnemyAI weak = Play.Enemy(typeof(CentipedeAI), cage.transform.position, 1);
+        EnemyAI weak = Play.Enemy(typeof(CentipedeAI), cage.transform.position, true);
         Play.Seconds(6.5f);
         Assert.Contains(AudioRecord.Plays, p => p.clip.name == "CageCaptureProgress_059");
         Assert.DoesNotContain(AudioRecord.Plays, p => p.clip.name == "CageCaptureLocked_059");
@@ -194,7 +181,7 @@ public class CageTrapTests
         foreach (CapturedCageController captured in Object.FindObjectsOfType<CapturedCageController>()) Object.Destroy(captured.gameObject);
 
         cage = Install();
-        EnemyAI strong = Play.Enemy(typeof(BaboonBirdAI), cage.transform.position, 4);
+        EnemyAI strong = Play.Enemy(typeof(BaboonBirdAI), cage.transform.position);
         Play.Seconds(8.5f);
         Assert.Contains(AudioRecord.Plays, p => p.clip.name == "GJ_CageBreak_Loud"); // the merchant plugin's louder break
         Play.Seconds(1.3f);

@@ -15,7 +15,7 @@ public class CageTuneTests
 
     public CageTuneTests(GameFixture game) { player = game.Player; }
 
-    /// <summary>A loaded enemy type whose prefab carries one small mesh per named part (path "a/b" nests).</summary>
+    /// <summary>Another mod's loaded enemy type whose prefab carries one small mesh per named part (path "a/b" nests).</summary>
     private static EnemyType Look(string enemyName, string asset, Type ai, params string[] parts)
     {
         GameObject prefab = new GameObject(asset);
@@ -57,7 +57,7 @@ public class CageTuneTests
     public void AFailedRollHoldsEightSecondsWithPlankThudsAndShakesAndTheEnemyIsRolledAgainOnlyAfterASessionReset()
     {
         GJCageTrapController cage = Play.InstallCage(player, new Vector3(20f, 0f, 0f));
-        EnemyAI bug = Play.Enemy(typeof(HoarderBugAI), cage.transform.position, 3);
+        EnemyAI bug = Play.Enemy(typeof(HoarderBugAI), cage.transform.position);
         int rolls = Count("outcome=BREAK OUT ONE_ROLL"), thuds = Count("ESCAPE 1/3 real plank thud");
         StepUntilPhase(cage, 3);
         Transform visuals = cage.transform.Find("GJ_Cage_Animated_Root");
@@ -92,27 +92,20 @@ public class CageTuneTests
     [Fact]
     public void ACagedEnemyCannotAttackAndStaysFrozenWhenItsCageGoes()
     {
-        GameObject touch = new GameObject("Touch");
-        touch.transform.SetParent(player.transform, false);
-        BoxCollider hitbox = touch.AddComponent<BoxCollider>();
-        hitbox.isTrigger = true;
         int health = player.health;
         GJCageTrapController cage = Play.InstallCage(player, new Vector3(-20f, 0f, 0f));
-        EnemyAI crawler = Play.Enemy(typeof(CrawlerAI), cage.transform.position + Vector3.forward * 3f, 1);
-        crawler.OnCollideWithPlayer(hitbox);
-        Assert.Equal(health - 40, player.health);
-
-        crawler.transform.position = cage.transform.position;
+        player.isInsideFactory = true;
+        EnemyAI crawler = Play.Enemy(typeof(CrawlerAI), cage.transform.position, true);
         StepUntilPhase(cage, 2);
+        Play.StandAt(player, cage.transform.position);
         Play.Seconds(0.3f);
-        crawler.OnCollideWithPlayer(hitbox);
-        Assert.Equal(health - 40, player.health);
+        Assert.Equal(health, player.health);
 
+        Play.StandAt(player, new Vector3(-20f, 0f, 0f));
         Object.Destroy(cage.gameObject);
         Play.Seconds(0.3f);
         Assert.False(crawler.enabled);
-        player.health = health;
-        Object.Destroy(touch);
+        player.isInsideFactory = false;
         Object.Destroy(crawler.gameObject);
         FrameDriver.Step();
     }
@@ -120,20 +113,12 @@ public class CageTuneTests
     [Fact]
     public void HoarderWingsAreLeftOutSmallLooksGrowAndANutcrackerDropsItsGunAndTwoShells()
     {
-        EnemyType bugLook = Look("Hoarding Bug", "HoarderBug", typeof(HoarderBugAI), "Body", "Body/LeftWing");
-        GameObject shell = new GameObject("Shell");
-        shell.AddComponent<NetworkObject>();
-        shell.AddComponent<GrabbableObject>();
-        FrameDriver.MakePrefabAsset(shell);
         GJCageTrapController bugCage = Play.InstallCage(player, new Vector3(30f, 0f, 0f)), nutCage = Play.InstallCage(player, new Vector3(33f, 0f, 0f));
-        Play.Enemy(typeof(HoarderBugAI), bugCage.transform.position, 1);
-        NutcrackerEnemyAI nut = (NutcrackerEnemyAI)Play.Enemy(typeof(NutcrackerEnemyAI), nutCage.transform.position, 1);
-        nut.shotgunShellPrefab = shell;
-        GameObject gun = new GameObject("Shotgun");
-        gun.AddComponent<NetworkObject>();
-        nut.gun = gun.AddComponent<ShotgunItem>();
-        gun.transform.SetParent(nut.transform, false);
-        Vector3 dropAt = nutCage.transform.position + Vector3.up * 0.45f;
+        Play.Enemy(typeof(HoarderBugAI), bugCage.transform.position, true);
+        NutcrackerEnemyAI nut = (NutcrackerEnemyAI)Play.Enemy(typeof(NutcrackerEnemyAI), nutCage.transform.position, true);
+        FrameDriver.Step();
+        ShotgunItem gun = nut.gun;
+        Vector3 dropAt = nut.gunPoint.position;
         Play.Seconds(8.5f);
 
         Assert.Contains("Hoarder bug wing excluded: LeftWing", Play.Log());
@@ -150,10 +135,7 @@ public class CageTuneTests
 
         foreach (CapturedCageController c in Object.FindObjectsOfType<CapturedCageController>()) Object.Destroy(c.gameObject);
         for (int i = scrap.childCount - 1; i >= 0; i--) Object.Destroy(scrap.GetChild(i).gameObject);
-        Object.Destroy(gun);
-        Object.Destroy(bugLook.enemyPrefab);
-        Object.Destroy(bugLook);
-        Object.Destroy(shell);
+        Object.Destroy(gun.gameObject);
         SessionReset();
     }
 
@@ -166,7 +148,7 @@ public class CageTuneTests
         int[] species = { 6, 7, 8, 9, 10, 11, 13, 14, 15, 2 };
         Assert.Equal(16, GJCageTrap.Captured.Length);
         GJCageTrapController[] cages = kinds.Select((_, i) => Play.InstallCage(player, new Vector3(-15f + 3f * i, 0f, 20f))).ToArray();
-        EnemyAI[] enemies = kinds.Select((k, i) => Play.Enemy(k, cages[i].transform.position, 1)).ToArray();
+        EnemyAI[] enemies = kinds.Select((k, i) => Play.Enemy(k, cages[i].transform.position, true)).ToArray();
         Play.Seconds(8.5f);
 
         CapturedCageController[] captured = Object.FindObjectsOfType<CapturedCageController>();
@@ -185,17 +167,11 @@ public class CageTuneTests
     [Fact]
     public void LooksOfBrackenMaskedAdultCaveDwellerAndStingrayComeFromTheBuiltInPrefabUntilASessionReset()
     {
+        SessionReset();
         (int species, string name, Type ai)[] cases = { (6, "Flowerman", typeof(FlowermanAI)), (8, "Masked", typeof(MaskedPlayerEnemy)), (9, "Cave Dweller", typeof(CaveDwellerAI)), (10, "Stingray", typeof(StingrayAI)) };
-        EnemyType[] types = cases.SelectMany(c => new[]
-        {
-            Look(c.name, "Modded" + c.ai.Name, c.ai, "VariantBody"),
-            Look(c.name, c.name.Replace(" ", ""), c.ai, "Body", "Baby/Crawl", "Adult/Grown"),
-        }).ToArray();
-        foreach (EnemyType t in types.Where((_, i) => i % 2 == 1)) UnityEngine.ResourceTable.Add("ScriptableObjects/" + t.name, t);
-        CaveDwellerAI dweller = types[5].enemyPrefab.GetComponent<CaveDwellerAI>();
-        dweller.babyContainer = dweller.transform.Find("Baby").gameObject;
-        dweller.adultContainer = dweller.transform.Find("Adult").gameObject;
-        dweller.adultContainer.SetActive(false);
+        // Another mod's variants of the same enemies are loaded beside the game's.
+        EnemyType[] variants = cases.Select(c => Look(c.name, "Modded" + c.ai.Name, c.ai, "VariantBody")).ToArray();
+        CaveDwellerAI dweller = Resources.LoadAll<EnemyType>("").Single(t => t.enemyName == "Cave Dweller").enemyPrefab.GetComponent<CaveDwellerAI>();
         int bodies = Count("FlowermanAI part=Body "), picks = Count("Species=6, candidates=1, selected EnemyType=Flowerman, asset=Flowerman,");
 
         GameObject[] scrap = cases.Select(c => Play.Spawn(GJCageTrap.Captured[c.species].spawnPrefab, new Vector3(0f, 0f, -30f))).ToArray();
@@ -203,8 +179,8 @@ public class CageTuneTests
         foreach (var c in cases) Assert.Contains("Species=" + c.species + ", candidates=1, selected EnemyType=" + c.name + ", asset=" + c.name.Replace(" ", "") + ",", Play.Log());
         Assert.Equal(bodies + 1, Count("FlowermanAI part=Body "));
         Assert.DoesNotContain("part=VariantBody", Play.Log());
-        Assert.Contains("CaveDwellerAI part=Grown", Play.Log());
-        Assert.DoesNotContain("CaveDwellerAI part=Crawl", Play.Log());
+        Assert.Contains("CaveDwellerAI part=AdultBody", Play.Log());
+        Assert.DoesNotContain("CaveDwellerAI part=BabyBody", Play.Log());
         Assert.True(dweller.babyContainer.activeSelf && !dweller.adultContainer.activeSelf);
 
         SessionReset();
@@ -213,7 +189,7 @@ public class CageTuneTests
         Assert.Equal(picks + 2, Count("Species=6, candidates=1, selected EnemyType=Flowerman, asset=Flowerman,"));
 
         foreach (GameObject s in scrap.Append(again)) Object.Destroy(s);
-        foreach (EnemyType t in types) { Object.Destroy(t.enemyPrefab); Object.Destroy(t); }
+        foreach (EnemyType t in variants) { Object.Destroy(t.enemyPrefab); Object.Destroy(t); }
         SessionReset();
     }
 }

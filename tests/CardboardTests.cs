@@ -125,14 +125,12 @@ public class CardboardTests : System.IDisposable
         finally { Object.Destroy(dog); }
     }
 
+    /// <summary>An enemy of the game spawned outside, ahead of the player and facing him.</summary>
     private T Enemy<T>(float z) where T : EnemyAI
     {
-        GameObject body = new GameObject(typeof(T).Name);
-        body.transform.SetPositionAndRotation(new Vector3(0f, 1f, z), Quaternion.Euler(0f, 180f, 0f));
-        body.AddComponent<NetworkObject>();
-        T enemy = body.AddComponent<T>();
+        T enemy = (T)Play.Enemy(typeof(T), new Vector3(0f, 1f, z));
+        enemy.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
         enemy.isOutside = true;
-        body.GetComponent<NetworkObject>().Spawn();
         return enemy;
     }
 
@@ -185,7 +183,11 @@ public class CardboardTests : System.IDisposable
         Stow();
         Play.Click();
         Play.Seconds(1f);
-        player.DamagePlayer(10);
+        CrawlerAI crawler = Enemy<CrawlerAI>(4f);
+        crawler.agent.SetDestination(player.transform.position);
+        for (int i = 0; i < 180 && player.health == 100; i++) FrameDriver.Step();
+        Object.Destroy(crawler.gameObject);
+        Assert.Equal(60, player.health);
         Assert.False(GJCardboard.OwnsDedicatedBox(player.actualClientId));
         Assert.Equal(6, Pieces);
         Play.Seconds(3.1f);
@@ -198,6 +200,35 @@ public class CardboardTests : System.IDisposable
         Assert.True(player.isPlayerDead);
         Assert.False(GJCardboard.OwnsDedicatedBox(player.actualClientId));
         Assert.Equal(6, Pieces);
+    }
+
+    [Fact]
+    public void ASnareFleaOnTheCeilingDropsOntoAPlayerBelowButNotOntoOneHiddenInTheBox()
+    {
+        player.isInsideFactory = true;
+        EnemyAI seen = Play.Enemy(typeof(CentipedeAI), new Vector3(0f, 3f, 0f)), hidden = null;
+        try
+        {
+            seen.currentBehaviourStateIndex = 1;
+            Play.Seconds(0.1f);
+            Assert.Same(player, seen.targetPlayer);
+            Assert.Equal(2, seen.currentBehaviourStateIndex);
+
+            Stow();
+            Play.Click();
+            Play.Seconds(1f);
+            hidden = Play.Enemy(typeof(CentipedeAI), new Vector3(0f, 3f, 0f));
+            hidden.currentBehaviourStateIndex = 1;
+            Play.Seconds(0.5f);
+            Assert.Null(hidden.targetPlayer);
+            Assert.Equal(1, hidden.currentBehaviourStateIndex);
+        }
+        finally
+        {
+            player.isInsideFactory = false;
+            Object.Destroy(seen.gameObject);
+            if (hidden != null) Object.Destroy(hidden.gameObject);
+        }
     }
 
     [Fact]

@@ -123,15 +123,15 @@ internal static class Play
         return trap.GetComponent<AlneLin.GJCageTrapController>();
     }
 
-    /// <summary>A spawned enemy of the kind with its hit points.</summary>
-    public static EnemyAI Enemy(System.Type kind, Vector3 at, int hp)
+    /// <summary>
+    /// An enemy of the kind, spawned as the game's round spawns one from the game's loaded enemy type; weakened,
+    /// hit down to its last hit point as blows would.
+    /// </summary>
+    public static EnemyAI Enemy(System.Type kind, Vector3 at, bool weakened = false)
     {
-        GameObject body = new GameObject(kind.Name);
-        body.AddComponent<NetworkObject>();
-        EnemyAI enemy = (EnemyAI)body.AddComponent(kind);
-        enemy.enemyHP = hp;
-        body.transform.position = at;
-        body.GetComponent<NetworkObject>().Spawn();
+        EnemyType type = Resources.FindObjectsOfTypeAll<EnemyType>().First(t => t.enemyPrefab != null && t.enemyPrefab.GetComponent<EnemyAI>()?.GetType() == kind);
+        EnemyAI enemy = ((NetworkObject)RoundManager.Instance.SpawnEnemyGameObject(at, 0f, -1, type)).GetComponent<EnemyAI>();
+        if (weakened) enemy.HitEnemy(enemy.enemyHP - 1);
         return enemy;
     }
 

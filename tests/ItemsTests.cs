@@ -106,6 +106,20 @@ public class ItemsTests
     }
 
     [Fact]
+    public void HoldingPoppyEOnAnotherItemPicksItUpIntoAFreeSlot()
+    {
+        GrabbableObject poppy = Dog(1f).GetComponent<GrabbableObject>(), other = Dog(1f).GetComponent<GrabbableObject>();
+        Hold(poppy.gameObject);
+        Hold(other.gameObject);
+        Assert.Equal((poppy, other, 1), (player.ItemSlots[0], player.ItemSlots[1], player.currentItemSlot));
+        Assert.True(poppy.isHeld && poppy.isPocketed);
+        Play.Press(Key.Digit1);
+        player.DropAllHeldItems();
+        Despawn(poppy);
+        Despawn(other);
+    }
+
+    [Fact]
     public void RTogglesTheSongThatMakesNoiseAndDrainsTheBatteryUntilItStops()
     {
         Ears ears = new GameObject("Ears").AddComponent<Ears>();
@@ -309,9 +323,8 @@ public class ItemsTests
     {
         VeltaTec.Settings.Data settings = VeltaTec.Settings.Active;
         (float range, int durability) = (settings.HearRange, settings.PlankDurability);
-        Ears ears = new GameObject("Ears").AddComponent<Ears>();
-        ears.gameObject.AddComponent<BoxCollider>();
-        ears.transform.position = new Vector3(-6f, 0.5f, 0f);
+        // The eyeless dog hunts by ear: one that hears the song heads for it.
+        EnemyAI hound = Play.Enemy(typeof(MouthDogAI), new Vector3(-6f, 0f, 0f));
         GameObject dog = Dog(1f), nutcracker = new GameObject("Nutcracker");
         DoorLock door = null;
         try
@@ -320,10 +333,10 @@ public class ItemsTests
             Hold(dog);
             Play.Press(Key.R);
             Play.Seconds(2f);
-            Assert.Equal(0, ears.heard);
+            Assert.Equal(hound.transform.position, hound.agent.destination);
             settings.HearRange = 7f;
             Play.Seconds(1.1f);
-            Assert.True(ears.heard > 0);
+            Assert.True(Vector3.Distance(dog.transform.position, hound.agent.destination) < 0.5f);
             Play.Press(Key.R);
             player.DiscardHeldObject();
             Despawn(dog.transform);
@@ -347,7 +360,7 @@ public class ItemsTests
             WoodPlankSystem.ClearBoards();
             if (door != null) Object.Destroy(door.gameObject);
             Object.Destroy(nutcracker);
-            Object.Destroy(ears.gameObject);
+            Object.Destroy(hound.gameObject);
             StartOfRound.Instance.shipHasLanded = false;
         }
     }

@@ -300,7 +300,9 @@ public class ScooterTests : System.IDisposable
     private sealed class Tool : GrabbableObject
     {
         public int uses;
+        public System.Collections.Generic.List<bool> sides = new System.Collections.Generic.List<bool>();
         public override void ItemActivate(bool used, bool buttonDown = true) { uses++; }
+        public override void ItemInteractLeftRight(bool right) { sides.Add(right); }
     }
 
     private Tool HoldTool()
@@ -339,13 +341,16 @@ public class ScooterTests : System.IDisposable
         ScooterItem scooter = Spawn(new Vector3(0f, 0f, 2.5f));
         Ride(scooter);
         Play.Click();
+        Play.Press(Key.Q);
         Assert.Equal(0, tool.uses);
         Assert.False(look.enabled);
         Assert.True(look.forceRenderingOff);
         Play.Seconds(0.3f);
         Play.Press(Key.E);
         Play.Click();
+        Play.Press(Key.Q);
         Assert.Equal(1, tool.uses);
+        Assert.Equal(new[] { true, false }, tool.sides); // E on foot mounts and reaches the item; riding, Q and E do not
         Assert.True(look.enabled);
         Assert.False(look.forceRenderingOff);
         Play.Press(Key.G);

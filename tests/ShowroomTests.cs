@@ -197,14 +197,16 @@ public class ShowroomTests
                 Play.PickUp(player, second);
                 StandInRoom(Room.InverseTransformPoint(Plugin.DeskSlotWorld23()) + new Vector3(0f, -1f, -1.6f));
                 player.gameplayCamera.transform.LookAt(Plugin.DeskSlotWorld23());
-                Play.Press(Key.E);
+                FrameDriver.Step();
                 Assert.True(GuiRecord.Contains("삽 배치대에 이미 삽이 있습니다"));
-                Assert.Same(second.GetComponent<GrabbableObject>(), player.currentlyHeldObjectServer);
+                Play.Press(Key.E);
+                Assert.Equal((second.GetComponent<GrabbableObject>(), first.GetComponent<GrabbableObject>()), (player.ItemSlots[0], player.currentlyHeldObjectServer)); // E takes the desk's shovel into a free slot
             });
         }
         finally
         {
-            player.DiscardHeldObject();
+            Play.Press(Key.Digit1);
+            player.DropAllHeldItems();
             foreach (GameObject shovel in new[] { first, second })
             {
                 Object.Destroy(shovel.GetComponent<GrabbableObject>().itemProperties);

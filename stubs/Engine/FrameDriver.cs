@@ -138,6 +138,8 @@ namespace UnityEngine
                     {
                         CallAll(MessageKind.FixedUpdate);
                         Flush();
+                        Physics.SendTriggerStays();
+                        Flush();
                         RunCoroutines(CoroutinePass.Fixed);
                         Flush();
                     }

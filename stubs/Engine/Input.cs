@@ -432,6 +432,7 @@ namespace UnityEngine.InputSystem
         public KeyControl dKey => this[Key.D];
         public KeyControl eKey => this[Key.E];
         public KeyControl gKey => this[Key.G];
+        public KeyControl qKey => this[Key.Q];
         public KeyControl rKey => this[Key.R];
         public KeyControl sKey => this[Key.S];
         public KeyControl wKey => this[Key.W];

@@ -1,6 +1,8 @@
-// Stand-in for the engine: physics queries (Physics, RaycastHit), colliders, Rigidbody, CharacterController, LayerMask and the layer table.
+// Stand-in for the engine: physics queries (Physics, RaycastHit), colliders, Rigidbody, CharacterController, LayerMask,
+// the layer table and the trigger messages of each physics step.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 
 namespace UnityEngine
 {
@@ -388,6 +390,33 @@ namespace UnityEngine
             => Overlap(PhysShape.Ball(position, radius), layerMask, queryTriggerInteraction);
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => Overlap(PhysShape.Box(center, new Vector3(Mathf.Abs(halfExtents.x), Mathf.Abs(halfExtents.y), Mathf.Abs(halfExtents.z)), orientation), layerMask, queryTriggerInteraction);
+
+        private static readonly Dictionary<Type, MethodInfo> s_TriggerStay = new Dictionary<Type, MethodInfo>();
+
+        /// <summary>Each physics step: a behaviour with OnTriggerStay(Collider) on a trigger's GameObject hears of every collider inside the trigger.</summary>
+        internal static void SendTriggerStays()
+        {
+            List<Collider> all = Candidates(AllLayers, QueryTriggerInteraction.Collide);
+            foreach (Collider trigger in all)
+            {
+                if (!trigger.m_IsTrigger || !trigger.TryGetShape(out PhysShape shape)) continue;
+                foreach (Component receiver in trigger.m_GameObject.m_Components.ToArray())
+                {
+                    if (!(receiver is MonoBehaviour)) continue;
+                    Type type = receiver.GetType();
+                    if (!s_TriggerStay.TryGetValue(type, out MethodInfo stay))
+                        s_TriggerStay[type] = stay = type.GetMethod("OnTriggerStay", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(Collider) }, null);
+                    if (stay == null) continue;
+                    foreach (Collider other in all)
+                    {
+                        if (receiver.m_Destroyed || other.m_GameObject == trigger.m_GameObject || s_Ignored.Contains(Key(trigger.GetInstanceID(), other.GetInstanceID()))) continue;
+                        if (!other.TryGetShape(out PhysShape o) || !o.Overlaps(shape)) continue;
+                        try { stay.Invoke(receiver, new object[] { other }); }
+                        catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+                    }
+                }
+            }
+        }
 
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
         {

@@ -1,4 +1,5 @@
-// Stand-in for the game: enemies hold HP, a behaviour state and a target, with no AI beyond what the code reads.
+// Stand-in for the game: enemies hold HP, a behaviour state and a target, with no AI beyond what the code reads;
+// the collision-detect component that tells an enemy it touches a player.
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -10,7 +11,7 @@ public class EnemyType : ScriptableObject
     public GameObject enemyPrefab;
 }
 
-public class EnemyAI : NetworkBehaviour
+public class EnemyAI : NetworkBehaviour, INoiseListener
 {
     public EnemyType enemyType;
     public int enemyHP = 3;
@@ -100,6 +101,11 @@ public class EnemyAI : NetworkBehaviour
     {
     }
 
+    /// <summary>Hears a noise the round manager plays; a plain enemy pays it no mind.</summary>
+    public virtual void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0)
+    {
+    }
+
     public virtual void KillEnemy(bool destroy = false)
     {
         isEnemyDead = true;
@@ -107,11 +113,33 @@ public class EnemyAI : NetworkBehaviour
     }
 }
 
+/// <summary>On an enemy's trigger collider: tells the enemy while a player's collider is inside it.</summary>
+public class EnemyAICollisionDetect : MonoBehaviour
+{
+    public EnemyAI mainScript;
+
+    private void OnTriggerStay(Collider other)
+    {
+        if (mainScript != null && other.gameObject.CompareTag("Player")) mainScript.OnCollideWithPlayer(other);
+    }
+}
+
 public class NutcrackerEnemyAI : EnemyAI
 {
     public ShotgunItem gun;
     public Transform gunPoint;
+    public GameObject gunPrefab;
     public GameObject shotgunShellPrefab;
+
+    /// <summary>The server spawns the nutcracker's shotgun in its hand.</summary>
+    private void Start()
+    {
+        if (!IsServer || gunPrefab == null || gun != null) return;
+        GameObject held = Instantiate(gunPrefab, gunPoint.position, gunPoint.rotation, gunPoint);
+        held.GetComponent<NetworkObject>().Spawn();
+        gun = held.GetComponent<ShotgunItem>();
+        gun.heldByEnemy = this;
+    }
 
     /// <summary>Lets go of the held shotgun at the position, as a loose item.</summary>
     public void DropGunClientRpc(Vector3 gunPosition)
@@ -125,15 +153,35 @@ public class NutcrackerEnemyAI : EnemyAI
 }
 public class HoarderBugAI : EnemyAI { }
 public class SandSpiderAI : EnemyAI { }
-public class CentipedeAI : EnemyAI { private void Update() { } }
+public class CentipedeAI : EnemyAI
+{
+    /// <summary>Waiting on the ceiling (state 1), the flea drops onto the first living player below it on its side of the factory door.</summary>
+    private void Update()
+    {
+        if (isEnemyDead || currentBehaviourStateIndex != 1) return;
+        foreach (PlayerControllerB player in StartOfRound.Instance.allPlayerScripts)
+        {
+            Vector3 below = transform.position - player.transform.position;
+            if (player.isPlayerDead || !player.isPlayerControlled || player.isInsideFactory == isOutside || below.y < 0f || below.y > 8f || new Vector2(below.x, below.z).magnitude > 1.5f) continue;
+            targetPlayer = player;
+            transform.position = player.gameplayCamera.transform.position;
+            currentBehaviourStateIndex = 2;
+            return;
+        }
+    }
+}
 public class BaboonBirdAI : EnemyAI { private void Update() { } public override void OnCollideWithPlayer(Collider other) { } }
 public class CrawlerAI : EnemyAI
 {
-    /// <summary>A charge that touches a player hurts them.</summary>
+    private float nextHit;
+
+    /// <summary>A charge that touches a player hurts them, once a second while they touch.</summary>
     public override void OnCollideWithPlayer(Collider other)
     {
-        PlayerControllerB player = other.GetComponentInParent<PlayerControllerB>();
-        if (player != null) player.health -= 40;
+        PlayerControllerB player = MeetsStandardPlayerCollisionConditions(other);
+        if (player == null || Time.time < nextHit) return;
+        nextHit = Time.time + 1f;
+        player.DamagePlayer(40);
     }
 }
 public class FlowermanAI : EnemyAI { private void Update() { } }
@@ -148,6 +196,18 @@ public class DoublewingAI : EnemyAI { }
 public class FlowerSnakeEnemy : EnemyAI { }
 public class GiantKiwiAI : EnemyAI { public override void OnCollideWithPlayer(Collider other) { } }
 public class RadMechAI : EnemyAI { private void Update() { } }
+public class ClaySurgeonAI : EnemyAI { }
+public class ForestGiantAI : EnemyAI { }
+public class SpringManAI : EnemyAI { }
+public class JesterAI : EnemyAI { }
+/// <summary>The eyeless dog hunts by ear: a noise it hears sends it there.</summary>
+public class MouthDogAI : EnemyAI
+{
+    public override void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0)
+    {
+        if (!isEnemyDead && agent != null && agent.isOnNavMesh) agent.SetDestination(noisePosition);
+    }
+}
 
 /// <summary>Something an enemy can see as a threat.</summary>
 public interface IVisibleThreat

@@ -1,4 +1,4 @@
-// Stand-in for the game: items (Item, ItemGroup, GrabbableObject, PhysicsProp) and scan nodes.
+// Stand-in for the game: items (Item, ItemGroup, GrabbableObject, PhysicsProp, the shotgun and its shells) and scan nodes.
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -90,7 +90,13 @@ public class GrabbableObject : NetworkBehaviour
         ItemActivate(true, buttonDown);
     }
 
+    /// <summary>The holder's Q (left) or E (right) item action reaches the item.</summary>
     public void ItemInteractLeftRightOnClient(bool right)
+    {
+        ItemInteractLeftRight(right);
+    }
+
+    public virtual void ItemInteractLeftRight(bool right)
     {
     }
 
@@ -213,4 +219,9 @@ public class ShotgunItem : GrabbableObject
     public EnemyAI heldByEnemy;
 
     public void ShootGun(Vector3 shotgunPosition, Vector3 shotgunForward) { }
+}
+
+/// <summary>A shotgun shell.</summary>
+public class GunAmmo : GrabbableObject
+{
 }

@@ -62,6 +62,9 @@ namespace GameNetcodeStuff
             if (!IsOwner || isPlayerDead) return;
             Keyboard keyboard = Keyboard.current;
             Mouse mouse = Mouse.current;
+            // Q and E are also the held item's left/right actions (E is Interact too).
+            if (keyboard != null && keyboard.qKey.wasPressedThisFrame) ItemSecondaryUse_performed();
+            if (keyboard != null && keyboard.eKey.wasPressedThisFrame) ItemTertiaryUse_performed();
             if (keyboard != null && keyboard.eKey.wasPressedThisFrame) Interact_performed();
             if (mouse != null && mouse.leftButton.wasPressedThisFrame) ActivateItem_performed();
             if (keyboard != null && keyboard.gKey.wasPressedThisFrame) Discard_performed();
@@ -96,13 +99,15 @@ namespace GameNetcodeStuff
         }
         private void Emote1_performed() { }
         private void Emote2_performed() { }
-        private void ItemSecondaryUse_performed() { }
-        private void ItemTertiaryUse_performed() { }
         private void QEItemInteract_performed() { }
         private void InspectItem_performed() { }
         private void UseUtilitySlot_performed() { }
         private void SpeedCheat_performed() { }
         private void SetFreeCamera_performed() { }
+
+        private void ItemSecondaryUse_performed() { if (CanUseItem()) currentlyHeldObjectServer.ItemInteractLeftRightOnClient(false); }
+
+        private void ItemTertiaryUse_performed() { if (CanUseItem()) currentlyHeldObjectServer.ItemInteractLeftRightOnClient(true); }
 
         private void Sprint_canceled() { isSprinting = false; }
 
@@ -136,8 +141,10 @@ namespace GameNetcodeStuff
 
         private void BeginGrabObject(GrabbableObject item)
         {
+            // Holding something, the item goes to the first free slot, which becomes current; not beside a two-handed item.
             int slot = ItemSlots[currentItemSlot] == null ? currentItemSlot : System.Array.IndexOf(ItemSlots, null);
-            if (slot < 0 || currentlyHeldObjectServer != null) return;
+            if (slot < 0 || (currentlyHeldObjectServer != null && currentlyHeldObjectServer.itemProperties != null && currentlyHeldObjectServer.itemProperties.twoHanded)) return;
+            if (slot != currentItemSlot) SwitchToItemSlot(slot, item);
             currentItemSlot = slot;
             ItemSlots[slot] = item;
             currentlyHeldObjectServer = item;

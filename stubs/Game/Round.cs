@@ -52,6 +52,18 @@ public class RoundManager : NetworkBehaviour
 
     private void Awake() { Instance = this; }
 
+    /// <summary>
+    /// Spawns an enemy of the type at the position, turned yRot about the vertical, and lists it among the spawned
+    /// enemies. (enemyNumber picks from the level's enemies, which the stand-in round has none of: the type is given.)
+    /// </summary>
+    public NetworkObjectReference SpawnEnemyGameObject(Vector3 spawnPosition, float yRot, int enemyNumber, EnemyType enemyType = null)
+    {
+        GameObject enemy = Instantiate(enemyType.enemyPrefab, spawnPosition, Quaternion.Euler(0f, yRot, 0f));
+        enemy.GetComponent<NetworkObject>().Spawn(true);
+        SpawnedEnemies.Add(enemy.GetComponent<EnemyAI>());
+        return enemy.GetComponent<NetworkObject>();
+    }
+
     /// <summary>Every listener with a collider within the range hears the noise.</summary>
     public void PlayAudibleNoise(Vector3 noisePosition, float noiseRange = 10f, float noiseLoudness = 0.5f, int timesPlayedInSameSpot = 0, bool noiseIsInsideClosedShip = false, int noiseID = 0)
     {
