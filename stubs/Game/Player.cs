@@ -105,9 +105,13 @@ namespace GameNetcodeStuff
         private void SpeedCheat_performed() { }
         private void SetFreeCamera_performed() { }
 
-        private void ItemSecondaryUse_performed() { if (CanUseItem()) currentlyHeldObjectServer.ItemInteractLeftRightOnClient(false); }
+        /// <summary>Q: the held item's left action.</summary>
+        private void ItemSecondaryUse_performed() { if (CanInteractItem()) currentlyHeldObjectServer.ItemInteractLeftRightOnClient(false); }
 
-        private void ItemTertiaryUse_performed() { if (CanUseItem()) currentlyHeldObjectServer.ItemInteractLeftRightOnClient(true); }
+        /// <summary>E: the held item's right action.</summary>
+        private void ItemTertiaryUse_performed() { if (CanInteractItem()) currentlyHeldObjectServer.ItemInteractLeftRightOnClient(true); }
+
+        private bool CanInteractItem() => currentlyHeldObjectServer != null && !inSpecialInteractAnimation && !isTypingChat && !inTerminalMenu;
 
         private void Sprint_canceled() { isSprinting = false; }
 
