@@ -280,7 +280,7 @@ public class ItemsTests
     {
         StartOfRound.Instance.shipHasLanded = true;
         DoorLock door = Door();
-        GameObject crawler = new GameObject("Crawler"), nutcracker = new GameObject("Nutcracker");
+        EnemyAI crawler = null, nutcracker = null;
         try
         {
             Board();
@@ -294,14 +294,12 @@ public class ItemsTests
 
             door.UnlockDoor();
             Board();
-            ShotgunItem gun = nutcracker.AddComponent<ShotgunItem>();
-            nutcracker.transform.position = new Vector3(0f, 0f, 30f);
-            gun.heldByEnemy = nutcracker.AddComponent<NutcrackerEnemyAI>();
-            gun.ShootGun(new Vector3(0f, 1f, 3f), Vector3.back);
-            Assert.Contains("NutcrackerEnemyAI attacked barricade=" + door.NetworkObjectId + " 1/7", Play.Log());
-            crawler.transform.position = new Vector3(0f, 0f, 2.5f);
+            nutcracker = Play.Enemy(typeof(NutcrackerEnemyAI), new Vector3(0f, 0f, 30f));
+            FrameDriver.Step();
+            ((NutcrackerEnemyAI)nutcracker).gun.ShootGun(new Vector3(0f, 1f, 3f), Vector3.back);
+            Assert.Contains("Nutcracker attacked barricade=" + door.NetworkObjectId + " 1/7", Play.Log());
+            crawler = Play.Enemy(typeof(CrawlerAI), new Vector3(0f, 0f, 2.5f));
             crawler.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
-            crawler.AddComponent<CrawlerAI>();
             Play.Seconds(6f);
             Assert.True(WoodPlankSystem.IsBoarded(door));
             Play.Seconds(3f);
@@ -312,8 +310,8 @@ public class ItemsTests
         {
             WoodPlankSystem.ClearBoards();
             Object.Destroy(door.gameObject);
-            Object.Destroy(crawler);
-            Object.Destroy(nutcracker);
+            if (crawler != null) Object.Destroy(crawler.gameObject);
+            if (nutcracker != null) Object.Destroy(nutcracker.gameObject);
             StartOfRound.Instance.shipHasLanded = false;
         }
     }
@@ -325,7 +323,8 @@ public class ItemsTests
         (float range, int durability) = (settings.HearRange, settings.PlankDurability);
         // The eyeless dog hunts by ear: one that hears the song heads for it.
         EnemyAI hound = Play.Enemy(typeof(MouthDogAI), new Vector3(-6f, 0f, 0f));
-        GameObject dog = Dog(1f), nutcracker = new GameObject("Nutcracker");
+        GameObject dog = Dog(1f);
+        EnemyAI nutcracker = null;
         DoorLock door = null;
         try
         {
@@ -346,10 +345,9 @@ public class ItemsTests
             door = Door();
             Board();
             Assert.True(WoodPlankSystem.IsBoarded(door));
-            ShotgunItem gun = nutcracker.AddComponent<ShotgunItem>();
-            nutcracker.transform.position = new Vector3(0f, 0f, 30f);
-            gun.heldByEnemy = nutcracker.AddComponent<NutcrackerEnemyAI>();
-            gun.ShootGun(new Vector3(0f, 1f, 3f), Vector3.back);
+            nutcracker = Play.Enemy(typeof(NutcrackerEnemyAI), new Vector3(0f, 0f, 30f));
+            FrameDriver.Step();
+            ((NutcrackerEnemyAI)nutcracker).gun.ShootGun(new Vector3(0f, 1f, 3f), Vector3.back);
             Assert.False(WoodPlankSystem.IsBoarded(door));
         }
         finally
@@ -359,7 +357,7 @@ public class ItemsTests
             Despawn(dog.transform);
             WoodPlankSystem.ClearBoards();
             if (door != null) Object.Destroy(door.gameObject);
-            Object.Destroy(nutcracker);
+            if (nutcracker != null) Object.Destroy(nutcracker.gameObject);
             Object.Destroy(hound.gameObject);
             StartOfRound.Instance.shipHasLanded = false;
         }

@@ -213,7 +213,7 @@ public class MerchantTests
     [Fact]
     public void AnUpgradedShovelComesBackWithMoreDamageFasterSwingsLessWeightAGaugeAndItsAuraUntilItsSwingsRunOut()
     {
-        GameObject enemy = new GameObject("Enemy");
+        EnemyAI target = null;
         try
         {
             AtCompany(() =>
@@ -241,9 +241,7 @@ public class MerchantTests
                 Play.Seconds(0.1f);
                 Assert.True(GuiRecord.Contains("30/30"));
                 player.gameplayCamera.transform.localRotation = Quaternion.identity;
-                enemy.transform.position = player.gameplayCamera.transform.position + player.gameplayCamera.transform.forward * 1.6f;
-                enemy.AddComponent<BoxCollider>();
-                EnemyAI target = enemy.AddComponent<EnemyAI>();
+                target = Play.Enemy(typeof(FlowermanAI), player.gameplayCamera.transform.position + player.gameplayCamera.transform.forward * 1.6f - Vector3.up * 0.75f);
                 for (int swing = 0; swing < 2; swing++)
                 {
                     FrameDriver.SetMouseButton(0, true);
@@ -263,7 +261,7 @@ public class MerchantTests
                 Assert.False(state.Upgraded || state.Fx != 0 || upgraded.GetComponent<ShovelFx>() != null);
             });
         }
-        finally { Object.Destroy(enemy); }
+        finally { if (target != null) Object.Destroy(target.gameObject); }
     }
 
     [Fact]

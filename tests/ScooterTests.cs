@@ -331,10 +331,10 @@ public class ScooterTests : System.IDisposable
         Play.English(false);
         Play.Seconds(0.8f);
         Assert.Equal("뽀삐", AlnoFen.GJDogDollPlugin.DogItem.itemName);
-        GameObject wolf = new GameObject("Wolf");
-        Assert.False(AlneLin.GJCageTrap.TrySpecies(wolf.AddComponent<BushWolfEnemy>(), out int kind));
+        EnemyAI wolf = Play.Enemy(typeof(BushWolfEnemy), new Vector3(0f, 0f, -40f));
+        Assert.False(AlneLin.GJCageTrap.TrySpecies(wolf, out int kind));
         Assert.Equal(-1, kind);
-        Object.Destroy(wolf);
+        Object.Destroy(wolf.gameObject);
 
         Tool tool = HoldTool();
         MeshRenderer look = tool.GetComponent<MeshRenderer>();
