@@ -98,7 +98,7 @@ public static class GameScene
     /// </summary>
     private static void BuildEnemyTypes(PlayerControllerB player)
     {
-        player.gameObject.tag = "Player";
+        player.gameObject.tag = "Player"; // what the collision-detect component looks for
         Item shotgun = EnemyLoot("Shotgun", typeof(ShotgunItem)), shell = EnemyLoot("Ammo", typeof(GunAmmo));
         (System.Type kind, string name, int hp)[] kinds =
         {
@@ -125,8 +125,10 @@ public static class GameScene
             collision.AddComponent<EnemyAICollisionDetect>().mainScript = enemy;
             if (enemy is CaveDwellerAI dweller)
             {
-                dweller.babyContainer = EnemyPart(EnemyPart(prefab.transform, "BabyContainer", null).transform, "BabyBody", new Vector3(0.5f, 0.4f, 0.6f)).transform.parent.gameObject;
-                dweller.adultContainer = EnemyPart(EnemyPart(prefab.transform, "AdultContainer", null).transform, "AdultBody", new Vector3(1f, 2.2f, 1f)).transform.parent.gameObject;
+                dweller.babyContainer = EnemyPart(prefab.transform, "BabyContainer", null);
+                EnemyPart(dweller.babyContainer.transform, "BabyBody", new Vector3(0.5f, 0.4f, 0.6f));
+                dweller.adultContainer = EnemyPart(prefab.transform, "AdultContainer", null);
+                EnemyPart(dweller.adultContainer.transform, "AdultBody", new Vector3(1f, 2.2f, 1f));
                 dweller.adultContainer.SetActive(false);
             }
             else EnemyPart(prefab.transform, "Body", new Vector3(0.8f, 1.5f, 0.8f));
@@ -145,7 +147,7 @@ public static class GameScene
         }
     }
 
-    /// <summary>A child of the enemy; with a size, a box mesh of that size standing on its origin.</summary>
+    /// <summary>A child of the enemy; with a size, a small mesh whose bounds are that size, standing on its origin.</summary>
     private static GameObject EnemyPart(Transform parent, string name, Vector3? size)
     {
         GameObject part = new GameObject(name) { layer = parent.gameObject.layer };
