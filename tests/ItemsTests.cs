@@ -104,6 +104,20 @@ public class ItemsTests
     }
 
     [Fact]
+    public void HoldingPoppyEOnAnotherItemPicksItUpIntoAFreeSlot()
+    {
+        GrabbableObject poppy = Dog(1f).GetComponent<GrabbableObject>(), other = Dog(1f).GetComponent<GrabbableObject>();
+        Hold(poppy.gameObject);
+        Hold(other.gameObject);
+        Assert.Equal((poppy, other, 1), (player.ItemSlots[0], player.ItemSlots[1], player.currentItemSlot));
+        Assert.True(poppy.isHeld && poppy.isPocketed);
+        Play.Press(Key.Digit1);
+        player.DropAllHeldItems();
+        Despawn(poppy);
+        Despawn(other);
+    }
+
+    [Fact]
     public void RTogglesTheSongThatMakesNoiseAndDrainsTheBatteryUntilItStops()
     {
         Ears ears = new GameObject("Ears").AddComponent<Ears>();
@@ -245,7 +259,7 @@ public class ItemsTests
     public void MonsterHitsAndANutcrackerShotBreakTheBoardAndBoardsClearBetweenRounds()
     {
         DoorLock door = AtDoor();
-        GameObject crawler = new GameObject("Crawler"), nutcracker = new GameObject("Nutcracker");
+        EnemyAI crawler = null, nutcracker = null;
         try
         {
             Board();
@@ -261,14 +275,12 @@ public class ItemsTests
             door.UnlockDoor();
             Board();
             Vector3 at = player.transform.position;
-            ShotgunItem gun = nutcracker.AddComponent<ShotgunItem>();
-            nutcracker.transform.position = at + new Vector3(0f, 0f, 30f);
-            gun.heldByEnemy = nutcracker.AddComponent<NutcrackerEnemyAI>();
-            gun.ShootGun(at + new Vector3(0f, 1f, 3f), Vector3.back);
-            Assert.Contains("NutcrackerEnemyAI attacked barricade=" + door.NetworkObjectId + " 1/7", Play.Log());
-            crawler.transform.position = at + new Vector3(0f, 0f, 2.5f);
+            nutcracker = Play.Enemy(typeof(NutcrackerEnemyAI), at + new Vector3(0f, 0f, 30f));
+            FrameDriver.Step();
+            ((NutcrackerEnemyAI)nutcracker).gun.ShootGun(at + new Vector3(0f, 1f, 3f), Vector3.back);
+            Assert.Contains("Nutcracker attacked barricade=" + door.NetworkObjectId + " 1/7", Play.Log());
+            crawler = Play.Enemy(typeof(CrawlerAI), at + new Vector3(0f, 0f, 2.5f));
             crawler.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
-            crawler.AddComponent<CrawlerAI>();
             Play.Seconds(6f);
             Assert.True(WoodPlankSystem.IsBoarded(door));
             Play.Seconds(3f);
@@ -278,8 +290,8 @@ public class ItemsTests
         finally
         {
             Reset(door);
-            Object.Destroy(crawler);
-            Object.Destroy(nutcracker);
+            if (crawler != null) Object.Destroy(crawler.gameObject);
+            if (nutcracker != null) Object.Destroy(nutcracker.gameObject);
         }
     }
 
@@ -288,10 +300,10 @@ public class ItemsTests
     {
         VeltaTec.Settings.Data settings = VeltaTec.Settings.Active;
         (float range, int durability) = (settings.HearRange, settings.PlankDurability);
-        Ears ears = new GameObject("Ears").AddComponent<Ears>();
-        ears.gameObject.AddComponent<BoxCollider>();
-        ears.transform.position = new Vector3(-6f, 0.5f, 0f);
-        GameObject dog = Dog(1f), nutcracker = new GameObject("Nutcracker");
+        // The eyeless dog hunts by ear: one that hears the song heads for it.
+        EnemyAI hound = Play.Enemy(typeof(MouthDogAI), new Vector3(-6f, 0f, 0f));
+        GameObject dog = Dog(1f);
+        EnemyAI nutcracker = null;
         DoorLock door = null;
         try
         {
@@ -299,10 +311,10 @@ public class ItemsTests
             Hold(dog);
             Play.Press(Key.R);
             Play.Seconds(2f);
-            Assert.Equal(0, ears.heard);
+            Assert.Equal(hound.transform.position, hound.agent.destination);
             settings.HearRange = 7f;
             Play.Seconds(1.1f);
-            Assert.True(ears.heard > 0);
+            Assert.True(Vector3.Distance(dog.transform.position, hound.agent.destination) < 0.5f);
             Play.Press(Key.R);
             player.DiscardHeldObject();
             Despawn(dog.transform);
@@ -312,10 +324,9 @@ public class ItemsTests
             Board();
             Assert.True(WoodPlankSystem.IsBoarded(door));
             Vector3 at = player.transform.position;
-            ShotgunItem gun = nutcracker.AddComponent<ShotgunItem>();
-            nutcracker.transform.position = at + new Vector3(0f, 0f, 30f);
-            gun.heldByEnemy = nutcracker.AddComponent<NutcrackerEnemyAI>();
-            gun.ShootGun(at + new Vector3(0f, 1f, 3f), Vector3.back);
+            nutcracker = Play.Enemy(typeof(NutcrackerEnemyAI), at + new Vector3(0f, 0f, 30f));
+            FrameDriver.Step();
+            ((NutcrackerEnemyAI)nutcracker).gun.ShootGun(at + new Vector3(0f, 1f, 3f), Vector3.back);
             Assert.False(WoodPlankSystem.IsBoarded(door));
         }
         finally
@@ -324,8 +335,8 @@ public class ItemsTests
             player.DiscardHeldObject();
             Despawn(dog.transform);
             if (door != null) Reset(door);
-            Object.Destroy(nutcracker);
-            Object.Destroy(ears.gameObject);
+            if (nutcracker != null) Object.Destroy(nutcracker.gameObject);
+            Object.Destroy(hound.gameObject);
         }
     }
 

@@ -1,7 +1,7 @@
 // Stand-in for the game: one scene helper that builds a minimal level for the start and the tests
 // (host network manager, StartOfRound with the local player and its rigged model, ship room with its
-// charger, terminal with its buy verb and store page, HUD, round manager, the game's items, a floor and
-// the facility's doors and a ladder), the company level on landing there, and the round's landing and end
+// charger, terminal with its buy verb and store page, HUD, round manager, the game's items and enemy types, a
+// floor and the facility's doors and a ladder), the company level on landing there, and the round's landing and end
 // (stand-in-only steps).
 using System.Collections.Generic;
 using GameNetcodeStuff;
@@ -72,6 +72,7 @@ public static class GameScene
         BuildCharger(ship.transform);
         BuildDoors();
         BuildLadder();
+        BuildEnemyTypes(player);
         return player;
     }
 
@@ -272,6 +273,90 @@ public static class GameScene
             new Vector2(.9225086f, .6796042f), new Vector2(.73953396f, .013312161f) };
         suit.triangles = new[] { 0, 1, 2, 0, 2, 3, 4, 5, 6, 5, 7, 6, 4, 8, 5, 4, 6, 7 };
         return suit;
+    }
+
+    /// <summary>
+    /// The game's enemies: each kind is an enemy type loaded from Resources with its prefab (a body mesh, the
+    /// hit points, a navigation agent, and a trigger collider on the Enemies layer with the collision-detect
+    /// component). The Nutcracker's prefab holds its shotgun and shells, which are items of the item list.
+    /// </summary>
+    private static void BuildEnemyTypes(PlayerControllerB player)
+    {
+        player.gameObject.tag = "Player"; // what the collision-detect component looks for
+        Item shotgun = EnemyLoot("Shotgun", typeof(ShotgunItem)), shell = EnemyLoot("Ammo", typeof(GunAmmo));
+        (System.Type kind, string name, int hp)[] kinds =
+        {
+            (typeof(NutcrackerEnemyAI), "Nutcracker", 5), (typeof(HoarderBugAI), "Hoarding Bug", 2), (typeof(SandSpiderAI), "Bunker Spider", 5),
+            (typeof(CentipedeAI), "Centipede", 2), (typeof(BaboonBirdAI), "Baboon Hawk", 4), (typeof(CrawlerAI), "Crawler", 4),
+            (typeof(FlowermanAI), "Flowerman", 3), (typeof(ButlerEnemyAI), "Butler", 2), (typeof(MaskedPlayerEnemy), "Masked", 4),
+            (typeof(CaveDwellerAI), "Cave Dweller", 3), (typeof(StingrayAI), "Stingray", 3), (typeof(CadaverBloomAI), "Cadaver Bloom", 3),
+            (typeof(BushWolfEnemy), "Bush Wolf", 3), (typeof(PumaAI), "Puma", 3), (typeof(DoublewingAI), "Doublewing", 3),
+            (typeof(FlowerSnakeEnemy), "Flower Snake", 3), (typeof(GiantKiwiAI), "Giant Kiwi", 3), (typeof(RadMechAI), "RadMech", 3),
+            (typeof(ClaySurgeonAI), "Clay Surgeon", 3), (typeof(ForestGiantAI), "ForestGiant", 3), (typeof(SpringManAI), "Spring", 3),
+            (typeof(JesterAI), "Jester", 3), (typeof(MouthDogAI), "MouthDog", 12),
+        };
+        foreach ((System.Type kind, string name, int hp) in kinds)
+        {
+            GameObject prefab = new GameObject(name.Replace(" ", "")) { layer = LayerMask.NameToLayer("Enemies") };
+            FrameDriver.MakePrefabAsset(prefab);
+            prefab.AddComponent<NetworkObject>();
+            EnemyAI enemy = (EnemyAI)prefab.AddComponent(kind);
+            enemy.enemyHP = hp;
+            enemy.agent = prefab.AddComponent<UnityEngine.AI.NavMeshAgent>();
+            GameObject collision = EnemyPart(prefab.transform, "Collision", null);
+            BoxCollider trigger = collision.AddComponent<BoxCollider>();
+            (trigger.isTrigger, trigger.center, trigger.size) = (true, new Vector3(0f, 0.75f, 0f), new Vector3(1f, 1.5f, 1f));
+            collision.AddComponent<EnemyAICollisionDetect>().mainScript = enemy;
+            if (enemy is CaveDwellerAI dweller)
+            {
+                dweller.babyContainer = EnemyPart(prefab.transform, "BabyContainer", null);
+                EnemyPart(dweller.babyContainer.transform, "BabyBody", new Vector3(0.5f, 0.4f, 0.6f));
+                dweller.adultContainer = EnemyPart(prefab.transform, "AdultContainer", null);
+                EnemyPart(dweller.adultContainer.transform, "AdultBody", new Vector3(1f, 2.2f, 1f));
+                dweller.adultContainer.SetActive(false);
+            }
+            else EnemyPart(prefab.transform, "Body", new Vector3(0.8f, 1.5f, 0.8f));
+            if (enemy is HoarderBugAI)
+                foreach (string wing in new[] { "LeftWing", "RightWing" }) EnemyPart(prefab.transform.Find("Body"), wing, new Vector3(0.4f, 0.05f, 0.3f));
+            if (enemy is NutcrackerEnemyAI nutcracker)
+            {
+                nutcracker.gunPoint = EnemyPart(prefab.transform, "GunPoint", null).transform;
+                nutcracker.gunPoint.localPosition = new Vector3(0.3f, 1.2f, 0.4f);
+                (nutcracker.gunPrefab, nutcracker.shotgunShellPrefab) = (shotgun.spawnPrefab, shell.spawnPrefab);
+            }
+            EnemyType type = ScriptableObject.CreateInstance<EnemyType>();
+            (type.name, type.enemyName, type.enemyPrefab) = (prefab.name, name, prefab);
+            enemy.enemyType = type;
+            ResourceTable.Add("ScriptableObjects/EnemyTypes/" + type.name, type);
+        }
+    }
+
+    /// <summary>A child of the enemy; with a size, a small mesh whose bounds are that size, standing on its origin.</summary>
+    private static GameObject EnemyPart(Transform parent, string name, Vector3? size)
+    {
+        GameObject part = new GameObject(name) { layer = parent.gameObject.layer };
+        part.transform.SetParent(parent, false);
+        if (size == null) return part;
+        Vector3 half = size.Value * 0.5f;
+        Mesh mesh = new Mesh { name = name, vertices = new[] { new Vector3(-half.x, 0f, -half.z), new Vector3(half.x, 0f, half.z), new Vector3(-half.x, size.Value.y, half.z), new Vector3(half.x, size.Value.y, -half.z) }, triangles = new[] { 0, 1, 2, 0, 2, 3 } };
+        part.AddComponent<MeshFilter>().sharedMesh = mesh;
+        part.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
+        return part;
+    }
+
+    /// <summary>An item the Nutcracker carries, in the item list, with its prefab.</summary>
+    private static Item EnemyLoot(string itemName, System.Type kind)
+    {
+        Item item = ScriptableObject.CreateInstance<Item>();
+        item.name = item.itemName = itemName;
+        GameObject prefab = new GameObject(kind.Name);
+        FrameDriver.MakePrefabAsset(prefab);
+        prefab.AddComponent<NetworkObject>();
+        ((GrabbableObject)prefab.AddComponent(kind)).itemProperties = item;
+        prefab.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.8f);
+        item.spawnPrefab = prefab;
+        StartOfRound.Instance.allItemsList.itemsList.Add(item);
+        return item;
     }
 
     /// <summary>The terminal against the ship room's wall: E on it begins using it (Escape quits).</summary>
