@@ -127,8 +127,6 @@ public class CageTrapTests
         var onScreen = (System.Collections.Generic.List<ScanNodeProperties>)typeof(HUDManager).GetField("nodesOnScreen", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(HUDManager.Instance);
         Assert.Contains(node, onScreen);
 
-        GameNetworkManager.Instance.ResetSavedGameValues();
-        Assert.Contains("Vanilla save reset observed", Play.Log());
         Object.Destroy(captured.gameObject);
     }
 

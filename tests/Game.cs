@@ -62,7 +62,7 @@ internal static class Play
     {
         Vector3 at = player.transform.position + player.transform.forward * 1.2f;
         item.transform.position = at;
-        player.gameplayCamera.transform.LookAt(at + Vector3.up * 0.6f);
+        player.gameplayCamera.transform.LookAt(item.GetComponentInChildren<Collider>().bounds.center);
         Press(Key.E);
         Assert.Same(item.GetComponent<GrabbableObject>(), player.currentlyHeldObjectServer);
         return player.currentlyHeldObjectServer;

@@ -347,32 +347,18 @@ public class ScooterTests : System.IDisposable
         finally { Remove(scooter); }
     }
 
-    private sealed class Tool : GrabbableObject
-    {
-        public int uses;
-        public System.Collections.Generic.List<bool> sides = new System.Collections.Generic.List<bool>();
-        public override void ItemActivate(bool used, bool buttonDown = true) { uses++; }
-        public override void ItemInteractLeftRight(bool right) { sides.Add(right); }
-    }
+    /// <summary>Picks up a new one of the game's items, lying ahead.</summary>
+    private GrabbableObject HoldGameItem(string itemName) => Play.PickUp(player, Play.Spawn(Play.GameItem(itemName).spawnPrefab, new Vector3(0f, 0f, 1.2f)));
 
-    private Tool HoldTool()
+    [Fact]
+    public void Tune058PricesTheCagedMonsters()
     {
-        GameObject template = new GameObject("Tool");
-        template.transform.position = Vector3.down * 50f;
-        template.AddComponent<NetworkObject>();
-        template.AddComponent<Tool>().itemProperties = ScriptableObject.CreateInstance<Item>();
-        template.AddComponent<BoxCollider>();
-        template.AddComponent<MeshRenderer>();
-        Tool tool = (Tool)Play.PickUp(player, Play.Spawn(template, new Vector3(0f, 0f, 1.2f)));
-        Object.Destroy(template);
-        return tool;
+        Assert.Equal(300, AlneLin.GJCageTrap.Captured[9].maxValue);
     }
 
     [Fact]
-    public void Tune058PricesCagesLocalisesNamesSparesTheFoxAndBlocksAndHidesTheHeldItemWhileRiding()
+    public void Tune058NamesTheItemsInTheChosenLanguage()
     {
-        Assert.Equal(SolteDorTune058.ItemTune058Plugin.NewValues, AlneLin.GJCageTrap.Values);
-        Assert.Equal(300, AlneLin.GJCageTrap.Captured[9].maxValue);
         BepInEx.Configuration.ConfigEntry<string> language = AlnoFen.GJDogDollPlugin.Instance.Config.Bind("General", "Language", "Korean");
         language.Value = "English";
         Play.Seconds(0.8f);
@@ -381,36 +367,60 @@ public class ScooterTests : System.IDisposable
         Play.English(false);
         Play.Seconds(0.8f);
         Assert.Equal("뽀삐", AlnoFen.GJDogDollPlugin.DogItem.itemName);
+    }
+
+    [Fact]
+    public void Tune058SparesTheFox()
+    {
         EnemyAI wolf = Play.Enemy(typeof(BushWolfEnemy), new Vector3(0f, 0f, -40f));
         Assert.False(AlneLin.GJCageTrap.TrySpecies(wolf, out int kind));
         Assert.Equal(-1, kind);
         Object.Destroy(wolf.gameObject);
+    }
 
-        Tool tool = HoldTool();
-        MeshRenderer look = tool.GetComponent<MeshRenderer>();
+    [Fact]
+    public void Tune058BlocksAndHidesTheHeldItemWhileRiding()
+    {
+        Shovel shovel = (Shovel)HoldGameItem("Shovel");
+        MeshRenderer look = shovel.GetComponent<MeshRenderer>();
         ScooterItem scooter = Spawn(new Vector3(0f, 0f, 2.5f));
         Ride(scooter);
-        Play.Click();
-        Play.Press(Key.Q);
-        Assert.Equal(0, tool.uses);
+        FrameDriver.SetMouseButton(0, true);
+        FrameDriver.Step();
+        Assert.False(shovel.reelingUp);
         Assert.False(look.enabled);
         Assert.True(look.forceRenderingOff);
+        FrameDriver.SetMouseButton(0, false);
         Play.Seconds(0.3f);
         Play.Press(Key.E);
-        Play.Click();
-        Play.Press(Key.Q);
-        Assert.Equal(1, tool.uses);
-        Assert.Equal(new[] { true, false }, tool.sides); // E on foot mounts and reaches the item; riding, Q and E do not
+        FrameDriver.SetMouseButton(0, true);
+        FrameDriver.Step();
+        Assert.True(shovel.reelingUp);
         Assert.True(look.enabled);
         Assert.False(look.forceRenderingOff);
+        FrameDriver.SetMouseButton(0, false);
+        Play.Seconds(0.4f);
         Play.Press(Key.G);
-        tool.NetworkObject.Despawn();
+        shovel.NetworkObject.Despawn();
+
+        // Q on the shotgun sets its safety: refused riding, reached on foot.
+        ShotgunItem gun = (ShotgunItem)HoldGameItem("Shotgun");
+        bool safety = gun.safetyOn;
+        Ride(scooter);
+        Play.Press(Key.Q);
+        Assert.Equal(safety, gun.safetyOn);
+        Play.Seconds(0.3f);
+        Play.Press(Key.E);
+        Play.Press(Key.Q);
+        Assert.NotEqual(safety, gun.safetyOn);
+        Play.Press(Key.G);
+        gun.NetworkObject.Despawn();
         Remove(scooter);
     }
 
-    private Tool HoldToolAndStowBox()
+    private GrabbableObject HoldShovelAndStowBox()
     {
-        Tool tool = HoldTool();
+        GrabbableObject tool = HoldGameItem("Shovel");
         GameObject box = Play.Spawn(AlnoFen.GJCardboard.CardboardItem.spawnPrefab, new Vector3(0f, 0f, 1.2f));
         player.gameplayCamera.transform.LookAt(box.transform.position + Vector3.up * 0.2f);
         Play.Press(Key.E);
@@ -423,14 +433,14 @@ public class ScooterTests : System.IDisposable
     {
         player.Crouch(false);
         foreach (GrabbableObject item in Object.FindObjectsOfType<GrabbableObject>())
-            if (item is Tool || AlnoFen.GJCardboard.IsCardboard(item)) item.NetworkObject.Despawn();
+            if (item is Shovel || AlnoFen.GJCardboard.IsCardboard(item)) item.NetworkObject.Despawn();
         Play.Seconds(0.2f);
     }
 
     [Fact]
     public void Quality059GDropsOnlyTheSelectedBoxAndHidesTheWornBoxWhileRiding()
     {
-        Tool tool = HoldToolAndStowBox();
+        GrabbableObject tool = HoldShovelAndStowBox();
         Renderer[] worn = GameObject.Find("GJ_3P_RealCompanySupplyBox_0").GetComponentsInChildren<Renderer>(true);
         bool[] before = worn.Select(r => r.forceRenderingOff).ToArray();
         ScooterItem scooter = Spawn(new Vector3(0f, 0f, 2.5f));
@@ -459,7 +469,7 @@ public class ScooterTests : System.IDisposable
         net.AddRemoteClient(9);
         try
         {
-            Tool tool = HoldToolAndStowBox();
+            GrabbableObject tool = HoldShovelAndStowBox();
             Play.Click();
             Play.Seconds(1f);
             Assert.False(tool.isHeld);

@@ -232,6 +232,13 @@ public class StunGrenadeItem : GrabbableObject
 public class ShotgunItem : GrabbableObject
 {
     public EnemyAI heldByEnemy;
+    public bool safetyOn;
+
+    /// <summary>Q (left) turns the safety on or off.</summary>
+    public override void ItemInteractLeftRight(bool right)
+    {
+        if (!right) safetyOn = !safetyOn;
+    }
 
     public void ShootGun(Vector3 shotgunPosition, Vector3 shotgunForward) { }
 }
