@@ -201,7 +201,7 @@ public class CardboardTests : System.IDisposable
     }
 
     [Fact]
-    public void OwnedBoxesAreSavedAsShipItemsDroppedOnLeavingLoadedBackAndClearedForANewRun()
+    public void OwnedBoxesAreSavedAsShipItemsLeavingEndsThemTheNextLobbyLoadsThemAndANewRunClearsThem()
     {
         GameNetworkManager game = GameNetworkManager.Instance;
         Play.StandAt(player, StartOfRound.Instance.elevatorTransform.position);
@@ -213,28 +213,49 @@ public class CardboardTests : System.IDisposable
         Assert.Empty(Object.FindObjectsOfType<GrabbableObject>().Where(GJCardboard.IsCardboard));
         Assert.True(GJCardboard.OwnsDedicatedBox(player.actualClientId));
 
+        // Leaving ends the lobby; hosting the next one on the same save, the round's load puts the box in the ship.
         game.Disconnect();
+        Play.Seconds(0.1f);
         Assert.False(GJCardboard.OwnsDedicatedBox(player.actualClientId));
-        GrabbableObject left = Object.FindObjectsOfType<GrabbableObject>().Single(GJCardboard.IsCardboard);
-        Assert.True(left.isInShipRoom);
-        game.Disconnect();
-        Assert.Single(Object.FindObjectsOfType<GrabbableObject>().Where(GJCardboard.IsCardboard));
-
-        // A restart on the same save: the box left in the ship is saved, and the round's load puts it back at its spot.
-        game.SaveGame();
-        Vector3 spot = left.transform.position;
-        left.NetworkObject.Despawn(true);
-        Play.Seconds(0.1f);
+        NetworkManager.Singleton.StartHost();
         StartOfRound.Instance.LoadShipGrabbableItems();
-        GrabbableObject loaded = Object.FindObjectsOfType<GrabbableObject>().Single(GJCardboard.IsCardboard);
-        Assert.Equal(spot, loaded.transform.position);
-        loaded.NetworkObject.Despawn(true);
         Play.Seconds(0.1f);
-
-        Stow();
+        GrabbableObject loaded = Object.FindObjectsOfType<GrabbableObject>().Single(GJCardboard.IsCardboard);
+        Assert.True(StartOfRound.Instance.shipInnerRoomBounds.bounds.Contains(loaded.transform.position));
+        player.gameplayCamera.transform.LookAt(loaded.transform.position);
+        Play.Press(Key.E);
         Assert.True(GJCardboard.OwnsDedicatedBox(player.actualClientId));
         game.ResetSavedGameValues();
         Assert.False(GJCardboard.OwnsDedicatedBox(player.actualClientId));
+    }
+
+    private static byte[] Request(byte action, ulong item)
+    {
+        using FastBufferWriter w = new FastBufferWriter(16, Unity.Collections.Allocator.Temp);
+        w.WriteValueSafe(action); w.WriteValueSafe(item);
+        return w.ToArray();
+    }
+
+    [Fact]
+    public void AGuestWearingABoxIsSeenWithItsLowerRim()
+    {
+        NetworkManager net = NetworkManager.Singleton;
+        net.AddRemoteClient(7);
+        PlayerControllerB guest = StartOfRound.Instance.allPlayerScripts.Single(p => p.isPlayerControlled && p.actualClientId == 7);
+        try
+        {
+            guest.transform.position = new Vector3(3f, 0f, 0f);
+            ulong box = Box(new Vector3(3f, 0f, 1f)).GetComponent<NetworkObject>().NetworkObjectId;
+            net.CustomMessagingManager.DeliverFromClient(7, "gj.items.cardboard.035.request", Request(0, box));
+            net.CustomMessagingManager.DeliverFromClient(7, "gj.items.cardboard.035.request", Request(2, 0));
+            Play.Seconds(1f);
+            Assert.Contains("[BOX APRON 036] Created lower rim for wearer=7", Play.Log());
+        }
+        finally
+        {
+            net.RemoveRemoteClient(7);
+            net.CustomMessagingManager.Outbox.Clear();
+        }
     }
 
     private static string Config(string name) => Path.Combine(BepInEx.Paths.ConfigPath, "gj.items.cardboard." + name + ".cfg");

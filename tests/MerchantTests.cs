@@ -86,7 +86,7 @@ public class MerchantTests
     }
 
     [Fact]
-    public void EOnTheMerchantOpensTheTradeWindowWithItsPagesAndLocksInputUntilEscDistanceDeathOrLeavingCloseIt()
+    public void EOnTheMerchantOpensTheTradeWindowWithItsPagesAndLocksInputUntilEscDistanceDeathGoingOfflineOrLeavingCloseIt()
     {
         AtCompany(() =>
         {
@@ -112,6 +112,11 @@ public class MerchantTests
             Assert.False(TradeUI.IsOpen);
             player.health = 100;
             player.isPlayerDead = false;
+            OpenTrade();
+            GameNetworkManager.Instance.Disconnect();
+            Play.Seconds(0.1f);
+            Assert.False(TradeUI.IsOpen);
+            NetworkManager.Singleton.StartHost();
             OpenTrade();
             Assert.True(TradeUI.IsOpen);
             FrameDriver.SetActiveSceneName("SampleScene");

@@ -495,10 +495,7 @@ public class ScooterTests : System.IDisposable
     {
         NetworkManager net = NetworkManager.Singleton;
         net.AddRemoteClient(7);
-        PlayerControllerB guest = new GameObject("Guest").AddComponent<PlayerControllerB>();
-        guest.actualClientId = 7;
-        PlayerControllerB[] players = StartOfRound.Instance.allPlayerScripts;
-        StartOfRound.Instance.allPlayerScripts = new[] { player, guest };
+        PlayerControllerB guest = StartOfRound.Instance.allPlayerScripts.Single(p => p.isPlayerControlled && p.actualClientId == 7);
         ScooterItem a = Spawn(new Vector3(0f, 0f, 2.5f)), b = Spawn(new Vector3(3f, 0f, 2.5f));
         try
         {
@@ -529,8 +526,6 @@ public class ScooterTests : System.IDisposable
         }
         finally
         {
-            StartOfRound.Instance.allPlayerScripts = players;
-            Object.Destroy(guest.gameObject);
             net.RemoveRemoteClient(7);
             net.CustomMessagingManager.Outbox.Clear();
             Remove(a);

@@ -1,8 +1,9 @@
 // Stand-in for the game: one scene helper that builds a minimal level for the start and the tests
-// (host network manager, StartOfRound with the local player and its rigged model, ship room with its
-// charger, terminal with its buy verb and store page, HUD, round manager, the game's items, a floor and
-// the facility's doors and a ladder), the company level on landing there, and the round's landing and end
-// (stand-in-only steps).
+// (host network manager, StartOfRound with the game's four player slots, the local player's first, each
+// with its rigged model, ship room with its charger, terminal with its buy verb and store page, HUD, round
+// manager, the game's items, a floor and the facility's doors and a ladder), the company level on landing
+// there, and the round's landing and end (stand-in-only steps). The level's network objects are placed in
+// the scene (IsSceneObject): they outlive a shutdown and spawn again when the host starts.
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -28,23 +29,16 @@ public static class GameScene
         room.center = new Vector3(0f, 2f, 0f);
         room.size = new Vector3(10f, 4f, 6f);
 
-        GameObject body = new GameObject("Player") { layer = LayerMask.NameToLayer("Player") };
-        body.AddComponent<NetworkObject>();
-        PlayerControllerB player = body.AddComponent<PlayerControllerB>();
-        player.thisController = body.AddComponent<CharacterController>();
-        player.thisController.center = Vector3.up;
-        player.movementAudio = body.AddComponent<AudioSource>();
-        GameObject eye = new GameObject("MainCamera");
-        eye.transform.SetParent(body.transform, false);
-        eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
-        player.gameplayCamera = eye.AddComponent<Camera>();
-        BuildPlayerModel(player);
-        body.GetComponent<NetworkObject>().Spawn();
+        Transform notSpawned = new GameObject("NotSpawnedPosition").transform;
+        notSpawned.position = new Vector3(0f, -100f, 0f);
+        PlayerControllerB[] players = BuildPlayers(notSpawned);
+        PlayerControllerB player = players[0];
 
         GameObject managers = new GameObject("Systems");
-        managers.AddComponent<NetworkObject>();
+        managers.AddComponent<NetworkObject>().IsSceneObject = true;
         StartOfRound round = managers.AddComponent<StartOfRound>();
-        round.allPlayerScripts = new[] { player };
+        round.allPlayerScripts = players;
+        round.notSpawnedPosition = notSpawned;
         round.localPlayerController = player;
         round.elevatorTransform = ship.transform;
         round.shipInnerRoomBounds = room;
@@ -73,6 +67,34 @@ public static class GameScene
         BuildDoors();
         BuildLadder();
         return player;
+    }
+
+    /// <summary>
+    /// The game's four player slots, each rigged alike: the local player's (slot 0) and three that wait
+    /// uncontrolled, their cameras off, at the not-spawned position below the level until a client joins.
+    /// </summary>
+    private static PlayerControllerB[] BuildPlayers(Transform notSpawned)
+    {
+        PlayerControllerB[] players = new PlayerControllerB[4];
+        for (int i = 0; i < players.Length; i++)
+        {
+            GameObject body = new GameObject(i == 0 ? "Player" : "Player (" + i + ")") { layer = LayerMask.NameToLayer("Player") };
+            body.transform.position = i == 0 ? Vector3.zero : notSpawned.position;
+            body.AddComponent<NetworkObject>().IsSceneObject = true;
+            PlayerControllerB player = players[i] = body.AddComponent<PlayerControllerB>();
+            player.isPlayerControlled = i == 0;
+            player.thisController = body.AddComponent<CharacterController>();
+            player.thisController.center = Vector3.up;
+            player.movementAudio = body.AddComponent<AudioSource>();
+            GameObject eye = new GameObject("MainCamera");
+            eye.transform.SetParent(body.transform, false);
+            eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+            player.gameplayCamera = eye.AddComponent<Camera>();
+            player.gameplayCamera.enabled = i == 0;
+            BuildPlayerModel(player);
+            body.GetComponent<NetworkObject>().Spawn();
+        }
+        return players;
     }
 
     /// <summary>Stand-in-only step for the round's start: the ship has landed on the level and the round runs.</summary>
@@ -139,7 +161,9 @@ public static class GameScene
         go.AddComponent<BoxCollider>().size = new Vector3(0.4f, 0.5f, 0.6f);
         ItemCharger charger = go.AddComponent<ItemCharger>();
         go.AddComponent<InteractTrigger>().onInteract.AddListener(_ => charger.ChargeItem());
-        go.AddComponent<NetworkObject>().Spawn();
+        NetworkObject net = go.AddComponent<NetworkObject>();
+        net.IsSceneObject = true;
+        net.Spawn();
     }
 
     /// <summary>
@@ -157,7 +181,7 @@ public static class GameScene
     {
         GameObject frame = new GameObject("DoorFrame");
         frame.transform.position = at;
-        frame.AddComponent<NetworkObject>();
+        frame.AddComponent<NetworkObject>().IsSceneObject = true;
         DoorLock door = frame.AddComponent<DoorLock>();
         GameObject leaf = GameObject.CreatePrimitive(PrimitiveType.Cube);
         leaf.name = "DoorLeaf";

@@ -60,7 +60,7 @@ namespace GameNetcodeStuff
         private void Update()
         {
             SetShipRoomFlags();
-            if (!IsOwner || isPlayerDead) return;
+            if (!IsOwner || !isPlayerControlled || isPlayerDead) return;
             Keyboard keyboard = Keyboard.current;
             Mouse mouse = Mouse.current;
             if (keyboard != null && keyboard.eKey.wasPressedThisFrame) Interact_performed();

@@ -12,6 +12,8 @@ public class StartOfRound : NetworkBehaviour
     public AllItemsList allItemsList;
     public Transform propsContainer;
     public Transform elevatorTransform;
+    /// <summary>Where the player slots no client controls wait, below the level.</summary>
+    public Transform notSpawnedPosition;
     public Collider shipInnerRoomBounds;
     public AudioClip playerJumpSFX;
     public int collidersAndRoomMaskAndDefault = -1;
@@ -22,9 +24,31 @@ public class StartOfRound : NetworkBehaviour
     public bool hangarDoorsClosed;
     public Camera activeCamera;
 
-    private void Awake() { Instance = this; }
+    private void Awake()
+    {
+        Instance = this;
+        NetworkManager.Singleton.OnClientConnectedCallback += OnClientConnect;
+        NetworkManager.Singleton.OnClientDisconnectCallback += OnClientDisconnect;
+    }
 
     private void LateUpdate() { }
+
+    /// <summary>A client that connects takes the first free player slot: controlled by it, its object owned by it.</summary>
+    private void OnClientConnect(ulong clientId)
+    {
+        PlayerControllerB slot = System.Array.Find(allPlayerScripts, p => !p.isPlayerControlled);
+        (slot.actualClientId, slot.isPlayerControlled) = (clientId, true);
+        slot.NetworkObject.ChangeOwnership(clientId);
+    }
+
+    /// <summary>A client that leaves frees its slot, which waits below the level again, owned by the server.</summary>
+    private void OnClientDisconnect(ulong clientId)
+    {
+        PlayerControllerB slot = System.Array.Find(allPlayerScripts, p => p.isPlayerControlled && p.actualClientId == clientId);
+        slot.isPlayerControlled = false;
+        slot.transform.position = notSpawnedPosition.position;
+        slot.NetworkObject.RemoveOwnership();
+    }
 
     /// <summary>The round starts: the host loads the ship's saved items.</summary>
     private void Start() { if (IsServer) LoadShipGrabbableItems(); }
@@ -101,8 +125,8 @@ public class GameNetworkManager : MonoBehaviour
         ES3.Save("shipGrabbableItemPos", positions.ToArray(), currentSaveFileName);
     }
 
-    /// <summary>Leaves the game; the stand-in has no menu to go back to, so the session stays up.</summary>
-    public void Disconnect() { }
+    /// <summary>Leaves the game: the network shuts down (the stand-in has no menu to go back to; the level stays).</summary>
+    public void Disconnect() { NetworkManager.Singleton.Shutdown(); }
 
     /// <summary>Deletes the save file's keys, as starting a new save does.</summary>
     public void ResetSavedGameValues()

@@ -1,8 +1,10 @@
 // Stand-in for the netcode package (Unity.Netcode): NetworkManager in host mode. StartHost
 // makes it listening as server and client at once, with local client id 0. Remote clients
 // exist only as ids that a run adds (AddRemoteClient, stand-in only); what is sent to them
-// lands in CustomMessagingManager.Outbox. A run may turn the session to a remote client's side
+// lands in CustomMessagingManager.Outbox; their connecting and leaving raise OnClientConnectedCallback
+// and OnClientDisconnectCallback. A run may turn the session to a remote client's side
 // (RunAsClient, stand-in only), as the game is when it joined a lobby, and back (RunAsHost).
+// Shutdown keeps the in-scene placed objects (despawned); the next StartHost spawns them again.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -35,6 +37,12 @@ namespace Unity.Netcode
         public IReadOnlyList<ulong> ConnectedClientsIds => m_ConnectedClientIds;
         public IReadOnlyDictionary<ulong, NetworkClient> ConnectedClients => m_ConnectedClients;
 
+        /// <summary>On the server: a client connected (its id).</summary>
+        public event Action<ulong> OnClientConnectedCallback;
+
+        /// <summary>On the server: a client disconnected (its id), raised before its objects are dropped.</summary>
+        public event Action<ulong> OnClientDisconnectCallback;
+
         /// <summary>Named messages; null until started and after Shutdown.</summary>
         public CustomMessagingManager CustomMessagingManager { get; private set; }
 
@@ -52,7 +60,8 @@ namespace Unity.Netcode
             if (Singleton == this) Singleton = null;
         }
 
-        /// <summary>Starts as host: server and client, local client id 0. Returns false if already running.</summary>
+        /// <summary>Starts as host: server and client, local client id 0; the in-scene placed objects are
+        /// spawned. Returns false if already running.</summary>
         public bool StartHost()
         {
             if (IsListening)
@@ -71,11 +80,13 @@ namespace Unity.Netcode
             IsListening = true;
             AddClient(ServerClientId);
             IsConnectedClient = true;
+            foreach (NetworkObject obj in FindObjectsOfType<NetworkObject>())
+                if (obj.IsSceneObject == true) obj.Spawn();
             return true;
         }
 
-        /// <summary>Stops the session: every spawned object is despawned and destroyed, the clients
-        /// are dropped, and the messaging and spawn managers are released.</summary>
+        /// <summary>Stops the session: every spawned object is despawned, and destroyed unless placed in
+        /// the scene; the clients are dropped, and the messaging and spawn managers are released.</summary>
         public void Shutdown(bool discardMessageQueue = false)
         {
             if (!IsListening && SpawnManager == null) return;
@@ -96,6 +107,7 @@ namespace Unity.Netcode
             if (!IsListening) throw new NotListeningException("Start the host before adding clients.");
             if (m_ConnectedClients.ContainsKey(clientId)) throw new ArgumentException("Client " + clientId + " is already connected.", nameof(clientId));
             AddClient(clientId);
+            OnClientConnectedCallback?.Invoke(clientId);
         }
 
         /// <summary>Stand-in only: a remote client disconnects. Objects it owned are destroyed, or
@@ -105,6 +117,7 @@ namespace Unity.Netcode
             if (clientId == LocalClientId) throw new ArgumentException("The host's own client cannot be removed.", nameof(clientId));
             if (!m_ConnectedClients.Remove(clientId)) return;
             m_ConnectedClientIds.Remove(clientId);
+            OnClientDisconnectCallback?.Invoke(clientId);
             if (SpawnManager != null) SpawnManager.OnClientRemoved(clientId);
         }
 

@@ -5,6 +5,8 @@
 // OnNetworkDespawn, removes it and (by default) destroys the GameObject. Destroying a spawned
 // object despawns it. The spawn state is kept per instance outside the component's fields, so a
 // copy made by Instantiate starts unspawned, as a copy of the package's component does.
+// IsSceneObject marks an object placed in the scene; its setter is stand-in only (the level the
+// game stand-in builds sets it, where the package knows it from the scene file).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -20,6 +22,7 @@ namespace Unity.Netcode
             internal ulong OwnerClientId = NetworkManager.ServerClientId;
             internal NetworkManager Manager;
             internal bool Spawned;
+            internal bool? IsSceneObject;
         }
 
         private static readonly ConditionalWeakTable<NetworkObject, SpawnState> s_States = new ConditionalWeakTable<NetworkObject, SpawnState>();
@@ -45,6 +48,9 @@ namespace Unity.Netcode
         public ulong NetworkObjectId => State.NetworkObjectId;
 
         public ulong OwnerClientId => State.OwnerClientId;
+
+        /// <summary>Placed in the scene: kept (despawned) when the session shuts down, spawned when the host starts.</summary>
+        public bool? IsSceneObject { get => State.IsSceneObject; set => State.IsSceneObject = value; }
 
         public bool IsSpawned
         {
@@ -92,6 +98,14 @@ namespace Unity.Netcode
             if (!IsSpawned) throw new SpawnStateException("Object is not spawned");
             RequireServer();
             State.OwnerClientId = NetworkManager.ServerClientId;
+        }
+
+        /// <summary>Makes the client the owner (server only).</summary>
+        public void ChangeOwnership(ulong newOwnerClientId)
+        {
+            if (!IsSpawned) throw new SpawnStateException("Object is not spawned");
+            RequireServer();
+            State.OwnerClientId = newOwnerClientId;
         }
 
         /// <summary>Unparents the spawned object (server only, with AutoObjectParentSync); returns whether it did.</summary>

@@ -20,12 +20,13 @@ namespace Unity.Netcode
 
         internal ulong NextNetworkObjectId() => ++m_LastId;
 
+        /// <summary>Despawns every object; destroys those not placed in the scene.</summary>
         internal void DespawnAndDestroyAll()
         {
             foreach (NetworkObject obj in new List<NetworkObject>(SpawnedObjects.Values))
             {
                 if (ReferenceEquals(obj, null)) continue;
-                obj.DespawnInternal(obj != null);
+                obj.DespawnInternal(obj != null && obj.IsSceneObject != true);
             }
             SpawnedObjects.Clear();
         }
