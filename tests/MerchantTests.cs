@@ -113,6 +113,7 @@ public class MerchantTests
             player.health = 100;
             player.isPlayerDead = false;
             OpenTrade();
+            Assert.True(TradeUI.IsOpen);
             GameNetworkManager.Instance.Disconnect();
             Play.Seconds(0.1f);
             Assert.False(TradeUI.IsOpen);
