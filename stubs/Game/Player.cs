@@ -60,7 +60,7 @@ namespace GameNetcodeStuff
         private void Update()
         {
             SetShipRoomFlags();
-            if (!IsOwner || isPlayerDead) return;
+            if (!IsOwner || !isPlayerControlled || isPlayerDead) return;
             Keyboard keyboard = Keyboard.current;
             Mouse mouse = Mouse.current;
             // Q and E are also the held item's left/right actions (E is Interact too).
