@@ -307,24 +307,23 @@ public static class GameScene
     private static void BuildEnemyTypes()
     {
         Item shotgun = EnemyLoot("Shotgun", typeof(ShotgunItem)), shell = EnemyLoot("Ammo", typeof(GunAmmo));
-        (System.Type kind, string name, int hp)[] kinds =
+        (System.Type kind, string name)[] kinds =
         {
-            (typeof(NutcrackerEnemyAI), "Nutcracker", 5), (typeof(HoarderBugAI), "Hoarding Bug", 2), (typeof(SandSpiderAI), "Bunker Spider", 5),
-            (typeof(CentipedeAI), "Centipede", 2), (typeof(BaboonBirdAI), "Baboon Hawk", 4), (typeof(CrawlerAI), "Crawler", 4),
-            (typeof(FlowermanAI), "Flowerman", 3), (typeof(ButlerEnemyAI), "Butler", 2), (typeof(MaskedPlayerEnemy), "Masked", 4),
-            (typeof(CaveDwellerAI), "Cave Dweller", 3), (typeof(StingrayAI), "Stingray", 3), (typeof(CadaverBloomAI), "Cadaver Bloom", 3),
-            (typeof(BushWolfEnemy), "Bush Wolf", 3), (typeof(PumaAI), "Puma", 3), (typeof(DoublewingAI), "Doublewing", 3),
-            (typeof(FlowerSnakeEnemy), "Flower Snake", 3), (typeof(GiantKiwiAI), "Giant Kiwi", 3), (typeof(RadMechAI), "RadMech", 3),
-            (typeof(ClaySurgeonAI), "Clay Surgeon", 3), (typeof(ForestGiantAI), "ForestGiant", 3), (typeof(SpringManAI), "Spring", 3),
-            (typeof(JesterAI), "Jester", 3), (typeof(MouthDogAI), "MouthDog", 12),
+            (typeof(NutcrackerEnemyAI), "Nutcracker"), (typeof(HoarderBugAI), "Hoarding Bug"), (typeof(SandSpiderAI), "Bunker Spider"),
+            (typeof(CentipedeAI), "Centipede"), (typeof(BaboonBirdAI), "Baboon Hawk"), (typeof(CrawlerAI), "Crawler"),
+            (typeof(FlowermanAI), "Flowerman"), (typeof(ButlerEnemyAI), "Butler"), (typeof(MaskedPlayerEnemy), "Masked"),
+            (typeof(CaveDwellerAI), "Cave Dweller"), (typeof(StingrayAI), "Stingray"), (typeof(CadaverBloomAI), "Cadaver Bloom"),
+            (typeof(BushWolfEnemy), "Bush Wolf"), (typeof(PumaAI), "Puma"), (typeof(DoublewingAI), "Doublewing"),
+            (typeof(FlowerSnakeEnemy), "Flower Snake"), (typeof(GiantKiwiAI), "Giant Kiwi"), (typeof(RadMechAI), "RadMech"),
+            (typeof(ClaySurgeonAI), "Clay Surgeon"), (typeof(ForestGiantAI), "ForestGiant"), (typeof(SpringManAI), "Spring"),
+            (typeof(JesterAI), "Jester"), (typeof(MouthDogAI), "MouthDog"),
         };
-        foreach ((System.Type kind, string name, int hp) in kinds)
+        foreach ((System.Type kind, string name) in kinds)
         {
             GameObject prefab = new GameObject(name.Replace(" ", "")) { layer = LayerMask.NameToLayer("Enemies") };
             FrameDriver.MakePrefabAsset(prefab);
             prefab.AddComponent<NetworkObject>();
             EnemyAI enemy = (EnemyAI)prefab.AddComponent(kind);
-            enemy.enemyHP = hp;
             enemy.agent = prefab.AddComponent<UnityEngine.AI.NavMeshAgent>();
             GameObject collision = EnemyPart(prefab.transform, "Collision", null);
             BoxCollider trigger = collision.AddComponent<BoxCollider>();
