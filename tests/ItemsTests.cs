@@ -104,9 +104,9 @@ public class ItemsTests
     }
 
     [Fact]
-    public void HoldingPoppyEOnAnotherItemPicksItUpIntoAFreeSlot()
+    public void HoldingPoppyEOnAShovelPicksItUpIntoAFreeSlot()
     {
-        GrabbableObject poppy = Dog(1f).GetComponent<GrabbableObject>(), other = Dog(1f).GetComponent<GrabbableObject>();
+        GrabbableObject poppy = Dog(1f).GetComponent<GrabbableObject>(), other = Play.Spawn(Play.GameItem("Shovel").spawnPrefab, new Vector3(2f, 0f, 2f)).GetComponent<GrabbableObject>();
         Hold(poppy.gameObject);
         Hold(other.gameObject);
         Assert.Equal((poppy, other, 1), (player.ItemSlots[0], player.ItemSlots[1], player.currentItemSlot));
