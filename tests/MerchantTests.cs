@@ -309,6 +309,14 @@ public class MerchantTests
     }
 
     [Fact]
+    public void TheMerchantsSettingsHoldAValueForEveryCatchableSpeciesButTheFox()
+    {
+        string config = File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, "BelbeZa.SolteDor.cfg"));
+        Assert.Equal(GJCageTrap.Captured.Length - 1, config.Split('\n').Count(line => line.StartsWith("Value ")));
+        Assert.DoesNotContain("Fox =", config);
+    }
+
+    [Fact]
     public void FirstRunCopiesTheTunedDefaultsReloadsTheirConfigsAndKeepsThePluginObjectAlive()
     {
         Assert.Contains("ELNEVEX merchant: reloaded gj.noisydog.cfg", Play.Log());
