@@ -5,7 +5,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum AudioRolloffMode { Logarithmic = 0, Linear = 1 }
-    public enum AudioVelocityUpdateMode { Auto = 0 }
 
     public sealed class AudioClip : Object
     {

@@ -32,8 +32,6 @@ namespace UnityEngine
         internal float m_Seconds;
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -58,16 +56,6 @@ namespace UnityEngine
             }
         }
     }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public override bool keepWaiting => !m_Predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public override bool keepWaiting => m_Predicate();
-    }
 
     public sealed class Coroutine : YieldInstruction
     {
@@ -76,7 +64,7 @@ namespace UnityEngine
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal object m_Waiting;
         internal float m_ResumeAt;
-        internal int m_YieldFrame, m_YieldFixedStep;
+        internal int m_YieldFrame;
         internal bool m_Done;
         internal Coroutine(MonoBehaviour owner, IEnumerator routine) { m_Owner = owner; m_Root = routine; m_Stack.Push(routine); }
         internal void Finish()
@@ -88,15 +76,10 @@ namespace UnityEngine
         }
     }
 
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone { get; internal set; } = true;
-    }
-
     /// <summary>
     /// Stand-in only: drives the engine's player loop. Each <see cref="Step"/> is one frame: time advances, pending
     /// Start calls run, FixedUpdate runs as many fixed steps as fit, then Update, coroutines, LateUpdate, the camera
-    /// render events, OnGUI and end-of-frame coroutines. Scripts run in [DefaultExecutionOrder] order, then creation
+    /// render events and OnGUI. Scripts run in [DefaultExecutionOrder] order, then creation
     /// order. Input set here is seen by Keyboard.current / Mouse.current / Input during the next frames.
     /// </summary>
     public static class FrameDriver
@@ -105,7 +88,6 @@ namespace UnityEngine
         private static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
         private static readonly List<KeyValuePair<Object, float>> s_PendingDestroy = new List<KeyValuePair<Object, float>>();
         private static long s_Serial;
-        private static int s_FixedStep;
         private static int s_Depth;
 
 
@@ -132,15 +114,12 @@ namespace UnityEngine
                 {
                     Time.s_FixedTime += Time.fixedDeltaTime;
                     Time.s_FixedUnscaledTime += Time.fixedDeltaTime;
-                    s_FixedStep++;
                     Time.s_InFixed = true;
                     try
                     {
                         CallAll(MessageKind.FixedUpdate);
                         Flush();
                         Physics.SendTriggerStays();
-                        Flush();
-                        RunCoroutines(CoroutinePass.Fixed);
                         Flush();
                     }
                     finally { Time.s_InFixed = false; }
@@ -151,7 +130,7 @@ namespace UnityEngine
                 Flush();
                 CallAll(MessageKind.Update);
                 Flush();
-                RunCoroutines(CoroutinePass.Update);
+                RunCoroutines();
                 Flush();
                 CallAll(MessageKind.LateUpdate);
                 Flush();
@@ -163,9 +142,6 @@ namespace UnityEngine
                 Event.s_Current = new Event { type = EventType.Repaint };
                 try { CallAll(MessageKind.OnGUI); }
                 finally { Event.s_Current = null; GuiRecord.EndFrame(); }
-                Flush();
-
-                RunCoroutines(CoroutinePass.EndOfFrame);
                 Flush();
             }
             finally
@@ -280,7 +256,6 @@ namespace UnityEngine
         }
 
         // ---- coroutines ----
-        private enum CoroutinePass { Fixed, Update, EndOfFrame }
 
         internal static void AddCoroutine(Coroutine co) => s_Coroutines.Add(co);
 
@@ -304,34 +279,29 @@ namespace UnityEngine
                 if (y is IEnumerator nested) { co.m_Stack.Push(nested); continue; }
                 co.m_Waiting = y;
                 co.m_YieldFrame = Time.frameCount;
-                co.m_YieldFixedStep = s_FixedStep;
                 if (y is WaitForSeconds w) co.m_ResumeAt = Time.s_Time + w.m_Seconds;
                 return;
             }
         }
 
-        private static void RunCoroutines(CoroutinePass pass)
+        private static void RunCoroutines()
         {
             foreach (Coroutine co in s_Coroutines.ToArray())
             {
                 if (co.m_Done) continue;
                 if (co.m_Owner == null || co.m_Owner.m_Destroyed || !co.m_Owner.gameObject.activeInHierarchy) { co.Finish(); continue; }
-                if (Ready(co, pass)) Advance(co);
+                if (Ready(co)) Advance(co);
             }
             s_Coroutines.RemoveAll(c => c.m_Done);
         }
 
-        private static bool Ready(Coroutine co, CoroutinePass pass)
+        private static bool Ready(Coroutine co)
         {
-            object w = co.m_Waiting;
-            switch (w)
+            switch (co.m_Waiting)
             {
-                case WaitForFixedUpdate _: return pass == CoroutinePass.Fixed && s_FixedStep > co.m_YieldFixedStep;
-                case WaitForEndOfFrame _: return pass == CoroutinePass.EndOfFrame;
-                case WaitForSeconds _: return pass == CoroutinePass.Update && Time.frameCount > co.m_YieldFrame && Time.s_Time >= co.m_ResumeAt;
-                case Coroutine other: return pass == CoroutinePass.Update && other.m_Done;
-                case AsyncOperation op: return pass == CoroutinePass.Update && op.isDone;
-                default: return pass == CoroutinePass.Update && Time.frameCount > co.m_YieldFrame;
+                case WaitForSeconds _: return Time.frameCount > co.m_YieldFrame && Time.s_Time >= co.m_ResumeAt;
+                case Coroutine other: return other.m_Done;
+                default: return Time.frameCount > co.m_YieldFrame;
             }
         }
 

@@ -8,10 +8,7 @@ namespace UnityEngine
     public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5 }
     public enum FontStyle { Normal = 0, Bold = 1 }
     public enum ScaleMode { StretchToFill = 0 }
-    public enum TextClipping { Overflow = 0 }
-    public enum ImagePosition { ImageLeft = 0 }
     public enum EventType { MouseDown = 0, KeyDown = 4, Repaint = 7, Layout = 8, Used = 12 }
-    [Flags] public enum EventModifiers { None = 0, Shift = 1, Alt = 4 }
 
     /// <summary>Stand-in only: one IMGUI call recorded during OnGUI.</summary>
     public sealed class GuiEntry
@@ -61,26 +58,12 @@ namespace UnityEngine
     {
         public string text { get; set; } = "";
         public Texture image { get; set; }
-        public static GUIContent none => new GUIContent("");
         public GUIContent() { }
         public GUIContent(string text) { this.text = text ?? ""; }
     }
 
-    public class RectOffset
-    {
-        public int left { get; set; }
-        public int right { get; set; }
-        public int top { get; set; }
-        public int bottom { get; set; }
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
-        public RectOffset() { }
-        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
-    }
-
     public class GUIStyleState
     {
-        public Texture2D background { get; set; }
         public Color textColor { get; set; } = Color.white;
     }
 
@@ -94,47 +77,19 @@ namespace UnityEngine
 
     public class GUIStyle
     {
-        public string name { get; set; } = "";
         public GUIStyleState normal { get; set; } = new GUIStyleState();
-        public GUIStyleState hover { get; set; } = new GUIStyleState();
-        public GUIStyleState active { get; set; } = new GUIStyleState();
-        public GUIStyleState focused { get; set; } = new GUIStyleState();
-        public GUIStyleState onNormal { get; set; } = new GUIStyleState();
-        public GUIStyleState onHover { get; set; } = new GUIStyleState();
-        public GUIStyleState onActive { get; set; } = new GUIStyleState();
-        public GUIStyleState onFocused { get; set; } = new GUIStyleState();
-        public RectOffset padding { get; set; } = new RectOffset();
-        public RectOffset margin { get; set; } = new RectOffset();
-        public RectOffset border { get; set; } = new RectOffset();
-        public Font font { get; set; }
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool wordWrap { get; set; }
-        public bool richText { get; set; } = true;
-        public TextClipping clipping { get; set; }
-        public ImagePosition imagePosition { get; set; }
-        public Vector2 contentOffset { get; set; }
-        public float fixedWidth { get; set; }
-        public float fixedHeight { get; set; }
-        public bool stretchWidth { get; set; } = true;
-        public bool stretchHeight { get; set; }
-        public static GUIStyle none => new GUIStyle();
 
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
             if (other == null) return;
-            name = other.name; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment; wordWrap = other.wordWrap; richText = other.richText;
-            clipping = other.clipping; imagePosition = other.imagePosition; contentOffset = other.contentOffset; fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
-            stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight; font = other.font;
-            normal = Copy(other.normal); hover = Copy(other.hover); active = Copy(other.active); focused = Copy(other.focused);
-            onNormal = Copy(other.onNormal); onHover = Copy(other.onHover); onActive = Copy(other.onActive); onFocused = Copy(other.onFocused);
-            padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
-            margin = new RectOffset(other.margin.left, other.margin.right, other.margin.top, other.margin.bottom);
-            border = new RectOffset(other.border.left, other.border.right, other.border.top, other.border.bottom);
+            fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment; wordWrap = other.wordWrap;
+            normal = new GUIStyleState { textColor = other.normal.textColor };
         }
-        private static GUIStyleState Copy(GUIStyleState s) => new GUIStyleState { background = s.background, textColor = s.textColor };
 
         /// <summary>Approximate text metrics: 0.55 em per character, 1.2 em per line.</summary>
         public Vector2 CalcSize(GUIContent content)
@@ -144,7 +99,7 @@ namespace UnityEngine
             int lines = 1, longest = 0, cur = 0;
             foreach (char c in t) { if (c == '\n') { lines++; longest = Math.Max(longest, cur); cur = 0; } else cur++; }
             longest = Math.Max(longest, cur);
-            return new Vector2(longest * em * 0.55f + padding.horizontal, lines * em * 1.2f + padding.vertical);
+            return new Vector2(longest * em * 0.55f, lines * em * 1.2f);
         }
         internal static string StripTags(string s) => System.Text.RegularExpressions.Regex.Replace(s, "<[^>]+>", "");
     }
@@ -152,11 +107,11 @@ namespace UnityEngine
     public sealed class GUISkin : ScriptableObject
     {
         public Font font { get; set; }
-        public GUIStyle box { get; set; } = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter };
-        public GUIStyle label { get; set; } = new GUIStyle { name = "label", wordWrap = true };
-        public GUIStyle button { get; set; } = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
-        public GUIStyle toggle { get; set; } = new GUIStyle { name = "toggle" };
-        public GUIStyle horizontalSlider { get; set; } = new GUIStyle { name = "horizontalslider" };
+        public GUIStyle box { get; set; } = new GUIStyle { alignment = TextAnchor.UpperCenter };
+        public GUIStyle label { get; set; } = new GUIStyle { wordWrap = true };
+        public GUIStyle button { get; set; } = new GUIStyle { alignment = TextAnchor.MiddleCenter };
+        public GUIStyle toggle { get; set; } = new GUIStyle();
+        public GUIStyle horizontalSlider { get; set; } = new GUIStyle();
     }
 
     public sealed class Event
@@ -338,14 +293,6 @@ namespace UnityEngine
             float w = f.horizontal ? f.cursor.x : f.area.width, h = f.horizontal ? 22f : f.cursor.y;
             if (parent.horizontal) parent.cursor.x += w + 4f; else parent.cursor.y += h + 2f;
         }
-    }
-
-    public struct Resolution
-    {
-        public int width { get; set; }
-        public int height { get; set; }
-        public int refreshRate { get; set; }
-        public override string ToString() => width + " x " + height + " @ " + refreshRate + "Hz";
     }
 
     public static class Screen

@@ -1,4 +1,4 @@
-// Stand-in for the engine: Debug (console log), Application, Animator, AnimationCurve, ParticleSystem.
+// Stand-in for the engine: Debug (console log), Application, Animator, AnimationCurve, ParticleSystemRenderer.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -44,20 +44,17 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Holds its parameters (bools, floats, ints, triggers) and the last state asked for; it does not animate.</summary>
+    /// <summary>Holds the bools and triggers set on it and its speed; it does not animate.</summary>
     public class Animator : Behaviour
     {
         private readonly Dictionary<string, object> m_Params = new Dictionary<string, object>();
         private readonly HashSet<string> m_Triggers = new HashSet<string>();
-        private static readonly Dictionary<int, string> s_Hashes = new Dictionary<int, string>();
 
         public float speed { get; set; } = 1f;
-        private static string N(int id) => s_Hashes.TryGetValue(id, out string n) ? n : id.ToString();
 
         public void SetBool(string name, bool value) => m_Params[name] = value;
         public void SetTrigger(string name) => m_Triggers.Add(name);
         public void ResetTrigger(string name) => m_Triggers.Remove(name);
-        public void Update(float deltaTime) { }
     }
 
     [Serializable]
@@ -88,16 +85,6 @@ namespace UnityEngine
             }
             return keys[keys.Length - 1].value;
         }
-    }
-
-    /// <summary>Holds play state and counts emitted particles; it does not simulate them.</summary>
-    public sealed class ParticleSystem : Component
-    {
-        private bool m_Playing;
-        public int particleCount { get; private set; }
-        public bool playOnAwake { get; set; } = true;
-        public void Emit(int count) { particleCount += Math.Max(0, count); }
-        internal override void EngineAwake() { if (playOnAwake) m_Playing = true; }
     }
 
     public sealed class ParticleSystemRenderer : Renderer

@@ -122,8 +122,6 @@ namespace UnityEngine
         public void SetShaderPassEnabled(string passName, bool enabled) => m_Passes[passName] = enabled;
     }
 
-    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0 }
-
     public sealed class MaterialPropertyBlock
     {
         internal readonly Dictionary<string, object> m_Values = new Dictionary<string, object>();
@@ -429,8 +427,6 @@ namespace UnityEngine
         }
     }
 
-    public enum CameraClearFlags { Depth = 3 }
-
     public class Camera : Behaviour
     {
         public delegate void CameraCallback(Camera cam);
@@ -515,10 +511,8 @@ namespace UnityEngine
         }
     }
 
-    [Flags] public enum DepthTextureMode { None = 0, Depth = 1 }
     public enum LightType { Spot = 0, Point = 2 }
     public enum LightShadows { None = 0 }
-    public enum LightRenderMode { Auto = 0 }
 
     public class Light : Behaviour
     {

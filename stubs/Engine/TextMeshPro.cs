@@ -81,12 +81,6 @@ namespace UnityEngine.UI
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions
-    {
-        Top = 258, Left = 513, Center = 514, Right = 516,
-        Bottom = 1026
-    }
-
     public class TMP_Text : MaskableGraphic
     {
         internal string m_Text = "";
@@ -97,28 +91,7 @@ namespace TMPro
 
     public class TMP_InputField : Selectable
     {
-        [Serializable] public class OnChangeEvent : UnityEvent<string> { }
-        public enum ContentType { Standard = 0 }
-
         private string m_Text = "";
-        public TMP_Text textComponent { get; set; }
-        public Graphic placeholder { get; set; }
-        public int characterLimit { get; set; }
-        public int caretPosition { get; set; }
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-
-        public string text
-        {
-            get => m_Text;
-            set { SetTextWithoutNotify(value); onValueChanged.Invoke(m_Text); }
-        }
-        public void SetTextWithoutNotify(string input)
-        {
-            string v = input ?? "";
-            if (characterLimit > 0 && v.Length > characterLimit) v = v.Substring(0, characterLimit);
-            m_Text = v;
-            if (textComponent != null) textComponent.text = v;
-            if (caretPosition > v.Length) caretPosition = v.Length;
-        }
+        public string text { get => m_Text; set => m_Text = value ?? ""; }
     }
 }

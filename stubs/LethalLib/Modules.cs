@@ -26,15 +26,7 @@ namespace LethalLib.Modules
             internal string registeredName;
         }
 
-        public class ScrapItem
-        {
-            public Item item;
-            public int rarity;
-            public Levels.LevelTypes spawnLevels;
-        }
-
         public static List<ShopItem> shopItems = new List<ShopItem>();
-        public static List<ScrapItem> scrapItems = new List<ScrapItem>();
 
         public static void RegisterShopItem(Item shopItem, int price = -1)
         {
@@ -59,11 +51,7 @@ namespace LethalLib.Modules
             }
         }
 
-        public static void RegisterScrap(Item spawnableItem, int rarity, Levels.LevelTypes levelFlags)
-        {
-            scrapItems.Add(new ScrapItem { item = spawnableItem, rarity = rarity, spawnLevels = levelFlags });
-            AddToItemList(spawnableItem);
-        }
+        public static void RegisterScrap(Item spawnableItem, int rarity, Levels.LevelTypes levelFlags) => AddToItemList(spawnableItem);
 
         /// <summary>Registered items (shop and scrap) join the game's item list, by which saves name them.</summary>
         private static void AddToItemList(Item item)
