@@ -1,7 +1,7 @@
 // Stand-in for the mod loader (BepInEx): `Bootstrap.Chainloader`, which finds the [BepInPlugin]
 // classes, orders them by [BepInDependency] and adds each one to the one manager GameObject.
-// The loading calls (LoadAssembly, Load, Reset) are stand-in only: the real loader does this by
-// itself while the game starts.
+// The loading calls (LoadAssembly, Load) are stand-in only: the real loader does this by itself
+// while the game starts.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -31,7 +31,6 @@ namespace BepInEx.Bootstrap
         /// </summary>
         public static List<PluginInfo> LoadAssembly(string dllPath)
         {
-            if (string.IsNullOrEmpty(dllPath)) throw new ArgumentException("A file path is needed.", nameof(dllPath));
             string full = Path.GetFullPath(dllPath);
             string name = AssemblyName.GetAssemblyName(full).FullName;
             Assembly assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.FullName == name)
@@ -48,13 +47,12 @@ namespace BepInEx.Bootstrap
         /// </summary>
         public static List<PluginInfo> Load(params Assembly[] assemblies)
         {
-            if (assemblies == null) throw new ArgumentNullException(nameof(assemblies));
-            return LoadFrom(assemblies.Where(a => a != null).Select(a => (a, a.Location)).ToArray());
+            return LoadFrom(assemblies.Select(a => (a, a.Location)).ToArray());
         }
 
         internal static BepInPlugin MetadataOf(Type type)
         {
-            return type == null ? null : (BepInPlugin)Attribute.GetCustomAttribute(type, typeof(BepInPlugin), false);
+            return (BepInPlugin)Attribute.GetCustomAttribute(type, typeof(BepInPlugin), false);
         }
 
         private sealed class Candidate
@@ -72,26 +70,10 @@ namespace BepInEx.Bootstrap
             var byGuid = new Dictionary<string, Candidate>(StringComparer.Ordinal);
             foreach (var (assembly, location) in sources)
             {
-                foreach (Type type in TypesOf(assembly))
+                foreach (Type type in assembly.GetTypes())
                 {
-                    if (type == null || !type.IsClass || type.IsAbstract || type.ContainsGenericParameters) continue;
                     BepInPlugin metadata = MetadataOf(type);
                     if (metadata == null) continue;
-                    if (!typeof(BaseUnityPlugin).IsAssignableFrom(type))
-                    {
-                        Log.LogWarning("Skipping " + type.FullName + ": it has [BepInPlugin] but does not derive from BaseUnityPlugin.");
-                        continue;
-                    }
-                    if (string.IsNullOrEmpty(metadata.GUID))
-                    {
-                        Log.LogWarning("Skipping " + type.FullName + ": its [BepInPlugin] has no GUID.");
-                        continue;
-                    }
-                    if (PluginInfos.ContainsKey(metadata.GUID) || byGuid.ContainsKey(metadata.GUID))
-                    {
-                        Log.LogWarning("Skipping " + type.FullName + ": a plugin with GUID " + metadata.GUID + " is already present.");
-                        continue;
-                    }
                     byGuid[metadata.GUID] = new Candidate
                     {
                         Type = type,
@@ -132,9 +114,7 @@ namespace BepInEx.Bootstrap
                     ManagerObject = new GameObject(ManagerName);
                     UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
                 }
-                var plugin = ManagerObject.AddComponent(candidate.Type) as BaseUnityPlugin;
-                if (plugin == null) throw new InvalidOperationException("AddComponent gave no plugin component.");
-                info.Instance = plugin;
+                info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(candidate.Type);
                 return true;
             }
             catch (Exception e)
@@ -147,51 +127,22 @@ namespace BepInEx.Bootstrap
         }
 
         // Dependencies (hard or soft) that are in this batch come first; otherwise GUID order.
-        // The plugins of a dependency cycle are skipped.
         private static List<Candidate> Order(Dictionary<string, Candidate> byGuid)
         {
             var result = new List<Candidate>();
             var done = new HashSet<string>(StringComparer.Ordinal);
-            var cyclic = new HashSet<string>(StringComparer.Ordinal);
-            var path = new List<string>();
             foreach (string guid in byGuid.Keys.OrderBy(g => g, StringComparer.Ordinal))
-                Visit(guid, byGuid, done, cyclic, path, result);
+                Visit(guid, byGuid, done, result);
             return result;
         }
 
-        private static void Visit(string guid, Dictionary<string, Candidate> byGuid, HashSet<string> done,
-            HashSet<string> cyclic, List<string> path, List<Candidate> result)
+        private static void Visit(string guid, Dictionary<string, Candidate> byGuid, HashSet<string> done, List<Candidate> result)
         {
-            if (done.Contains(guid)) return;
-            int onPath = path.IndexOf(guid);
-            if (onPath >= 0)
-            {
-                for (int i = onPath; i < path.Count; i++) cyclic.Add(path[i]);
-                return;
-            }
-            path.Add(guid);
+            if (!done.Add(guid)) return;
             Candidate candidate = byGuid[guid];
             foreach (BepInDependency dependency in candidate.Dependencies.OrderBy(d => d.DependencyGUID, StringComparer.Ordinal))
-            {
-                if (dependency.DependencyGUID != null && byGuid.ContainsKey(dependency.DependencyGUID))
-                    Visit(dependency.DependencyGUID, byGuid, done, cyclic, path, result);
-            }
-            path.RemoveAt(path.Count - 1);
-            done.Add(guid);
-            if (cyclic.Contains(guid))
-                Log.LogError("Could not load [" + candidate.Metadata.Name + "]: it is part of a dependency cycle.");
-            else
-                result.Add(candidate);
-        }
-
-        private static IEnumerable<Type> TypesOf(Assembly assembly)
-        {
-            try { return assembly.GetTypes(); }
-            catch (ReflectionTypeLoadException e)
-            {
-                Log.LogWarning("Some types of " + assembly.GetName().Name + " could not be loaded: " + e.LoaderExceptions.FirstOrDefault()?.Message);
-                return e.Types.Where(t => t != null);
-            }
+                if (byGuid.ContainsKey(dependency.DependencyGUID)) Visit(dependency.DependencyGUID, byGuid, done, result);
+            result.Add(candidate);
         }
     }
 }

@@ -7,13 +7,6 @@ namespace BepInEx.Configuration
 {
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
-        internal Type ValueType { get; }
-
         /// <summary>The nearest allowed value.</summary>
         internal abstract object Clamp(object value);
 
@@ -25,7 +18,7 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (minValue == null) throw new ArgumentNullException(nameof(minValue));
             if (maxValue == null) throw new ArgumentNullException(nameof(maxValue));
@@ -60,7 +53,7 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
+        public AcceptableValueList(params T[] acceptableValues)
         {
             if (acceptableValues == null) throw new ArgumentNullException(nameof(acceptableValues));
             if (acceptableValues.Length == 0) throw new ArgumentException("At least one value is needed.", nameof(acceptableValues));

@@ -10,7 +10,6 @@ namespace BepInEx.Configuration
     {
         string Section { get; }
         string Key { get; }
-        Type SettingType { get; }
         string SerializedValue { get; }
         void SetSerializedValue(string text);
         void WriteDescription(TextWriter writer);
@@ -63,7 +62,6 @@ namespace BepInEx.Configuration
 
         string IConfigEntry.Section => Section;
         string IConfigEntry.Key => Key;
-        Type IConfigEntry.SettingType => typeof(T);
         string IConfigEntry.SerializedValue => TypeConverters.ToText(_value, typeof(T));
 
         // Throws when the text does not parse; the file decides what to do then.
@@ -84,12 +82,6 @@ namespace BepInEx.Configuration
             if (Description.AcceptableValues != null)
             {
                 writer.WriteLine(Description.AcceptableValues.ToDescriptionString());
-            }
-            else if (typeof(T).IsEnum)
-            {
-                writer.WriteLine("# Acceptable values: " + string.Join(", ", Enum.GetNames(typeof(T))));
-                if (typeof(T).IsDefined(typeof(FlagsAttribute), false))
-                    writer.WriteLine("# Multiple values can be set at the same time by separating them with , (e.g. " + string.Join(", ", Enum.GetNames(typeof(T))) + ")");
             }
         }
 

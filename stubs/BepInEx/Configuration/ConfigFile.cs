@@ -18,7 +18,6 @@ namespace BepInEx.Configuration
 {
     public class ConfigFile
     {
-        private static readonly char[] InvalidNameChars = { '=', '\n', '\r', '\t', '\\', '"', '\'', '[', ']' };
         private static ManualLogSource _log;
 
         private readonly object _gate = new object();
@@ -56,23 +55,11 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
-            CheckName(section, nameof(section));
-            CheckName(key, nameof(key));
-            if (!TypeConverters.CanConvert(typeof(T)))
-                throw new ArgumentException("Type " + typeof(T) + " is not supported by the config system. Supported types: " + TypeConverters.SupportedTypes());
-            var rule = configDescription?.AcceptableValues;
-            if (rule != null && !rule.ValueType.IsAssignableFrom(typeof(T)))
-                throw new ArgumentException("The allowed values of " + section + "." + key + " are of type " + rule.ValueType + ", not " + typeof(T) + ".", nameof(configDescription));
-
             ConfigEntry<T> entry;
             lock (_gate)
             {
                 var id = (section, key);
-                if (_entries.TryGetValue(id, out var existing))
-                {
-                    if (existing is ConfigEntry<T> same) return same;
-                    throw new ArgumentException("The setting [" + section + "] " + key + " is already bound with type " + existing.SettingType + ".", nameof(key));
-                }
+                if (_entries.TryGetValue(id, out var existing)) return (ConfigEntry<T>)existing;
                 entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
                 if (_orphans.TryGetValue(id, out string stored))
                 {
@@ -195,14 +182,6 @@ namespace BepInEx.Configuration
                 Log.LogWarning("Config value of setting [" + entry.Section + "] " + entry.Key
                     + " could not be parsed and is ignored. Reason: " + e.Message + "; value: " + text);
             }
-        }
-
-        private static void CheckName(string name, string what)
-        {
-            if (name == null) throw new ArgumentNullException(what);
-            if (name.Trim() != name) throw new ArgumentException("Section and key names cannot start or end with white space.", what);
-            if (name.IndexOfAny(InvalidNameChars) >= 0)
-                throw new ArgumentException("Section and key names cannot contain any of = \\n \\t \\ \" ' [ ].", what);
         }
     }
 }
