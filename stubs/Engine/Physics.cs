@@ -17,12 +17,11 @@ namespace UnityEngine
     }
     [Flags] public enum CollisionFlags { None = 0, Below = 4, CollidedBelow = 4 }
 
-    /// <summary>Stand-in only: the engine's layer-name table (32 slots). A scene helper may change it.</summary>
+    /// <summary>Stand-in only: the engine's layer-name table (32 slots), holding the game's layer names.</summary>
     public static class LayerTable
     {
         public static readonly string[] Names = new string[32];
-        static LayerTable() { ResetToDefaults(); }
-        public static void ResetToDefaults()
+        static LayerTable()
         {
             for (int i = 0; i < 32; i++) Names[i] = "";
             Names[0] = "Default"; Names[1] = "TransparentFX"; Names[2] = "Ignore Raycast"; Names[3] = "Player";
