@@ -8,7 +8,7 @@ namespace UnityEngine
     public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5 }
     public enum FontStyle { Normal = 0, Bold = 1 }
     public enum ScaleMode { StretchToFill = 0 }
-    public enum EventType { MouseDown = 0, KeyDown = 4, Repaint = 7, Layout = 8, Used = 12 }
+    public enum EventType { KeyDown = 4, Repaint = 7, Layout = 8, Used = 12 }
 
     /// <summary>Stand-in only: one IMGUI call recorded during OnGUI.</summary>
     public sealed class GuiEntry

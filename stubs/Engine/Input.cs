@@ -214,22 +214,14 @@ namespace UnityEngine.InputSystem.Controls
 
     public class KeyControl : ButtonControl
     {
-        private readonly Key m_Key;
-        internal KeyControl(Key key, InputControl parent) : base(KeyName(key), parent, () => InputState.s_Keys[(int)key], () => InputState.s_PrevKeys[(int)key]) { m_Key = key; m_DisplayName = key.ToString(); }
+        internal KeyControl(Key key, InputControl parent) : base(KeyName(key), parent, () => InputState.s_Keys[(int)key], () => InputState.s_PrevKeys[(int)key]) { }
         private static string KeyName(Key k) { string s = k.ToString(); return char.ToLowerInvariant(s[0]) + s.Substring(1); }
     }
 
     public class Vector2Control : InputControl<Vector2>
     {
         private readonly Func<Vector2> m_Read;
-        public AxisControl x { get; }
-        public AxisControl y { get; }
-        internal Vector2Control(string name, InputControl parent, Func<Vector2> read)
-        {
-            m_Name = name; m_Parent = parent; m_Read = read;
-            x = new AxisControl("x", this, () => read().x);
-            y = new AxisControl("y", this, () => read().y);
-        }
+        internal Vector2Control(string name, InputControl parent, Func<Vector2> read) { m_Name = name; m_Parent = parent; m_Read = read; }
         public override Vector2 ReadValue() => m_Read();
     }
 }
@@ -238,7 +230,7 @@ namespace UnityEngine.InputSystem
 {
     public abstract class InputControl
     {
-        internal string m_Name = "", m_DisplayName;
+        internal string m_Name = "";
         internal InputControl m_Parent;
         public string name => m_Name;
         public string path => (m_Parent != null ? m_Parent.path : "") + "/" + m_Name;

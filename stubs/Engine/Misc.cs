@@ -25,7 +25,7 @@ namespace UnityEngine
 
     public enum SystemLanguage
     {
-        Afrikaans = 0, English = 10, Korean = 23
+        English = 10, Korean = 23
     }
 
     public static class Application

@@ -511,7 +511,7 @@ namespace UnityEngine
         }
     }
 
-    public enum LightType { Spot = 0, Point = 2 }
+    public enum LightType { Point = 2 }
     public enum LightShadows { None = 0 }
 
     public class Light : Behaviour
@@ -529,8 +529,8 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off = 0, On = 1 }
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
     public enum BlendMode { Zero = 0, One = 1 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
-    public enum RenderQueue { Geometry = 2000, Transparent = 3000 }
+    public enum CullMode { Off = 0, Front = 1 }
+    public enum RenderQueue { Geometry = 2000 }
 
     public struct ScriptableRenderContext { }
 
