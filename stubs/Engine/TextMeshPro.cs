@@ -71,12 +71,6 @@ namespace UnityEngine.UI
     public class Selectable : MonoBehaviour
     {
     }
-
-    public class Slider : Selectable
-    {
-        public float minValue { get; set; }
-        public float maxValue { get; set; } = 1f;
-    }
 }
 
 namespace TMPro
