@@ -306,7 +306,9 @@ public static class GameScene
     /// </summary>
     private static void BuildEnemyTypes()
     {
-        Item shotgun = EnemyLoot("Shotgun", typeof(ShotgunItem)), shell = EnemyLoot("Ammo", typeof(GunAmmo));
+        // The Nutcracker's shotgun and shells are items of the game's list.
+        AllItemsList items = StartOfRound.Instance.allItemsList;
+        Item shotgun = ItemPrefab<ShotgunItem>(items, "Shotgun", 1f, new Vector3(0.2f, 0.2f, 0.8f)).itemProperties, shell = ItemPrefab<GunAmmo>(items, "Ammo", 1f, new Vector3(0.2f, 0.2f, 0.8f)).itemProperties;
         (System.Type kind, string name)[] kinds =
         {
             (typeof(NutcrackerEnemyAI), "Nutcracker"), (typeof(HoarderBugAI), "Hoarding Bug"), (typeof(SandSpiderAI), "Bunker Spider"),
@@ -356,29 +358,13 @@ public static class GameScene
     /// <summary>A child of the enemy; with a size, a small mesh whose bounds are that size, standing on its origin.</summary>
     private static GameObject EnemyPart(Transform parent, string name, Vector3? size)
     {
-        GameObject part = new GameObject(name) { layer = parent.gameObject.layer };
-        part.transform.SetParent(parent, false);
+        GameObject part = Bone(parent, name, Vector3.zero, null).gameObject;
         if (size == null) return part;
         Vector3 half = size.Value * 0.5f;
         Mesh mesh = new Mesh { name = name, vertices = new[] { new Vector3(-half.x, 0f, -half.z), new Vector3(half.x, 0f, half.z), new Vector3(-half.x, size.Value.y, half.z), new Vector3(half.x, size.Value.y, -half.z) }, triangles = new[] { 0, 1, 2, 0, 2, 3 } };
         part.AddComponent<MeshFilter>().sharedMesh = mesh;
         part.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
         return part;
-    }
-
-    /// <summary>An item the Nutcracker carries, in the item list, with its prefab.</summary>
-    private static Item EnemyLoot(string itemName, System.Type kind)
-    {
-        Item item = ScriptableObject.CreateInstance<Item>();
-        item.name = item.itemName = itemName;
-        GameObject prefab = new GameObject(kind.Name);
-        FrameDriver.MakePrefabAsset(prefab);
-        prefab.AddComponent<NetworkObject>();
-        ((GrabbableObject)prefab.AddComponent(kind)).itemProperties = item;
-        prefab.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.8f);
-        item.spawnPrefab = prefab;
-        StartOfRound.Instance.allItemsList.itemsList.Add(item);
-        return item;
     }
 
     /// <summary>The terminal against the ship room's wall: E on it begins using it (Escape quits).</summary>
