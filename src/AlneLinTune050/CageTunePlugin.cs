@@ -31,7 +31,7 @@ namespace AlneLinTune050
                 try { harmony.PatchAll(t); }
                 catch (Exception e) { Logger.LogError("[ELNEVEX CAGE 050] Patch " + t.Name + " failed: " + e); }
             }
-            Logger.LogInfo("[ELNEVEX CAGE 050] One roll per cage, 8 s break-out, plank thuds, captured enemies disarmed.");
+            Logger.LogInfo("[ELNEVEX CAGE 050] One roll per enemy, 8 s break-out, plank thuds, captured enemies disarmed.");
         }
 
         void OnDestroy() { harmony?.UnpatchSelf(); }
