@@ -221,7 +221,7 @@ public class MerchantTests
                 Play.Seconds(0.1f);
                 Assert.True(GuiRecord.Contains("30/30"));
                 player.gameplayCamera.transform.localRotation = Quaternion.identity;
-                target = Play.Enemy(typeof(FlowermanAI), player.gameplayCamera.transform.position + player.gameplayCamera.transform.forward * 1.6f - Vector3.up * 0.75f);
+                target = Play.Enemy(typeof(FlowermanAI), player.gameplayCamera.transform.position + player.gameplayCamera.transform.forward * 1f - Vector3.up * 0.75f);
                 for (int swing = 0; swing < 2; swing++)
                 {
                     FrameDriver.SetMouseButton(0, true);

@@ -470,6 +470,11 @@ public class ScooterTests : System.IDisposable
         try
         {
             GrabbableObject tool = HoldShovelAndStowBox();
+            ScooterItem scooter = Spawn(new Vector3(0f, 0f, 2.5f));
+            Ride(scooter);
+            Play.Seconds(0.3f);
+            Play.Press(Key.E);
+            Remove(scooter);
             Play.Click();
             Play.Seconds(1f);
             Assert.False(tool.isHeld);

@@ -275,18 +275,20 @@ namespace UnityEngine
             collisionFlags = CollisionFlags.None;
             isGrounded = false;
             float halfHeight = Mathf.Max(m_Height, m_Radius * 2f) * 0.5f * Mathf.Abs(transform.lossyScale.y);
+            // The floor is looked for from the height the move started at, so a fall does not pass through it.
+            float drop = Mathf.Max(0f, -motion.y);
             Vector3 mid = transform.TransformPoint(m_Center);
             float best = float.PositiveInfinity; RaycastHit floor = default;
-            foreach (RaycastHit h in Physics.RaycastAll(mid, Vector3.down, halfHeight + skinWidth + stepOffset, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+            foreach (RaycastHit h in Physics.RaycastAll(mid + Vector3.up * drop, Vector3.down, drop + halfHeight + skinWidth + stepOffset, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
             {
                 if (h.collider == this || h.collider.transform.IsChildOf(transform)) continue;
-                if (h.distance < best) { best = h.distance; floor = h; }
+                if (h.distance - drop < best) { best = h.distance - drop; floor = h; }
             }
             if (best <= halfHeight + skinWidth && motion.y <= 0.0001f)
             {
                 isGrounded = true;
                 collisionFlags |= CollisionFlags.Below;
-                if (best < halfHeight) transform.position += Vector3.up * (halfHeight - best);
+                if (best < halfHeight || motion.y < 0f) transform.position += Vector3.up * (halfHeight - best);
             }
             float dt = Time.deltaTime;
             velocity = dt > 0f ? (transform.position - before) / dt : Vector3.zero;
@@ -346,6 +348,8 @@ namespace UnityEngine
             {
                 if (!c.TryGetShape(out PhysShape shape)) continue;
                 PhysShape s = radius > 0f ? shape.Inflated(radius) : shape;
+                // A sphere that starts overlapping the collider hits it at distance 0, facing back along the sweep.
+                if (radius > 0f && shape.Overlaps(PhysShape.Ball(origin, radius))) { hits.Add(new RaycastHit { m_Normal = -dir, m_Collider = c }); continue; }
                 if (!s.Ray(origin, dir, maxDistance, out float t, out Vector3 n)) continue;
                 Vector3 p = origin + dir * t - n * radius;
                 hits.Add(new RaycastHit { m_Point = p, m_Normal = n, m_Distance = t, m_Collider = c });

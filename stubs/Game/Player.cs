@@ -55,6 +55,7 @@ namespace GameNetcodeStuff
         public GrabbableObject ItemOnlySlot;
         public AudioSource movementAudio;
         private Vector3 lastStepPosition;
+        private float fallValue;
         private static AudioClip footstep;
 
         private void Update()
@@ -79,7 +80,11 @@ namespace GameNetcodeStuff
             if (mouse != null && mouse.scroll.ReadValue().y != 0f) ScrollMouse_performed();
             moveInputVector = disableMoveInput ? Vector2.zero : new Vector2((keyboard.dKey.isPressed ? 1f : 0f) - (keyboard.aKey.isPressed ? 1f : 0f), (keyboard.wKey.isPressed ? 1f : 0f) - (keyboard.sKey.isPressed ? 1f : 0f));
             if (thisController != null && thisController.enabled)
-                thisController.Move(transform.rotation * new Vector3(moveInputVector.x, 0f, moveInputVector.y) * (movementSpeed * (isSprinting ? 2.25f : 1f) * Time.deltaTime));
+            {
+                // Off the ground, and not on a ladder or in a special interact, the player falls faster each frame.
+                fallValue = thisController.isGrounded || isClimbingLadder || inSpecialInteractAnimation ? 0f : fallValue - 38f * Time.deltaTime;
+                thisController.Move((transform.rotation * new Vector3(moveInputVector.x, 0f, moveInputVector.y) * (movementSpeed * (isSprinting ? 2.25f : 1f)) + Vector3.up * fallValue) * Time.deltaTime);
+            }
             // The body animation steps once per 1.5 m covered on the ground, however the body moved.
             Vector3 travel = transform.position - lastStepPosition;
             travel.y = 0f;
