@@ -180,6 +180,40 @@ public class CageTrapTests
     }
 
     [Fact]
+    public void AClientRejoiningAfterTheHostHostsAgainInstallsItsCageAndLetsGoOnTheHostsAnswer()
+    {
+        NetworkManager network = NetworkManager.Singleton;
+        network.AddRemoteClient(7);
+        GameNetworkManager.Instance.Disconnect();
+        FrameDriver.Step();
+        network.StartHost();
+        network.AddRemoteClient(7);
+        var outbox = network.CustomMessagingManager.Outbox;
+        GameObject trap = Play.Spawn(GJCageTrap.TrapItem.spawnPrefab, Vector3.zero);
+        try
+        {
+            // Client 7's side: its own player installs the trap, which asks the host; the host's answer lets it go.
+            network.RunAsClient(7);
+            PlayerControllerB guest = GameNetworkManager.Instance.localPlayerController;
+            Play.InstallCage(guest, new Vector3(4f, 0f, 0f), trap);
+            byte[] place = Assert.Single(outbox, m => m.MessageName == GJCageTrap.PlaceMsg).Payload;
+            network.RunAsHost();
+            network.CustomMessagingManager.DeliverFromClient(7, GJCageTrap.PlaceMsg, place);
+            Assert.Equal(1, trap.GetComponent<GJCageTrapController>().Phase);
+            network.RunAsClient(7);
+            network.CustomMessagingManager.DeliverFromServer(GJCageTrap.AckMsg, outbox.Last(m => m.MessageName == GJCageTrap.AckMsg).Payload);
+            Assert.Null(guest.currentlyHeldObjectServer);
+        }
+        finally
+        {
+            network.RunAsHost();
+            Object.Destroy(trap);
+            network.RemoveRemoteClient(7);
+            outbox.Clear();
+        }
+    }
+
+    [Fact]
     public void CageAudioPlaysProgressLockedAndBreakAlongTheCaptureTimeline()
     {
         GJCageTrapController cage = Install();

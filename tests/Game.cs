@@ -112,11 +112,11 @@ internal static class Play
         }
     }
 
-    /// <summary>Stands at the spot, picks up a new cage trap and, past the input pause, holds the left button until it stands 1.6 m ahead.</summary>
-    public static AlneLin.GJCageTrapController InstallCage(PlayerControllerB player, Vector3 at)
+    /// <summary>Stands at the spot, picks up the cage trap (a new one by default) and, past the input pause, holds the left button until it stands 1.6 m ahead.</summary>
+    public static AlneLin.GJCageTrapController InstallCage(PlayerControllerB player, Vector3 at, GameObject cage = null)
     {
         StandAt(player, at);
-        GrabbableObject trap = PickUp(player, Spawn(AlneLin.GJCageTrap.TrapItem.spawnPrefab, at));
+        GrabbableObject trap = PickUp(player, cage ?? Spawn(AlneLin.GJCageTrap.TrapItem.spawnPrefab, at));
         player.gameplayCamera.transform.localRotation = Quaternion.Euler(45f, 0f, 0f);
         Seconds(0.5f);
         FrameDriver.SetMouseButton(0, true);

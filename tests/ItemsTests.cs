@@ -409,12 +409,16 @@ public class ItemsTests
             Play.Press(Key.R);
             Assert.True(doll.Playing);
 
-            // Client 7's side: the host's "playing" state starts its Poppy, and its own R is a request to the host.
+            // Client 7's side: its player picks the Poppy up, the host's "playing" state starts it, and its own R is a request to the host.
             byte[] playing = outbox.Last(m => m.MessageName == "gj.dogdoll.v030.state" && m.ClientId == 7).Payload;
             Play.Seconds(0.3f);
             Play.Press(Key.R);
             Assert.False(doll.Playing);
+            player.DiscardHeldObject();
             network.RunAsClient(7);
+            PlayerControllerB guest = GameNetworkManager.Instance.localPlayerController;
+            Play.StandAt(guest, new Vector3(0f, 0f, 4f));
+            Play.PickUp(guest, dog);
             outbox.Clear();
             Assert.True(network.CustomMessagingManager.DeliverFromServer("gj.dogdoll.v030.state", playing));
             Assert.True(doll.Playing);
@@ -426,7 +430,7 @@ public class ItemsTests
         finally
         {
             network.RunAsHost();
-            player.DiscardHeldObject();
+            foreach (PlayerControllerB slot in StartOfRound.Instance.allPlayerScripts) slot.DiscardHeldObject();
             Despawn(dog.transform);
             network.RemoveRemoteClient(7);
             outbox.Clear();

@@ -3,8 +3,10 @@
 // exist only as ids that a run adds (AddRemoteClient, stand-in only); what is sent to them
 // lands in CustomMessagingManager.Outbox; their connecting and leaving raise OnClientConnectedCallback
 // and OnClientDisconnectCallback. A run may turn the session to a remote client's side
-// (RunAsClient, stand-in only), as the game is when it joined a lobby, and back (RunAsHost).
-// Shutdown keeps the in-scene placed objects (despawned); the next StartHost spawns them again.
+// (RunAsClient, stand-in only), as the game is when it joined a lobby, and back (RunAsHost); each
+// raises OnClientConnectedCallback for the local client's own id, as netcode does on a client that connects.
+// Shutdown on the server disconnects the remote clients (the callback for each) and keeps the
+// in-scene placed objects (despawned); the next StartHost spawns them again.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -37,7 +39,7 @@ namespace Unity.Netcode
         public IReadOnlyList<ulong> ConnectedClientsIds => m_ConnectedClientIds;
         public IReadOnlyDictionary<ulong, NetworkClient> ConnectedClients => m_ConnectedClients;
 
-        /// <summary>On the server: a client connected (its id).</summary>
+        /// <summary>On the server: a client connected (its id); on a client: itself, when it connected.</summary>
         public event Action<ulong> OnClientConnectedCallback;
 
         /// <summary>On the server: a client disconnected (its id), raised before its objects are dropped.</summary>
@@ -85,11 +87,13 @@ namespace Unity.Netcode
             return true;
         }
 
-        /// <summary>Stops the session: every spawned object is despawned, and destroyed unless placed in
-        /// the scene; the clients are dropped, and the messaging and spawn managers are released.</summary>
+        /// <summary>Stops the session: on the server, each remote client disconnects (the callback is raised
+        /// for it); every spawned object is despawned, and destroyed unless placed in the scene; the clients
+        /// are dropped, and the messaging and spawn managers are released.</summary>
         public void Shutdown(bool discardMessageQueue = false)
         {
             if (!IsListening && SpawnManager == null) return;
+            if (IsServer) foreach (ulong clientId in m_ConnectedClientIds.ToArray()) if (clientId != LocalClientId) OnClientDisconnectCallback?.Invoke(clientId);
             if (SpawnManager != null) SpawnManager.DespawnAndDestroyAll();
             IsListening = false;
             IsServer = false;
@@ -123,20 +127,24 @@ namespace Unity.Netcode
 
         /// <summary>Stand-in only: the running session is seen from a remote client's side, as when the
         /// game joined a lobby: not the server, local client id <paramref name="clientId"/>. The spawned
-        /// objects, handlers and outbox stay; what it sends to the server goes to the outbox.</summary>
+        /// objects, handlers and outbox stay; what it sends to the server goes to the outbox. The client's
+        /// connect callback is raised for its own id.</summary>
         public void RunAsClient(ulong clientId)
         {
             if (!IsListening) throw new NotListeningException("Start the host before running as a client.");
             IsServer = false;
             LocalClientId = clientId;
+            OnClientConnectedCallback?.Invoke(clientId);
         }
 
-        /// <summary>Stand-in only: the session is the host's again (server and client 0).</summary>
+        /// <summary>Stand-in only: the session is the host's again (server and client 0); the connect
+        /// callback is raised for the host's own id.</summary>
         public void RunAsHost()
         {
             if (!IsListening) throw new NotListeningException("Start the host before running as the host.");
             IsServer = true;
             LocalClientId = ServerClientId;
+            OnClientConnectedCallback?.Invoke(ServerClientId);
         }
 
         private void AddClient(ulong clientId)
