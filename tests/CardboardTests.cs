@@ -232,21 +232,18 @@ public class CardboardTests : System.IDisposable
     }
 
     [Fact]
-    public void OwnedBoxesAreSavedAsShipItemsLeavingEndsThemTheNextLobbyLoadsThemAndANewRunClearsThem()
+    public void LeavingAsHostSavesOwnedBoxesAsShipItemsAndEndsThemTheNextLobbyLoadsThemAndANewRunClearsThem()
     {
         GameNetworkManager game = GameNetworkManager.Instance;
         Play.StandAt(player, StartOfRound.Instance.elevatorTransform.position);
         Stow();
-        game.SaveGame();
+        game.Disconnect();
+        Play.Seconds(0.1f);
         int box = StartOfRound.Instance.allItemsList.itemsList.IndexOf(GJCardboard.CardboardItem);
         Assert.Single(ES3.Load<int[]>("shipGrabbableItemIDs", game.currentSaveFileName), box);
         Assert.Contains("box=1", Play.Log());
-        Assert.Empty(Object.FindObjectsOfType<GrabbableObject>().Where(GJCardboard.IsCardboard));
-        Assert.True(GJCardboard.OwnsDedicatedBox(player.actualClientId));
 
         // Leaving ends the lobby; hosting the next one on the same save, the round's load puts the box in the ship.
-        game.Disconnect();
-        Play.Seconds(0.1f);
         Assert.False(GJCardboard.OwnsDedicatedBox(player.actualClientId));
         NetworkManager.Singleton.StartHost();
         StartOfRound.Instance.LoadShipGrabbableItems();

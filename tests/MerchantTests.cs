@@ -148,12 +148,20 @@ public class MerchantTests
     }
 
     [Fact]
-    public void SellingPaysHalfTheScrapValueOfCapturedMonstersAndTakesThem()
+    public void ACapturedMonsterLeftInTheShipKeepsItsValueOverLeavingAndSellingPaysHalfOfItAndTakesIt()
     {
         AtCompany(() =>
         {
             GrabbableObject cage = Play.Spawn(GJCageTrap.Captured[0].spawnPrefab, Vector3.down * 20f).GetComponent<GrabbableObject>();
             cage.SetScrapValue(121);
+            Play.StandAt(player, StartOfRound.Instance.elevatorTransform.position);
+            Play.PickUp(player, cage.gameObject);
+            Play.Press(Key.G);
+            GameNetworkManager.Instance.Disconnect();
+            Play.Seconds(0.1f);
+            NetworkManager.Singleton.StartHost();
+            StartOfRound.Instance.LoadShipGrabbableItems();
+            cage = Object.FindObjectsOfType<CapturedCageController>().Single().GetComponent<GrabbableObject>();
             Play.PickUp(player, cage.gameObject);
             OpenTrade();
             Click(1300f, 470f);

@@ -463,7 +463,7 @@ public class ScooterTests : System.IDisposable
     }
 
     [Fact]
-    public void ItemsHeldWhenTheBoxGoesOnDropToTheFloorForEveryoneAndLooseItemsAboardAreSentWithTheShip()
+    public void ItemsHeldWhenTheBoxGoesOnDropToTheFloorForEveryoneAndAnItemDroppedAboardRidesWithTheShipAndIsSent()
     {
         NetworkManager net = NetworkManager.Singleton;
         net.AddRemoteClient(9);
@@ -482,10 +482,15 @@ public class ScooterTests : System.IDisposable
             Play.Press(Key.G);
 
             Transform ship = StartOfRound.Instance.elevatorTransform;
-            tool.transform.position = ship.position + Vector3.up * 0.2f;
+            Play.StandAt(player, ship.position);
+            Play.PickUp(player, tool.gameObject);
+            Play.Press(Key.G);
+            Play.Seconds(0.3f);
+            Vector3 dropped = tool.transform.position;
             net.CustomMessagingManager.Outbox.Clear();
             GameScene.EndRound();
             for (int i = 0; i < 5; i++) { ship.position += Vector3.up * 0.05f; FrameDriver.Step(); }
+            Assert.Equal(dropped.y + 0.25f, tool.transform.position.y, 3);
             ship.position -= Vector3.up * 0.25f;
             GameScene.LandShip();
             Assert.Contains(net.CustomMessagingManager.Outbox, m => m.MessageName == "soltedor.ship.floor.v036" && m.ClientId == 9);

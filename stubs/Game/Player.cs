@@ -207,8 +207,8 @@ namespace GameNetcodeStuff
                 item.EnableItemMeshes(true);
                 item.DiscardItem();
                 item.EnablePhysics(true);
-                DropToFloor(item);
                 SetItemInShipRoom(item);
+                DropToFloor(item);
             }
             currentlyHeldObjectServer = null;
             isHoldingObject = false;
@@ -273,9 +273,9 @@ namespace GameNetcodeStuff
             carryWeight -= Weight(item);
             item.DiscardItem();
             item.EnablePhysics(true);
+            SetItemInShipRoom(item);
             if (placeObject) FallTo(item, placePosition);
             else DropToFloor(item);
-            SetItemInShipRoom(item);
         }
 
         /// <summary>The player is in the ship's room, and so in the ship, while inside the room's bounds.</summary>
@@ -284,10 +284,11 @@ namespace GameNetcodeStuff
             isInHangarShipRoom = isInElevator = InShipRoom(transform.position);
         }
 
-        /// <summary>An item let go of lies in the ship's room, and so in the ship, when inside the room's bounds.</summary>
+        /// <summary>An item let go of lies in the ship's room, and so in the ship, when inside the room's bounds: it is then the ship's child, else the props container's.</summary>
         private static void SetItemInShipRoom(GrabbableObject item)
         {
             item.isInShipRoom = item.isInElevator = InShipRoom(item.transform.position);
+            item.transform.SetParent(item.isInElevator ? StartOfRound.Instance.elevatorTransform : StartOfRound.Instance.propsContainer, true);
         }
 
         private static bool InShipRoom(Vector3 position) => StartOfRound.Instance.shipInnerRoomBounds.bounds.Contains(position);

@@ -53,16 +53,18 @@ public class StartOfRound : NetworkBehaviour
     /// <summary>The round starts: the host loads the ship's saved items.</summary>
     private void Start() { if (IsServer) LoadShipGrabbableItems(); }
 
-    /// <summary>Spawns the saved ship items: each one's prefab at its saved position, lying in the ship.</summary>
+    /// <summary>Spawns the saved ship items: each one's prefab at its saved position, lying in the ship as its child; scrap takes its saved value.</summary>
     public void LoadShipGrabbableItems()
     {
         string save = GameNetworkManager.Instance.currentSaveFileName;
         int[] ids = ES3.Load("shipGrabbableItemIDs", save, new int[0]);
         Vector3[] positions = ES3.Load("shipGrabbableItemPos", save, new Vector3[0]);
-        for (int i = 0; i < ids.Length; i++)
+        int[] values = ES3.Load("shipScrapValues", save, new int[0]);
+        for (int i = 0, scrap = 0; i < ids.Length; i++)
         {
-            GrabbableObject item = Object.Instantiate(allItemsList.itemsList[ids[i]].spawnPrefab, positions[i], Quaternion.identity).GetComponent<GrabbableObject>();
+            GrabbableObject item = Object.Instantiate(allItemsList.itemsList[ids[i]].spawnPrefab, positions[i], Quaternion.identity, elevatorTransform).GetComponent<GrabbableObject>();
             item.isInShipRoom = item.isInElevator = true;
+            if (item.itemProperties.isScrap) item.SetScrapValue(values[scrap++]);
             item.NetworkObject.Spawn();
         }
     }
@@ -121,10 +123,10 @@ public class GameNetworkManager : MonoBehaviour
     /// <summary>Saves the game; the ship's items are part of it.</summary>
     public void SaveGame() { SaveItemsInShip(); }
 
-    /// <summary>Saves the loose items in the ship: each one's index in the round's item list and its position.</summary>
+    /// <summary>Saves the loose items in the ship: each one's index in the round's item list and its position, and the scrap ones' values in order.</summary>
     public void SaveItemsInShip()
     {
-        List<int> ids = new List<int>();
+        List<int> ids = new List<int>(), values = new List<int>();
         List<Vector3> positions = new List<Vector3>();
         List<Item> all = StartOfRound.Instance != null && StartOfRound.Instance.allItemsList != null ? StartOfRound.Instance.allItemsList.itemsList : new List<Item>();
         foreach (GrabbableObject item in Object.FindObjectsOfType<GrabbableObject>())
@@ -132,13 +134,19 @@ public class GameNetworkManager : MonoBehaviour
             {
                 ids.Add(all.IndexOf(item.itemProperties));
                 positions.Add(item.transform.position);
+                if (item.itemProperties.isScrap) values.Add(item.scrapValue);
             }
         ES3.Save("shipGrabbableItemIDs", ids.ToArray(), currentSaveFileName);
         ES3.Save("shipGrabbableItemPos", positions.ToArray(), currentSaveFileName);
+        ES3.Save("shipScrapValues", values.ToArray(), currentSaveFileName);
     }
 
-    /// <summary>Leaves the game: the network shuts down (the stand-in has no menu to go back to; the level stays).</summary>
-    public void Disconnect() { NetworkManager.Singleton.Shutdown(); }
+    /// <summary>Leaves the game: the host saves it, then the network shuts down (the stand-in has no menu to go back to; the level stays).</summary>
+    public void Disconnect()
+    {
+        if (NetworkManager.Singleton.IsServer) SaveGame();
+        NetworkManager.Singleton.Shutdown();
+    }
 
     /// <summary>Deletes the save file's keys, as starting a new save does.</summary>
     public void ResetSavedGameValues()
