@@ -252,6 +252,11 @@ public class CardboardTests : System.IDisposable
         Assert.True(StartOfRound.Instance.shipInnerRoomBounds.bounds.Contains(loaded.transform.position));
         player.gameplayCamera.transform.LookAt(loaded.transform.position);
         Play.Press(Key.E);
+        // A save during play keeps the owned box without leaving one behind.
+        int saved = Play.Log().Split("box=1").Length;
+        game.SaveGame();
+        Assert.Equal(saved + 1, Play.Log().Split("box=1").Length);
+        Assert.Empty(Object.FindObjectsOfType<GrabbableObject>().Where(GJCardboard.IsCardboard));
         Assert.True(GJCardboard.OwnsDedicatedBox(player.actualClientId));
         game.ResetSavedGameValues();
         Assert.False(GJCardboard.OwnsDedicatedBox(player.actualClientId));

@@ -33,13 +33,13 @@ public class StartOfRound : NetworkBehaviour
 
     private void LateUpdate() { }
 
-    /// <summary>A client that connects takes the first free player slot: controlled by it, its object owned by it.
+    /// <summary>A client that connects takes the first free player slot, which appears in the ship: controlled by it, its object owned by it.
     /// On the connecting client's own side, the slot it owns becomes the local player.</summary>
     private void OnClientConnect(ulong clientId)
     {
         if (clientId == NetworkManager.LocalClientId) { localPlayerController = GameNetworkManager.Instance.localPlayerController = System.Array.Find(allPlayerScripts, p => p.isPlayerControlled && p.IsOwner); return; }
         PlayerControllerB slot = System.Array.Find(allPlayerScripts, p => !p.isPlayerControlled);
-        (slot.actualClientId, slot.isPlayerControlled) = (clientId, true);
+        (slot.actualClientId, slot.isPlayerControlled, slot.transform.position) = (clientId, true, elevatorTransform.position);
         slot.NetworkObject.ChangeOwnership(clientId);
     }
 
