@@ -93,19 +93,20 @@ public class CageTuneTests
     public void ACagedEnemyCannotAttackAndStaysFrozenWhenItsCageGoes()
     {
         int health = player.health;
-        GJCageTrapController cage = Play.InstallCage(player, new Vector3(-20f, 0f, 0f));
-        player.isInsideFactory = true;
+        Play.GoThroughEntrance(player);
+        Vector3 inside = player.transform.position;
+        GJCageTrapController cage = Play.InstallCage(player, inside);
         EnemyAI crawler = Play.Enemy(typeof(CrawlerAI), cage.transform.position, true);
         StepUntilPhase(cage, 2);
         Play.StandAt(player, cage.transform.position);
         Play.Seconds(0.3f);
         Assert.Equal(health, player.health);
 
-        Play.StandAt(player, new Vector3(-20f, 0f, 0f));
+        Play.StandAt(player, inside);
         Object.Destroy(cage.gameObject);
         Play.Seconds(0.3f);
         Assert.False(crawler.enabled);
-        player.isInsideFactory = false;
+        Play.GoThroughEntrance(player);
         Object.Destroy(crawler.gameObject);
         FrameDriver.Step();
     }

@@ -125,19 +125,18 @@ public class CardboardTests : System.IDisposable
         finally { Object.Destroy(dog); }
     }
 
-    /// <summary>An enemy of the game spawned outside, ahead of the player and facing him.</summary>
+    /// <summary>An enemy of the game spawned ahead of the player and facing him.</summary>
     private T Enemy<T>(float z) where T : EnemyAI
     {
-        T enemy = (T)Play.Enemy(typeof(T), new Vector3(0f, 1f, z));
+        T enemy = (T)Play.Enemy(typeof(T), player.transform.position + new Vector3(0f, 1f, z));
         enemy.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
-        enemy.isOutside = true;
         return enemy;
     }
 
     [Fact]
     public void AWornBoxHidesThePlayerFromEnemiesThatWereNotHostileYetMeleeInReachStillLands()
     {
-        CrawlerAI calm = Enemy<CrawlerAI>(6f), hostile = Enemy<CrawlerAI>(6f);
+        ForestGiantAI calm = Enemy<ForestGiantAI>(6f), hostile = Enemy<ForestGiantAI>(6f);
         GiantKiwiAI kiwi = Enemy<GiantKiwiAI>(6f);
         FlowermanAI bracken = Enemy<FlowermanAI>(6f);
         RadMechAI oldBird = Enemy<RadMechAI>(6f);
@@ -178,14 +177,19 @@ public class CardboardTests : System.IDisposable
     private int Pieces => Object.FindObjectsOfType<Transform>().Count(t => t.name == "CardboardBreakPiece");
 
     [Fact]
-    public void DamageOrDeathBreaksTheWornBoxIntoPieces()
+    public void DamageOrDeathBreaksTheWornBoxIntoPiecesAndACrawlerHitsOnlyAPlayerInsideTheFacility()
     {
+        Play.GoThroughEntrance(player);
         Stow();
         Play.Click();
         Play.Seconds(1f);
         CrawlerAI crawler = Enemy<CrawlerAI>(4f);
         crawler.agent.SetDestination(player.transform.position);
         for (int i = 0; i < 180 && player.health == 100; i++) FrameDriver.Step();
+        Vector3 hit = player.transform.position;
+        Play.GoThroughEntrance(player);
+        Play.StandAt(player, hit);
+        Play.Seconds(1.5f);
         Object.Destroy(crawler.gameObject);
         Assert.Equal(60, player.health);
         Assert.False(GJCardboard.OwnsDedicatedBox(player.actualClientId));
@@ -205,8 +209,8 @@ public class CardboardTests : System.IDisposable
     [Fact]
     public void ASnareFleaOnTheCeilingDropsOntoAPlayerBelowButNotOntoOneHiddenInTheBox()
     {
-        player.isInsideFactory = true;
-        EnemyAI seen = Play.Enemy(typeof(CentipedeAI), new Vector3(0f, 3f, 0f)), hidden = null;
+        Play.GoThroughEntrance(player);
+        EnemyAI seen = Play.Enemy(typeof(CentipedeAI), player.transform.position + Vector3.up * 3f), hidden = null;
         try
         {
             seen.currentBehaviourStateIndex = 1;
@@ -217,7 +221,7 @@ public class CardboardTests : System.IDisposable
             Stow();
             Play.Click();
             Play.Seconds(1f);
-            hidden = Play.Enemy(typeof(CentipedeAI), new Vector3(0f, 3f, 0f));
+            hidden = Play.Enemy(typeof(CentipedeAI), player.transform.position + Vector3.up * 3f);
             hidden.currentBehaviourStateIndex = 1;
             Play.Seconds(0.5f);
             Assert.Null(hidden.targetPlayer);
@@ -225,7 +229,7 @@ public class CardboardTests : System.IDisposable
         }
         finally
         {
-            player.isInsideFactory = false;
+            Play.GoThroughEntrance(player);
             Object.Destroy(seen.gameObject);
             if (hidden != null) Object.Destroy(hidden.gameObject);
         }

@@ -46,6 +46,17 @@ internal static class Play
         FrameDriver.Step();
     }
 
+    /// <summary>
+    /// Goes through the facility's entrance: stands 1.5 m before its door on the player's side (outside, or the exit
+    /// inside the facility), looking at it, and presses E.
+    /// </summary>
+    public static void GoThroughEntrance(PlayerControllerB player)
+    {
+        Transform door = GameObject.Find(player.isInsideFactory ? "FacilityExit" : "FacilityEntrance").transform;
+        StandAt(player, door.position - door.forward * 1.5f, door.eulerAngles.y);
+        Press(Key.E);
+    }
+
     /// <summary>The item of the game's item list with the name.</summary>
     public static Item GameItem(string name) => StartOfRound.Instance.allItemsList.itemsList.Single(i => i.itemName == name);
 

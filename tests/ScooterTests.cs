@@ -84,15 +84,24 @@ public class ScooterTests : System.IDisposable
         Assert.Equal(ulong.MaxValue, scooter.RiderId);
         player.health = 100;
         player.isPlayerDead = false;
+        Remove(scooter);
 
+        // Ridden along the facility's front, the entrance on the left: E on it takes the rider in, off the scooter parked outside.
+        Transform entrance = GameObject.Find("FacilityEntrance").transform;
+        scooter = Spawn(entrance.position - entrance.forward * 2.5f);
+        scooter.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
         Ride(scooter);
         Vector3 outside = player.transform.position;
-        player.isInsideFactory = true;
-        player.transform.position += Vector3.forward * 30f;
+        Play.Seconds(0.3f);
+        player.gameplayCamera.transform.LookAt(entrance.position + Vector3.up);
+        Play.Press(Key.E);
+        Assert.True(player.isInsideFactory);
         Play.Seconds(0.2f);
-        player.isInsideFactory = false;
         Assert.Null(ScooterPlugin.LocalRider);
         Assert.True(Vector2.Distance(new Vector2(outside.x, outside.z), new Vector2(scooter.transform.position.x, scooter.transform.position.z)) < 0.3f);
+        Assert.Equal(GameObject.Find("FacilityExit").transform.position + Vector3.forward * 1.5f, player.transform.position); // not stepped aside inside
+        Play.GoThroughEntrance(player);
+        Assert.False(player.isInsideFactory);
         Remove(scooter);
 
         Transform ship = StartOfRound.Instance.elevatorTransform;
@@ -515,11 +524,13 @@ public class ScooterTests : System.IDisposable
         try
         {
             void Ask(ScooterItem s, bool mount) => net.CustomMessagingManager.DeliverFromClient(7, ScooterPlugin.RequestName, MountRequest(s.NetworkObjectId, mount));
+            // The guest uses the facility's entrance on his side, as his E on it does, and asks from inside.
+            void Through(string door) => GameObject.Find(door).GetComponent<InteractTrigger>().Interact(guest.transform);
+            Through("FacilityEntrance");
             guest.transform.position = new Vector3(1.5f, 0f, 0f);
-            guest.isInsideFactory = true;
             Ask(a, true);
             Assert.Equal(ulong.MaxValue, a.RiderId);
-            guest.isInsideFactory = false;
+            Through("FacilityExit");
             guest.transform.position = new Vector3(1.5f, 0f, -10f);
             Ask(a, true);
             Assert.Equal(ulong.MaxValue, a.RiderId);

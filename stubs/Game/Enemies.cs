@@ -9,6 +9,7 @@ public class EnemyType : ScriptableObject
 {
     public string enemyName;
     public GameObject enemyPrefab;
+    public bool isOutsideEnemy;
 }
 
 public class EnemyAI : NetworkBehaviour, INoiseListener

@@ -1,7 +1,8 @@
 // Stand-in for the game: one scene helper that builds a minimal level for the start and the tests
 // (host network manager, StartOfRound with the game's four player slots, the local player's first, each
 // with its rigged model, ship room with its charger, terminal with its buy verb and store page, HUD, round
-// manager, the game's items and enemy types, a floor and the facility's doors and a ladder), the company level on landing
+// manager, the game's items and enemy types, a floor, the facility's entrance (E on it takes the player in and out),
+// its doors and a ladder), the company level on landing
 // there, and the round's landing and end (stand-in-only steps). The level's network objects are placed in
 // the scene (IsSceneObject): they outlive a shutdown and spawn again when the host starts.
 using System.Collections.Generic;
@@ -66,6 +67,7 @@ public static class GameScene
         BuildCharger(ship.transform);
         BuildDoors();
         BuildLadder();
+        BuildEntrance();
         BuildEnemyTypes();
         return player;
     }
@@ -302,7 +304,8 @@ public static class GameScene
     /// <summary>
     /// The game's enemies: each kind is an enemy type loaded from Resources with its prefab (a body mesh, the
     /// hit points, a navigation agent, and a trigger collider on the Enemies layer with the collision-detect
-    /// component). The Nutcracker's prefab holds its shotgun and shells, which are items of the item list.
+    /// component); the kinds that roam outside the facility are outside enemies. The Nutcracker's prefab holds its
+    /// shotgun and shells, which are items of the item list.
     /// </summary>
     private static void BuildEnemyTypes()
     {
@@ -350,6 +353,7 @@ public static class GameScene
             }
             EnemyType type = ScriptableObject.CreateInstance<EnemyType>();
             (type.name, type.enemyName, type.enemyPrefab) = (prefab.name, name, prefab);
+            type.isOutsideEnemy = enemy is BaboonBirdAI or ForestGiantAI or MouthDogAI or RadMechAI or BushWolfEnemy or PumaAI or DoublewingAI or FlowerSnakeEnemy or GiantKiwiAI;
             enemy.enemyType = type;
             ResourceTable.Add("ScriptableObjects/EnemyTypes/" + type.name, type);
         }
@@ -396,6 +400,28 @@ public static class GameScene
         box.isTrigger = true;
         box.size = new Vector3(0.8f, 4f, 0.3f);
         ladder.AddComponent<InteractTrigger>().isLadder = true;
+    }
+
+    /// <summary>
+    /// The facility's entrance: its door outside at (40, 0, -40), facing +z, and its exit inside the facility at
+    /// (-33, 0, 34), facing -z, 6 m before the lockable doors; each an E trigger 1 m wide and 2 m high. E on one takes
+    /// the player to the floor 1.5 m before the other, inside or outside the facility.
+    /// </summary>
+    private static void BuildEntrance()
+    {
+        Transform entrance = EntranceDoor("FacilityEntrance", new Vector3(40f, 0f, -40f), 0f), exit = EntranceDoor("FacilityExit", new Vector3(-33f, 0f, 34f), 180f);
+        entrance.GetComponent<InteractTrigger>().onInteract.AddListener(player => (player.transform.position, player.isInsideFactory) = (exit.position - exit.forward * 1.5f, true));
+        exit.GetComponent<InteractTrigger>().onInteract.AddListener(player => (player.transform.position, player.isInsideFactory) = (entrance.position - entrance.forward * 1.5f, false));
+    }
+
+    private static Transform EntranceDoor(string name, Vector3 at, float yaw)
+    {
+        GameObject door = new GameObject(name);
+        door.transform.SetPositionAndRotation(at, Quaternion.Euler(0f, yaw, 0f));
+        BoxCollider box = door.AddComponent<BoxCollider>();
+        (box.isTrigger, box.center, box.size) = (true, Vector3.up, new Vector3(1f, 2f, 0.2f));
+        door.AddComponent<InteractTrigger>();
+        return door.transform;
     }
 
     private static TerminalKeyword Keyword(string word, bool verb)

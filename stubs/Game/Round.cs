@@ -97,6 +97,7 @@ public class RoundManager : NetworkBehaviour
     public NetworkObjectReference SpawnEnemyGameObject(Vector3 spawnPosition, float yRot, int enemyNumber, EnemyType enemyType = null)
     {
         GameObject enemy = Instantiate(enemyType.enemyPrefab, spawnPosition, Quaternion.Euler(0f, yRot, 0f));
+        enemy.GetComponent<EnemyAI>().isOutside = enemyType.isOutsideEnemy;
         enemy.GetComponent<NetworkObject>().Spawn(true);
         SpawnedEnemies.Add(enemy.GetComponent<EnemyAI>());
         return enemy.GetComponent<NetworkObject>();
