@@ -200,7 +200,7 @@ public class ShowroomTests
     }
 
     [Fact]
-    public void AnObstructedDoorwayLeavesTheContainerWholeAndTheDoorAssisted()
+    public void AnObstructedDoorwayLeavesTheContainerWholeAndTheAssistedDoorTakesThePlayerIn()
     {
         GameObject crate = GameObject.CreatePrimitive(PrimitiveType.Cube);
         crate.name = "Crate";
@@ -213,6 +213,14 @@ public class ShowroomTests
                 Assert.True(Object.FindObjectsOfType<MeshRenderer>().Single(r => r.name == "ShippingContainer").enabled);
                 Assert.True(Room.GetComponentInChildren<GJContainerDoorRuntime>().Assisted);
                 Assert.Contains("obstructs the doorway: Crate", Play.Log());
+
+                // Opened, the assisted doorway takes a player who steps into it, facing in, to the room's floor.
+                Vector3 door = Plugin._nativeAnchor.Door, inward = Plugin._nativeAnchor.Rotation * Vector3.forward;
+                Play.StandAt(player, new Vector3(door.x, 0.17f, door.z) - inward * 1.5f, Room.eulerAngles.y);
+                Play.Press(Key.E);
+                Play.StandAt(player, new Vector3(door.x, 0.17f, door.z) - inward * 0.5f, Room.eulerAngles.y);
+                Play.Seconds(0.1f);
+                Assert.True(Vector3.Dot(player.transform.position - door, inward) > 1f);
             });
         }
         finally

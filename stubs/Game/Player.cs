@@ -194,6 +194,9 @@ namespace GameNetcodeStuff
             if (health <= 0) { health = 0; KillPlayer(Vector3.zero); }
         }
 
+        /// <summary>Puts the player at the position, as the facility's entrance does.</summary>
+        public void TeleportPlayer(Vector3 pos) { transform.position = pos; }
+
         public void KillPlayer(Vector3 bodyVelocity)
         {
             isPlayerDead = true;
