@@ -274,7 +274,7 @@ public class CardboardTests : System.IDisposable
     }
 
     [Fact]
-    public void AGuestWearingABoxIsSeenWithItsLowerRim()
+    public void AGuestsOwnClickAsksTheHostToPutTheBoxOnAndTheWornBoxIsSeenWithItsLowerRim()
     {
         NetworkManager net = NetworkManager.Singleton;
         net.AddRemoteClient(7);
@@ -284,12 +284,23 @@ public class CardboardTests : System.IDisposable
             guest.transform.position = new Vector3(3f, 0f, 0f);
             ulong box = Box(new Vector3(3f, 0f, 1f)).GetComponent<NetworkObject>().NetworkObjectId;
             net.CustomMessagingManager.DeliverFromClient(7, "gj.items.cardboard.035.request", Request(0, box));
-            net.CustomMessagingManager.DeliverFromClient(7, "gj.items.cardboard.035.request", Request(2, 0));
+
+            // Client 7's side: the host's answer gives it the box, and its own click asks the host to put it on.
+            byte[] owned = net.CustomMessagingManager.Outbox.Last(m => m.MessageName == "gj.items.cardboard.035.state" && m.ClientId == 7).Payload;
+            net.RunAsClient(7);
+            net.CustomMessagingManager.Outbox.Clear();
+            net.CustomMessagingManager.DeliverFromServer("gj.items.cardboard.035.state", owned);
+            Play.Seconds(0.3f);
+            Play.Click();
+            byte[] wear = Assert.Single(net.CustomMessagingManager.Outbox, m => m.MessageName == "gj.items.cardboard.035.request").Payload;
+            net.RunAsHost();
+            net.CustomMessagingManager.DeliverFromClient(7, "gj.items.cardboard.035.request", wear);
             Play.Seconds(1f);
             Assert.Contains("[BOX APRON 036] Created lower rim for wearer=7", Play.Log());
         }
         finally
         {
+            net.RunAsHost();
             net.RemoveRemoteClient(7);
             net.CustomMessagingManager.Outbox.Clear();
         }

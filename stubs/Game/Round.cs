@@ -34,10 +34,15 @@ public class StartOfRound : NetworkBehaviour
     private void LateUpdate() { }
 
     /// <summary>A client that connects takes the first free player slot, which appears in the ship: controlled by it, its object owned by it.
-    /// On the connecting client's own side, the slot it owns becomes the local player.</summary>
+    /// On the connecting client's own side, the slot it owns becomes the local player, whose camera is the one on.</summary>
     private void OnClientConnect(ulong clientId)
     {
-        if (clientId == NetworkManager.LocalClientId) { localPlayerController = GameNetworkManager.Instance.localPlayerController = System.Array.Find(allPlayerScripts, p => p.isPlayerControlled && p.IsOwner); return; }
+        if (clientId == NetworkManager.LocalClientId)
+        {
+            localPlayerController = GameNetworkManager.Instance.localPlayerController = System.Array.Find(allPlayerScripts, p => p.isPlayerControlled && p.IsOwner);
+            foreach (PlayerControllerB player in allPlayerScripts) player.gameplayCamera.enabled = player == localPlayerController;
+            return;
+        }
         PlayerControllerB slot = System.Array.Find(allPlayerScripts, p => !p.isPlayerControlled);
         (slot.actualClientId, slot.isPlayerControlled, slot.transform.position) = (clientId, true, elevatorTransform.position);
         slot.NetworkObject.ChangeOwnership(clientId);
