@@ -534,13 +534,13 @@ public class ScooterTests : System.IDisposable
         try
         {
             void Ask(ScooterItem s, bool mount) => net.CustomMessagingManager.DeliverFromClient(7, ScooterPlugin.RequestName, MountRequest(s.NetworkObjectId, mount));
-            // The guest uses the facility's entrance on his side, as his E on it does, and asks from inside.
-            void Through(string door) => GameObject.Find(door).GetComponent<InteractTrigger>().Interact(guest.transform);
-            Through("FacilityEntrance");
+            // On his side the guest goes through the facility's entrance, and asks from inside.
+            void Through() { net.RunAsClient(7); Play.GoThroughEntrance(guest); net.RunAsHost(); }
+            Through();
             guest.transform.position = new Vector3(1.5f, 0f, 0f);
             Ask(a, true);
             Assert.Equal(ulong.MaxValue, a.RiderId);
-            Through("FacilityExit");
+            Through();
             guest.transform.position = new Vector3(1.5f, 0f, -10f);
             Ask(a, true);
             Assert.Equal(ulong.MaxValue, a.RiderId);
