@@ -112,32 +112,48 @@ public class CageTuneTests
     }
 
     [Fact]
-    public void HoarderWingsAreLeftOutSmallLooksGrowAndANutcrackerDropsItsGunAndTwoShells()
+    public void HoarderWingsAreLeftOutSmallLooksGrowAndANutcrackerCagedByItsBodyDropsItsGunAndTwoShellsInEachSession()
     {
-        GJCageTrapController bugCage = Play.InstallCage(player, new Vector3(30f, 0f, 0f)), nutCage = Play.InstallCage(player, new Vector3(33f, 0f, 0f));
+        GJCageTrapController bugCage = Play.InstallCage(player, new Vector3(30f, 0f, 0f));
         Play.Enemy(typeof(HoarderBugAI), bugCage.transform.position, true);
-        NutcrackerEnemyAI nut = (NutcrackerEnemyAI)Play.Enemy(typeof(NutcrackerEnemyAI), nutCage.transform.position, true);
-        FrameDriver.Step();
-        ShotgunItem gun = nut.gun;
-        Vector3 dropAt = nut.gunPoint.position;
-        Play.Seconds(8.5f);
-
+        Play.Seconds(8.7f);
         Assert.Contains("Hoarder bug wing excluded: LeftWing", Play.Log());
         Assert.Contains("HoarderBugAI part=Body ", Play.Log());
         Assert.DoesNotContain("HoarderBugAI part=LeftWing", Play.Log());
-        Play.Seconds(0.2f);
         CapturedCageController bug = Object.FindObjectsOfType<CapturedCageController>().Single(c => c.species == 1);
         Assert.Equal(1.65f, bug.transform.Find("Full_Size_Captured_Cage/ROUND_Cyan_Orb/OriginalVanilla_hoarderbug").localScale.x, 3);
-        Assert.Null(gun.transform.parent);
-        Assert.True(Vector3.Distance(dropAt, gun.transform.position) < 1e-4f);
+        Object.Destroy(bug.gameObject);
+
+        // Network ids start again with each session: the same steps in the next one cage a nutcracker with the same id.
+        Assert.Equal(NutcrackerCagedInANewSession(), NutcrackerCagedInANewSession());
+    }
+
+    /// <summary>Leaves and hosts again; a nutcracker beside a cage, its gun over the plate, is caged only once its body walks onto it.</summary>
+    private ulong NutcrackerCagedInANewSession()
+    {
+        GameNetworkManager.Instance.Disconnect();
+        Play.Seconds(0.1f);
+        NetworkManager.Singleton.StartHost();
+        GJCageTrapController cage = Play.InstallCage(player, new Vector3(33f, 0f, 0f));
+        NutcrackerEnemyAI nut = (NutcrackerEnemyAI)Play.Enemy(typeof(NutcrackerEnemyAI), cage.transform.position + Vector3.left, true);
+        Play.Seconds(0.5f);
+        Assert.Equal(1, cage.Phase);
+        nut.agent.SetDestination(cage.transform.position);
+        StepUntilPhase(cage, 2);
+        (ulong id, ShotgunItem gun, Vector3 dropAt) = (nut.NetworkObjectId, nut.gun, nut.gunPoint.position);
+        Play.Seconds(8.7f);
+
+        // The gun fell from the drop point onto what lay below it then, the cage's plate.
+        Assert.Null(gun.heldByEnemy);
+        Assert.True(Vector3.Distance(new Vector3(dropAt.x, 0.16f, dropAt.z), gun.transform.position) < 0.005f);
         Transform scrap = RoundManager.Instance.spawnedScrapContainer;
         Assert.Equal(2, scrap.childCount);
         Assert.All(Enumerable.Range(0, 2), i => Assert.True(scrap.GetChild(i).GetComponent<NetworkObject>().IsSpawned));
-
         foreach (CapturedCageController c in Object.FindObjectsOfType<CapturedCageController>()) Object.Destroy(c.gameObject);
         for (int i = scrap.childCount - 1; i >= 0; i--) Object.Destroy(scrap.GetChild(i).gameObject);
         Object.Destroy(gun.gameObject);
-        SessionReset();
+        FrameDriver.Step();
+        return id;
     }
 
     [Fact]

@@ -134,7 +134,7 @@ public class CardboardTests : System.IDisposable
     }
 
     [Fact]
-    public void AWornBoxHidesThePlayerFromEnemiesThatWereNotHostileYetMeleeInReachStillLands()
+    public void AWornBoxHidesThePlayerFromEnemiesThatWereNotHostileYetMeleeInReachStillLandsExceptThroughClosedHangarDoors()
     {
         ForestGiantAI calm = Enemy<ForestGiantAI>(6f), hostile = Enemy<ForestGiantAI>(6f);
         GiantKiwiAI kiwi = Enemy<GiantKiwiAI>(6f);
@@ -143,6 +143,7 @@ public class CardboardTests : System.IDisposable
         PumaAI feiopar = Enemy<PumaAI>(6f);
         BaboonBirdAI hawk = Enemy<BaboonBirdAI>(6f);
         EnemyAI[] all = { calm, hostile, kiwi, bracken, oldBird, feiopar, hawk };
+        MouthDogAI dog = null;
         try
         {
             hostile.targetPlayer = bracken.targetPlayer = oldBird.targetPlayer = feiopar.targetPlayer = player;
@@ -170,8 +171,20 @@ public class CardboardTests : System.IDisposable
             Assert.Null(calm.MeetsStandardPlayerCollisionConditions(body));
             calm.transform.position = new Vector3(0f, 0f, 2f);
             Assert.Same(player, calm.MeetsStandardPlayerCollisionConditions(body));
+
+            // In the ship, an eyeless dog's touch is kept out by the closed hangar doors and kills with them open.
+            Transform button = GameObject.Find("HangarDoorButton").transform;
+            Play.StandAt(player, button.position + new Vector3(-1f, -1.2f, 0f));
+            player.gameplayCamera.transform.LookAt(button.position);
+            Play.Press(Key.E);
+            dog = Enemy<MouthDogAI>(0.3f);
+            Play.Seconds(0.3f);
+            Assert.False(player.isPlayerDead);
+            Play.Press(Key.E);
+            Play.Seconds(0.3f);
+            Assert.True(player.isPlayerDead);
         }
-        finally { foreach (EnemyAI enemy in all) Object.Destroy(enemy.gameObject); }
+        finally { foreach (EnemyAI enemy in all.Append(dog)) if (enemy != null) Object.Destroy(enemy.gameObject); }
     }
 
     private int Pieces => Object.FindObjectsOfType<Transform>().Count(t => t.name == "CardboardBreakPiece");
@@ -250,7 +263,6 @@ public class CardboardTests : System.IDisposable
         // Leaving ends the lobby; hosting the next one on the same save, the round's load puts the box in the ship.
         Assert.False(GJCardboard.OwnsDedicatedBox(player.actualClientId));
         NetworkManager.Singleton.StartHost();
-        StartOfRound.Instance.LoadShipGrabbableItems();
         Play.Seconds(0.1f);
         GrabbableObject loaded = Object.FindObjectsOfType<GrabbableObject>().Single(GJCardboard.IsCardboard);
         Assert.True(StartOfRound.Instance.shipInnerRoomBounds.bounds.Contains(loaded.transform.position));

@@ -160,7 +160,6 @@ public class MerchantTests
             GameNetworkManager.Instance.Disconnect();
             Play.Seconds(0.1f);
             NetworkManager.Singleton.StartHost();
-            StartOfRound.Instance.LoadShipGrabbableItems();
             cage = Object.FindObjectsOfType<CapturedCageController>().Single().GetComponent<GrabbableObject>();
             Play.PickUp(player, cage.gameObject);
             OpenTrade();
@@ -261,12 +260,16 @@ public class MerchantTests
             Shovel saved = Buy(0);
             CloseTrade();
             Store.StateOf(saved.NetworkObjectId).Spd = 2;
-            saved.isInShipRoom = true;
-            GameNetworkManager.Instance.SaveItemsInShip();
+            Play.StandAt(player, StartOfRound.Instance.elevatorTransform.position);
+            Play.PickUp(player, saved.gameObject);
+            Play.Press(Key.G);
+            Play.Seconds(0.3f);
             Vector3 spot = saved.transform.position;
-            Object.Destroy(saved.gameObject);
-            Shovel loaded = Play.Spawn(Play.GameItem("Shovel").spawnPrefab, spot).GetComponent<Shovel>();
-            StartOfRound.Instance.LoadShipGrabbableItems();
+            GameNetworkManager.Instance.Disconnect();
+            Play.Seconds(0.1f);
+            NetworkManager.Singleton.StartHost();
+            Shovel loaded = Object.FindObjectsOfType<Shovel>().Single();
+            Assert.Equal(spot, loaded.transform.position);
             Assert.Equal((0, 2), (Store.StateOf(loaded.NetworkObjectId).Color, Store.StateOf(loaded.NetworkObjectId).Spd));
         });
     }

@@ -482,6 +482,10 @@ public class ScooterTests : System.IDisposable
             ScooterItem scooter = Spawn(new Vector3(0f, 0f, 2.5f));
             Ride(scooter);
             Play.Seconds(0.3f);
+            Play.Click();
+            Play.Seconds(0.5f);
+            Assert.True(tool.isHeld);
+            Assert.False(AlnoFen.GJCardboard.IsLocalConcealing(player));
             Play.Press(Key.E);
             Remove(scooter);
             Play.Click();

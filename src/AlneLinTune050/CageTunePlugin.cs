@@ -51,7 +51,7 @@ namespace AlneLinTune050
         static class SessionReset
         {
             static MethodBase TargetMethod() => AccessTools.Method("AlneLin.VanillaCageAppearance:ResetSession");
-            static void Postfix() { CaptureProbability.Reset(); DisableCapturedEnemyAttacks.Reset(); }
+            static void Postfix() { CaptureProbability.Reset(); DisableCapturedEnemyAttacks.Reset(); NutcrackerLootIssued.Clear(); }
         }
     }
 }

@@ -47,6 +47,7 @@ namespace SolteDorTune058
             TryPatch(typeof(CanUseItemOnScooter));
             TryPatch(typeof(LeftRightItemUseOnScooter));
             TryPatch(typeof(PrimaryItemUseOnScooter));
+            TryPatch(typeof(ActivateItemOnScooter));
             TryPatch(typeof(DirectWoodPlankInput));
             TryPatch(typeof(DirectCardboardInput));
             TryApplyPrices(); TryApplyKoreanNames();
@@ -210,6 +211,14 @@ namespace SolteDorTune058
             /// Skips the use action for the rider's held item. All other items run normally.
             /// </summary>
             static bool Prefix(GrabbableObject __instance) { return !ItemTune058Plugin.IsLocalHeldItem(__instance); }
+        }
+        // The rider's click reaches no item action, the selected box's included (its click would drop the held items).
+        [HarmonyPatch]
+        static class ActivateItemOnScooter
+        {
+            static MethodBase TargetMethod() { return AccessTools.Method(typeof(GameNetcodeStuff.PlayerControllerB), "ActivateItem_performed"); }
+            [HarmonyPriority(Priority.First)]
+            static bool Prefix(GameNetcodeStuff.PlayerControllerB __instance) { return !(__instance == ItemTune058Plugin.LocalRider && ItemTune058Plugin.Mounted); }
         }
         [HarmonyPatch]
         static class LeftRightItemUseOnScooter

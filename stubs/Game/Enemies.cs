@@ -132,23 +132,23 @@ public class NutcrackerEnemyAI : EnemyAI
     public GameObject gunPrefab;
     public GameObject shotgunShellPrefab;
 
-    /// <summary>The server spawns the nutcracker's shotgun in its hand.</summary>
+    /// <summary>The server spawns the nutcracker's shotgun in its hand: a loose item that follows the gun point (its parent object).</summary>
     private void Start()
     {
         if (!IsServer || gunPrefab == null || gun != null) return;
-        GameObject held = Instantiate(gunPrefab, gunPoint.position, gunPoint.rotation, gunPoint);
+        GameObject held = Instantiate(gunPrefab, gunPoint.position, gunPoint.rotation);
         held.GetComponent<NetworkObject>().Spawn();
         gun = held.GetComponent<ShotgunItem>();
-        gun.heldByEnemy = this;
+        (gun.heldByEnemy, gun.parentObject) = (this, gunPoint);
     }
 
-    /// <summary>Lets go of the held shotgun at the position, as a loose item.</summary>
+    /// <summary>Lets go of the held shotgun at the position: it falls to the floor below, as an item let go.</summary>
     public void DropGunClientRpc(Vector3 gunPosition)
     {
         if (gun == null) return;
-        gun.transform.SetParent(null, true);
+        (gun.heldByEnemy, gun.parentObject) = (null, null);
         gun.transform.position = gunPosition;
-        gun.heldByEnemy = null;
+        gun.FallTo(gun.FloorBelow(gunPosition) ?? gunPosition);
         gun = null;
     }
 }
@@ -201,12 +201,18 @@ public class ClaySurgeonAI : EnemyAI { }
 public class ForestGiantAI : EnemyAI { }
 public class SpringManAI : EnemyAI { }
 public class JesterAI : EnemyAI { }
-/// <summary>The eyeless dog hunts by ear: a noise it hears sends it there.</summary>
+/// <summary>The eyeless dog hunts by ear: a noise it hears sends it there. Its touch kills a player.</summary>
 public class MouthDogAI : EnemyAI
 {
     public override void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0)
     {
         if (!isEnemyDead && agent != null && agent.isOnNavMesh) agent.SetDestination(noisePosition);
+    }
+
+    public override void OnCollideWithPlayer(Collider other)
+    {
+        PlayerControllerB player = MeetsStandardPlayerCollisionConditions(other);
+        if (player != null) player.KillPlayer(Vector3.zero);
     }
 }
 

@@ -1,6 +1,6 @@
 // Stand-in for the game: one scene helper that builds a minimal level for the start and the tests
 // (host network manager, StartOfRound with the game's four player slots, the local player's first, each
-// with its rigged model, ship room with its charger, terminal with its buy verb and store page, HUD, round
+// with its rigged model, ship room with its charger and door button, terminal with its buy verb and store page, HUD, round
 // manager, the game's items and enemy types, a floor, the facility's entrance (E on it takes the player in and out),
 // its doors and a ladder), the company level on landing
 // there, and the round's landing and end (stand-in-only steps). The level's network objects are placed in
@@ -65,6 +65,7 @@ public static class GameScene
 
         BuildTerminal(ship.transform);
         BuildCharger(ship.transform);
+        BuildDoorButton(ship.transform);
         BuildDoors();
         BuildLadder();
         BuildEntrance();
@@ -167,6 +168,16 @@ public static class GameScene
         NetworkObject net = go.AddComponent<NetworkObject>();
         net.IsSceneObject = true;
         net.Spawn();
+    }
+
+    /// <summary>The ship's door button: E on it closes the hangar doors, or opens them when they are closed.</summary>
+    private static void BuildDoorButton(Transform ship)
+    {
+        GameObject go = new GameObject("HangarDoorButton");
+        go.transform.SetParent(ship, false);
+        go.transform.localPosition = new Vector3(4.6f, 1.2f, -2f);
+        go.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.3f, 0.3f);
+        go.AddComponent<InteractTrigger>().onInteract.AddListener(_ => StartOfRound.Instance.hangarDoorsClosed = !StartOfRound.Instance.hangarDoorsClosed);
     }
 
     /// <summary>

@@ -129,6 +129,23 @@ public class GrabbableObject : NetworkBehaviour
         transform.localPosition = Vector3.Lerp(startFallingPosition, targetFloorPosition, fallTime);
     }
 
+    /// <summary>Stand-in only: the item falls from where it is to the point, as let-go items fall (Update).</summary>
+    public void FallTo(Vector3 point)
+    {
+        startFallingPosition = transform.localPosition;
+        targetFloorPosition = transform.parent != null ? transform.parent.InverseTransformPoint(point) : point;
+        fallTime = 0f;
+        reachedFloorTarget = hasHitGround = false;
+    }
+
+    /// <summary>Stand-in only: the first floor straight below the point, the item's own colliders aside; null where there is none.</summary>
+    public Vector3? FloorBelow(Vector3 from)
+    {
+        foreach (RaycastHit hit in System.Linq.Enumerable.OrderBy(Physics.RaycastAll(from, Vector3.down, 30f, ~0, QueryTriggerInteraction.Ignore), h => h.distance))
+            if (!hit.transform.IsChildOf(transform)) return hit.point;
+        return null;
+    }
+
     /// <summary>A new item lies where it appears.</summary>
     public virtual void Start()
     {
@@ -145,9 +162,11 @@ public class GrabbableObject : NetworkBehaviour
 
     public virtual void LateUpdate()
     {
-        // A held item rides in front of its holder at hand height.
+        // A held item rides in front of its holder at hand height; one an enemy holds follows its parent object (the nutcracker's gun point).
         if (isHeld && playerHeldBy != null)
             transform.position = playerHeldBy.transform.position + playerHeldBy.transform.forward * 0.45f + Vector3.up * 1.1f;
+        else if (parentObject != null)
+            transform.SetPositionAndRotation(parentObject.position, parentObject.rotation);
     }
 }
 

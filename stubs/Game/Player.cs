@@ -222,21 +222,10 @@ namespace GameNetcodeStuff
             isHoldingObject = false;
         }
 
+        /// <summary>The let-go item falls to the floor below the spot half a metre ahead of the player, or to his feet where there is none.</summary>
         private void DropToFloor(GrabbableObject item)
         {
-            Vector3 from = transform.position + transform.forward * 0.5f + Vector3.up, floor = transform.position;
-            foreach (RaycastHit hit in System.Linq.Enumerable.OrderBy(Physics.RaycastAll(from, Vector3.down, 30f, ~0, QueryTriggerInteraction.Ignore), h => h.distance))
-                if (!hit.transform.IsChildOf(item.transform)) { floor = hit.point; break; }
-            FallTo(item, floor);
-        }
-
-        /// <summary>The let-go item falls from where it is to the point, as the game's items fall (GrabbableObject.Update).</summary>
-        private static void FallTo(GrabbableObject item, Vector3 point)
-        {
-            item.startFallingPosition = item.transform.localPosition;
-            item.targetFloorPosition = item.transform.parent != null ? item.transform.parent.InverseTransformPoint(point) : point;
-            item.fallTime = 0f;
-            item.reachedFloorTarget = item.hasHitGround = false;
+            item.FallTo(item.FloorBelow(transform.position + transform.forward * 0.5f + Vector3.up) ?? transform.position);
         }
 
         /// <summary>Makes the slot current: its item is held, the one before goes to the pocket.</summary>
@@ -282,7 +271,7 @@ namespace GameNetcodeStuff
             item.DiscardItem();
             item.EnablePhysics(true);
             SetItemInShipRoom(item);
-            if (placeObject) FallTo(item, placePosition);
+            if (placeObject) item.FallTo(placePosition);
             else DropToFloor(item);
         }
 

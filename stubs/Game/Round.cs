@@ -29,6 +29,7 @@ public class StartOfRound : NetworkBehaviour
         Instance = this;
         NetworkManager.Singleton.OnClientConnectedCallback += OnClientConnect;
         NetworkManager.Singleton.OnClientDisconnectCallback += OnClientDisconnect;
+        NetworkManager.Singleton.OnServerStarted += LoadShipGrabbableItems;
     }
 
     private void LateUpdate() { }
@@ -57,7 +58,7 @@ public class StartOfRound : NetworkBehaviour
         slot.NetworkObject.RemoveOwnership();
     }
 
-    /// <summary>The round starts: the host loads the ship's saved items.</summary>
+    /// <summary>The round starts, on the level's first frame and each time the host starts again: the host loads the ship's saved items.</summary>
     private void Start() { if (IsServer) LoadShipGrabbableItems(); }
 
     /// <summary>Spawns the saved ship items: each one's prefab at its saved position, lying in the ship as its child; scrap takes its saved value.</summary>

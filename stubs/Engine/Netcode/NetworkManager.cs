@@ -45,6 +45,9 @@ namespace Unity.Netcode
         /// <summary>On the server: a client disconnected (its id), raised before its objects are dropped.</summary>
         public event Action<ulong> OnClientDisconnectCallback;
 
+        /// <summary>The server started: raised at the end of StartHost.</summary>
+        public event Action OnServerStarted;
+
         /// <summary>Named messages; null until started and after Shutdown.</summary>
         public CustomMessagingManager CustomMessagingManager { get; private set; }
 
@@ -63,7 +66,7 @@ namespace Unity.Netcode
         }
 
         /// <summary>Starts as host: server and client, local client id 0; the in-scene placed objects are
-        /// spawned. Returns false if already running.</summary>
+        /// spawned, then OnServerStarted is raised. Returns false if already running.</summary>
         public bool StartHost()
         {
             if (IsListening)
@@ -84,6 +87,7 @@ namespace Unity.Netcode
             IsConnectedClient = true;
             foreach (NetworkObject obj in FindObjectsOfType<NetworkObject>())
                 if (obj.IsSceneObject == true) obj.Spawn();
+            OnServerStarted?.Invoke();
             return true;
         }
 
