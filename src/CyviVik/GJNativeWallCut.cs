@@ -381,7 +381,7 @@ namespace CyviVik
                 _changedMeshCollider.sharedMesh = null;
                 _changedMeshCollider.sharedMesh = _originalCollision;
             }
-            if (_generatedCollider != null) UnityEngine.Object.Destroy(_generatedCollider);
+            if (_generatedCollider != null) { _generatedCollider.enabled = false; UnityEngine.Object.Destroy(_generatedCollider); }
             if (_changedBoxCollider != null) _changedBoxCollider.enabled = _previousBoxEnabled;
             _changedFilter = null; _originalVisual = null; _changedMeshCollider = null; _originalCollision = null;
             _changedBoxCollider = null; _generatedCollider = null;
