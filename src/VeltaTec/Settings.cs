@@ -182,7 +182,13 @@ namespace VeltaTec
             if (Time.unscaledTime < _retryAt[k] || _tries[k] >= 3) return null;
             _retryAt[k] = Time.unscaledTime + 20f;
             _tries[k]++;
-            return _found[k] = LookupItem(k);
+            _found[k] = LookupItem(k);
+            if (_found[k] != null && Active.On[k])
+            {
+                try { SetPrice(_found[k], Active.Price[k]); }
+                catch (Exception e) { MerchantPlugin.LogOnce("price" + k, e); }
+            }
+            return _found[k];
         }
 
         private static Item LookupItem(int k)
