@@ -371,6 +371,7 @@ internal class ShovelFx : MonoBehaviour
                 smr.sharedMaterial = _shellMats[i];
                 smr.shadowCastingMode = ShadowCastingMode.Off;
                 smr.receiveShadows = false;
+                smr.enabled = _visible;
                 _shellGos.Add(go);
                 _shellRs.Add(smr);
             }
