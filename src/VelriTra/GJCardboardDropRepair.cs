@@ -691,7 +691,7 @@ namespace VelriTra
             GrabbableObject item = FindItem(id);
             if (owner == null || !Candidate(item)) return;
             // The target must lie within 8 units of the owner (64 is 8 squared).
-            if ((owner.transform.position - target).sqrMagnitude > 8.0f * 8.0f) return;
+            if ((owner.transform.position - target).sqrMagnitude > MaxDistance * MaxDistance) return;
             if (!HasOrRecentlyHeld(owner, item)) { ScooterPlugin.Log.LogWarning("[BOX SYNC 036] REJECT NGO=" + id + ": server has no recent holder proof for " + clientId + ", heldBy=" + (item.playerHeldBy == null ? "null" : item.playerHeldBy.actualClientId.ToString()) + ", heldFlag=" + item.heldByPlayerOnServer + ", owner=" + item.NetworkObject.OwnerClientId); return; }
             if (!ApplyRelease(item, owner, target)) return;
             // Stamped only after a successful release, so a rejected id can still be retried.
@@ -794,19 +794,19 @@ namespace VelriTra
 
                     if (box.transform.childCount > 0)
                     {
-                        Transform box3 = box.transform.GetChild(0);
-                        float low3, high3;
-                        if (MeshWorldY(box3, out low3, out high3))
+                        Transform shell = box.transform.GetChild(0);
+                        float shellLow, shellHigh;
+                        if (MeshWorldY(shell, out shellLow, out shellHigh))
                         {
                             // Worked example: a 0.5 shell gives 0.18 / 0.5 = 0.36, clamped to
                             // 0.17, so the stretch is 1.17. Heights below 0.35 count as 0.35.
-                            float height = Mathf.Max(0.35f, high3 - low3);
+                            float height = Mathf.Max(0.35f, shellHigh - shellLow);
                             float stretch = 1f + Mathf.Clamp(0.18f / height, 0.06f, 0.17f);
-                            Vector3 localScale = box3.localScale;
-                            box3.localScale = new Vector3(localScale.x, localScale.y * stretch, localScale.z);
+                            Vector3 localScale = shell.localScale;
+                            shell.localScale = new Vector3(localScale.x, localScale.y * stretch, localScale.z);
                             // After the stretch the shell is moved back so its top stays where it
                             // was.
-                            float after3, afterHigh3; if (MeshWorldY(box3, out after3, out afterHigh3)) box3.position += Vector3.up * (high3 - afterHigh3);
+                            float shellLowAfter, shellHighAfter; if (MeshWorldY(shell, out shellLowAfter, out shellHighAfter)) shell.position += Vector3.up * (shellHigh - shellHighAfter);
                         }
                     }
                     float low, high;
