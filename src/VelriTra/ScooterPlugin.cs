@@ -328,15 +328,15 @@ namespace VelriTra
             var scan = new GameObject("ScanNode");
             scan.transform.SetParent(Prefab.transform, false);
             scan.transform.localPosition = new Vector3(0f, 0.6f, 0f) * Scale;
-            int si = LayerMask.NameToLayer("ScanNode");
-            if (si >= 0) scan.layer = si;
-            var sb = scan.AddComponent<BoxCollider>();
-            sb.isTrigger = true;
-            sb.size = new Vector3(0.65f, 1.2f, 1.45f) * Scale;
-            var sp = scan.AddComponent<ScanNodeProperties>();
-            sp.headerText = Localized("전동킥보드", "Electric Scooter");
-            sp.subText = Localized("GJItems · 100크레딧", "GJItems · 100 credits");
-            sp.nodeType = 2; sp.minRange = 1; sp.maxRange = 13; sp.creatureScanID = -1;
+            int scanLayer = LayerMask.NameToLayer("ScanNode");
+            if (scanLayer >= 0) scan.layer = scanLayer;
+            var scanCollider = scan.AddComponent<BoxCollider>();
+            scanCollider.isTrigger = true;
+            scanCollider.size = new Vector3(0.65f, 1.2f, 1.45f) * Scale;
+            var scanNode = scan.AddComponent<ScanNodeProperties>();
+            scanNode.headerText = Localized("전동킥보드", "Electric Scooter");
+            scanNode.subText = Localized("GJItems · 100크레딧", "GJItems · 100 credits");
+            scanNode.nodeType = 2; scanNode.minRange = 1; scanNode.maxRange = 13; scanNode.creatureScanID = -1;
             Definition = ScriptableObject.CreateInstance<Item>();
             Definition.name = "GJ_BlueElectricScooter_Item";
             Definition.itemName = Localized("전동킥보드", "Scooter");
@@ -1118,8 +1118,8 @@ namespace VelriTra
                 if (s != null && s.IsSpawned && s.Variant <= 1) SendVariant(s.NetworkObjectId, s.Variant, sender);
             foreach (var pair in DeployedPositions)
             {
-                bool inShip, found; inShip = ParkedInShip.TryGetValue(pair.Key, out found) && found;
-                float yaw, yawFound; yaw = DeployedYaw.TryGetValue(pair.Key, out yawFound) ? yawFound : 0f;
+                bool inShip, storedInShip; inShip = ParkedInShip.TryGetValue(pair.Key, out storedInShip) && storedInShip;
+                float yaw, storedYaw; yaw = DeployedYaw.TryGetValue(pair.Key, out storedYaw) ? storedYaw : 0f;
                 SendDeploy(pair.Key, pair.Value, inShip, yaw, sender);
             }
         }
@@ -1157,7 +1157,7 @@ namespace VelriTra
                 Vector3 target; ulong rider;
                 if (DeployedPositions.TryGetValue(scooter.NetworkObjectId, out target))
                 {
-                    bool inShip, found; inShip = ParkedInShip.TryGetValue(scooter.NetworkObjectId, out found) && found; float yaw, yf; yaw = DeployedYaw.TryGetValue(scooter.NetworkObjectId, out yf) ? yf : scooter.transform.eulerAngles.y;
+                    bool inShip, storedInShip; inShip = ParkedInShip.TryGetValue(scooter.NetworkObjectId, out storedInShip) && storedInShip; float yaw, storedYaw; yaw = DeployedYaw.TryGetValue(scooter.NetworkObjectId, out storedYaw) ? storedYaw : scooter.transform.eulerAngles.y;
                     if (inShip) scooter.SetParkedInShipLocal(target, yaw);
                     else scooter.SetParked(target, false, yaw);
                 }
