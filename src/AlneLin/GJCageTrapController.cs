@@ -205,8 +205,8 @@ namespace AlneLin
 				HashSet<EnemyAI> contacts = new HashSet<EnemyAI>();
 				// The box is centred 0.65 m up with 0.72 m half-height, so it spans local y from
 				// -0.07 to 1.37.
-				Collider[] cagePieces = Physics.OverlapBox(transform.position + Vector3.up * 0.65f, new Vector3(0.79f, 0.72f, 0.79f), transform.rotation, ~0, QueryTriggerInteraction.Collide);
-				foreach (Collider c in cagePieces)
+				Collider[] overlapping = Physics.OverlapBox(transform.position + Vector3.up * 0.65f, new Vector3(0.79f, 0.72f, 0.79f), transform.rotation, ~0, QueryTriggerInteraction.Collide);
+				foreach (Collider c in overlapping)
 				{
 					if (!c || c.isTrigger || !c.enabled) continue;
 					Vector3 cs = c.bounds.size;
@@ -285,14 +285,14 @@ namespace AlneLin
 			// A capture completes 8 s after it began, after the shrink-into-orb animation has
 			// finished at about 7.8 s.
 			if (Phase == 2 && Time.time - startTime > 8f) GJCageTrap.FinishCapture(this, enemyTarget, Species);
-			else if (Phase == 3 && (Time.time - startTime + 1.15f) >= 6.15f)
+			else if (Phase == 3 && (Time.time - startTime + GJCageTrap.CageCloseSeconds) >= GJCageTrap.StrongEnemyBreakAt)
 			{
 				ReleaseTarget();
 				Phase = 4;
 				startTime = Time.time;
 				// The shatter runs 1.1 s before despawn, the same time at which shard motion
 				// stops.
-				endTime = Time.time + 1.1f;
+				endTime = Time.time + GJCageTrap.ShardLifeSeconds;
 				GJCageTrap.BroadcastState(this, Phase, Species, EnemyId);
 				GJCageTrap.Owner.CageLogger.LogInfo("[ELNEVEX CAGE ESCAPE] Five-second struggle completed; enemy released and cage shattered.");
 			}
@@ -311,7 +311,7 @@ namespace AlneLin
 			ReleaseTarget();
 			Phase = 4;
 			startTime = Time.time;
-			endTime = Time.time + 1.1f;
+			endTime = Time.time + GJCageTrap.ShardLifeSeconds;
 			GJCageTrap.BroadcastState(this, Phase, Species, EnemyId);
 		}
 
@@ -399,7 +399,7 @@ namespace AlneLin
 					shard.gameObject.SetActive(true);
 					// e stops at 1.1, so shards freeze at their last pose. Their height is then
 					// 1.15 + 1.815 - 3.025 ≈ -0.06.
-					float e = Mathf.Min(t, 1.1f);
+					float e = Mathf.Min(t, GJCageTrap.ShardLifeSeconds);
 					// Spreads the 8 shards evenly around the circle, rotated by 0.18 of a step.
 					float angle = (i + 0.18f) * Mathf.PI * 2.0f / shards.Length;
 					shard.localPosition = new Vector3(Mathf.Cos(angle) * (0.45f + e * 2.2f), 1.15f + e * 1.65f - 2.5f * e * e, Mathf.Sin(angle) * (0.45f + e * 2.2f));
@@ -431,8 +431,8 @@ namespace AlneLin
 						avatar = VanillaCageAppearance.InstantiateLook(Species, visuals, 2f, 1.05f, null);
 					}
 					// The shrink starts at 1.15 s, once the roof is down.
-					float spiritFade = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((t - 1.15f) / 0.95f));
-					float orbFade = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((t - 1.15f) / 0.72f));
+					float spiritFade = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((t - GJCageTrap.CageCloseSeconds) / 0.95f));
+					float orbFade = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((t - GJCageTrap.CageCloseSeconds) / 0.72f));
 					orb.gameObject.SetActive(orbFade > 0.001f);
 					orb.localScale = Vector3.one * (1.85f * Mathf.Max(0.05f, orbFade));
 					orb.localPosition = new Vector3(0f, 0.95f, 0f);
@@ -444,7 +444,7 @@ namespace AlneLin
 						float e3 = ImpactEnvelope(t, GJCageTrap.StrongImpactTimes[2]);
 						float impact = e1 + e2 + e3;
 						float squeeze = Mathf.Lerp(1f, 0.24f, spiritFade);
-						float active = spiritFade * Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((t - 1.15f) / 1.25f));
+						float active = spiritFade * Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((t - GJCageTrap.CageCloseSeconds) / 1.25f));
 						avatar.transform.localScale = Vector3.one * squeeze;
 						avatar.transform.localPosition = new Vector3(Mathf.Sin(t * 17.5f) * 0.12f * active + 0.20f * (e2 - e3) * active, Mathf.Lerp(1.15f, 0.95f, spiritFade) + 0.06f * Mathf.Abs(Mathf.Sin(t * 18.2f)) * active, Mathf.Cos(t * 15.9f) * 0.12f * active + 0.20f * e1 * active);
 						avatar.transform.localRotation = Quaternion.Euler(Mathf.Sin(t * 19f) * 13f * active, Mathf.Sin(t * 11f) * 17f * active, Mathf.Cos(t * 23f) * 14f * active);
