@@ -282,7 +282,7 @@ internal static class GJCageTrap {
         if(!nm.SpawnManager.SpawnedObjects.TryGetValue(id,out NetworkObject no)||no==null)return false;
         GJCageTrapController cage=no.GetComponent<GJCageTrapController>(); if(cage==null||cage.Phase!=1)return false;
         // The retriever must be alive, controlled, empty-handed and within 2.85 m of the cage.
-        PlayerControllerB great=System.Linq.Enumerable.FirstOrDefault(StartOfRound.Instance.allPlayerScripts,p=>p!=null&&p.actualClientId==sender&&p.isPlayerControlled&&!p.isPlayerDead); if(great==null||great.currentlyHeldObjectServer!=null||Vector3.Distance(great.transform.position,cage.transform.position)>2.85f)return false;
+        PlayerControllerB player=System.Linq.Enumerable.FirstOrDefault(StartOfRound.Instance.allPlayerScripts,p=>p!=null&&p.actualClientId==sender&&p.isPlayerControlled&&!p.isPlayerDead); if(player==null||player.currentlyHeldObjectServer!=null||Vector3.Distance(player.transform.position,cage.transform.position)>2.85f)return false;
         // Phase 0 with kind -1 and enemy 0 is the folded, empty state that ServerPlace requires.
         Vector3 pos=cage.transform.position; float yaw=cage.transform.eulerAngles.y; cage.Apply(0,-1,0,pos,yaw); Broadcast(id,0,-1,0,pos,yaw);
         Owner.CageLogger.LogInfo("[GJ CAGE] Recovered: fold complete, original item can be picked up again.");
