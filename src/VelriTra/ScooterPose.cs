@@ -141,24 +141,24 @@ public sealed class ScooterPose : MonoBehaviour
     {
         if (grip == null || blend <= .001f) return;
         {
-            if (_firstPerson.TryGetValue("arm." + side + "_upper", out var u) && _firstPerson.TryGetValue("arm." + side + "_lower", out var lo) && _firstPerson.TryGetValue("hand." + side, out var h) && u != null && lo != null && h != null)
+            if (_firstPerson.TryGetValue("arm." + side + "_upper", out var upper) && _firstPerson.TryGetValue("arm." + side + "_lower", out var lower) && _firstPerson.TryGetValue("hand." + side, out var hand) && upper != null && lower != null && hand != null)
             {
                 // The upper arm's first-seen local position is reapplied each frame because the
                 // correction below moves it.
-                if (!_firstPersonArmOffsets.ContainsKey(u)) _firstPersonArmOffsets[u] = u.localPosition;
-                u.localPosition = _firstPersonArmOffsets[u];
+                if (!_firstPersonArmOffsets.ContainsKey(upper)) _firstPersonArmOffsets[upper] = upper.localPosition;
+                upper.localPosition = _firstPersonArmOffsets[upper];
                 GripArm(_firstPerson, side, grip, _player.transform, blend);
                 // Only at full blend: up to four bend passes, then the upper arm is shifted by any
                 // gap left. .000064 is 0.008², so the tolerance is 8 mm.
                 if (blend >= .99f)
                 {
-                    for (var i = 0; i < 4 && (h.position - grip.position).sqrMagnitude >= .000064f; i++)
+                    for (var i = 0; i < 4 && (hand.position - grip.position).sqrMagnitude >= .000064f; i++)
                     {
-                        BendToward(lo, h, grip.position, 1f, 34f);
-                        BendToward(u, h, grip.position, 1f, 34f);
+                        BendToward(lower, hand, grip.position, 1f, 34f);
+                        BendToward(upper, hand, grip.position, 1f, 34f);
                     }
-                    var correction = grip.position - h.position;
-                    if (correction.sqrMagnitude > .000064f) u.position += correction;
+                    var correction = grip.position - hand.position;
+                    if (correction.sqrMagnitude > .000064f) upper.position += correction;
                 }
             }
         }
@@ -343,17 +343,17 @@ public sealed class ScooterPose : MonoBehaviour
         switch (_transition)
         {
             case RideTransition.Mount:
-                float progress = Mathf.Clamp01(_transitionTime / MountSeconds); // 030: mount 0.82s
+                float progress = Mathf.Clamp01(_transitionTime / MountSeconds);
                 stanceBlend = Mathf.SmoothStep(0f, 1f, progress);
                 // Arms start at 30% of the mount; the step peaks at 30% (about 0.25 s) and ends by
                 // 60%.
                 armBlend = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((progress - .30f) / .70f));
-                step = Mathf.Sin(Mathf.PI * Mathf.Clamp01(progress / .60f)); // 030: later step
+                step = Mathf.Sin(Mathf.PI * Mathf.Clamp01(progress / .60f));
                 if (progress >= 1f) _transition = RideTransition.Mounted;
                 break;
             case RideTransition.Dismount:
                 restoring = true;
-                float leaving = Mathf.Clamp01(_transitionTime / DismountSeconds); // 030: dismount 0.62s
+                float leaving = Mathf.Clamp01(_transitionTime / DismountSeconds);
                 stanceBlend = 1f - Mathf.SmoothStep(0f, 1f, leaving);
                 // Arms are fully lowered at 65% of the dismount (about 0.40 s), ahead of the body.
                 // The step runs from 15% to the end and peaks near 57%.
@@ -371,7 +371,7 @@ public sealed class ScooterPose : MonoBehaviour
         ApplyStance(_body, stanceBlend, armBlend, false);
         ApplyStance(_firstPerson, stanceBlend, armBlend, true);
         TransitionFootStep(_body, step, restoring);
-        // 030: no feet/head IK after the riding stance is gone.
+        // no feet/head IK after the riding stance is gone.
         if (riding)
         {
             FollowHeadLook(stanceBlend);
@@ -380,7 +380,7 @@ public sealed class ScooterPose : MonoBehaviour
         // GetComponent first, so an existing ScooterVisorStabilizer is reused.
         if (riding && _player == ScooterPlugin.LocalRider && _visorStabilizer == null)
         {
-            // 034: the shared stabilizer lives on the player; reuse it rather than adding a duplicate.
+            // the shared stabilizer lives on the player; reuse it rather than adding a duplicate.
             _visorStabilizer = GetComponent<ScooterVisorStabilizer>();
             if (_visorStabilizer == null) _visorStabilizer = gameObject.AddComponent<ScooterVisorStabilizer>();
         }
