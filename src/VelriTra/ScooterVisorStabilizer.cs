@@ -37,7 +37,7 @@ public sealed class ScooterVisorStabilizer : MonoBehaviour
             _originalScale = visor.localScale; _originalLocalPosition = visor.localPosition; _originalLocalRotation = visor.localRotation;
             _captured = true; ScooterPlugin.Log.LogInfo("[SCOOTER VISOR 036] Camera-relative helmet mask stabilized.");
         }
-        // 036: localVisor is a camera child; restore the captured relative pose after camera-mount animation.
+        // localVisor is a camera child; restore the captured relative pose after camera-mount animation.
         _visor.position = _camera.TransformPoint(_relativePosition);
         _visor.rotation = _camera.rotation * _relativeRotation;
         _visor.localScale = _originalScale;
