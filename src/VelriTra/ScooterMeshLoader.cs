@@ -104,8 +104,7 @@ namespace VelriTra
         public static void ApplyVariant(Transform model, byte variant)
         {
             if (model == null) return;
-            MeshRenderer[] renderers = model.GetComponentsInChildren<MeshRenderer>(true);
-            foreach (MeshRenderer renderer in renderers)
+            foreach (MeshRenderer renderer in model.GetComponentsInChildren<MeshRenderer>(true))
             {
                 Material material = renderer.sharedMaterial;
                 if (material == null) continue;
