@@ -117,8 +117,8 @@ internal static class GJCardboardThirdPerson {
     private static int selected, selectedJoint; private static bool rotationMode;
 
     private static void Log(string message) {
-        var owner = GJDogDollPlugin.Instance;
-        if (owner != null) owner.DogLogger.LogInfo("[CARDBOARD 3P MIRROR] " + message);
+        var plugin = GJDogDollPlugin.Instance;
+        if (plugin != null) plugin.DogLogger.LogInfo("[CARDBOARD 3P MIRROR] " + message);
     }
 
     /// <summary>
@@ -594,18 +594,18 @@ internal static class GJCardboardThirdPerson {
         a.RealVisorRenderer=null;a.RealVisorMesh=null;a.VisorSourceMesh=source;a.VisorAttempted=false;a.CurrentVisorMaterials.Clear();
       }
       // One build attempt per source mesh.
-      if(a.VisorAttempted||source==null)return;a.VisorAttempted=true;GameObject owner=null;
+      if(a.VisorAttempted||source==null)return;a.VisorAttempted=true;GameObject visorObject=null;
       try{
         string reason;a.RealVisorMesh=GJCardboardVisor.Build(source,GJCardboard.ThirdPersonBoxScale,out reason);
         if(a.RealVisorMesh==null){Log("3P visor 0.5.83 unavailable: "+reason);return;}
-        owner=new GameObject("GJ_Original_LethalCompany_Visor_InsideHandle");
-        owner.transform.SetParent(a.MeshTransform,false);owner.layer=a.MeshTransform.gameObject.layer;
-        owner.AddComponent<MeshFilter>().sharedMesh=a.RealVisorMesh;
-        a.RealVisorRenderer=owner.AddComponent<MeshRenderer>();
+        visorObject=new GameObject("GJ_Original_LethalCompany_Visor_InsideHandle");
+        visorObject.transform.SetParent(a.MeshTransform,false);visorObject.layer=a.MeshTransform.gameObject.layer;
+        visorObject.AddComponent<MeshFilter>().sharedMesh=a.RealVisorMesh;
+        a.RealVisorRenderer=visorObject.AddComponent<MeshRenderer>();
         a.RealVisorRenderer.shadowCastingMode=ShadowCastingMode.Off;a.RealVisorRenderer.receiveShadows=false;a.RealVisorRenderer.enabled=false;
         Log("3P visor 0.5.83: "+reason+"; rim recessed behind inner wall");
       }catch(Exception e){
-        if(owner!=null)UnityEngine.Object.Destroy(owner);
+        if(visorObject!=null)UnityEngine.Object.Destroy(visorObject);
         if(a.RealVisorMesh!=null)UnityEngine.Object.Destroy(a.RealVisorMesh);
         a.RealVisorRenderer=null;a.RealVisorMesh=null;Log("3P visor 0.5.83 extraction failed: "+e.Message);
       }
@@ -773,10 +773,10 @@ internal static class GJCardboardThirdPerson {
       Vector3 hiddenElbow=body.right*(side*.25f)-body.up*.65f+body.forward*.15f;
       // The elbow hint is flattened onto the plane across the arm, so only its direction picks
       // which way the elbow bends.
-      Vector3 party=Vector3.ProjectOnPlane(Vector3.Lerp(carriedElbow,hiddenElbow,tuck),along);
-      if(party.sqrMagnitude<.001f)party=Vector3.ProjectOnPlane(body.forward,along);
+      Vector3 pole=Vector3.ProjectOnPlane(Vector3.Lerp(carriedElbow,hiddenElbow,tuck),along);
+      if(pole.sqrMagnitude<.001f)pole=Vector3.ProjectOnPlane(body.forward,along);
       // If both the hint and body forward lie along the arm, the arm is left as is.
-      if(party.sqrMagnitude<.001f)return;party.Normalize();Vector3 elbow=shoulder+along*x+party*y;if(side<0)a.ElbowLeft=elbow;else a.ElbowRight=elbow;
+      if(pole.sqrMagnitude<.001f)return;pole.Normalize();Vector3 elbow=shoulder+along*x+pole*y;if(side<0)a.ElbowLeft=elbow;else a.ElbowRight=elbow;
       // Original rotations are recorded before any change, so RestorePose can undo them.
       RememberRotation(a,up);RememberRotation(a,lo);
       // The upper bone turns first, because the lower bone's position depends on it.
@@ -792,26 +792,26 @@ internal static class GJCardboardThirdPerson {
       // up.
       if(a.LastPoseFrame==Time.frameCount)return; RestorePose(a); a.LastPoseFrame=Time.frameCount;
       SolveArm(a,a.Left,a.GripLeft,a.ElbowOffsetLeft,-1); SolveArm(a,a.Right,a.GripRight,a.ElbowOffsetRight,1);
-      float vis=Mathf.Clamp01(a.WearProgress);
+      float wear=Mathf.Clamp01(a.WearProgress);
       for(int h=0;h<2;h++)
       {
         var hand=h==0?a.Left.Hand:a.Right.Hand;
         if(hand==null)continue;
         RememberRotation(a,hand);
         // Wrists blend from the carry angle to the hidden angle by raw wear progress.
-        Vector3 wrist=WrapAngle(Vector3.Lerp(p.Wrist[h],p.HiddenWrist[h],vis));
+        Vector3 wrist=WrapAngle(Vector3.Lerp(p.Wrist[h],p.HiddenWrist[h],wear));
         hand.localRotation=hand.localRotation*Quaternion.Euler(wrist);
       }
       PoseFingers(a,p);
       // Carry locking applies only while the box is essentially off (wear at or below 0.025).
-      bool visible=a.WearProgress<=.025f,crouch=a.Player.isCrouching;
+      bool carrying=a.WearProgress<=.025f,crouch=a.Player.isCrouching;
       Transform[] carryBones={a.Left.Upper,a.Left.Lower,a.Left.Hand,a.Right.Upper,a.Right.Lower,a.Right.Hand};
       float stance=GJCardboardGrip.CrouchBlend(a.Player);
       // The stance counts as settled only when the crouch blend is within 0.005 of its end.
       bool settled=crouch?stance>=.995f:stance<=.005f;
       // Any unsettled frame, raised box or crouch change drops the lock and restarts the count.
-      if(!visible||!settled||(a.CarryLockReady&&a.CarryCrouch!=crouch)){a.CarryLockReady=false;a.CarryWarmup=0;}
-      if(visible&&settled){
+      if(!carrying||!settled||(a.CarryLockReady&&a.CarryCrouch!=crouch)){a.CarryLockReady=false;a.CarryWarmup=0;}
+      if(carrying&&settled){
         // After 5 settled frames the six arm rotations are captured. They are then reused each
         // frame, holding the grip steady while the stance does not change.
         if(a.CarryLockReady){for(int i=0;i<carryBones.Length;i++)if(carryBones[i]!=null)carryBones[i].localRotation=a.CarryLock[i];}
@@ -837,11 +837,11 @@ internal static class GJCardboardThirdPerson {
     /// hooks are removed.
     /// </summary>
     internal static void Tick(){ Load();SyncNetwork();var nm=NetworkManager.Singleton;if(nm==null||!nm.IsListening){ClearAll();return;} var sor=StartOfRound.Instance;if(sor==null||sor.allPlayerScripts==null){ClearAll();return;}
-      var active=new HashSet<ulong>(); foreach(var p in sor.allPlayerScripts){ if(p==null||!p.isPlayerControlled||p.isPlayerDead)continue; ulong id=p.actualClientId; bool unlocked=GJCardboard.IsThirdPersonDedicatedSelected(p); var held=p.currentlyHeldObjectServer;
+      var active=new HashSet<ulong>(); foreach(var p in sor.allPlayerScripts){ if(p==null||!p.isPlayerControlled||p.isPlayerDead)continue; ulong id=p.actualClientId; bool dedicatedSelected=GJCardboard.IsThirdPersonDedicatedSelected(p); var held=p.currentlyHeldObjectServer;
         // A player qualifies by choosing the dedicated third-person box, or by holding a cardboard
         // item in hand and not pocketed.
-        bool carried=!unlocked&&GJCardboard.IsCardboard(held)&&held.isHeld&&!held.isPocketed&&held.playerHeldBy==p;
-        if(!unlocked&&!carried)continue; active.Add(id); var a=GetAvatar(p); a.Active=true;a.Hidden=GJCardboard.IsThirdPersonHidden(p);a.WearProgress=GJCardboard.GetThirdPersonWearProgress(id); if(a.Root==null)CreateBox(a); var profile=GetProfile(id); BindAvatar(a);PlaceBox(a,profile);
+        bool carried=!dedicatedSelected&&GJCardboard.IsCardboard(held)&&held.isHeld&&!held.isPocketed&&held.playerHeldBy==p;
+        if(!dedicatedSelected&&!carried)continue; active.Add(id); var a=GetAvatar(p); a.Active=true;a.Hidden=GJCardboard.IsThirdPersonHidden(p);a.WearProgress=GJCardboard.GetThirdPersonWearProgress(id); if(a.Root==null)CreateBox(a); var profile=GetProfile(id); BindAvatar(a);PlaceBox(a,profile);
         // This is set here as well as per camera, so the body stays hidden even when no camera
         // callback runs.
         if(a.Skin!=null)a.Skin.forceRenderingOff=a.WearProgress>=.66f||a.OriginalBodyForceOff;
@@ -852,7 +852,7 @@ internal static class GJCardboardThirdPerson {
         UpdateRealVisor(a);
         // When the source renderer changes, the old one is shown again only if it no longer
         // belongs to an active dedicated box.
-        var src=unlocked?GJCardboard.GetThirdPersonSourceBoxRenderer(id):held!=null?held.transform.Find("Cardboard_Visual")?.GetComponent<Renderer>():null; if(a.SourceRenderer!=src){ if(a.SourceRenderer!=null && (!unlocked||!GJCardboard.IsCardboard(held)))a.SourceRenderer.forceRenderingOff=false; a.SourceRenderer=src; } }
+        var src=dedicatedSelected?GJCardboard.GetThirdPersonSourceBoxRenderer(id):held!=null?held.transform.Find("Cardboard_Visual")?.GetComponent<Renderer>():null; if(a.SourceRenderer!=src){ if(a.SourceRenderer!=null && (!dedicatedSelected||!GJCardboard.IsCardboard(held)))a.SourceRenderer.forceRenderingOff=false; a.SourceRenderer=src; } }
       // The array copy allows removal while iterating. Players who stopped qualifying have their
       // avatars destroyed.
       foreach(var kv in Avatars.ToArray()) if(!active.Contains(kv.Key)){ DestroyAvatar(kv.Value);Avatars.Remove(kv.Key); }
