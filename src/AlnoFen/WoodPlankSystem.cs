@@ -258,14 +258,14 @@ namespace AlnoFen
                 Vector3 n = axes[i];
                 if (Mathf.Abs(Vector3.Dot(n, Vector3.up)) > 0.32f) continue;
                 int a = (i + 1) % 3, b = (i + 2) % 3;
-                float w = Mathf.Max(size[a] * Mathf.Abs(Vector3.Dot(axes[a], Vector3.up)),
+                float vertical = Mathf.Max(size[a] * Mathf.Abs(Vector3.Dot(axes[a], Vector3.up)),
                                     size[b] * Mathf.Abs(Vector3.Dot(axes[b], Vector3.up)));
-                float h = Mathf.Max(size[a] * (1f - Mathf.Abs(Vector3.Dot(axes[a], Vector3.up))),
+                float horizontal = Mathf.Max(size[a] * (1f - Mathf.Abs(Vector3.Dot(axes[a], Vector3.up))),
                                     size[b] * (1f - Mathf.Abs(Vector3.Dot(axes[b], Vector3.up))));
                 float thin = size[i];
-                if (w < 1.05f || w > 3.75f || h < 0.48f || h > 4.2f || thin > 0.48f || thin > h * 0.38f) continue;
-                float score = w * h / Mathf.Max(0.035f, thin);
-                if (score > best) { best = score; faceNormal = n; height = w; width = h; thickness = thin; }
+                if (vertical < 1.05f || vertical > 3.75f || horizontal < 0.48f || horizontal > 4.2f || thin > 0.48f || thin > horizontal * 0.38f) continue;
+                float score = vertical * horizontal / Mathf.Max(0.035f, thin);
+                if (score > best) { best = score; faceNormal = n; height = vertical; width = horizontal; thickness = thin; }
             }
             faceNormal.y = 0f;
             if (faceNormal.sqrMagnitude <= 0.05f) return false;
@@ -617,7 +617,7 @@ namespace AlnoFen
             if (nm == null || !nm.IsListening) return;
             if (nm.IsServer) RegisterHit(player.actualClientId, best);
             else using (FastBufferWriter w = new FastBufferWriter(16, Allocator.Temp))
-                { ulong id = best; w.WriteValueSafe(id); nm.CustomMessagingManager.SendNamedMessage(HitMsg, NetworkManager.ServerClientId, w); }
+                { w.WriteValueSafe(best); nm.CustomMessagingManager.SendNamedMessage(HitMsg, NetworkManager.ServerClientId, w); }
         }
 
         private static void RegisterHit(ulong sender, ulong id)
@@ -629,7 +629,7 @@ namespace AlnoFen
             if (player == null || player.isPlayerDead || !(player.currentlyHeldObjectServer is Shovel) || Vector3.Distance(player.transform.position, board.door.transform.position) > 3.8f) return;
             string key = sender + ":" + id; float cool; if (HitCooldown.TryGetValue(key, out cool) && Time.time < cool) return;
             HitCooldown[key] = Time.time + .42f; board.hits++;
-            if (board.hits >= 3) { BroadcastState(id, 3, board.hits); BreakLocal(id); plugin.DogLogger.LogInfo("[PLANK BROKEN] door=" + id + " after 3 shovel hits"); }
+            if (board.hits >= RequiredShovelHits) { BroadcastState(id, 3, board.hits); BreakLocal(id); plugin.DogLogger.LogInfo("[PLANK BROKEN] door=" + id + " after 3 shovel hits"); }
             else { BroadcastState(id, 2, board.hits); plugin.DogLogger.LogInfo("[PLANK HIT] door=" + id + " " + board.hits + "/3"); }
         }
 
@@ -897,12 +897,12 @@ namespace AlnoFen
                 if (!EligibleAttacker(enemy)) continue;
                 if (enemy.GetType().Name != "NutcrackerEnemyAI")
                 {
-                    BoardState shared = GetEnemyBoardTarget(enemy, boards);
-                    if (shared != null)
+                    BoardState targetBoard = GetEnemyBoardTarget(enemy, boards);
+                    if (targetBoard != null)
                     {
-                        PreferDiscoveredBarricade(enemy, shared);
-                        if (!NearForBoardAttack(enemy, shared)) continue;
-                        RegisterMonsterDamage(shared, enemy);
+                        PreferDiscoveredBarricade(enemy, targetBoard);
+                        if (!NearForBoardAttack(enemy, targetBoard)) continue;
+                        RegisterMonsterDamage(targetBoard, enemy);
                         continue;
                     }
                 }
@@ -933,9 +933,9 @@ namespace AlnoFen
                     ? Vector3.Distance(enemy.transform.position, door.transform.position)
                     : float.MaxValue;
                 if (dist >= bestDist) continue;
-                bool bindingNutcracker = enemy != null && enemy.GetType().Name != "NutcrackerEnemyAI" &&
+                bool targetsThisBoard = enemy != null && enemy.GetType().Name != "NutcrackerEnemyAI" &&
                     GetEnemyBoardTarget(enemy, new[] { board }) == board;
-                if (!bindingNutcracker && !ShouldAttackBarricade(board, enemy)) continue;
+                if (!targetsThisBoard && !ShouldAttackBarricade(board, enemy)) continue;
                 bestDist = dist; best = enemy;
             }
             if (best != null) RegisterMonsterDamage(board, best);
@@ -1009,8 +1009,7 @@ namespace AlnoFen
                 int hammerSide = 1;
                 BoardState board;
                 if (Boards.TryGetValue(id, out board)) hammerSide = board.hammerSide;
-                ulong boardId = id;
-                w.WriteValueSafe(boardId); w.WriteValueSafe(kind); w.WriteValueSafe(hits); w.WriteValueSafe(hammerSide);
+                w.WriteValueSafe(id); w.WriteValueSafe(kind); w.WriteValueSafe(hits); w.WriteValueSafe(hammerSide);
                 if (kind == 1 && board != null && board.root != null) WritePlacementPose(w, board.root.transform);
                 nm.CustomMessagingManager.SendNamedMessage(StateMsg, clientId, w);
             }
@@ -1025,7 +1024,7 @@ namespace AlnoFen
             if (kind == 1) { r.ReadValueSafe(out float x); r.ReadValueSafe(out float y); r.ReadValueSafe(out float z); r.ReadValueSafe(out float yaw); AddLocal(id, door, hits, true, hammerSide, new Vector3(x, y, z), Quaternion.Euler(0, yaw, 0)); }
             else if (kind == 2) { BoardState b; if (Boards.TryGetValue(id, out b)) { b.hits = hits; PlayAtDoor(hammerTap, b.door); } }
             else if (kind == 3) BreakLocal(id);
-            else if (kind == 5) { BoardState m; if (Boards.TryGetValue(id, out m)) { m.monsterHits = hits; PlayMonsterImpact(m); } }
+            else if (kind == 5) { BoardState board; if (Boards.TryGetValue(id, out board)) { board.monsterHits = hits; PlayMonsterImpact(board); } }
         }
 
         private static void OnSync(ulong sender, FastBufferReader r)
