@@ -210,7 +210,7 @@ namespace AlnoFen
             if (fingerDefaultsReady) return; fingerDefaultsReady = true;
             float[] root = { 22f, 31f, 36f, 39f, 42f };
             float[] tip = { 14f, 24f, 27f, 29f, 31f };
-            for (int hand = 0; hand < 2; hand++) for (int f = 0; f < 5; f++)
+            for (int hand = 0; hand < 2; hand++) for (int f = 0; f < FingerCount; f++)
             {
                 float sign = f == 0 ? -1f : 1f;
                 initialFingerAngles[hand, f, 0] = new Vector3(root[f] * sign, 0f, 0f);
@@ -362,20 +362,20 @@ namespace AlnoFen
                 Vector3 axes = new Vector3(input.y, input.x, input.z);
                 // Held keys turn 45°/s, or 8°/s with Shift. At 60 fps that is 0.75° per frame.
                 // Normalizing the input keeps diagonals at the same speed.
-                float limit = press ? (fine ? 0.25f : 2f) : (fine ? 8f : 45f) * Time.unscaledDeltaTime;
-                wristAngles[SelectedWristHand] = WrapRotation(wristAngles[SelectedWristHand] + axes.normalized * limit);
+                float step = press ? (fine ? 0.25f : 2f) : (fine ? 8f : 45f) * Time.unscaledDeltaTime;
+                wristAngles[SelectedWristHand] = WrapRotation(wristAngles[SelectedWristHand] + axes.normalized * step);
             }
             else if (SelectedBoxRotation)
             {
                 Vector3 axes = new Vector3(input.y, input.x, input.z);
-                float limit = press ? (fine ? 1f : 5f) : (fine ? 15f : 90f) * Time.unscaledDeltaTime;
-                EditorBoxEuler = WrapRotation(EditorBoxEuler + axes.normalized * limit);
+                float step = press ? (fine ? 1f : 5f) : (fine ? 15f : 90f) * Time.unscaledDeltaTime;
+                EditorBoxEuler = WrapRotation(EditorBoxEuler + axes.normalized * step);
             }
             else if (SelectedFinger)
             {
                 Vector3 current = fingerAngles[SelectedHand, SelectedDigit, selectedFingerJoint];
-                float limit = press ? (fine ? 0.5f : 3f) : (fine ? 12f : 60f) * Time.unscaledDeltaTime;
-                Vector3 next = current + input.normalized * limit;
+                float step = press ? (fine ? 0.5f : 3f) : (fine ? 12f : 60f) * Time.unscaledDeltaTime;
+                Vector3 next = current + input.normalized * step;
                 fingerAngles[SelectedHand, SelectedDigit, selectedFingerJoint] = new Vector3(Mathf.Clamp(next.x, -110f, 110f), Mathf.Clamp(next.y, -45f, 45f), Mathf.Clamp(next.z, -70f, 70f));
             }
             else
@@ -495,8 +495,8 @@ namespace AlnoFen
             {
             GUI.Box(new Rect(18, 88, 452, 499), "종이박스 정밀 조절 · 1인칭");
             GUI.Label(new Rect(224, 93, 230, 21), "고개·상자 좌클릭 잠금");
-            string[] er = { "서서", "Ctrl 앉기", "숨기" };
-            for (int mode = 0; mode < 3; mode++) if (GUI.Button(new Rect(222 + mode * 75, 114, 72, 29), (boxEditingStance == mode ? "● " : "") + er[mode])) boxEditingStance = mode;
+            string[] stanceLabels = { "서서", "Ctrl 앉기", "숨기" };
+            for (int mode = 0; mode < 3; mode++) if (GUI.Button(new Rect(222 + mode * 75, 114, 72, 29), (boxEditingStance == mode ? "● " : "") + stanceLabels[mode])) boxEditingStance = mode;
             if (GUI.Button(new Rect(32, 114, 185, 29), "3인칭 거울로 전환")) { SwitchThirdPersonEditor(true); return; }
             string[] hands = { "왼손", "오른손", "상자", "왼팔꿈치", "오른팔꿈치" };
             // Choosing the box always starts in rotation mode.
@@ -1167,11 +1167,11 @@ namespace AlnoFen
             // The carry freeze applies only when the box is fully held, with viewWear under 0.025.
             bool carry = viewWear < .025f && owner != null;
             bool crouching = owner != null && owner.isCrouching;
-            Quaternion camera = owner != null ? owner.gameplayCamera.transform.rotation : Quaternion.identity;
+            Quaternion cameraRotation = owner != null ? owner.gameplayCamera.transform.rotation : Quaternion.identity;
             // A frozen pose is dropped when crouch state changes, when the bone set switches
             // between original and clone, or when the camera turns more than 1.4° from the
             // snapshot. Once dropped, the next carry frames warm up again.
-            if (!carry || (frozenCarryReady && (frozenCrouch != crouching || frozenUsesClone != !original || Quaternion.Angle(frozenCameraRotation, camera) > 1.4f)))
+            if (!carry || (frozenCarryReady && (frozenCrouch != crouching || frozenUsesClone != !original || Quaternion.Angle(frozenCameraRotation, cameraRotation) > 1.4f)))
             {
                 frozenCarryReady = false; frozenCarryWarmup = 0;
             }
@@ -1189,7 +1189,7 @@ namespace AlnoFen
                     // The snapshot is taken on the fifth consecutive carry frame. Missing bones
                     // are stored as identity and are never written back.
                     for (int i=0;i<carryBones.Length;i++) frozenCarryPose[i] = carryBones[i] != null ? carryBones[i].localRotation : Quaternion.identity;
-                    frozenCameraRotation = camera; frozenCrouch = crouching; frozenUsesClone = !original; frozenCarryReady = true;
+                    frozenCameraRotation = cameraRotation; frozenCrouch = crouching; frozenUsesClone = !original; frozenCarryReady = true;
                 }
             }
             if (original)
