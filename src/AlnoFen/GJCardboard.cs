@@ -781,7 +781,7 @@ namespace AlnoFen
                 if (Keyboard.current != null && Keyboard.current.eKey != null &&
                     Keyboard.current.eKey.wasPressedThisFrame)
                     TryDirectStow(local);
-                bool interfaceOpen = !GJCardboardNativeArms.IsCalibrationOpen &&
+                bool noInterfaceOpen = !GJCardboardNativeArms.IsCalibrationOpen &&
                     !local.inTerminalMenu && !local.isTypingChat &&
                     !local.inSpecialInteractAnimation &&
                     (local.quickMenuManager == null || !local.quickMenuManager.isMenuOpen);
@@ -796,11 +796,11 @@ namespace AlnoFen
                     kb.digit1Key.wasPressedThisFrame || kb.digit2Key.wasPressedThisFrame ||
                     kb.digit3Key.wasPressedThisFrame || kb.digit4Key.wasPressedThisFrame)) ||
                     (Mouse.current != null && Mathf.Abs(Mouse.current.scroll.ReadValue().y) > 0.01f);
-                if (interfaceOpen && state.Selected && !IsLocalBoxHidden(local) && slotKey)
+                if (noInterfaceOpen && state.Selected && !IsLocalBoxHidden(local) && slotKey)
                     SelectVanillaSlot(local);
                 if (state.Hidden && !state.Selected) SelectVanillaSlot(local);
                 bool localCardboardHeld = IsRegularBoxEquipped(local);
-                if (interfaceOpen && Time.unscaledTime > nextLocalAction && !state.Selected && localCardboardHeld &&
+                if (noInterfaceOpen && Time.unscaledTime > nextLocalAction && !state.Selected && localCardboardHeld &&
                     Mouse.current != null && Mouse.current.leftButton.wasPressedThisFrame)
                 {
                         if (state.RegularHidden || CanBeginConcealment(local))
@@ -814,7 +814,7 @@ namespace AlnoFen
                     SendRequest(6, 0UL); nextLocalAction = Time.unscaledTime + 0.2f;
                     }
                 }
-                if (interfaceOpen && Time.unscaledTime > nextLocalAction && state.Owns)
+                if (noInterfaceOpen && Time.unscaledTime > nextLocalAction && state.Owns)
                 {
                     // The branches are exclusive: one key action per frame, with slot toggling
                     // taking precedence over wearing and dropping.
@@ -836,8 +836,8 @@ namespace AlnoFen
                 nextSnapshot = Time.unscaledTime + 3f;
                 foreach (var pair in states.ToArray())
                 {
-                    PlayerControllerB sp = Player(pair.Key);
-                    if (sp == null || sp.isPlayerDead || !sp.isPlayerControlled)
+                    PlayerControllerB player = Player(pair.Key);
+                    if (player == null || player.isPlayerDead || !player.isPlayerControlled)
                     {
                         if (pair.Value.Owns || pair.Value.Hidden || pair.Value.RegularHidden)
                             { pair.Value.Owns = pair.Value.Hidden = pair.Value.Selected = pair.Value.RegularHidden = false; pair.Value.AggroBeforeHide.Clear(); Broadcast(pair.Key); }
@@ -845,7 +845,7 @@ namespace AlnoFen
                     else
                     {
                         bool staleRegular = pair.Value.RegularHidden &&
-                            !IsRegularBoxEquipped(sp);
+                            !IsRegularBoxEquipped(player);
                         if (staleRegular)
                         {
                             pair.Value.RegularHidden = false;
@@ -1493,15 +1493,15 @@ namespace AlnoFen
 
             // The last vanilla frame is the template and parent reference. It is re-parented if
             // the HUD rebuilds that frame under a new parent.
-            Image images = frames[frames.Length - 1];
+            Image lastFrame = frames[frames.Length - 1];
             if (dedicatedSlotRoot == null)
             {
                 dedicatedSlotRoot = new GameObject("GJ_Cardboard_Separate_BOX_Slot",
                     typeof(RectTransform), typeof(CanvasRenderer), typeof(Image));
-                dedicatedSlotRoot.transform.SetParent(images.transform.parent, false);
+                dedicatedSlotRoot.transform.SetParent(lastFrame.transform.parent, false);
                 dedicatedSlotFrame = dedicatedSlotRoot.GetComponent<Image>();
-                dedicatedSlotFrame.sprite = images.sprite;
-                dedicatedSlotFrame.type = images.type;
+                dedicatedSlotFrame.sprite = lastFrame.sprite;
+                dedicatedSlotFrame.type = lastFrame.type;
                 dedicatedSlotFrame.raycastTarget = false;
 
                 GameObject img = new GameObject("BOX_Item_Icon",
@@ -1515,12 +1515,12 @@ namespace AlnoFen
                 dedicatedSlotIcon.preserveAspect = true;
                 dedicatedSlotIcon.raycastTarget = false;
             }
-            if (dedicatedSlotRoot.transform.parent != images.transform.parent)
-                dedicatedSlotRoot.transform.SetParent(images.transform.parent, false);
+            if (dedicatedSlotRoot.transform.parent != lastFrame.transform.parent)
+                dedicatedSlotRoot.transform.SetParent(lastFrame.transform.parent, false);
             dedicatedSlotRoot.SetActive(true);
 
             RectTransform rt = dedicatedSlotRoot.GetComponent<RectTransform>();
-            RectTransform a = images.rectTransform;
+            RectTransform a = lastFrame.rectTransform;
             rt.anchorMin = a.anchorMin;
             rt.anchorMax = a.anchorMax;
             rt.pivot = a.pivot;
@@ -1633,9 +1633,9 @@ namespace AlnoFen
             if (!player.isCrouching)
                 player.Crouch(true);
             try {
-                FieldInfo camera = AccessTools.Field(typeof(PlayerControllerB), "cameraUp");
+                FieldInfo cameraUpField = AccessTools.Field(typeof(PlayerControllerB), "cameraUp");
                 // While hidden, the camera pitch is held no lower than -45.
-                if (camera != null && (float)camera.GetValue(player) < -45f) camera.SetValue(player, -45f);
+                if (cameraUpField != null && (float)cameraUpField.GetValue(player) < -45f) cameraUpField.SetValue(player, -45f);
             } catch { }
         }
 
