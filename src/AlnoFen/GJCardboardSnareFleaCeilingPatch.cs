@@ -18,7 +18,7 @@ namespace AlnoFen
             StartOfRound startOfRound = StartOfRound.Instance;
             if (startOfRound == null || startOfRound.allPlayerScripts == null) return true;
 
-            var hiddenHole = false;
+            var hiddenPlayerNearby = false;
             var enemyPosition = __instance.transform.position;
             foreach (var player in startOfRound.allPlayerScripts)
             {
@@ -27,12 +27,12 @@ namespace AlnoFen
                 // One unhidden nearby player is enough to let Update run.
                 if (!GJCardboard.IsThirdPersonHidden(player)) return true;
 
-                hiddenHole = true;
+                hiddenPlayerNearby = true;
             }
 
             // False skips the original Update. With no qualifying nearby player, Update still
             // runs.
-            return !hiddenHole;
+            return !hiddenPlayerNearby;
         }
     }
 }
