@@ -146,15 +146,15 @@ internal static class GJCardboardVisor
         { report = "original suit has no readable visor UVs"; return null; }
         var submeshes = new int[source.subMeshCount][];
         // Marks vertices used by any submesh triangle; only these are landmark candidates.
-        var readable = new bool[source_vertices.Length];
+        var usedByTriangle = new bool[source_vertices.Length];
         for (int submesh = 0; submesh < submeshes.Length; submesh++)
         {
             submeshes[submesh] = source.GetTriangles(submesh);
-            foreach (var i in submeshes[submesh]) readable[i] = true;
+            foreach (var i in submeshes[submesh]) usedByTriangle[i] = true;
         }
-        bool front = TryLensFrame(source_vertices, source_uv, readable, false,
+        bool front = TryLensFrame(source_vertices, source_uv, usedByTriangle, false,
             out var frame, out float frontError);
-        bool back = TryLensFrame(source_vertices, source_uv, readable, true,
+        bool back = TryLensFrame(source_vertices, source_uv, usedByTriangle, true,
             out var vflipFrame, out float backError);
         if (!front && !back)
         { report = "original LC visor landmarks not found; unsupported replacement player mesh"; return null; }
