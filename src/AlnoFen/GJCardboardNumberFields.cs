@@ -56,8 +56,8 @@ namespace AlnoFen
                 {
                     // Per-axis finger limits in degrees: 110, 45 and 70. They must match the
                     // clamps on the −/+ buttons.
-                    float finger = axis == 0 ? 110f : (axis == 1 ? 45f : 70f);
-                    if (UnityEngine.Mathf.Abs(number) > finger) { s.Error = "손가락 " + (axis + 1) + "축 허용 범위: ±" + finger.ToString("F0", Invariant) + "°"; return false; }
+                    float fingerLimit = axis == 0 ? 110f : (axis == 1 ? 45f : 70f);
+                    if (UnityEngine.Mathf.Abs(number) > fingerLimit) { s.Error = "손가락 " + (axis + 1) + "축 허용 범위: ±" + fingerLimit.ToString("F0", Invariant) + "°"; return false; }
                 }
                 else if (!s.Rotation && UnityEngine.Mathf.Abs(number) > MaxPositionMeters)
                 {
@@ -169,7 +169,7 @@ namespace AlnoFen
             int bottom = topY + 105;
             UnityEngine.GUI.Label(new UnityEngine.Rect(x, bottom + 3, 69, 24), "조절 단위");
             for (int i = 0; i < steps.Length; i++)
-            { int idx = i; if (UnityEngine.GUI.Button(new UnityEngine.Rect(x + 73 + i * 58, bottom, 55, 27), (s.StepIndex == i ? "● " : "") + steps[i].ToString("0.###", Invariant))) s.StepIndex = idx; }
+            { if (UnityEngine.GUI.Button(new UnityEngine.Rect(x + 73 + i * 58, bottom, 55, 27), (s.StepIndex == i ? "● " : "") + steps[i].ToString("0.###", Invariant))) s.StepIndex = i; }
             if (UnityEngine.GUI.Button(new UnityEngine.Rect(x + 257, bottom, 110, 27), "숫자 적용")) Apply(s);
             UnityEngine.Event e = UnityEngine.Event.current;
             if (e != null && e.type == UnityEngine.EventType.KeyDown && (e.keyCode == UnityEngine.KeyCode.Return || e.keyCode == UnityEngine.KeyCode.KeypadEnter)
