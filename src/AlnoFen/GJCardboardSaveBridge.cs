@@ -186,8 +186,8 @@ namespace AlnoFen
             foreach (MethodInfo method in es3.GetMethods(BindingFlags.Public | BindingFlags.Static))
                 if (method.Name == "Load" && method.IsGenericMethodDefinition && method.GetGenericArguments().Length == 1)
                 {
-                    var args = method.GetParameters();
-                    if (args.Length == 2 && args[0].ParameterType == typeof(string) && args[1].ParameterType == typeof(string))
+                    var parameters = method.GetParameters();
+                    if (parameters.Length == 2 && parameters[0].ParameterType == typeof(string) && parameters[1].ParameterType == typeof(string))
                     {
                         object loaded = method.MakeGenericMethod(typeof(int[])).Invoke(null, new object[] { "shipGrabbableItemIDs", slot });
                         ids = loaded as int[];
