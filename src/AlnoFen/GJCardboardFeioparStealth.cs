@@ -64,8 +64,7 @@ internal static class GJCardboardFeioparStealth
         // Only the first report is ever logged. Every later message is dropped, whatever its text.
         if (hookReportLogged) return;
         hookReportLogged = true;
-        var plugin = GJDogDollPlugin.Instance;
-        plugin?.DogLogger.LogInfo("[CARDBOARD FEIOPAR] " + msg);
+        GJDogDollPlugin.Instance?.DogLogger.LogInfo("[CARDBOARD FEIOPAR] " + msg);
     }
 
     internal static void ForgetHiddenTargets(EnemyAI enemy)
