@@ -88,7 +88,7 @@ internal static class GJItemsTerminalDisplayPatch
             return;
         }
 
-        string customerName = item.itemName == "Poppy"
+        string displayName = item.itemName == "Poppy"
             ? (korean ? "뽀삐" : "Poppy")
             : (item.itemName == "Wood Plank"
                 ? (korean ? "나무판자" : "Wood Plank")
@@ -107,11 +107,11 @@ internal static class GJItemsTerminalDisplayPatch
                 : item.creditsWorth * amount;
 
             __result = korean
-                ? "\n\n\n" + customerName + " 구매 요청\n"
+                ? "\n\n\n" + displayName + " 구매 요청\n"
                   + "수량: " + amount + "개\n"
                   + "총 가격: $" + totalCost + "\n\n"
                   + "확인: CONFIRM / 취소: DENY\n\n"
-                : "\n\n\nYou have requested to order " + customerName
+                : "\n\n\nYou have requested to order " + displayName
                   + ". Amount: " + amount
                   + ".\nTotal cost of items: $" + totalCost
                   + ".\n\nPlease CONFIRM or DENY.\n\n";
@@ -121,10 +121,10 @@ internal static class GJItemsTerminalDisplayPatch
         if (__result.Contains("Ordered ") || __result.Contains("개를 주문했습니다"))
         {
             __result = korean
-                ? "\n\n\n" + customerName + " 주문이 완료되었습니다.\n"
+                ? "\n\n\n" + displayName + " 주문이 완료되었습니다.\n"
                   + "잔액: $" + __instance.groupCredits + "\n"
                   + "배송 로켓으로 도착합니다.\n\n"
-                : "\n\n\nOrdered " + __instance.playerDefinedAmount + " " + customerName
+                : "\n\n\nOrdered " + __instance.playerDefinedAmount + " " + displayName
                   + ". Your new balance is $" + __instance.groupCredits + ".\n\n";
         }
     }

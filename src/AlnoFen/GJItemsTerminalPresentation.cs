@@ -97,7 +97,7 @@ internal static class GJItemsTerminalPresentation
                 itemName == "종이박스"
                 || itemName.IndexOf("cardboard", StringComparison.OrdinalIgnoreCase) >= 0;
 
-            string customerName = isPlank
+            string displayName = isPlank
                 ? (korean ? "나무판자" : "Wood Plank")
                 : (isCardboard
                     ? (korean ? "종이박스" : "Cardboard")
@@ -117,7 +117,7 @@ internal static class GJItemsTerminalPresentation
                 suffix = suffix.Replace("가격", "Price");
             }
 
-            string replacement = m.Groups["prefix"].Value + customerName + suffix;
+            string replacement = m.Groups["prefix"].Value + displayName + suffix;
             // Only rows whose text really changes are counted, e.g. "* wood plank // Price: $5" in
             // Korean becomes "* 나무판자 // 가격: $5" and counts 1.
             if (!string.Equals(replacement, m.Value, StringComparison.Ordinal))
