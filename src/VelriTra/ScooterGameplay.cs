@@ -26,7 +26,7 @@ namespace VelriTra
         /// Marks the anchor question as settled, even when settled as "not in ship", so the spawn
         /// probe in TickShipFollow stops trying.
         /// </summary>
-        bool _hasShipAnchored;
+        bool _shipAnchorSettled;
         Vector3 _shipLocalPosition;
         Quaternion _shipLocalRotation;
         /// <summary>
@@ -61,7 +61,7 @@ namespace VelriTra
             // Rotation relative to the ship, so ship.rotation * _shipLocalRotation gives back the
             // world rotation.
             _shipLocalRotation = Quaternion.Inverse(ship.rotation) * transform.rotation;
-            _shipAnchored = true; _hasShipAnchored = true;
+            _shipAnchored = true; _shipAnchorSettled = true;
         }
 
         public Vector3 ParkedShipLocalPosition { get { return _shipLocalPosition; } }
@@ -75,7 +75,7 @@ namespace VelriTra
             _shipLocalPosition = localPosition;
             if (localYaw.HasValue)
                 _shipLocalRotation = Quaternion.Euler(0f, localYaw.Value, 0f);
-            _shipAnchored = true; _hasShipAnchored = true;
+            _shipAnchored = true; _shipAnchorSettled = true;
             var ship = ScooterPlugin.ShipFrame();
             // Without a ship frame the anchor is only stored. TickShipFollow places the item once
             // the frame exists.
@@ -95,7 +95,7 @@ namespace VelriTra
             if (!IsSpawned) return;
             // Late anchoring happens only within the spawn window, only if nothing has settled the
             // anchor yet, and only when the item sits inside the ship.
-            if (!_hasShipAnchored && Time.unscaledTime <= _shipSpawnProbeUntil &&
+            if (!_shipAnchorSettled && Time.unscaledTime <= _shipSpawnProbeUntil &&
                 ScooterPlugin.IsInsideShipPublic(transform.position))
             {
                 SetShipAnchorFromWorld();
@@ -186,7 +186,7 @@ namespace VelriTra
             {
                 SetShipAnchorFromWorld();
             }
-            else { _shipAnchored = false; _hasShipAnchored = true; }
+            else { _shipAnchored = false; _shipAnchorSettled = true; }
             SetOptionalItemField("isInElevator", inShip);
             // Floor positions are in parent space when parented. Start and target are equal, so no
             // fall movement remains.
