@@ -88,20 +88,20 @@ namespace AlneLinVisual057
         static int Score(EnemyType type, EnemyAI ai, bool builtInResource, int species)
         {
             if (type == null || ai == null || type.enemyPrefab == null) return int.MinValue;
-            string now = Normalize(type.enemyName);
-            if (!ExpectedNames[species].Contains(now)) return int.MinValue;
+            string enemyName = Normalize(type.enemyName);
+            if (!ExpectedNames[species].Contains(enemyName)) return int.MinValue;
             if (ai.GetType().Name != ExpectedClasses[species]) return int.MinValue;
             // Rejects same-named classes defined outside the assembly that declares EnemyAI.
             if (ai.GetType().Assembly != typeof(EnemyAI).Assembly) return int.MinValue;
-            string ta = Normalize(type.name); string tp = Normalize(type.enemyPrefab.name); string combined = ta + " " + tp;
+            string assetName = Normalize(type.name); string prefabName = Normalize(type.enemyPrefab.name); string combined = assetName + " " + prefabName;
             foreach (string bad in VariantKeywords) if (combined.Contains(bad)) return int.MinValue;
             int score = builtInResource ? 1000 : 0;
             // A prefab with no valid scene is an asset rather than a scene instance.
             if (!type.enemyPrefab.scene.IsValid()) score += 150;
-            if (now == CanonicalNames[species]) score += 200;
-            if (ta == CanonicalNames[species] || tp == CanonicalNames[species]) score += 110;
+            if (enemyName == CanonicalNames[species]) score += 200;
+            if (assetName == CanonicalNames[species] || prefabName == CanonicalNames[species]) score += 110;
             // An exact name match also passes Contains, so it collects both 110 and 40.
-            if (ta.Contains(CanonicalNames[species]) || tp.Contains(CanonicalNames[species])) score += 40;
+            if (assetName.Contains(CanonicalNames[species]) || prefabName.Contains(CanonicalNames[species])) score += 40;
             if (ai.enemyType == type) score += 50;
             return score;
         }
