@@ -60,8 +60,7 @@ namespace AlneLin
                     string alias = Aliases[i];
                     // Skipping words that already exist keeps the once-per-second scan from adding
                     // duplicate keywords and nouns.
-                    bool exists = terminal.terminalNodes.allKeywords.Any(k => k != null && k.word == alias);
-                    if (exists) continue;
+                    if (terminal.terminalNodes.allKeywords.Any(k => k != null && k.word == alias)) continue;
 
                     TerminalKeyword keyword = ScriptableObject.CreateInstance<TerminalKeyword>();
                     keyword.name = "GJCageAlias_" + i;
@@ -139,12 +138,11 @@ namespace AlneLin
         {
             // Per line, "* Cage-Trap // Price: 50" becomes "* 케이지함정 // 가격: 50" in Korean. Price is
             // swapped only when a colon follows it, and English turns 가격 back into Price.
-            string text = System.Text.RegularExpressions.Regex.Replace(
+            return System.Text.RegularExpressions.Regex.Replace(
                 input,
                 "(?im)^(?<prefix>\\s*\\*\\s*)(?<name>Cage[ \\t-]*Trap|케이지\\s*함정)(?<rest>[ \\t]*//[^\\r\\n]*)",
                 m => m.Groups["prefix"].Value + (ko ? "케이지함정" : "Cage Trap") +
                     (ko ? System.Text.RegularExpressions.Regex.Replace(m.Groups["rest"].Value, "(?i)\\bPrice(?=[ \\t]*:)", "가격") : m.Groups["rest"].Value.Replace("가격", "Price")));
-            return text;
         }
     }
 
