@@ -17,8 +17,8 @@ namespace AlneLinAudio059
         static readonly Dictionary<int, State> Cache = new Dictionary<int, State>();
         internal static AudioClip Progress, Locked, Shattered;
         static readonly Type CageType = typeof(CageAudioPlugin).Assembly.GetType("AlneLin.GJCageTrapController");
-        static readonly System.Reflection.PropertyInfo Phase = CageType == null ? null : AccessTools.Property(CageType, "Phase");
-        static readonly System.Reflection.FieldInfo Start = CageType == null ? null : AccessTools.Field(CageType, "startTime");
+        static readonly System.Reflection.PropertyInfo PhaseProperty = CageType == null ? null : AccessTools.Property(CageType, "Phase");
+        static readonly System.Reflection.FieldInfo StartTimeField = CageType == null ? null : AccessTools.Field(CageType, "startTime");
         sealed class State { internal float started, lastSeen; internal byte phase; internal bool progress, locked, breakPlayed; }
         HarmonyLib.Harmony harmony;
         float cleanAt;
@@ -37,7 +37,7 @@ namespace AlneLinAudio059
                 // earlier failure leaves the game unpatched.
                 if (Progress == null || Locked == null || Shattered == null)
                     throw new System.IO.FileNotFoundException("One or more CageCapture*_059.wav assets missing");
-                if (CageType == null || Phase == null || Start == null)
+                if (CageType == null || PhaseProperty == null || StartTimeField == null)
                     throw new MissingMemberException("GJCageTrapController state unavailable");
                 harmony = new HarmonyLib.Harmony("gj.cage.audio059");
                 harmony.PatchAll(typeof(CageTimeline));
@@ -148,9 +148,9 @@ namespace AlneLinAudio059
                 {
                     // The logs label phase 2 as success, 3 as failure and 4 as the break after a
                     // failed release. Any other phase drops the cage's state.
-                    byte phaseCode = Convert.ToByte(Phase.GetValue(__instance, null));
+                    byte phaseCode = Convert.ToByte(PhaseProperty.GetValue(__instance, null));
                     int id = __instance.GetInstanceID();
-                    float started = Convert.ToSingle(Start.GetValue(__instance));
+                    float started = Convert.ToSingle(StartTimeField.GetValue(__instance));
                     State state;
                     Cache.TryGetValue(id, out state);
                     if (phaseCode == 2 || phaseCode == 3)
