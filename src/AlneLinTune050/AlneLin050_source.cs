@@ -311,8 +311,8 @@ namespace AlneLinTune050
             // an empty hiddenNative.
             Target.SetValue(__instance, null);
             Agent.SetValue(__instance, null);
-            System.Collections.IDictionary set = Hidden.GetValue(__instance) as System.Collections.IDictionary;
-            if (set != null) set.Clear();
+            System.Collections.IDictionary hiddenRenderers = Hidden.GetValue(__instance) as System.Collections.IDictionary;
+            if (hiddenRenderers != null) hiddenRenderers.Clear();
         }
     }
 
@@ -491,11 +491,11 @@ namespace AlneLinTune050
             // Loot is only given at enemyHP 1, on the host, for species 0, and only when both the
             // enemy and the trap are spawned.
             if (capturing == null || capturing.enemyHP != 1) return;
-            NetworkObject nn = capturing.GetComponent<NetworkObject>();
-            NetworkObject cn = trap.GetComponent<NetworkObject>();
-            if (nn == null || !nn.IsSpawned || cn == null || !cn.IsSpawned) return;
+            NetworkObject enemyNet = capturing.GetComponent<NetworkObject>();
+            NetworkObject trapNet = trap.GetComponent<NetworkObject>();
+            if (enemyNet == null || !enemyNet.IsSpawned || trapNet == null || !trapNet.IsSpawned) return;
             // The loot is issued only once per enemy.
-            if (CageTunePlugin.NutcrackerLootIssued.Contains(nn.NetworkObjectId)) return;
+            if (CageTunePlugin.NutcrackerLootIssued.Contains(enemyNet.NetworkObjectId)) return;
 
             var gun = gunField == null ? null : gunField.GetValue(capturing) as ShotgunItem;
             if (gun == null || gun.GetComponent<NetworkObject>() == null) return; // display/copy, not a native spawn prefab
@@ -507,7 +507,7 @@ namespace AlneLinTune050
 
             // The ID is recorded before the drop, so a failing RPC or shell spawn is not retried
             // for this enemy.
-            CageTunePlugin.NutcrackerLootIssued.Add(nn.NetworkObjectId);
+            CageTunePlugin.NutcrackerLootIssued.Add(enemyNet.NetworkObjectId);
             try
             {
                 // The stock RPC drops the held weapon as a regular Shotgun pickup.
