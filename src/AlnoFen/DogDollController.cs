@@ -212,7 +212,7 @@ namespace AlnoFen
             var network = NetworkManager.Singleton;
             bool server = network != null && network.IsServer;
             Vector3 nextVel = flightVel + Vector3.down * (Gravity * dt);
-            // Exact constant-gravity step using 16, the same value as Gravity. Example: velocity
+            // Exact constant-gravity step. Example: velocity
             // (10,3,0) and dt 0.04 give a move of (0.4, 0.107, 0).
             Vector3 next = flightPos + flightVel * dt + Vector3.down * (.5f * Gravity * dt * dt);
 
@@ -237,8 +237,8 @@ namespace AlnoFen
                         // Distance 0.002 or less rejects hits the sphere already overlapped at its
                         // start. The hit point must also lie within max(1.5, step + 0.5) of the
                         // current position.
-                        bool nearby = hit.distance > .002f && (hit.point - flightPos).sqrMagnitude < Mathf.Pow(Mathf.Max(1.5f, motion.magnitude + .5f), 2f);
                         // Never settle from a bogus initial overlap; sweep must be near the throw.
+                        bool nearby = hit.distance > .002f && (hit.point - flightPos).sqrMagnitude < Mathf.Pow(Mathf.Max(1.5f, motion.magnitude + .5f), 2f);
 
                         // Lands only on surfaces flatter than about 44 degrees, while falling, and
                         // after 0.18 s in the air. This keeps it from landing straight off the
