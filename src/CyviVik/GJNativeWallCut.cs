@@ -400,7 +400,7 @@ namespace CyviVik
                 sb.AppendLine("DoorCenter=" + a.Door.ToString("F4") + " Rotation=" + a.Rotation.eulerAngles.ToString("F2"));
                 sb.AppendLine("RoomWidth=" + a.Width.ToString("F2") + " RoomDepth=" + a.Depth.ToString("F2") + " RoomHeight=" + a.Height.ToString("F2"));
                 sb.AppendLine("OpeningWidth=" + width.ToString("F2") + " OpeningHeight=" + height.ToString("F2"));
-                List<KeyValuePair<float, string>> rayeds = new List<KeyValuePair<float, string>>();
+                List<KeyValuePair<float, string>> nearbyLines = new List<KeyValuePair<float, string>>();
                 int n = 0;
                 foreach (MeshFilter f in UnityEngine.Object.FindObjectsOfType<MeshFilter>())
                 {
@@ -410,18 +410,18 @@ namespace CyviVik
                     float d = Vector3.Distance(r.bounds.ClosestPoint(a.Door), a.Door);
                     if (d > 4f) continue;
                     n++;
-                    string mats = r.sharedMaterial != null ? r.sharedMaterial.name : "<none>";
+                    string matName = r.sharedMaterial != null ? r.sharedMaterial.name : "<none>";
                     string line = "VISUAL dist=" + d.ToString("F3") + " blue=" + VanillaCompanyContainer.IsBlueContainerRenderer(r) +
                         " path=" + PathOf(f.transform) + " scene=" + r.gameObject.scene.name + " bounds=" + r.bounds.size.ToString("F3") +
                         " mesh=" + f.sharedMesh.name + " vertices=" + f.sharedMesh.vertexCount + " readable=" + f.sharedMesh.isReadable +
-                        " staticBatched=" + r.isPartOfStaticBatch + " material=" + mats;
-                    rayeds.Add(new KeyValuePair<float, string>(d, line));
+                        " staticBatched=" + r.isPartOfStaticBatch + " material=" + matName;
+                    nearbyLines.Add(new KeyValuePair<float, string>(d, line));
                 }
                 sb.AppendLine("NearbyRenderers=" + n);
-                rayeds.Sort((x, y) => x.Key.CompareTo(y.Key));
+                nearbyLines.Sort((x, y) => x.Key.CompareTo(y.Key));
                 // Only the 30 nearest renderers are written. NearbyRenderers still counts every
                 // renderer within 4 units.
-                for (int i = 0; i < Mathf.Min(30, rayeds.Count); i++) sb.AppendLine(rayeds[i].Value);
+                for (int i = 0; i < Mathf.Min(30, nearbyLines.Count); i++) sb.AppendLine(nearbyLines[i].Value);
                 // Uses a wider sphere than TryCarve's 0.95, so colliders that did not count as
                 // blockers are still reported.
                 Collider[] cols = Physics.OverlapSphere(a.Door, 3f, ~0, QueryTriggerInteraction.Ignore);
