@@ -212,7 +212,6 @@ namespace VeltaTec
         {
             if (_remote.Count == 0) return;
             if (!Net.Online) { foreach (var w in _remote.Values) End(w); _remote.Clear(); return; }
-            const float Seconds = 3.0f;
             // Keys are copied first because entries are removed inside the loop.
             _tmp.Clear(); _tmp.AddRange(_remote.Keys);
             foreach (var id in _tmp)
@@ -220,9 +219,9 @@ namespace VeltaTec
                 var w = _remote[id];
                 float t = Time.unscaledTime - w.Start;
                 // Stale guard: if the matching clear message somehow never arrives, never leave a bar up forever.
-                if (t > Seconds + 1.5f || (w.Kind == KindRetrieve && w.Cage == null)) { End(w); _remote.Remove(id); continue; }
+                if (t > WorkSeconds + 1.5f || (w.Kind == KindRetrieve && w.Cage == null)) { End(w); _remote.Remove(id); continue; }
                 // Progress is a 0..1 fraction of 3 s; for example, 1.5 s elapsed gives 0.5.
-                float p = Mathf.Clamp01(t / Seconds);
+                float p = Mathf.Clamp01(t / WorkSeconds);
                 try { if (w.Cage != null) _setWork.Invoke(w.Cage, new object[] { p, w.Kind == KindPlace }); } catch { }
             }
         }
@@ -379,7 +378,7 @@ namespace VeltaTec
                         if (!IsHost) { r.ReadValueSafe(out int credits); Store.ClientSetWallet(credits); HelloAnswered(); }
                         break;
                     case Op.Sell:
-                        if (IsHost) { r.ReadValueSafe(out int nv); r.ReadValueSafe(out int amount); Store.HostSell(sender, nv, amount); }
+                        if (IsHost) { r.ReadValueSafe(out int amount); r.ReadValueSafe(out int count); Store.HostSell(sender, amount, count); }
                         break;
                     case Op.Buy:
                         if (IsHost) { r.ReadValueSafe(out int cat); Store.HostBuy(sender, cat); }
@@ -391,23 +390,23 @@ namespace VeltaTec
                             r.ReadValueSafe(out int n);
                             for (int i = 0; i < n; i++)
                             {
-                                r.ReadValueSafe(out ulong nv);
+                                r.ReadValueSafe(out ulong netId);
                                 var s = Store.ReadState(ref r);
-                                Store.ClientSetState(nv, s);
+                                Store.ClientSetState(netId, s);
                             }
                         }
                         break;
                     case Op.Upgrade:
                         if (IsHost)
                         {
-                            r.ReadValueSafe(out ulong nv);
+                            r.ReadValueSafe(out ulong netId);
                             var from = Store.ReadState(ref r);
                             var to = Store.ReadState(ref r);
-                            Store.HostUpgrade(sender, nv, from, to);
+                            Store.HostUpgrade(sender, netId, from, to);
                         }
                         break;
                     case Op.Swing:
-                        if (IsHost) { r.ReadValueSafe(out ulong nv); Store.HostSwing(nv); }
+                        if (IsHost) { r.ReadValueSafe(out ulong netId); Store.HostSwing(netId); }
                         break;
                     case Op.Pins: // host -> clients
                         if (!IsHost)
@@ -415,8 +414,8 @@ namespace VeltaTec
                             r.ReadValueSafe(out int n);
                             for (int i = 0; i < n; i++)
                             {
-                                r.ReadValueSafe(out ulong nv); r.ReadValueSafe(out Vector3 p); r.ReadValueSafe(out Quaternion q);
-                                Store.ClientSetPin(nv, p, q);
+                                r.ReadValueSafe(out ulong netId); r.ReadValueSafe(out Vector3 p); r.ReadValueSafe(out Quaternion q);
+                                Store.ClientSetPin(netId, p, q);
                             }
                         }
                         break;
