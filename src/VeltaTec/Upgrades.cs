@@ -176,13 +176,13 @@ namespace VeltaTec
         {
             var s = p.currentlyHeldObjectServer as Shovel;
             if (s == null || s.NetworkObject == null) return;
-            ulong guid = s.NetworkObjectId;
+            ulong netId = s.NetworkObjectId;
             float last;
             // Hits within 0.35 s on the same shovel count as one swing, so one swing that strikes
             // several enemies is counted once.
-            if (_lastCount.TryGetValue(guid, out last) && Time.time - last < 0.35f) return;
-            _lastCount[guid] = Time.time;
-            Store.LocalSwing(guid);
+            if (_lastCount.TryGetValue(netId, out last) && Time.time - last < 0.35f) return;
+            _lastCount[netId] = Time.time;
+            Store.LocalSwing(netId);
         }
 
         // ================================================================ 3
