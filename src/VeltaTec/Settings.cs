@@ -36,7 +36,7 @@ namespace VeltaTec
                 for (int i = 0; i < 5; i++) w.WriteValueSafe(ref Price[i]);
                 w.WriteValueSafe(ref HearRange); w.WriteValueSafe(ref PlankDurability); w.WriteValueSafe(ref ScooterSpeed);
                 for (int i = 0; i < 3; i++) w.WriteValueSafe(ref Shovel[i]);
-                for (int lv = 0; lv < 4; lv++) for (int l = 0; l < 2; l++) w.WriteValueSafe(ref Cost[lv, l]);
+                for (int stat = 0; stat < 4; stat++) for (int level = 0; level < 2; level++) w.WriteValueSafe(ref Cost[stat, level]);
                 w.WriteValueSafe(ref SellPercent);
                 int n = CageValue.Length;
                 w.WriteValueSafe(ref n);
@@ -53,7 +53,7 @@ namespace VeltaTec
                 r.ReadValueSafe(out int pd); d.PlankDurability = pd;
                 r.ReadValueSafe(out float ss); d.ScooterSpeed = ss;
                 for (int i = 0; i < 3; i++) { r.ReadValueSafe(out int sp); d.Shovel[i] = sp; }
-                for (int lv = 0; lv < 4; lv++) for (int l = 0; l < 2; l++) { r.ReadValueSafe(out int co); d.Cost[lv, l] = co; }
+                for (int stat = 0; stat < 4; stat++) for (int level = 0; level < 2; level++) { r.ReadValueSafe(out int co); d.Cost[stat, level] = co; }
                 r.ReadValueSafe(out int sf); d.SellPercent = sf;
                 r.ReadValueSafe(out int n); n = Mathf.Clamp(n, 0, 64);
                 d.CageValue = new int[n];
@@ -164,7 +164,7 @@ namespace VeltaTec
             string[] names = cage == null ? null : AccessTools.Field(cage, "NamesEn")?.GetValue(null) as string[];
             int[] vals = cage == null ? null : AccessTools.Field(cage, "Values")?.GetValue(null) as int[];
             var tune = AccessTools.TypeByName("SolteDorTune058.ItemTune058Plugin");
-            int[] mine = tune == null ? null : AccessTools.Field(tune, "NewValues")?.GetValue(null) as int[];
+            int[] tuneValues = tune == null ? null : AccessTools.Field(tune, "NewValues")?.GetValue(null) as int[];
             if (names == null || vals == null) return;
             int n = Mathf.Min(names.Length, vals.Length);
             _cageNamesEn = new string[n];
@@ -172,7 +172,7 @@ namespace VeltaTec
             for (int i = 0; i < n; i++)
             {
                 _cageNamesEn[i] = names[i];
-                _cageDefault[i] = mine != null && i < mine.Length ? mine[i] : vals[i];
+                _cageDefault[i] = tuneValues != null && i < tuneValues.Length ? tuneValues[i] : vals[i];
             }
         }
 
@@ -253,14 +253,14 @@ namespace VeltaTec
         {
             CageFields();
             var vals = _fVals?.GetValue(null) as int[];
-            var mine = _fNew?.GetValue(null) as int[];
+            var tuneValues = _fNew?.GetValue(null) as int[];
             var caps = _fCap?.GetValue(null) as Item[];
             bool changed = false;
             for (int i = 0; i < d.CageValue.Length; i++)
             {
                 int v = d.CageValue[i];
                 if (vals != null && i < vals.Length && vals[i] != v) { vals[i] = v; changed = true; }
-                if (mine != null && i < mine.Length && mine[i] != v) { mine[i] = v; changed = true; }
+                if (tuneValues != null && i < tuneValues.Length && tuneValues[i] != v) { tuneValues[i] = v; changed = true; }
                 if (caps != null && i < caps.Length && caps[i] != null && (caps[i].minValue != v || caps[i].maxValue != v))
                 { caps[i].minValue = v; caps[i].maxValue = v; changed = true; }
             }
