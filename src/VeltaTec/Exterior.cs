@@ -175,16 +175,15 @@ namespace VeltaTec
             float oMin = float.MaxValue, oMax = float.MinValue;
             float rMin = float.MaxValue, rMax = float.MinValue, yMin = float.MaxValue, yMax = float.MinValue;
             int nBounds = 0;
-            var showroomMesh = GameObject.Find("GJ_NATIVE049_Reversible_Blue_Container_Shell");
-            if (showroomMesh != null)
-                foreach (var rd in showroomMesh.GetComponentsInChildren<Renderer>(true))
+            var containerShell = GameObject.Find("GJ_NATIVE049_Reversible_Blue_Container_Shell");
+            if (containerShell != null)
+                foreach (var rd in containerShell.GetComponentsInChildren<Renderer>(true))
             {
                 if (rd == null) continue;
                 if (rd is ParticleSystemRenderer) continue;
                 Bounds lb = rd.localBounds;
                 Transform t = rd.transform;
-                Vector3 all = lb.size;
-                if (all.sqrMagnitude < 1e-6f) continue;   /* degenerate bounds, takes no part */
+                if (lb.size.sqrMagnitude < 1e-6f) continue;   /* degenerate bounds, takes no part */
                 for (int i = 0; i < 8; i++)
                 {
                     Vector3 lc = new Vector3(
@@ -192,9 +191,9 @@ namespace VeltaTec
                         (i & 2) == 0 ? lb.min.y : lb.max.y,
                         (i & 4) == 0 ? lb.min.z : lb.max.z);
                     Vector3 wc = t.TransformPoint(lc);
-                    Vector3 idm = wc - aCenter;
-                    float proj = Vector3.Dot(idm, outN);
-                    float side = Vector3.Dot(idm, fr.Right);
+                    Vector3 fromCenter = wc - aCenter;
+                    float proj = Vector3.Dot(fromCenter, outN);
+                    float side = Vector3.Dot(fromCenter, fr.Right);
                     if (proj < oMin) oMin = proj;
                     if (proj > oMax) oMax = proj;
                     if (side < rMin) rMin = side;
@@ -230,9 +229,9 @@ namespace VeltaTec
                             (i & 2) == 0 ? -half.y : half.y,
                             (i & 4) == 0 ? -half.z : half.z);
                         Vector3 wc = t.TransformPoint(lc);
-                        Vector3 idm = wc - aCenter;
-                        float proj = Vector3.Dot(idm, outN);
-                        float side = Vector3.Dot(idm, fr.Right);
+                        Vector3 fromCenter = wc - aCenter;
+                        float proj = Vector3.Dot(fromCenter, outN);
+                        float side = Vector3.Dot(fromCenter, fr.Right);
                         if (proj < oMin) oMin = proj;
                         if (proj > oMax) oMax = proj;
                         if (side < rMin) rMin = side;
@@ -254,7 +253,7 @@ namespace VeltaTec
                 fr.HalfLen = (rMax - rMin) * 0.5f;
                 fr.Floor = yMin;
                 fr.Top = yMax;
-                fr.Src = ((showroomMesh != null) ? "shell" : "colliders") + " x" + nBounds.ToString();
+                fr.Src = ((containerShell != null) ? "shell" : "colliders") + " x" + nBounds.ToString();
             }
             else
             {
@@ -521,7 +520,7 @@ namespace VeltaTec
             Vector3 slopeN = slope.normalized;
             if (slopeN.y < 0f) slopeN = -slopeN;
             // This is the height of the outer edge, drop below the wall edge at backY.
-            float backTopY = backY - drop;
+            float outerEdgeY = backY - drop;
 
             for (int i = 0; i < n; i++)
             {
@@ -529,11 +528,11 @@ namespace VeltaTec
                 float lat0 = l + i * w, lat1 = lat0 + w;
 
                 /* roof: from just off the wall down to the outer edge */
-                Vector3 rA = OnWall(in f, lat0, backY, 0.02f), rB = OnWall(in f, lat1, backY, 0.02f), rC = OnWall(in f, lat1, backTopY, depth), rD = OnWall(in f, lat0, backTopY, depth);
+                Vector3 rA = OnWall(in f, lat0, backY, 0.02f), rB = OnWall(in f, lat1, backY, 0.02f), rC = OnWall(in f, lat1, outerEdgeY, depth), rD = OnWall(in f, lat0, outerEdgeY, depth);
                 Quad(tl, rA, rB, rC, rD, slopeN);
 
                 /* hanging valance below the outer edge */
-                Vector3 vA = OnWall(in f, lat0, backTopY - valance, depth), vB = OnWall(in f, lat1, backTopY - valance, depth);
+                Vector3 vA = OnWall(in f, lat0, outerEdgeY - valance, depth), vB = OnWall(in f, lat1, outerEdgeY - valance, depth);
                 Quad(tl, rD, rC, vB, vA, f.Out);
 
                 /* scalloped half-round below the valance */
@@ -543,13 +542,12 @@ namespace VeltaTec
                 {
                     float u = j / (float)steps;
                     float ang = Mathf.PI * u;
-                    float outd = depth;
                     // Each scallop hangs 0.42 stripe widths below the valance. Example: w 0.32
                     // gives about 0.13 m.
-                    float y = (backTopY - valance) - Mathf.Sin(ang) * w * 0.42f;
-                    rim.Add(OnWall(in f, lat0 + w * 0.5f - Mathf.Cos(ang) * (w * 0.5f), y, outd));
+                    float y = (outerEdgeY - valance) - Mathf.Sin(ang) * w * 0.42f;
+                    rim.Add(OnWall(in f, lat0 + w * 0.5f - Mathf.Cos(ang) * (w * 0.5f), y, depth));
                 }
-                Vector3 cen = OnWall(in f, lat0 + w * 0.5f, backTopY - valance, depth);
+                Vector3 cen = OnWall(in f, lat0 + w * 0.5f, outerEdgeY - valance, depth);
                 Fan(tl, cen, rim, f.Out);
             }
 
@@ -576,7 +574,7 @@ namespace VeltaTec
             {
                 // Poles stand 6 cm in from each end and 6 cm behind the outer edge, under the
                 // fabric.
-                Vector3 topA = OnWall(in f, lat, backTopY, depth - 0.06f);
+                Vector3 topA = OnWall(in f, lat, outerEdgeY, depth - 0.06f);
                 float h = topA.y - f.Floor;
                 var go1 = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
                 go1.name = "GJ_ExteriorPole";
