@@ -135,9 +135,9 @@ namespace CyviVik
         {
             // The shelf height is matched to 1.42 times the WallRack height. The 0.1 floor guards
             // against a zero-height mesh. Example: rack 2.0 and shelf 3.0 give 2.84/3≈0.95.
-            float target=RuntimeMeshes.GetLocalBounds("WallRack").size.y*1.42f;float mesh=Mathf.Max(.1f,RuntimeMeshes.GetLocalBounds("GJ18_ArchiveShelf").size.y);
+            float targetHeight=RuntimeMeshes.GetLocalBounds("WallRack").size.y*1.42f;float meshHeight=Mathf.Max(.1f,RuntimeMeshes.GetLocalBounds("GJ18_ArchiveShelf").size.y);
             // Any footprint below 0.9 gives 0.8 on x and z.
-            float h=Mathf.Clamp(target/mesh,.7f,1.45f);float fw=footprint>=.9f?1f:.8f;return new Vector3(fw,h,fw);
+            float h=Mathf.Clamp(targetHeight/meshHeight,.7f,1.45f);float fw=footprint>=.9f?1f:.8f;return new Vector3(fw,h,fw);
         }
         private static void FillLeft(Transform shelf)
         {
