@@ -223,22 +223,21 @@ internal static class DogUpright
                 }
                 return;
             }
-            var visual = v;
 
             {
                 float y = item.transform.eulerAngles.y;
-                var tilt = Quaternion.Euler(0f, y, 0f);
+                var upright = Quaternion.Euler(0f, y, 0f);
 
-                var now = visual.rotation;
+                var now = v.rotation;
                 // The 0.5° threshold stops an already upright dog from being rewritten every
                 // frame.
-                if (Quaternion.Angle(now, tilt) >= 0.5f)
+                if (Quaternion.Angle(now, upright) >= 0.5f)
                 {
                     // stand upright, moved by the height its lean
                     // changed at the lowest point
-                    float drop = LowestY(visual, now) - LowestY(visual, tilt);
-                    visual.rotation = tilt;
-                        visual.position += new Vector3(0f, drop, 0f);
+                    float drop = LowestY(v, now) - LowestY(v, upright);
+                    v.rotation = upright;
+                        v.position += new Vector3(0f, drop, 0f);
 
                 }
             }
@@ -295,15 +294,15 @@ internal static class DogUpright
             }
             var t = g.transform;
             // yaw kept, zero tilt
-            var up = Quaternion.Euler(0f, t.eulerAngles.y, 0f);
+            var upright = Quaternion.Euler(0f, t.eulerAngles.y, 0f);
             // Within 0.2° it is left alone.
-            if (Quaternion.Angle(t.rotation, up) < 0.2f)
+            if (Quaternion.Angle(t.rotation, upright) < 0.2f)
             {
                 continue;
             }
             // eased upright while it falls, snapped once it has landed
             t.rotation = g.fallTime < 1f
-                ? Quaternion.Slerp(t.rotation, up, k) : up;
+                ? Quaternion.Slerp(t.rotation, upright, k) : upright;
         }
     }
 }
