@@ -133,9 +133,9 @@ namespace VeltaTec
         /// </summary>
         private static Color RowColor(int row) => row switch
         {
-            0 => new Color(1f, 0.72f, 0.26f), 1 => new Color(1f, 0.93f, 0.68f), 2 => new Color(0.32f, 0.58f, 1f),
-            3 => new Color(0.82f, 0.92f, 1f), 4 => new Color(1f, 0.8f, 0.32f), 5 => new Color(1f, 0.42f, 0.08f),
-            6 => new Color(0.9f, 0.14f, 0.04f), 7 => new Color(1f, 0.62f, 0.22f), 14 => Color.white,
+            RowGold => new Color(1f, 0.72f, 0.26f), RowGoldStar => new Color(1f, 0.93f, 0.68f), RowBlue => new Color(0.32f, 0.58f, 1f),
+            RowBlueCore => new Color(0.82f, 0.92f, 1f), RowFireYellow => new Color(1f, 0.8f, 0.32f), RowFireOrange => new Color(1f, 0.42f, 0.08f),
+            RowFireRed => new Color(0.9f, 0.14f, 0.04f), RowEmber => new Color(1f, 0.62f, 0.22f), RowWhite => Color.white,
             RowSakura => new Color(1f, 0.55f, 0.75f), RowPetal => new Color(1f, 0.74f, 0.84f),
             RowFrost => new Color(0.55f, 0.82f, 1f), RowSnow => new Color(0.88f, 0.96f, 1f),
             RowHeart => new Color(1f, 0.36f, 0.58f), RowHeartAura => new Color(1f, 0.4f, 0.68f), RowVoid => new Color(0.55f, 0.28f, 1f),
@@ -240,13 +240,13 @@ namespace VeltaTec
         private static Texture2D Atlas(bool straightAlpha)
         {
             var px = new Color32[512 * 1024];
-            for (int row = 0; row < 32; row++)
+            for (int row = 0; row < Rows; row++)
             {
                 var col = RowColor(row);
-                for (int lvl = 0; lvl < 16; lvl++)
+                for (int lvl = 0; lvl < Cells; lvl++)
                 {
                     // Level 0 is 1/16 brightness and level 15 is full.
-                    float bright = (lvl + 1f) / 16f;
+                    float bright = (lvl + 1f) / Cells;
                     for (int py = 0; py < 32; py++)
                     for (int ppx = 0; ppx < 32; ppx++)
                     {
@@ -277,10 +277,10 @@ namespace VeltaTec
             // This inverts the atlas brightness (lvl + 1) / 16. For example, bright 0.5 gives
             // round(8) - 1 = 7, so u = 7/16. Bright 0 clamps to level 0, and the row is not
             // clamped.
-            int lvl = Mathf.Clamp(Mathf.RoundToInt(Mathf.Clamp01(bright) * 16f) - 1, 0, 15);
-            float u = lvl / 16f, v = row / 32f;
+            int lvl = Mathf.Clamp(Mathf.RoundToInt(Mathf.Clamp01(bright) * Cells) - 1, 0, 15);
+            float u = lvl / (float)Cells, v = row / (float)Rows;
             uv0 = new Vector2(u, v);
-            uv1 = new Vector2(u + 1f / 16f, v + 1f / 32f);
+            uv1 = new Vector2(u + 1f / Cells, v + 1f / Rows);
         }
 
         public static Vector2 CellCenter(int row, float bright)
