@@ -173,11 +173,11 @@ internal class ShovelFx : MonoBehaviour
         // _width 0.1.
         int li = e.x >= e.y && e.x >= e.z ? 0 : (e.y >= e.z ? 1 : 2);
         int s1 = (li + 1) % 3, s2 = (li + 2) % 3;
-        int Sd = arr[s1] >= arr[s2] ? s1 : s2, Ud = Sd == s1 ? s2 : s1;
-        _axis = Axis(li); _side = Axis(Sd); _up = Axis(Ud);
+        int sideAxis = arr[s1] >= arr[s2] ? s1 : s2, upAxis = sideAxis == s1 ? s2 : s1;
+        _axis = Axis(li); _side = Axis(sideAxis); _up = Axis(upAxis);
         _len = arr[li] * 2f;
         // Width is held between 0.04 and 0.30 whatever the mesh measured.
-        _width = Mathf.Clamp(arr[Sd], 0.04f, 0.30f);
+        _width = Mathf.Clamp(arr[sideAxis], 0.04f, 0.30f);
 
         _a = b.center - _axis * arr[li];
         _b = b.center + _axis * arr[li];
@@ -431,46 +431,46 @@ internal class ShovelFx : MonoBehaviour
     private void Shells(float t)
     {
         // Brightness falls off from the inner to the outer shell layer.
-        float[] it = { 1f, 0.66f, 0.40f, 0.20f };
+        float[] layerFade = { 1f, 0.66f, 0.40f, 0.20f };
         switch (Kind)
         {
             case (int)Variant.Gold:
             {
                 float b = 0.85f + 0.15f * Mathf.Sin(t * 1.6f);
-                for (int i = 0; i < 4; i++) SetShell(i, 0, 0.6f * it[i] * b);
+                for (int i = 0; i < 4; i++) SetShell(i, AuraAssets.RowGold, 0.6f * layerFade[i] * b);
                 break;
             }
             case (int)Variant.Thunder:
             {
                 float b = Time.time < _burstUntil ? Random.Range(0.75f, 1.05f) : 0.42f + 0.05f * Mathf.Sin(t * 9f);
-                for (int i = 0; i < 4; i++) SetShell(i, 2, b * it[i]);
+                for (int i = 0; i < 4; i++) SetShell(i, AuraAssets.RowBlue, b * layerFade[i]);
                 break;
             }
             case (int)Variant.Inferno:
             {
                 float b = 0.75f + 0.25f * Mathf.PerlinNoise(t * 3f, 0.3f);
-                SetShell(0, 4, 0.6f * b);
-                SetShell(1, 5, 0.45f * b);
-                SetShell(2, 5, 0.28f * b);
-                SetShell(3, 6, 0.16f * b);
+                SetShell(0, AuraAssets.RowFireYellow, 0.6f * b);
+                SetShell(1, AuraAssets.RowFireOrange, 0.45f * b);
+                SetShell(2, AuraAssets.RowFireOrange, 0.28f * b);
+                SetShell(3, AuraAssets.RowFireRed, 0.16f * b);
                 break;
             }
             case (int)Variant.Sakura:
             {
                 float b = 0.9f + 0.1f * Mathf.Sin(t * 1.2f);
-                for (int i = 0; i < 4; i++) SetShell(i, 16, 0.55f * it[i] * b);
+                for (int i = 0; i < 4; i++) SetShell(i, AuraAssets.RowSakura, 0.55f * layerFade[i] * b);
                 break;
             }
             case (int)Variant.Frost:
             {
                 float b = 0.9f + 0.1f * Mathf.Sin(t * 0.9f);
-                for (int i = 0; i < 4; i++) SetShell(i, 18, 0.6f * it[i] * b);
+                for (int i = 0; i < 4; i++) SetShell(i, AuraAssets.RowFrost, 0.6f * layerFade[i] * b);
                 break;
             }
             case (int)Variant.Prism:
             {
                 float b = 0.88f + 0.12f * Mathf.Sin(t * 2f);
-                for (int i = 0; i < 4; i++) SetShell(i, 14, 0.5f * it[i] * b);
+                for (int i = 0; i < 4; i++) SetShell(i, AuraAssets.RowWhite, 0.5f * layerFade[i] * b);
                 break;
             }
             case (int)Variant.Hearts:
@@ -478,24 +478,24 @@ internal class ShovelFx : MonoBehaviour
                 // The sixth power turns the sine into short beats: |sin| 0.7 gives about 0.12, and
                 // only values near 1 peak.
                 float b = Mathf.Pow(Mathf.Abs(Mathf.Sin(t * 2.4f)), 6f);
-                for (int i = 0; i < 4; i++) SetShell(i, 27, (0.45f + 0.2f * b) * it[i]);
+                for (int i = 0; i < 4; i++) SetShell(i, AuraAssets.RowHeartAura, (0.45f + 0.2f * b) * layerFade[i]);
                 break;
             }
             case (int)Variant.Void:
             {
                 float b = 0.82f + 0.18f * Mathf.Sin(t * 0.8f);
                 float w = 0.5f + 0.5f * Mathf.Sin(t * 0.37f);
-                SetShell(0, 28, 0.65f * b);
-                SetShell(1, 15, (0.44f + 0.08f * w) * b);
-                SetShell(2, 15, 0.30f * b);
-                SetShell(3, 31, 0.16f * b);
+                SetShell(0, AuraAssets.RowVoid, 0.65f * b);
+                SetShell(1, AuraAssets.RowVoidMag, (0.44f + 0.08f * w) * b);
+                SetShell(2, AuraAssets.RowVoidMag, 0.30f * b);
+                SetShell(3, AuraAssets.RowVoidDeep, 0.16f * b);
                 break;
             }
             default: // Aurora
             {
                 float b = 0.9f + 0.1f * Mathf.Sin(t * 1.3f);
                 for (int i = 0; i < 4; i++)
-                    SetShell(i, AuroraRow(t * 0.07f + 0.1f * Mathf.Sin(t * 0.35f) + i * 0.12f), 0.6f * it[i] * b);
+                    SetShell(i, AuroraRow(t * 0.07f + 0.1f * Mathf.Sin(t * 0.35f) + i * 0.12f), 0.6f * layerFade[i] * b);
                 break;
             }
         }
@@ -709,13 +709,13 @@ internal class ShovelFx : MonoBehaviour
                 // Cubing narrows the pulse to the middle of the life.
                 pulse = pulse * pulse * pulse;
                 var c = W(_pts[p.Pt]) + WN(_nrm[p.Pt]) * (_wl * 0.012f);
-                Quad(c, _wl * 0.09f * p.Size * (0.35f + 0.65f * pulse), t * 1.2f + p.Seed * 6f, 1, pulse);
+                Quad(c, _wl * 0.09f * p.Size * (0.35f + 0.65f * pulse), t * 1.2f + p.Seed * 6f, AuraAssets.RowGoldStar, pulse);
             }
             else
             {
                 float r = p.Life;
                 var c = Halo(p.Pt, 0.02f) + wUp * (r * _wl * 0.22f) + p.Off * (_wl * 0.02f);
-                Quad(c, _wl * 0.05f * p.Size * (0.6f + 0.4f * r), p.Ang, 0, 0.5f * Mathf.Sin(r * Mathf.PI));
+                Quad(c, _wl * 0.05f * p.Size * (0.6f + 0.4f * r), p.Ang, AuraAssets.RowGold, 0.5f * Mathf.Sin(r * Mathf.PI));
             }
         }
     }
@@ -772,8 +772,8 @@ internal class ShovelFx : MonoBehaviour
         if (!burst) _arcs.Clear();
         foreach (var arc in _arcs)
         {
-            Strip(arc, _wl * 0.022f, 2, 0.9f);
-            Strip(arc, _wl * 0.007f, 3, 1f);
+            Strip(arc, _wl * 0.022f, AuraAssets.RowBlue, 0.9f);
+            Strip(arc, _wl * 0.007f, AuraAssets.RowBlueCore, 1f);
         }
 
         for (int i = 0; i < _ps.Length; i++)
@@ -789,7 +789,7 @@ internal class ShovelFx : MonoBehaviour
             }
             float f = p.Life;
             var c = W(_pts[p.Pt]) + (WN(_nrm[p.Pt]) + p.Off * 0.8f) * (f * _wl * 0.10f);
-            Quad(c, _wl * 0.03f * p.Size * (1f - f), 0f, 3, 1f - f);
+            Quad(c, _wl * 0.03f * p.Size * (1f - f), 0f, AuraAssets.RowBlueCore, 1f - f);
         }
     }
 
@@ -811,7 +811,7 @@ internal class ShovelFx : MonoBehaviour
                 var c = Halo(p.Pt, 0.025f, out float e) + wUp * (r * r * _wl * 0.14f) + _camR * wob;
                 // Flames draw only near the silhouette: edge 0.30 needs |n·v| below about 0.45.
                 if (e < 0.30f) continue;
-                int row = r < 0.25f ? 4 : r < 0.6f ? 5 : 6;
+                int row = r < 0.25f ? AuraAssets.RowFireYellow : r < 0.6f ? AuraAssets.RowFireOrange : AuraAssets.RowFireRed;
                 float fade = (r < 0.15f ? r / 0.15f : 1f) * (1f - r) * 0.95f;
                 float sz = _wl * 0.055f * p.Size * (0.8f + 0.5f * r);
                 Quad(c, sz, 0f, row, fade * 0.8f, stretchUp: 2.2f, upDir: wUp);
@@ -819,7 +819,7 @@ internal class ShovelFx : MonoBehaviour
             else
             {
                 var c = W(_pts[p.Pt]) + wUp * (r * _wl * 0.4f) + _camR * (Mathf.Sin(t * 2f + p.Seed * 30f) * _wl * 0.03f);
-                Quad(c, _wl * 0.018f * p.Size, 0f, 7, Mathf.Sin(r * Mathf.PI));
+                Quad(c, _wl * 0.018f * p.Size, 0f, AuraAssets.RowEmber, Mathf.Sin(r * Mathf.PI));
             }
         }
     }
@@ -847,7 +847,7 @@ internal class ShovelFx : MonoBehaviour
             var c = center - wUp * (r * _wl * 0.38f) + sway;
             float fade = Mathf.Clamp01(r * 6f) * Mathf.Clamp01((1f - r) * 4f);
             float sz = _wl * 0.045f * p.Size * (0.7f + 0.3f * Mathf.Abs(Mathf.Sin(t * 3f + p.Seed * 10f)));
-            Quad(c, sz, p.Ang + t * (0.8f + p.Seed), 17, 0.95f * fade);
+            Quad(c, sz, p.Ang + t * (0.8f + p.Seed), AuraAssets.RowPetal, 0.95f * fade);
         }
     }
 
@@ -868,7 +868,7 @@ internal class ShovelFx : MonoBehaviour
                 var c = Halo(p.Pt, 0.05f) + wUp * (_wl * 0.1f) + p.Off * (_wl * 0.07f) - wUp * (r * _wl * 0.3f)
                         + _camR * (Mathf.Sin(t * 1.1f + p.Seed * 15f) * _wl * 0.025f);
                 float fade = Mathf.Clamp01(r * 5f) * Mathf.Clamp01((1f - r) * 4f);
-                Quad(c, _wl * 0.04f * p.Size, p.Ang + t * 0.6f * (p.Seed - 0.5f), 19, 0.95f * fade);
+                Quad(c, _wl * 0.04f * p.Size, p.Ang + t * 0.6f * (p.Seed - 0.5f), AuraAssets.RowSnow, 0.95f * fade);
             }
             else if (i < wisps + motes)
             {
@@ -877,13 +877,13 @@ internal class ShovelFx : MonoBehaviour
                 var p0 = W(_pts[p.Pt]) + outward;
                 var toCam = _camPos - W(_pts[p.Pt]);
                 var p1 = p0 + toCam.normalized * (_wl * 0.02f);
-                Quad(p1, _wl * 0.035f * p.Size * (0.5f + 0.5f * rad), p.Ang, 30, rad);
+                Quad(p1, _wl * 0.035f * p.Size * (0.5f + 0.5f * rad), p.Ang, AuraAssets.RowIce, rad);
             }
             else
             {
                 var c = Halo(p.Pt, 0.03f, out float e) - wUp * (r * _wl * 0.12f);
                 if (e < 0.30f) continue;
-                Quad(c, _wl * 0.08f * p.Size * (0.8f + 0.6f * r), p.Ang, 18, 0.35f * Mathf.Sin(r * Mathf.PI), stretchUp: 1.4f, upDir: -wUp);
+                Quad(c, _wl * 0.08f * p.Size * (0.8f + 0.6f * r), p.Ang, AuraAssets.RowFrost, 0.35f * Mathf.Sin(r * Mathf.PI), stretchUp: 1.4f, upDir: -wUp);
             }
         }
     }
@@ -902,7 +902,7 @@ internal class ShovelFx : MonoBehaviour
             }
             float r = p.Life;
             // Picks one of rows 20 to 25 per particle.
-            int row = 20 + (int)(Mathf.Repeat(p.Seed + i * 0.13f, 1f) * 6f) % 6;
+            int row = AuraAssets.RowPrismStar0 + (int)(Mathf.Repeat(p.Seed + i * 0.13f, 1f) * 6f) % 6;
             var baseP = W(_pts[p.Pt]);
             var n0 = baseP + (_camPos - baseP).normalized * (_wl * 0.02f);
             var n = (Outward(p.Pt) + p.Off * 0.6f).normalized;
@@ -927,7 +927,7 @@ internal class ShovelFx : MonoBehaviour
             var c = Halo(p.Pt, 0.04f) + wUp * (r * _wl * 0.3f) + _camR * (Mathf.Sin(t * 2.2f + p.Seed * 17f) * _wl * 0.02f);
             float fade = r < 0.15f ? r / 0.15f : 1f;
             float sz = _wl * 0.05f * p.Size * (0.5f + 0.5f * fade) * (1f + 0.08f * Mathf.Sin(t * 6f + p.Seed * 5f));
-            Quad(c, sz, Mathf.Sin(t * 1.5f + p.Seed * 8f) * 0.25f, 26, fade * Mathf.Clamp01((1f - r) * 2.5f));
+            Quad(c, sz, Mathf.Sin(t * 1.5f + p.Seed * 8f) * 0.25f, AuraAssets.RowHeart, fade * Mathf.Clamp01((1f - r) * 2.5f));
         }
     }
 
@@ -957,13 +957,13 @@ internal class ShovelFx : MonoBehaviour
             float u = t * 0.11f + k / 3f;
             var pos = VoidOrbit(u, k, wa, wb, s1, s2, radius);
             float pulse = 0.85f + 0.15f * Mathf.Sin(t * 3f + k * 2f);
-            Quad(pos, _wl * 0.10f * pulse, 0f, 15, 0.70f); // halo
-            Quad(pos, _wl * 0.045f, 0f, 29, 1f); // core
+            Quad(pos, _wl * 0.10f * pulse, 0f, AuraAssets.RowVoidMag, 0.70f); // halo
+            Quad(pos, _wl * 0.045f, 0f, AuraAssets.RowVoidDot, 1f); // core
             for (int tr = 1; tr <= 9; tr++)
             {
                 var pp = VoidOrbit(u - tr * 0.007f, k, wa, wb, s1, s2, radius);
                 float fade = 1f - tr / 10f;
-                Quad(pp, _wl * 0.05f * fade, 0f, tr < 4 ? 15 : 28, 0.7f * fade);
+                Quad(pp, _wl * 0.05f * fade, 0f, tr < 4 ? AuraAssets.RowVoidMag : AuraAssets.RowVoid, 0.7f * fade);
             }
         }
 
@@ -979,7 +979,7 @@ internal class ShovelFx : MonoBehaviour
                     + p.Off * (_wl * 0.03f * r);
             float sz = _wl * 0.13f * p.Size * (0.45f + 1.1f * r);
             float fade = Mathf.Clamp01(r * 5f) * Mathf.Pow(1f - r, 1.4f) * 0.6f;
-            Quad(c, sz, p.Ang + t * 0.3f * (p.Seed - 0.5f), r < 0.3f ? 15 : 31, fade);
+            Quad(c, sz, p.Ang + t * 0.3f * (p.Seed - 0.5f), r < 0.3f ? AuraAssets.RowVoidMag : AuraAssets.RowVoidDeep, fade);
         }
 
         // ember motes churn above shaft
@@ -1000,14 +1000,14 @@ internal class ShovelFx : MonoBehaviour
                 var c = spine + outDir * (_wl * 0.22f * (0.7f + 0.6f * p.Seed) * (1f - ease));
                 float fade = Mathf.Clamp01(r * 4f) * Mathf.Clamp01((1f - r) * 5f);
                 float tw = 0.75f + 0.25f * Mathf.Sin(t * 5f + p.Seed * 20f);
-                Quad(c, _wl * 0.028f * p.Size * (1f - 0.4f * ease), 0f, 29, fade * tw);
+                Quad(c, _wl * 0.028f * p.Size * (1f - 0.4f * ease), 0f, AuraAssets.RowVoidDot, fade * tw);
             }
             else
             {
                 float wob = Mathf.Sin(t * 2.5f + p.Seed * 20f) * _wl * 0.012f;
                 var c = Halo(p.Pt, 0.03f, out float e) + wUp * (r * r * _wl * 0.15f) + _camR * wob;
                 if (e < 0.15f) continue;
-                int row = r < 0.3f ? 15 : r < 0.65f ? 28 : 31;
+                int row = r < 0.3f ? AuraAssets.RowVoidMag : r < 0.65f ? AuraAssets.RowVoid : AuraAssets.RowVoidDeep;
                 float fade = (r < 0.15f ? r / 0.15f : 1f) * (1f - r);
                 Quad(c, _wl * 0.065f * p.Size * (0.8f + 0.5f * r), 0f, row, fade, stretchUp: 2.2f, upDir: wUp);
             }
@@ -1015,7 +1015,7 @@ internal class ShovelFx : MonoBehaviour
     }
 
     // ------------------------------------------------------------------ aurora
-    private int AuroraRow(float u) => 8 + (int)Mathf.Floor(Mathf.Repeat(u, 1f) * 6f) % 6;
+    private int AuroraRow(float u) => AuraAssets.RowAurora0 + (int)Mathf.Floor(Mathf.Repeat(u, 1f) * 6f) % 6;
 
     private void Aurora(float t, float dt, Vector3 wUp, Vector3 wAxis)
     {
