@@ -102,7 +102,7 @@ namespace VeltaTec
         /// <summary>
         /// The IsOpen guards keep InputLock.Acquire and Release paired one to one.
         /// </summary>
-        public static void Open() { if (IsOpen) return; IsOpen = true; _page = 0; _toast = null; InputLock.Acquire(); }
+        public static void Open() { if (IsOpen) return; IsOpen = true; _page = MainPage; _toast = null; InputLock.Acquire(); }
         public static void Close() { if (IsOpen) { IsOpen = false; InputLock.Release(); } }
 
         public static void Tick()
@@ -372,7 +372,7 @@ namespace VeltaTec
         /// <summary>the shovel is tuned in a plan copy. the real one changes only on confirmation</summary>
         private static ShovelState EnsurePlan(GrabbableObject shovel)
         {
-            ulong id = ((NetworkBehaviour)shovel).NetworkObjectId;
+            ulong id = shovel.NetworkObjectId;
             // The plan is a clone, so +, - and effect picks never touch the real state until
             // confirmed. A different shovel id rebuilds it.
             if (_plan == null || _planFor != id) { _plan = Store.StateOf(id).Clone(); _planFor = id; }
