@@ -31,7 +31,7 @@ namespace VeltaTec
 
         // State of every shovel sold by the merchant, keyed by its NetworkObjectId.
         // The tint is applied once the object has spawned.
-        private static readonly Dictionary<ulong, ShovelState> _tints = new Dictionary<ulong, ShovelState>();
+        private static readonly Dictionary<ulong, ShovelState> _states = new Dictionary<ulong, ShovelState>();
         private static readonly HashSet<ulong> _tintApplied = new HashSet<ulong>();
         private static readonly Dictionary<ulong, Vector3> _savedPos = new Dictionary<ulong, Vector3>();
 
@@ -43,15 +43,15 @@ namespace VeltaTec
         public static ShovelState StateOf(ulong netId)
         {
             ShovelState s;
-            return _tints.TryGetValue(netId, out s) ? s : null;
+            return _states.TryGetValue(netId, out s) ? s : null;
         }
 
-        public static IEnumerable<KeyValuePair<ulong, ShovelState>> AllStates { get { return _tints; } }
+        public static IEnumerable<KeyValuePair<ulong, ShovelState>> AllStates { get { return _states; } }
 
         public static void OnSessionEnded()
         {
-            if (_tints.Count == 0 && _pins.Count == 0 && !WalletKnown && !_hostLoaded) return;
-            _tints.Clear();
+            if (_states.Count == 0 && _pins.Count == 0 && !WalletKnown && !_hostLoaded) return;
+            _states.Clear();
             _tintApplied.Clear();
             _savedPos.Clear();
             _persistDirty = false;
@@ -487,7 +487,7 @@ namespace VeltaTec
         public static void HostUpgrade(ulong sender, ulong oldId, ShovelState clientCur, ShovelState target)
         {
             ShovelState old = StateOf(oldId) ?? clientCur;
-            _tints.Remove(oldId);
+            _states.Remove(oldId);
             _tintApplied.Remove(oldId);
 
             ShovelState next = old.Clone();
@@ -557,7 +557,7 @@ namespace VeltaTec
             string save = SaveFile;
             if (string.IsNullOrEmpty(save) || _savedPos.Count == 0) return;
             var sb = new StringBuilder();
-            foreach (var kv in _tints)
+            foreach (var kv in _states)
             {
                 Vector3 pos;
                 if (_savedPos.TryGetValue(kv.Key, out pos)) AppendEntry(sb, pos, kv.Value);
@@ -609,12 +609,12 @@ namespace VeltaTec
         public static int TintOf(ulong netId)
         {
             ShovelState s;
-            return _tints.TryGetValue(netId, out s) ? s.Color : -1;
+            return _states.TryGetValue(netId, out s) ? s.Color : -1;
         }
 
         private static void HostRegisterTint(ulong id, ShovelState st)
         {
-            _tints[id] = st;
+            _states[id] = st;
             _tintApplied.Remove(id);
             ApplyPendingTints();
             SendTints(null, id);
@@ -627,9 +627,9 @@ namespace VeltaTec
             if (only.HasValue)
             {
                 ShovelState s;
-                if (_tints.TryGetValue(only.Value, out s)) list.Add(new KeyValuePair<ulong, ShovelState>(only.Value, s));
+                if (_states.TryGetValue(only.Value, out s)) list.Add(new KeyValuePair<ulong, ShovelState>(only.Value, s));
             }
-            else list.AddRange(_tints);
+            else list.AddRange(_states);
             if (list.Count == 0 && only.HasValue) return;
 
             var w = Net.Begin(Op.States, 4 + list.Count * 40);
@@ -648,18 +648,18 @@ namespace VeltaTec
         public static void ClientSetState(ulong id, ShovelState st)
         {
             ShovelState old;
-            bool recolour = !_tints.TryGetValue(id, out old) || old.Color != st.Color;
-            _tints[id] = st;
+            bool recolour = !_states.TryGetValue(id, out old) || old.Color != st.Color;
+            _states[id] = st;
             if (recolour) _tintApplied.Remove(id);
             ApplyPendingTints();
         }
 
         private static void ApplyPendingTints()
         {
-            if (_tints.Count == 0 || Net.NM == null || Net.NM.SpawnManager == null) return;
+            if (_states.Count == 0 || Net.NM == null || Net.NM.SpawnManager == null) return;
             Dictionary<ulong, NetworkObject> spawned = Net.NM.SpawnManager.SpawnedObjects;
             List<ulong> failed = null;
-            foreach (var kv in _tints)
+            foreach (var kv in _states)
             {
                 NetworkObject no;
                 if (_tintApplied.Contains(kv.Key) || !spawned.TryGetValue(kv.Key, out no) || no == null) continue;
@@ -676,7 +676,7 @@ namespace VeltaTec
                 }
             }
             if (failed == null) return;
-            foreach (ulong id in failed) _tints.Remove(id);
+            foreach (ulong id in failed) _states.Remove(id);
         }
 
         // ---- shovels in the save ---------------------------------------------------
@@ -692,7 +692,7 @@ namespace VeltaTec
             Dictionary<ulong, NetworkObject> spawned = Net.NM.SpawnManager?.SpawnedObjects;
             if (spawned != null)
             {
-                foreach (var kv in _tints)
+                foreach (var kv in _states)
                 {
                     NetworkObject no;
                     if (!spawned.TryGetValue(kv.Key, out no) || no == null) continue;
@@ -747,7 +747,7 @@ namespace VeltaTec
                 float bestDist = 0.35f;
                 foreach (GrabbableObject g in shovels)
                 {
-                    if (g == null || g.NetworkObject == null || _tints.ContainsKey(g.NetworkObjectId)) continue;
+                    if (g == null || g.NetworkObject == null || _states.ContainsKey(g.NetworkObjectId)) continue;
                     float d = Vector3.Distance(g.transform.position, pos);
                     if (d < bestDist) { bestDist = d; best = g; }
                 }
@@ -764,7 +764,7 @@ namespace VeltaTec
                     int.TryParse(f[9], out s.Swings);
                 }
                 ulong id = best.NetworkObjectId;
-                _tints[id] = s;
+                _states[id] = s;
                 _tintApplied.Remove(id);
                 _savedPos[id] = pos;
                 restored++;
