@@ -217,8 +217,7 @@ namespace UnityEngine
             {
                 if (mb.m_Destroyed || mb.m_Started || !mb.m_EnabledState) continue;
                 mb.m_Started = true;
-                object r = Messages.Send(mb, "Start");
-                if (r is IEnumerator routine && !mb.m_Destroyed && mb.gameObject.activeInHierarchy) mb.StartCoroutine(routine);
+                if (Messages.Send(mb, "Start") is IEnumerator routine && !mb.m_Destroyed && mb.gameObject.activeInHierarchy) mb.StartCoroutine(routine);
             }
         }
 

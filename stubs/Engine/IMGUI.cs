@@ -143,14 +143,14 @@ namespace UnityEngine
         }
 
         private static Rect Abs(Rect r) => new Rect(r.x + s_Offset.x, r.y + s_Offset.y, r.width, r.height);
-        private static string T(GUIContent c) => c?.text ?? "";
+        private static string TextOf(GUIContent c) => c?.text ?? "";
 
         public static void Label(Rect position, string text) => GuiRecord.Add("Label", Abs(position), text ?? "");
         public static void Label(Rect position, string text, GUIStyle style) => GuiRecord.Add("Label", Abs(position), text ?? "");
         public static void Box(Rect position, string text) => GuiRecord.Add("Box", Abs(position), text ?? "");
         public static void Box(Rect position, string text, GUIStyle style) => GuiRecord.Add("Box", Abs(position), text ?? "");
-        public static void Box(Rect position, GUIContent content) => GuiRecord.Add("Box", Abs(position), T(content), content?.image);
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => GuiRecord.Add("Box", Abs(position), T(content), content?.image);
+        public static void Box(Rect position, GUIContent content) => GuiRecord.Add("Box", Abs(position), TextOf(content), content?.image);
+        public static void Box(Rect position, GUIContent content, GUIStyle style) => GuiRecord.Add("Box", Abs(position), TextOf(content), content?.image);
         public static void Box(Rect position, Texture image) => GuiRecord.Add("Box", Abs(position), "", image);
 
         public static bool Button(Rect position, string text) => DoButton(position, text ?? "", null);
