@@ -98,7 +98,9 @@ public class CageTrapTests
         Play.Seconds(0.3f);
         Assert.Equal(3, cage.Phase);
         Assert.DoesNotContain(strong, GJCageTrap.ActiveEnemies());
-        Play.Seconds(8.2f);
+        Play.Seconds(2f);
+        Assert.True(cage.transform.Find("GJ_Cage_Animated_Root/Rounded_Containment_Orb").gameObject.activeSelf);
+        Play.Seconds(6.2f);
         Assert.Equal(4, cage.Phase);
         Assert.True(cage.transform.Find("GJ_Cage_Animated_Root/Escape_Shard_0").gameObject.activeSelf);
         Assert.True(strong.enabled);

@@ -334,6 +334,12 @@ public class CardboardTests : System.IDisposable
             Play.Press(Key.F6);
             Assert.True(GJCardboardNativeArms.IsCalibrationOpen);
             Assert.True(GuiRecord.Contains("종이박스 정밀 조절 · 1인칭"));
+            Transform hand = GameObject.Find("GJ_ORIGINAL_LethalCompany_ArmsSkinRig_BOX").GetComponentsInChildren<Transform>().First(t => t.name == "OriginalBone_hand.L");
+            Play.Seconds(0.2f);
+            Vector3 held = hand.position;
+            Play.Press(Key.PageUp);
+            Assert.True(hand.position.y > held.y + 0.01f);
+            Play.Press(Key.Backspace);
             Play.Press(Key.F7);
             Play.Press(Key.F7);
             Assert.True(GuiRecord.Contains("선택: 상자 위치"));
@@ -349,6 +355,11 @@ public class CardboardTests : System.IDisposable
 
             Play.Press(Key.F5);
             Assert.True(GuiRecord.Contains("종이박스 정밀 조절 · 3인칭 거울"));
+            Transform bodyHand = player.thisPlayerModel.bones.First(t => t.name == "hand.L");
+            held = bodyHand.position;
+            Play.Press(Key.PageUp);
+            Assert.True(bodyHand.position.y > held.y + 0.01f);
+            Play.Press(Key.Backspace);
             Play.Press(Key.F8);
             Assert.True(File.Exists(Config("thirdperson")));
             Play.Press(Key.F6);

@@ -233,8 +233,10 @@ public class ItemsTests
             player.gameplayCamera.transform.localRotation = Quaternion.identity;
             Play.Click();
             Play.Seconds(0.5f);
+            AudioRecord.Clear();
             Play.Click();
             Assert.True(WoodPlankSystem.IsBoarded(door));
+            Assert.Equal(1, AudioRecord.Plays.Count(p => p.clipName == "woodhammer"));
             Play.Seconds(0.5f);
             Play.Click();
             Assert.False(WoodPlankSystem.IsBoarded(door) || door.isLocked);

@@ -295,9 +295,19 @@ public class MerchantTests
             terminal.Submit("store");
             Assert.Contains("* 나무판자 // ", terminal.currentText);
             Assert.DoesNotContain("뽀삐", terminal.currentText);
+
+            sent.ScooterSpeed = 2f;
+            FastBufferWriter hostSettings = new FastBufferWriter(256, Unity.Collections.Allocator.Temp);
+            hostSettings.WriteValueSafe(op);
+            sent.Write(ref hostSettings);
+            net.RunAsClient(8);
+            net.CustomMessagingManager.DeliverFromServer(Net.Channel, hostSettings.ToArray());
+            Assert.Contains("약 2배", LethalLib.Modules.Items.shopItems.Single(i => i.item == VelriTra.ScooterPlugin.Definition).itemInfo.displayText);
         }
         finally
         {
+            net.RunAsHost();
+            Settings.OnSessionEnded();
             Settings.Active.On[Settings.Poppy] = true;
             net.RemoveRemoteClient(8);
         }

@@ -503,7 +503,7 @@ namespace AlneLin
 					roof.localPosition = new Vector3(0f, Mathf.Lerp(0.155f, 1.425f, eased), 0f);
 				}
 			}
-			if (Phase != 2 && orb) orb.gameObject.SetActive(false);
+			if (Phase != 2 && Phase != 3 && orb) orb.gameObject.SetActive(false);
 		}
 	}
 }

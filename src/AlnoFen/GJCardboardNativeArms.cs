@@ -1107,7 +1107,7 @@ namespace AlnoFen
             // hand's side.
             Vector3 up = (camera.up * .91f + camera.forward * .38f + camera.right * (side * .08f)).normalized;
             Transform fingerBase = fingers[handIndex,2] == null ? null : fingers[handIndex,2].Base;
-            Transform thumbBase = fingers[handIndex,1] == null ? null : fingers[handIndex,1].Base;
+            Transform thumbBase = fingers[handIndex,0] == null ? null : fingers[handIndex,0].Base;
             Transform pinkyBase = fingers[handIndex,4] == null ? null : fingers[handIndex,4].Base;
             bool usableArm = arm != null && arm.Valid;
             // Hand clearance below the rim is the hand-to-finger-base distance, clamped to 7–26%
@@ -1164,8 +1164,9 @@ namespace AlnoFen
             desiredRotation = owner.gameplayCamera.transform.rotation;
             SupportEdge(left, fingers, 0, original); SupportEdge(right, fingers, 1, original);
             ApplyRealWristAngles(left, right, original); ApplyFingerPose(fingers, original);
-            // The carry freeze applies only when the box is fully held, with viewWear under 0.025.
-            bool carry = viewWear < .025f && owner != null;
+            // The carry freeze applies only when the box is fully held, with viewWear under 0.025,
+            // and not while the editor is open, so its edits show at once.
+            bool carry = viewWear < .025f && owner != null && !calibrationOpen;
             bool crouching = owner != null && owner.isCrouching;
             Quaternion cameraRotation = owner != null ? owner.gameplayCamera.transform.rotation : Quaternion.identity;
             // A frozen pose is dropped when crouch state changes, when the bone set switches

@@ -474,12 +474,16 @@ internal static class GJCardboardThirdPerson {
     /// The entry is keyed by the transport sender, so a client can only replace its own profile. A
     /// truncated payload makes ReadValueSafe throw and the message is logged and dropped.
     /// </summary>
-    private static void OnProfileRequest(ulong sender,FastBufferReader r){ var nm=NetworkManager.Singleton; if(nm==null||!nm.IsServer)return; try{var p=ReadProfile(ref r);Profiles[sender]=p;Broadcast(sender,p);}catch(Exception e){Log("Rejected invalid third-person profile: "+e.Message);} }
+    private static void OnProfileRequest(ulong sender,FastBufferReader r){ var nm=NetworkManager.Singleton; if(nm==null||!nm.IsServer)return; try{var p=ReadProfile(ref r);Profiles[sender]=p;DropCarryLock(sender);Broadcast(sender,p);}catch(Exception e){Log("Rejected invalid third-person profile: "+e.Message);} }
     /// <summary>
     /// Relayed profiles are accepted only from the server. The id in the payload names whose
     /// profile it is.
     /// </summary>
-    private static void OnProfileReply(ulong sender,FastBufferReader r){ var nm=NetworkManager.Singleton; if(nm==null||nm.IsServer||sender!=NetworkManager.ServerClientId)return; try{ulong id;r.ReadValueSafe(out id);Profiles[id]=ReadProfile(ref r);}catch(Exception e){Log("Rejected invalid third-person update: "+e.Message);} }
+    private static void OnProfileReply(ulong sender,FastBufferReader r){ var nm=NetworkManager.Singleton; if(nm==null||nm.IsServer||sender!=NetworkManager.ServerClientId)return; try{ulong id;r.ReadValueSafe(out id);Profiles[id]=ReadProfile(ref r);DropCarryLock(id);}catch(Exception e){Log("Rejected invalid third-person update: "+e.Message);} }
+    /// <summary>
+    /// A stored profile changes the pose, so that player's carry lock is taken again from it.
+    /// </summary>
+    private static void DropCarryLock(ulong id){ Avatar a; if(Avatars.TryGetValue(id,out a))a.CarryLockReady=false; }
     /// <summary>
     /// Without a listening session, all received profiles and the binding are dropped, so the next
     /// session registers handlers again from scratch.
@@ -809,8 +813,8 @@ internal static class GJCardboardThirdPerson {
       float stance=GJCardboardGrip.CrouchBlend(a.Player);
       // The stance counts as settled only when the crouch blend is within 0.005 of its end.
       bool settled=crouch?stance>=.995f:stance<=.005f;
-      // Any unsettled frame, raised box or crouch change drops the lock and restarts the count.
-      if(!carrying||!settled||(a.CarryLockReady&&a.CarryCrouch!=crouch)){a.CarryLockReady=false;a.CarryWarmup=0;}
+      // Any unsettled frame, raised box, crouch change or open editor drops the lock and restarts the count.
+      if(!carrying||!settled||editorActive||(a.CarryLockReady&&a.CarryCrouch!=crouch)){a.CarryLockReady=false;a.CarryWarmup=0;}
       if(carrying&&settled){
         // After 5 settled frames the six arm rotations are captured. They are then reused each
         // frame, holding the grip steady while the stance does not change.

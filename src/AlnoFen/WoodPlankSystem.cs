@@ -630,7 +630,7 @@ namespace AlnoFen
             string key = sender + ":" + id; float cool; if (HitCooldown.TryGetValue(key, out cool) && Time.time < cool) return;
             HitCooldown[key] = Time.time + .42f; board.hits++;
             if (board.hits >= RequiredShovelHits) { BroadcastState(id, 3, board.hits); BreakLocal(id); plugin.DogLogger.LogInfo("[PLANK BROKEN] door=" + id + " after 3 shovel hits"); }
-            else { BroadcastState(id, 2, board.hits); plugin.DogLogger.LogInfo("[PLANK HIT] door=" + id + " " + board.hits + "/3"); }
+            else { PlayAtDoor(hammerTap, board.door); BroadcastState(id, 2, board.hits); plugin.DogLogger.LogInfo("[PLANK HIT] door=" + id + " " + board.hits + "/3"); }
         }
 
         private static bool IsMasked(EnemyAI enemy)

@@ -37,7 +37,6 @@ namespace VeltaTec
                 // skipped and the error reaches the outer handler.
                 Settings.Init(_harmony);
                 try { Exterior.Init(Settings.File); } catch (Exception e) { LogOnce("exteriorinit", e); }
-                try { Lang.FixScooter(); } catch (Exception e) { LogOnce("langscooter", e); }
                 Patches.Install(_harmony);
                 Upgrades.Install(_harmony);
                 DogThrow.Install(_harmony);

@@ -232,6 +232,7 @@ namespace VeltaTec
             }
             catch (Exception e) { MerchantPlugin.LogOnce("scooterset", e); }
             try { WriteCageValues(d); } catch (Exception e) { MerchantPlugin.LogOnce("cagevals", e); }
+            try { Lang.FixScooter(); } catch (Exception e) { MerchantPlugin.LogOnce("langscooter", e); }
             _textsAt = 0f;
         }
 
