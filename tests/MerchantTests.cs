@@ -297,8 +297,7 @@ public class MerchantTests
             Assert.DoesNotContain("뽀삐", terminal.currentText);
 
             sent.ScooterSpeed = 2f;
-            FastBufferWriter hostSettings = new FastBufferWriter(256, Unity.Collections.Allocator.Temp);
-            hostSettings.WriteValueSafe(op);
+            FastBufferWriter hostSettings = Net.Begin(Op.Settings, 256);
             sent.Write(ref hostSettings);
             net.RunAsClient(8);
             net.CustomMessagingManager.DeliverFromServer(Net.Channel, hostSettings.ToArray());
